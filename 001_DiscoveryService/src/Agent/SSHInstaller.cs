@@ -1,0 +1,114 @@
+#region Using  
+using DiscoveryService.DTO;
+using Shared;
+using Renci.SshNet;
+using System.Diagnostics;
+#endregion
+
+namespace DiscoveryService.Agent
+{
+    public class SSHInstaller : IAgentInstaller
+    {
+        public bool InstallAgent(AgentData agentData)
+        {
+            bool result = false;
+
+            var SFTPClient = new SftpClient(agentData.MachineName, agentData.UserName, agentData.Password);
+
+            string targetInstallationUnixPath = PathGetInstallationPath(agentData);
+            string remoteFilePath = targetInstallationUnixPath + "/" + Path.GetFileName(agentData.MsiFilePath);
+
+            SFTPClient.Connect();
+            if (SFTPClient.IsConnected)
+            {
+                var fileStream = File.OpenRead(agentData.MsiFilePath);
+                SFTPClient.UploadFile(fileStream, remoteFilePath, (x) =>
+                {
+                    Console.WriteLine($"result : {x}");
+                });
+                SFTPClient.ChangePermissions(remoteFilePath, 777);
+                fileStream.Close();
+                SFTPClient.Disconnect();
+
+                //Execute Command
+                var optionalUrlParams = agentData.URL.Replace("/api", "");
+                var Authparams = agentData.secureAuthToken;
+                string shCommand = $"echo -e '{EscapeEchoArgument(agentData.Password)}\n' | sudo -S {ShellQuote(targetInstallationUnixPath + "/./" + Path.GetFileName(agentData.MsiFilePath))} {ShellQuote(optionalUrlParams)} {ShellQuote(Authparams)}";
+
+                using (var sshClient = new SshClient(agentData.MachineName, agentData.UserName, agentData.Password))
+                {
+                    sshClient.Connect();
+                    var output = sshClient.RunCommand(shCommand);
+
+                    Logger.Debug("Linux Agent Setup path : " + remoteFilePath);
+                    string command = "echo -e '" + EscapeEchoArgument(agentData.Password) + "\n' | sudo -S rm -rf " + ShellQuote(remoteFilePath);
+                    output = sshClient.RunCommand(command);
+                    Logger.Debug("File Remove Command Output : " + output?.Result);
+
+                    sshClient.Disconnect();
+                    result = true;
+                }
+            }
+            else
+            {
+                return false;
+            }
+
+            return result;
+        }
+
+        private static string ShellQuote(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return string.Empty;
+            }
+            return "'" + value.Replace("'", "'\\''") + "'";
+        }
+
+        private static string EscapeEchoArgument(string value)
+        {
+            return (value ?? string.Empty).Replace("\\", "\\\\").Replace("'", "'\\''");
+        }
+
+       private string PathGetInstallationPath(AgentData agentData)
+        {
+            string installationPath = $"/home/{agentData.UserName}";
+            try
+            {
+                switch(agentData.Platform)
+                {
+                    case "mac":
+                        installationPath = agentData.UserName == "root" ? $"/var/{agentData.UserName}" : $"/Users/{agentData.UserName}";
+                        break;
+                    default:
+                        installationPath = agentData.UserName == "root" ? $"/{agentData.UserName}" : $"/home/{agentData.UserName}";
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Error while building path.", e);
+            }
+            return installationPath;
+        }
+
+        public bool UnInstallAgent(AgentData agentData, out string msg)
+        {
+            msg = string.Empty;
+            var result = false;
+            using (var sshClient = new SshClient(agentData.MachineName, agentData.UserName, agentData.Password))
+            {
+                sshClient.Connect();
+                var output = sshClient.RunCommand(agentData.Query);
+                sshClient.Disconnect();
+                result = true;
+            }
+            return result;
+        }
+
+        internal void InstallAgentUsingSSH(AgentData agentData)
+        {
+        }
+    }
+}

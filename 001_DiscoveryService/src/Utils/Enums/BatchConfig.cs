@@ -1,0 +1,8 @@
+namespace DiscoveryService.Utils.Enums
+{
+    class BatchConfig
+    {
+        internal static int BATCH_SIZE = 8;
+        internal const int START_POSITION = 0;
+    }
+}

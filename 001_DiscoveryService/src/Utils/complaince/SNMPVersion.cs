@@ -1,0 +1,10 @@
+using System;
+
+namespace DiscoveryService.Utils.complaince
+{
+    class SNMPVersion
+    {
+        internal const String SNMP = "snmp";
+        internal const String SNMP_V3 = "v3";
+    }
+}
