@@ -1,5 +1,4 @@
 using DiscoveryService.Agent;
-using DiscoveryService.DBOperations;
 using DiscoveryService.DTO;
 using DiscoveryService.Extensions;
 using DiscoveryService.Operations;
@@ -1275,7 +1274,7 @@ namespace DiscoveryService
             finalCall.addAssetInCmdb = commandTarget.addAssetInCmdb;
             finalCall.pollerId = Shared.PollerId;
             finalCall.nodesToBeScanned = lstOfIpsinRange;
-            finalCall.ciList = NetworkUtils.GetPingableIpsFromList(lstOfIpsinRange, CIType.WindowsCI.ToString());
+            finalCall.ciList = NetworkUtils.GetPingableIpsFromList(lstOfIpsinRange, CIType.WINDOWS_CI.ToString());
             return finalCall;
         }
 
@@ -2212,7 +2211,7 @@ namespace DiscoveryService
                 string Arguments = "ZenrerixServiceOpsPollerService.exe";
                 string Response = "";
 
-                if (SysUtility.RunLongProcess(Path.Combine(Shared.CurrentWorkingDirectory, @"updater", @"ZenrerixUpdater.exe") ?? "", "-restart \"" + Arguments + "\"", ref Response))
+                if (SysUtility.RunLongProcess(Path.Combine(Shared.CurrentWorkingDirectory, @"updater", @"ZenrerixUpdater.exe") ?? "", "-restart \"" + Arguments + "\"", ref Response) == 0)
                 {
                     return;
                 }

@@ -110,6 +110,34 @@ namespace DiscoveryService
             return Logger;
         }
 
+        // The service's code logs through Logger.Info/Debug/Warn/Error; each goes to the log that
+        // Shared.InitializeLogger built, naming the caller's method, not these.
+        internal static void Info(object message, Exception exception = null) => Log(Level.Info, message, exception);
+        internal static void Debug(object message, Exception exception = null) => Log(Level.Debug, message, exception);
+        internal static void Warn(object message, Exception exception = null) => Log(Level.Warn, message, exception);
+        internal static void Error(object message, Exception exception = null) => Log(Level.Error, message, exception);
+
+        private static void Log(Level level, object message, Exception exception)
+        {
+            Shared.Logger.Logger.Log(typeof(Logger), level, message, exception);
+        }
+
     }
 
+}
+
+namespace DiscoveryService
+{
+    internal static class SharedLogger
+    {
+        /// <summary>
+        /// Starts the service's log at the config.ini [Logging] log_level, in Logs beside the
+        /// executable, before anything else logs. name is the service that writes it.
+        /// </summary>
+        internal static void SetLoggingPath(string name)
+        {
+            Shared.InitializeLogger(Shared.pConfig.LogLevel);
+            Shared.Logger.Info($"{name} logs to {Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs")}");
+        }
+    }
 }

@@ -1,7 +1,7 @@
 using DiscoveryService.Configurations;
 using System.Text.RegularExpressions;
 using DiscoveryService.Controllers;
-using Shared;
+using static DiscoveryService.Shared;
 
 public static class GlobalSet
 {

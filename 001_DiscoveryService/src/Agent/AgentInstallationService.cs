@@ -2,7 +2,7 @@ using DiscoveryService.DTO;
 using DiscoveryService.Operations;
 using DiscoveryService.Utils;
 using RestSharp;
-using static Shared;
+using static DiscoveryService.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;

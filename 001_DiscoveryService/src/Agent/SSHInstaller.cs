@@ -1,6 +1,6 @@
 #region Using  
 using DiscoveryService.DTO;
-using Shared;
+using static DiscoveryService.Shared;
 using Renci.SshNet;
 using System.Diagnostics;
 #endregion

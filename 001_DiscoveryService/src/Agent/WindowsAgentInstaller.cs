@@ -1,7 +1,7 @@
 #region Using  
 using DiscoveryService.DTO;
 using DiscoveryService.Utils;
-using Shared;
+using static DiscoveryService.Shared;
 using System.Diagnostics;
 using Renci.SshNet;
 #endregion
@@ -72,7 +72,7 @@ namespace DiscoveryService.Agent
             Logger.Debug($"Uninstallation Process will wait for : {timeOutFoeProcessToExit} Milli seconds.");
 
 
-            errorCode = ProcessUtil.StartProcessRemCom(@"RemCom.exe", param1, remote, milliSecondTimeOutFoeProcessToExit: timeOutFoeProcessToExit);
+            errorCode = ProcessUtil.StartProcessRemCom(@"RemCom.exe", param1, remote, timeout: timeOutFoeProcessToExit);
             switch (errorCode)
             {
                 case 0:

@@ -1,4 +1,3 @@
-using DiscoveryService.Models;
 using DiscoveryService.Services;
 using log4net;
 using Microsoft.AspNetCore.Mvc;

@@ -1,4 +1,3 @@
-using DiscoveryService.Models;
 using DiscoveryService.Services;
 using DiscoveryService.Utils;
 using Microsoft.AspNetCore.Mvc;

@@ -1,4 +1,3 @@
-using DiscoveryService.Models;
 using DiscoveryService.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;

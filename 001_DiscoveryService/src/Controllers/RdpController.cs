@@ -23,7 +23,7 @@ namespace DiscoveryService.Controllers
             var jsonpayload = Utils.JsonUtil.GetJsonWithPollerId(payload);
             var response = await _agentRestService.ExecutePostRequestR(data.AuthorizationToken, "/rdp/refresh", jsonpayload);
 
-            var jsonContent = string.IsNullOrEmpty(response?.Content) ? null
+            var jsonContent = string.IsNullOrEmpty(response?.Content) ? (JsonElement?)null
            : JsonDocument.Parse(response?.Content).RootElement;
 
             var jsonString = JsonSerializer.Serialize(jsonContent);

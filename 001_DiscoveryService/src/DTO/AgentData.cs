@@ -23,4 +23,14 @@ namespace DiscoveryService.DTO
 
     }
 
+    /// <summary>
+    /// AgentData.InstallStatus after the remote install was started; 1, its default, is not yet
+    /// started.
+    /// </summary>
+    internal enum InstallationStatus
+    {
+        InProcess = 2,
+        Failed = 3,
+    }
+
 }

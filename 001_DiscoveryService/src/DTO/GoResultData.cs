@@ -1,4 +1,3 @@
-using DiscoveryService.DAO;
 using DiscoveryService.Extensions;
 using DiscoveryService.Operations;
 using DiscoveryService.Utils;

@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using DiscoveryService.DTO;
 using DiscoveryService.Utils;
-using static Shared;
+using static DiscoveryService.Shared;
 using DiscoveryService.Operations;
 
 namespace DiscoveryService.Discovery

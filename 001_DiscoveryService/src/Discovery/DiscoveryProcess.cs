@@ -4,7 +4,7 @@ using DiscoveryService.DTO;
 using DiscoveryService.Operations;
 using DiscoveryService.Utils;
 using System.Linq;
-using static Shared;
+using static DiscoveryService.Shared;
 
 namespace DiscoveryService.Discovery
 {

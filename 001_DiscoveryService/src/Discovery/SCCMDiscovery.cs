@@ -3,7 +3,7 @@ using DiscoveryService.Extensions;
 using DiscoveryService.Operations;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Shared;
+using static DiscoveryService.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,7 @@ using DiscoveryService.Operations;
 using DiscoveryService.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Shared;
+using static DiscoveryService.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -117,7 +117,7 @@ namespace DiscoveryService.Extensions
             }
 
             // Create PKCS#12 store
-            var pkcs12Store = new Pkcs12Store();
+            var pkcs12Store = new Pkcs12StoreBuilder().Build();
             var certEntry = new X509CertificateEntry(cert);
             pkcs12Store.SetCertificateEntry(cert.SubjectDN.ToString(), certEntry);
             pkcs12Store.SetKeyEntry(cert.SubjectDN.ToString(), new AsymmetricKeyEntry(keyPair.Private), new[] { certEntry });
@@ -162,7 +162,7 @@ namespace DiscoveryService.Extensions
             }
 
             // Create PKCS#12 store
-            var pkcs12Store = new Pkcs12Store();
+            var pkcs12Store = new Pkcs12StoreBuilder().Build();
             var certEntry = new X509CertificateEntry(cert);
             string alias = cert.SubjectDN.ToString();
             pkcs12Store.SetCertificateEntry(alias, certEntry);

@@ -8,7 +8,7 @@ using DiscoveryService.Utils;
 
 namespace DiscoveryService.Operations
 {
-    using DiscoveryService.Extensions;
+    using global::DiscoveryService.Extensions;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using System.Collections.Concurrent;

@@ -1,7 +1,6 @@
 using DiscoveryService.DTO;
 using DiscoveryService.Extensions;
 using DiscoveryService.Utils;
-using LDAP;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -12,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using ActionType = DiscoveryService.DTO.ActionType;
 
 namespace DiscoveryService.Operations
 {
@@ -27,6 +25,19 @@ namespace DiscoveryService.Operations
             _restService= restService;
             _command = command;
         }
+
+        public DiscoveryCommonOperations(ResolveCommandTarget commandTarget, RestService restService) : this(commandTarget, restService, null)
+        {
+        }
+
+        // The names below are the server's own values; callers send them with ToString().
+        internal enum CommandState { Completed, Failed }
+        internal enum WorkType { update_config, upload_log, upgrade_poller, poller_patch_data_sync }
+        internal enum NetworkType { domain_network, sccm_network, cloud_network, chrome_os_network }
+        internal enum CloudType { aws, azure }
+        internal enum NetworkRange { specific_range, comma_separated_ips, entire_network }
+        internal enum ScanPurpose { scan_now_asset, update_existing_asset, service_discovery }
+        internal enum DiscoveryType { vmware, nutanix, snmp, snmp_v3 }
 
         internal static void PrepareAndInsertSummary(ResolveCommandTarget commandTarget, out DiscoverySummary discoverySummary, int totalAsset = 0, string type = "Discovery")
         {

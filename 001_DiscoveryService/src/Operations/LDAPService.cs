@@ -5,7 +5,7 @@ using System.Linq;
 
 using DiscoveryService.DTO;
 using DiscoveryService.Utils;
-using static DiscoveryService.Operations.Shared;
+using static DiscoveryService.Shared;
 
 namespace DiscoveryService.Operations
 {

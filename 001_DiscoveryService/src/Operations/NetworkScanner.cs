@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DiscoveryService.DTO;
 using DiscoveryService.Utils;
-using static DiscoveryService.Operations.Shared;
+using static DiscoveryService.Shared;
 
 namespace DiscoveryService.Operations
 {

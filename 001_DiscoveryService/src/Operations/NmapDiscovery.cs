@@ -10,7 +10,7 @@ using DiscoveryService.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using static DiscoveryService.Operations.Shared;
+using static DiscoveryService.Shared;
 
 namespace DiscoveryService.Operations
 {
@@ -210,7 +210,7 @@ namespace DiscoveryService.Operations
                 // The summary is then refreshed with finalCall, so it shows "Completed".
                 if (discoverDataObject.finalCall)
                 {
-                    Logger?.Info("Sending final call data. ");
+                    Shared.Logger?.Info("Sending final call data. ");
                     Dictionary<string, object> finalobject = new Dictionary<string, object>();
                     finalobject["networkScanData"] = JObject.FromObject(new
                     {

@@ -1,4 +1,5 @@
 using DiscoveryService.DTO;
+using DiscoveryService.Extensions;
 using log4net;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;

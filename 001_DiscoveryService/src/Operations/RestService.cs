@@ -8,11 +8,11 @@ namespace DiscoveryService.Operations
     using Newtonsoft.Json.Linq;
     using RestSharp;
     using RestSharp.Serializers;
-    using DiscoveryService.DTO;
+    using global::DiscoveryService.DTO;
     using System.IO;
     using System.Net.NetworkInformation;
-    using DiscoveryService;
-    using DiscoveryService.Utils;
+    using global::DiscoveryService;
+    using global::DiscoveryService.Utils;
     using System.Net;
     using System.Net.Sockets;
 
@@ -1054,7 +1054,7 @@ namespace DiscoveryService.Operations
             {
                 string patchLocation = "/poller/patchfile/" + osplatform;
                 string filename = osplatform + ".7z";
-                string filepath1 = Path.Combine(DiscoveryService.Utils.Constants.PATCH_REPO_PATH, "temp", filename);
+                string filepath1 = Path.Combine(global::DiscoveryService.Utils.Constants.PATCH_REPO_PATH, "temp", filename);
                 Shared.Logger.Info("Filepath " + filepath1 + " from server for " + osplatform);
 
                 if (!Directory.Exists(Path.GetDirectoryName(filepath1)))

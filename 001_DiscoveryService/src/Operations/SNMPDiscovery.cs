@@ -1,8 +1,6 @@
 using CBORObject = PeterO.Cbor.CBORObject;
 
-using DiscoveryService.Core;
 using DiscoveryService.DTO;
-using DiscoveryService.Operations.Services;
 using DiscoveryService.Utils;
 using log4net;
 using Newtonsoft.Json;

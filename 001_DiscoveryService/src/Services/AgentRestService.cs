@@ -1,7 +1,7 @@
 using DiscoveryService.Controllers;
 using Newtonsoft.Json;
 using RestSharp;
-using Shared;
+using static DiscoveryService.Shared;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -225,7 +225,7 @@ namespace DiscoveryService.Services
         /// Returns the raw response even when the status is not valid, so callers must check
         /// StatusCode. It is null when the token is empty or the request threw.
         /// </summary>
-        public async System.Threading.Tasks.Task<IRestResponse> ExecuteGetRequestR(string agentToken, string apiUrl, object payload, Dictionary<string, string> headers = null)
+        public async System.Threading.Tasks.Task<IRestResponse> ExecuteGetRequestR(string agentToken, string apiUrl, object payload = null, Dictionary<string, string> headers = null)
             {
             IRestResponse response = null;
 
@@ -270,7 +270,7 @@ namespace DiscoveryService.Services
         /// Same contract as ExecuteGetRequestR: a non-valid response is still returned, and null
         /// means the request was never made or threw.
         /// </summary>
-        public async System.Threading.Tasks.Task<IRestResponse> ExecutePostRequestR(string agentToken, string apiUrl, object payload, Dictionary<string, string> headers = null)
+        public async System.Threading.Tasks.Task<IRestResponse> ExecutePostRequestR(string agentToken, string apiUrl, object payload = null, Dictionary<string, string> headers = null)
             {
             IRestResponse response = null;
 

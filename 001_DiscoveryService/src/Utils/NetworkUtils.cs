@@ -38,16 +38,16 @@ namespace DiscoveryService.Utils
         /// <summary>
         /// Same as the overload above, but wraps each reachable host in a CiList of the given type.
         /// </summary>
-        internal static List<DTO.CiList> GetPingableIpsFromList(List<string> lstOfIpsinRange, string ciType)
+        internal static List<global::DiscoveryService.DTO.CiList> GetPingableIpsFromList(List<string> lstOfIpsinRange, string ciType)
         {
-            var result = new List<DTO.CiList>();
+            var result = new List<global::DiscoveryService.DTO.CiList>();
             try
             {
                 foreach (string host in lstOfIpsinRange)
                 {
                     if (IsMachinePingable(host))
                     {
-                        result.Add(new DTO.CiList { type = ciType, ipAddress = host });
+                        result.Add(new global::DiscoveryService.DTO.CiList { type = ciType, ipAddress = host });
                     }
                 }
             }

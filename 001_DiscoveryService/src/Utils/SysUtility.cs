@@ -19,7 +19,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
-using Logger = Shared.Logger;
 
 namespace DiscoveryService.Utils
 {

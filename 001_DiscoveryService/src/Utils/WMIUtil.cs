@@ -7,7 +7,6 @@ using System.Linq;
 using System.Management;
 using System.Security;
 using System.Text;
-using DiscoveryService.Inventory;
 
 namespace DiscoveryService.Utils
 {

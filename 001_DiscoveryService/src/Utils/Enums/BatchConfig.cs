@@ -1,4 +1,4 @@
-namespace DiscoveryService.Utils.Enums
+namespace DiscoveryService.Utils
 {
     class BatchConfig
     {

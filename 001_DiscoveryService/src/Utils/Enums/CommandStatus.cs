@@ -1,6 +1,6 @@
 using System;
 
-namespace DiscoveryService.Utils.Enums
+namespace DiscoveryService.Utils
 {
     class CommandStatus
     {
@@ -10,6 +10,10 @@ namespace DiscoveryService.Utils.Enums
         internal const String CANCELLED = "cancelled";
         internal const String RECEIVED = "received";
     }
+
+    // The command states the service sends to the server (received, success, failed) and writes
+    // to CommandState.txt (Completed, Failed).
+    enum CommandState { received, success, failed, Completed, Failed }
 
     class CommandStatusToDisplay
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace DiscoveryService.Utils.Enums
+namespace DiscoveryService.Utils
 {
     class DiscoveryType
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace DiscoveryService.Utils.Enums
+namespace DiscoveryService.Utils
 {
     class AgentType
     {

@@ -1,0 +1,18 @@
+namespace PollerUI
+{
+    /// <summary>
+    /// One discoveryinfo row. isssent mirrors the issent column stored as INTEGER 0 or 1.
+    /// </summary>
+    class DiscoveryInfo
+    {
+        public int id { get; set; }
+        public string jsondata { get; set; }
+        public bool isssent { get; set; }
+        public int discoverytype { get; set; }
+        public int commandid { get; set; }
+        public int? networkid { get; set; }
+        public int addassetincmdb { get; set; }
+        public string uuid { get; set; }
+        public string scanpurpose { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Data.Common;
+
+namespace PollerUI.Util
+{
+    internal static class DBExtension
+    {
+        /// <summary>
+        /// The parameter is created but not added; the caller must add it to the command's
+        /// Parameters.
+        /// </summary>
+        internal static DbParameter GetParameter(this DbCommand commmand, string name, object value)
+        {
+            var parameter = commmand.CreateParameter();
+            parameter.ParameterName = name;
+            parameter.Value = value;
+            return parameter;
+        }
+    }
+}
