@@ -10,7 +10,7 @@ namespace DiscoveryService
         /// </summary>
         public static AppHostBuilder CreateHostBuilder(string[] args)
         {
-            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory, ApplicationName = typeof(Program).Assembly.GetName().Name });
             return new AppHostBuilder(builder.ConfigureServices().ConfigureHttps());
         }
 
