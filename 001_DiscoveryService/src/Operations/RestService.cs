@@ -267,7 +267,7 @@ namespace DiscoveryService.Operations
                     {
                         retryCount--;
                         GetToken(config.ServerURL);
-                        if (Shared.Token.Trim() != "") break;
+                        if (Shared.Token.Trim() != "") continue;
                         Thread.Sleep(20000);
                     }
                     else
@@ -312,7 +312,7 @@ namespace DiscoveryService.Operations
                     {
                         retryCount--;
                         GetToken(config.ServerURL);
-                        if (Shared.Token.Trim() != "") break;
+                        if (Shared.Token.Trim() != "") continue;
                         Thread.Sleep(20000);
                     }
                     else

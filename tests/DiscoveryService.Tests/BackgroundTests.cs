@@ -1,0 +1,134 @@
+using DiscoveryService.Operations;
+using DiscoveryService.Services;
+using Microsoft.Extensions.DependencyInjection;
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace DiscoveryService.Tests
+{
+    /// <summary>
+    /// Jobs B1-B6: the worker that the running service started, against the stand-in.
+    /// </summary>
+    [Collection("service")]
+    public class BackgroundTests
+    {
+        private readonly ServiceFixture _service;
+        private CentralServer Central => _service.Central;
+
+        public BackgroundTests(ServiceFixture service)
+        {
+            _service = service;
+        }
+
+        private static string ConfigIni => File.ReadAllText(Shared.ConfigFilePath);
+
+        [Fact]
+        public async Task LogsInWithSecureAuthFetchesConfigAndUpdateConfigWritesRefreshCycle()
+        {
+            var token = await Central.WaitFor("/api/oauth/token", r => r["status"]!.GetValue<int>() == 200);
+            Assert.Equal($"Basic {CentralServer.SecureAuth}", token["headers"]!["Authorization"]!.ToString());
+            await Central.WaitFor("/api/asset/poller/config");
+
+            var command = await Central.Queue(new { workType = "update_config", refreshCycle = 3 });
+            int id = command["id"]!.GetValue<int>();
+            await Central.WaitFor($"/api/pollercommand/{id}", r => r["body"]!.ToString().Contains("success"));
+            Assert.Contains("refresh_cycle=3", ConfigIni);
+        }
+
+        [Fact]
+        public async Task FirstRefreshRegistersAndQueuedCommandIsAcknowledgedAndItsTargetFetched()
+        {
+            var refresh = await Central.WaitFor("/api/poller/refresh");
+            Assert.Equal(0, CentralServer.Body(refresh)!["pollerId"]!.GetValue<int>());
+
+            var command = await Central.Queue(new { workType = "scan_now_asset", target = new { state = "cancelled", type = "DiscoveryCommandTarget" } });
+            int id = command["id"]!.GetValue<int>();
+            await Central.WaitFor($"/api/pollercommand/{id}", r => r["body"]!.ToString().Contains("received"));
+            var target = await Central.WaitFor($"/api/poller/command/tagret/{id}");
+            int pollerId = int.Parse(target["headers"]!["pollerId"]!.ToString());
+            Assert.True(pollerId > 0);
+            Assert.Contains($"pollerid={pollerId}", ConfigIni);
+        }
+
+        [Fact]
+        public async Task PushedExecutePollerTaskLeadsToARefresh()
+        {
+            await Central.WaitFor("/api/poller/refresh");
+            await Central.WaitFor("/websocket", r => r["method"]!.ToString() == "WS SUBSCRIBE");
+            int before = (await Central.Requests("/api/poller/refresh")).Count;
+
+            await Central.Push("EXECUTE_POLLER_TASK");
+
+            var refreshes = Stopwatch.StartNew();
+            while ((await Central.Requests("/api/poller/refresh")).Count <= before && refreshes.Elapsed.TotalSeconds < 15)
+                await Task.Delay(200);
+            Assert.True((await Central.Requests("/api/poller/refresh")).Count > before);
+        }
+
+        [Fact]
+        public async Task CommandLeftInProgressIsTerminatedAndFailed()
+        {
+            var terminate = await Central.WaitFor("/api/poller/discovery/terminate");
+            var body = CentralServer.Body(terminate)!;
+            Assert.Equal("b4-uuid", body["uuid"]!.ToString());
+            Assert.True(body["finalCall"]!.GetValue<bool>());
+            await Central.WaitFor("/api/pollercommand/77", r => r["body"]!.ToString().Contains("failed"));
+        }
+
+        [Fact]
+        public async Task UnsentDiscoveryInfoIsSentCompressedAndMarkedSent()
+        {
+            var upload = await Central.WaitFor("/api/poller/compressed/discoveredData", r => r["body"]!.ToString().Contains("b5-uuid"), 90);
+            Assert.True(upload["gzip"]!.GetValue<bool>());
+            for (int i = 0; i < 50 && Shared.dbManager.GetPendingDiscoveryInfosToSend().Any(d => d.uuid == "b5-uuid"); i++)
+                await Task.Delay(100);
+            Assert.DoesNotContain(Shared.dbManager.GetPendingDiscoveryInfosToSend(), d => d.uuid == "b5-uuid");
+        }
+
+        [Fact]
+        public async Task VersionDetailsAreResetEveryResetFactorRefreshes()
+        {
+            var store = _service.App.Services.GetRequiredService<LocalFileStoreService>();
+            store.AddVersionDetails("windows-bit_64", JsonSerializer.SerializeToElement(new { checksum = "abc" }));
+
+            for (int i = 0; i < 20 && store.GetVersionDetails("windows-bit_64").ValueKind != JsonValueKind.Undefined; i++)
+            {
+                await Central.Push("EXECUTE_POLLER_TASK");
+                await Task.Delay(1000);
+            }
+            Assert.Equal(JsonValueKind.Undefined, store.GetVersionDetails("windows-bit_64").ValueKind);
+        }
+
+        [Fact]
+        public async Task TokenRefusedTwiceCountsConnectedInConfigIni()
+        {
+            await Central.WaitFor("/api/oauth/token");
+            int connected = Shared.Configuration.Connected;
+            await Central.Fail("/oauth/token", 401, 2);
+            Shared.Configuration.Connected = 1;
+
+            new RestService().GetToken(Shared.Configuration.ServerURL);
+
+            Assert.Equal(3, Shared.Configuration.Connected);
+            Assert.Contains("Connected=2", ConfigIni);
+            Shared.Configuration.Connected = connected;
+            Shared.pConfig.WritetoINI("Configuration", "Connected", connected.ToString());
+        }
+
+        [Fact]
+        public async Task TooManyRequestsWaitsForTheRateLimitResetAndRetries()
+        {
+            await Central.WaitFor("/api/asset/poller/config");
+            int before = (await Central.Requests("/api/asset/poller/config")).Count;
+            await Central.Fail("/asset/poller/config", 429, 1, new Dictionary<string, string> { ["X-Rate-Limit-Reset"] = "100" });
+
+            var watch = Stopwatch.StartNew();
+            var config = new RestService().GetUpdatedConfig(Shared.Configuration);
+
+            Assert.True(watch.Elapsed.TotalSeconds >= 5);
+            var requests = (await Central.Requests("/api/asset/poller/config")).Skip(before).ToList();
+            Assert.Equal(new[] { 429, 200 }, requests.Select(r => r["status"]!.GetValue<int>()));
+            Assert.True(config.refreshCycle > 0);
+        }
+    }
+}
