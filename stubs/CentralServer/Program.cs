@@ -52,6 +52,7 @@ app.Use(async (ctx, next) =>
         if (i >= 0) { failure = failures[i]; failures.RemoveAt(i); }
     }
     if (failure.Path == null) { await next(); return; }
+    if (failure.Status == 0) { ctx.Abort(); return; }   // status 0: the connection drops, as from a server that is down
     ctx.Response.StatusCode = failure.Status;
     foreach (var h in failure.Headers ?? new JsonObject()) ctx.Response.Headers[h.Key] = h.Value?.ToString();
 });
@@ -156,6 +157,10 @@ api.MapGet("/poller/queries/compressed/{os}", (HttpContext ctx) => Gzipped(ctx, 
 api.MapGet("/pollerbuild/version/{os}/{arch}", async (HttpContext ctx, string os, string arch) =>
     Override(ctx) ?? (Store.VersionIn(Path.GetFileName(store.FindFile($"pollerbuild/download/{os}/{arch}"))) is { } v
         ? Json(new JsonObject { ["platform"] = os, ["version"] = v }) : await Echo(ctx)));
+
+api.MapGet("/agentbuild/version/{os}/{arch}/{type}", async (HttpContext ctx, string os, string arch, string type) =>
+    Override(ctx) ?? (Store.VersionIn(Path.GetFileName(store.FindFile($"agentbuild/download/{os}/{arch}/{type}"))) is { } v
+        ? Json(new JsonObject { ["platform"] = os, ["architecture"] = arch, ["agentType"] = type, ["version"] = v }) : await Echo(ctx)));
 
 api.MapGet("/discovery/go-executor/version-details/{os}/{arch}", async (HttpContext ctx, string os, string arch) =>
 {

@@ -147,10 +147,10 @@ namespace DiscoveryService.Services
             }
 
         /// <summary>
-        /// Sends a POST with no body and returns the response text. An empty string means either
+        /// Sends a POST with no body and returns the response bytes. An empty array means either
         /// failure or an empty reply.
         /// </summary>
-        public async System.Threading.Tasks.Task<string> DownloadPostRequest(string agentToken, string apiUrl)
+        public async System.Threading.Tasks.Task<byte[]> DownloadPostRequest(string agentToken, string apiUrl)
             {
             try
                 {
@@ -162,7 +162,7 @@ namespace DiscoveryService.Services
                             var response = await this.ExecuteRequestAsync(agentToken, Configuration.ServerURL, apiUrl, Method.POST);
                             if (IsValidResponse(response))
                                 {
-                                return response.Content;
+                                return response.RawBytes;
                                 }
                         }
                     catch (Exception)
@@ -179,7 +179,7 @@ namespace DiscoveryService.Services
                 {
                 }
 
-            return string.Empty;
+            return new byte[0];
             }
 
         /// <summary>
