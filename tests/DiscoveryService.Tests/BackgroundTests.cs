@@ -31,7 +31,7 @@ namespace DiscoveryService.Tests
 
             var command = await Central.Queue(new { workType = "update_config", refreshCycle = 3 });
             int id = command["id"]!.GetValue<int>();
-            await Central.WaitFor($"/api/pollercommand/{id}", r => r["body"]!.ToString().Contains("success"));
+            await Central.WaitFor($"/api/pollercommand/{id}", r => r["path"]!.ToString() == $"/api/pollercommand/{id}" && r["body"]!.ToString().Contains("success"));
             Assert.Contains("refresh_cycle=3", ConfigIni);
         }
 
@@ -43,8 +43,8 @@ namespace DiscoveryService.Tests
 
             var command = await Central.Queue(new { workType = "scan_now_asset", target = new { state = "cancelled", type = "DiscoveryCommandTarget" } });
             int id = command["id"]!.GetValue<int>();
-            await Central.WaitFor($"/api/pollercommand/{id}", r => r["body"]!.ToString().Contains("received"));
-            var target = await Central.WaitFor($"/api/poller/command/tagret/{id}");
+            await Central.WaitFor($"/api/pollercommand/{id}", r => r["path"]!.ToString() == $"/api/pollercommand/{id}" && r["body"]!.ToString().Contains("received"));
+            var target = await Central.WaitFor($"/api/poller/command/tagret/{id}", r => r["path"]!.ToString() == $"/api/poller/command/tagret/{id}");
             int pollerId = int.Parse(target["headers"]!["pollerId"]!.ToString());
             Assert.True(pollerId > 0);
             Assert.Contains($"pollerid={pollerId}", ConfigIni);
@@ -72,7 +72,7 @@ namespace DiscoveryService.Tests
             var body = CentralServer.Body(terminate)!;
             Assert.Equal("b4-uuid", body["uuid"]!.ToString());
             Assert.True(body["finalCall"]!.GetValue<bool>());
-            await Central.WaitFor("/api/pollercommand/77", r => r["body"]!.ToString().Contains("failed"));
+            await Central.WaitFor("/api/pollercommand/77", r => r["path"]!.ToString() == "/api/pollercommand/77" && r["body"]!.ToString().Contains("failed"));
         }
 
         [Fact]

@@ -50,6 +50,7 @@ namespace DiscoveryService.Tests
         }
     }
 
+    [Collection("service")]
     public class PollerConfigurationTests
     {
         [Fact]
