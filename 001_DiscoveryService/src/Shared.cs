@@ -167,7 +167,7 @@ namespace DiscoveryService
 
             // Without trimming, GetParent of "C:\Svc\Poller\" returns "C:\Svc\Poller" itself;
             // trimmed, it returns "C:\Svc", giving "C:\Svc\PXE".
-            if (currentDir.EndsWith("\\"))
+            if (currentDir.EndsWith(Path.DirectorySeparatorChar))
             {
                 currentDir = currentDir.Substring(0, currentDir.Length - 1);
             }

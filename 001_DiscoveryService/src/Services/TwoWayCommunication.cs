@@ -185,7 +185,7 @@ namespace DiscoveryService.Services
                                                                 var matches = Directory.GetFiles(Shared.OSIMAGEPATH, imageFile, SearchOption.AllDirectories);
                                                                 if (matches.Length > 0)
                                                                 {
-                                                                    metadata.Add("ImageURL", matches[0].Replace(Shared.OSIMAGEPATH, GlobalSet.PollerURL + "/osimages").Replace("\\", "/"));
+                                                                    metadata.Add("ImageURL", matches[0].Replace(Shared.OSIMAGEPATH, GlobalSet.PollerURL + "/osimages/").Replace("\\", "/"));
                                                                 }
                                                                 metadata.Add("totalSize", fileInfo.Length);
 

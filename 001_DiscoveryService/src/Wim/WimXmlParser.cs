@@ -34,8 +34,8 @@ namespace DiscoveryService.Wim
                 ? FileTimeConverter.FromHighLow(modified.Element("HIGHPART")?.Value ?? "0", modified.Element("LOWPART")?.Value ?? "0")
                 : null;
 
-            // Name comes from the WINDOWS node, while Description and TotalBytes come from the
-            // IMAGE node.
+            // Name and Languages come from the WINDOWS node, while Description and TotalBytes come
+            // from the IMAGE node.
             var info = new WimImageInfo
             {
                 Index = index,
@@ -44,7 +44,7 @@ namespace DiscoveryService.Wim
                 TotalBytes = GetLong(imageNode, "TOTALBYTES"),
                 Created = created,
                 Modified = lastModified,
-                Languages = GetLanguages(imageNode)
+                Languages = GetLanguages(windowsNode)
             };
 
             if (windowsNode != null)
