@@ -24,7 +24,7 @@ public sealed class Store
     readonly object gate = new();
     readonly Dictionary<string, DateTime> tokens = new();
     readonly HashSet<string> handshakeTokens = new();
-    readonly Dictionary<int, Dictionary<string, (int Found, int Missed)>> progress = new(); // pollerId -> uuid -> counts
+    readonly Dictionary<int, Dictionary<string, (HashSet<string> Found, HashSet<string> Missed)>> progress = new(); // pollerId -> uuid -> addresses
     readonly State state;
     long requestCount;
 
@@ -220,16 +220,19 @@ public sealed class Store
         }
     }
 
-    // ---- discovery progress, counted from the discovered-data uploads received ----------------------
+    // ---- discovery progress, counted from the discovered-data uploads received: the distinct addresses
+    // found (ciList) and missed (failedIpMap) per scan, as uploads repeat an address (ping, then final call)
     public void NoteDiscovered(JsonObject body)
     {
-        int found = (body["ciList"] as JsonArray)?.Count ?? 0;
-        int missed = (body["failedIpMap"] as JsonObject)?.Sum(p => (p.Value as JsonArray)?.Count ?? 0) ?? 0;
+        var found = (body["ciList"] as JsonArray ?? []).Select(c => (c as JsonObject)?["ipAddress"]?.ToString() ?? c?.ToJsonString() ?? "");
+        var missed = (body["failedIpMap"] as JsonObject ?? []).Select(p => p.Key);
         lock (gate)
         {
             if (!progress.TryGetValue(Int(body["pollerId"]), out var byUuid)) progress[Int(body["pollerId"])] = byUuid = new();
-            var (f, m) = byUuid.GetValueOrDefault(body["uuid"]?.ToString() ?? "");
-            byUuid[body["uuid"]?.ToString() ?? ""] = (f + found, m + missed);
+            string uuid = body["uuid"]?.ToString() ?? "";
+            if (!byUuid.TryGetValue(uuid, out var seen)) byUuid[uuid] = seen = (new(), new());
+            seen.Found.UnionWith(found);
+            seen.Missed.UnionWith(missed);
         }
     }
 
@@ -238,7 +241,7 @@ public sealed class Store
         lock (gate)
         {
             var list = new JsonArray((progress.GetValueOrDefault(pollerId) ?? new()).Select(kv => (JsonNode?)new JsonObject
-                { ["uuid"] = kv.Key, ["discoveredAssets"] = kv.Value.Found, ["notDiscoveredAssets"] = kv.Value.Missed }).ToArray());
+                { ["uuid"] = kv.Key, ["discoveredAssets"] = kv.Value.Found.Count, ["notDiscoveredAssets"] = kv.Value.Missed.Count }).ToArray());
             return new JsonObject { ["totalCount"] = list.Count, ["objectList"] = list };
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for: IPAddressRange, the NetTools address-range library (not served here). Only the
 // members that 001_DiscoveryService calls are written, from its call sites:
-// NetworkUtils.GetAllIpAddress parses "start/endOrMask" with IPAddressRange.Parse and lists the
+// NetworkUtils.GetAllIpAddress parses "start-end" with IPAddressRange.Parse and lists the
 // addresses with AsEnumerable(); src/NetTools/IPv6RangeOperator.cs and RangeOperatorFactory read
 // Begin and End.
 using System;

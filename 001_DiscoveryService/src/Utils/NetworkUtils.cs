@@ -533,9 +533,8 @@ namespace DiscoveryService.Utils
             }
             else
             {
-                // IPAddressRange reads the part after the slash as a prefix length or mask, not as
-                // an end address.
-                var ipAddressRange = NetTools.IPAddressRange.Parse(startIp + "/" + endIp);
+                // IPAddressRange reads "begin-end" as a range from start to end inclusive.
+                var ipAddressRange = NetTools.IPAddressRange.Parse(startIp + "-" + endIp);
                 var ipAdditionList = ipAddressRange.AsEnumerable().ToList();
                 foreach (var ip in ipAdditionList)
                 {
