@@ -27,13 +27,14 @@ namespace DiscoveryService.Tests
         }
 
         private static int _next;
+        private static readonly object Range12 = new { networkType = "ip_network", ipRangeType = "specific_range", ipRangeStart = "127.0.0.1", ipRangeEnd = "127.0.0.2" };
 
         /// <summary>
         /// Queues a command with a DiscoveryCommandTarget over the given network (its name made
         /// unique) and credentials; returns the target's uuid, the scan name and the command id.
         /// </summary>
         private async Task<(string Uuid, string Name, int Id)> Start(string workType, object network, object credentials = null,
-            string scanPurpose = null, Dictionary<string, object> extra = null)
+            Dictionary<string, object> extra = null)
         {
             int n = Interlocked.Increment(ref _next);
             string uuid = $"d-{n}-{Guid.NewGuid():N}";
@@ -42,7 +43,7 @@ namespace DiscoveryService.Tests
             var target = new JsonObject
             {
                 ["type"] = "DiscoveryCommandTarget", ["uuid"] = uuid, ["networkId"] = 100 + n,
-                ["scanPurpose"] = scanPurpose ?? workType, ["network"] = networkNode, ["credentialsList"] = Node(credentials),
+                ["scanPurpose"] = workType, ["network"] = networkNode, ["credentialsList"] = Node(credentials),
             };
             foreach (var kv in extra ?? new()) target[kv.Key] = Node(kv.Value);
             var command = await Central.Queue(new JsonObject { ["workType"] = workType, ["target"] = target });
@@ -62,9 +63,9 @@ namespace DiscoveryService.Tests
         }
 
         private async Task<(string Uuid, string State, string Name)> Run(string workType, object network, object credentials = null,
-            string scanPurpose = null, Dictionary<string, object> extra = null)
+            Dictionary<string, object> extra = null)
         {
-            var (uuid, name, id) = await Start(workType, network, credentials, scanPurpose, extra);
+            var (uuid, name, id) = await Start(workType, network, credentials, extra);
             return (uuid, await Finish(id), name);
         }
 
@@ -89,8 +90,6 @@ namespace DiscoveryService.Tests
             var summary = Summary(name);
             Assert.Equal(("Completed", 3, 3), (summary.Status, summary.TotalAssets, summary.DiscoveredAssets));
         }
-
-        private static readonly object Range12 = new { networkType = "ip_network", ipRangeType = "specific_range", ipRangeStart = "127.0.0.1", ipRangeEnd = "127.0.0.2" };
 
         [Fact]
         public async Task D2CredentialLessScanRunsNmapPerAddressAndSendsTheFinalCall()

@@ -50,6 +50,8 @@ namespace DiscoveryService.Tests
         }
     }
 
+    // In the service collection so that it cannot load Shared (and config.ini) before the fixture writes config.ini.
+    [Collection("service")]
     public class PollerConfigurationTests
     {
         [Fact]
