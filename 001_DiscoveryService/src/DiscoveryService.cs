@@ -853,6 +853,12 @@ namespace DiscoveryService
                                                 //update ui data
                                                 UpdateAssetDetailsForUI(btc, discoverySummary, out bool stop1, discoverDataToSend.finalCall);
                                             }
+
+                                            // A stop ends the scan, not only this batch's results.
+                                            if (stop)
+                                            {
+                                                break;
+                                            }
                                         }
 
                                         // Mirrors UpdateAndSetDNSConfig so that the entries added

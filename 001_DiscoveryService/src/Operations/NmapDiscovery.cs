@@ -232,6 +232,12 @@ namespace DiscoveryService.Operations
                     Dictionary<string, object> finalDiscoveryProgress = restService.GetDiscoveryProgress(Shared.PollerId);
                     UpdateAssetDetailsForUI(finalDiscoveryProgress, discoverySummary, out bool _, discoverDataObject.finalCall);
                 }
+
+                // A stop ends the scan, not only this batch's results.
+                if (isStopSignal)
+                {
+                    break;
+                }
             }
 
             // Runs after all batches, whether or not any were scanned.
