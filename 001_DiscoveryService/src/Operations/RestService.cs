@@ -145,7 +145,7 @@ namespace DiscoveryService.Operations
                     request.AddHeader("authorization", Shared.Token);
                     request.AddHeader("cache-control", "no-cache");
                     request.AddHeader("pollerId", Convert.ToString(Shared.PollerId));
-                    request.AddHeader("Range", "bytes=0-");
+                    client.ConfigureWebRequest(r => r.AddRange(0));
                     if (data != null)
                     {
                         request.AddParameter("application/json", JsonConvert.SerializeObject(data), ParameterType.RequestBody);
