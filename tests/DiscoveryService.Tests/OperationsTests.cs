@@ -123,6 +123,11 @@ namespace DiscoveryService.Tests
 
         private static string PatchRepo(string tenant) => Path.Combine(AppContext.BaseDirectory, "patchmirror", tenant, "patch_repo");
 
+        private static void ClearPatchRepo(string tenant)
+        {
+            if (Directory.Exists(PatchRepo(tenant))) Directory.Delete(PatchRepo(tenant), true);
+        }
+
         private async Task WaitForFile(string path)
         {
             for (int i = 0; i < 150 && !File.Exists(path); i++) await Task.Delay(200);
@@ -132,6 +137,7 @@ namespace DiscoveryService.Tests
         [Fact]
         public async Task PatchSyncUnpacksEachPlatformIntoPatchRepoAndAgentsDownloadFromThere()
         {
+            ClearPatchRepo("t6");
             Served("poller/patchfile/windows", "windows.7z", SevenZip(("patchxmlstemp/kb5001.xml", "<kb id='5001'/>")));
 
             int id = await Queue("poller_patch_data_sync", new { type = "PatchSyncCommandTarget", tenantIdentifier = "t6", platforms = new Dictionary<string, string> { ["windows"] = "windows" } });
@@ -148,6 +154,7 @@ namespace DiscoveryService.Tests
         [Fact]
         public async Task PatchFileTheServerRefusesLeavesThatPlatformsDataAlone()
         {
+            ClearPatchRepo("t6r");
             string ubuntu = Path.Combine(PatchRepo("t6r"), "ubuntu");
             Directory.CreateDirectory(ubuntu);
             File.WriteAllText(Path.Combine(ubuntu, "old.xml"), "old");
