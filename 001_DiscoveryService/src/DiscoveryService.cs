@@ -799,11 +799,9 @@ namespace DiscoveryService
                                                 if (stop)
                                                 {
                                                     Shared.Logger.Debug($"Stop Request Received hence stopping Discovery process.");
+                                                    // Forced final, as the other scans do, so the server can close the command.
                                                     discoverDataToSend.ciList = new List<object>();
-                                                    if (cursor >= lstOfIpsinRange?.Count)
-                                                    {
-                                                        discoverDataToSend.finalCall = true;
-                                                    }
+                                                    discoverDataToSend.finalCall = true;
                                                     //if one batch have both discovered and non discovered both.. last batch command will decide state of command
                                                     //instead of last call command. this will mark last batch failed command id completed.
                                                     bool out_status = restService.DiscoverDataCompressed(discoverDataToSend);
@@ -815,6 +813,12 @@ namespace DiscoveryService
                                                     }
                                                     break;
                                                 }
+                                            }
+
+                                            // A stop ends the scan, not only this batch's results.
+                                            if (stop)
+                                            {
+                                                break;
                                             }
 
                                             // The final marker carries only networkScanData with
@@ -852,12 +856,6 @@ namespace DiscoveryService
                                                 var btc = restService.GetDiscoveryProgress(Shared.PollerId);
                                                 //update ui data
                                                 UpdateAssetDetailsForUI(btc, discoverySummary, out bool stop1, discoverDataToSend.finalCall);
-                                            }
-
-                                            // A stop ends the scan, not only this batch's results.
-                                            if (stop)
-                                            {
-                                                break;
                                             }
                                         }
 

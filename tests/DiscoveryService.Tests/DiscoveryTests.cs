@@ -266,11 +266,13 @@ namespace DiscoveryService.Tests
             Assert.Equal(("LinuxCI", "root"), (result!["type"]!.ToString(), result["username"]!.ToString()));
         }
 
-        [Fact]
-        public async Task ScanSetToStoppingAsPollerUiDoesStopsAfterTheCurrentBatch()
+        [Theory]
+        [InlineData("vmware")]
+        [InlineData("wmi")]
+        public async Task ScanSetToStoppingAsPollerUiDoesStopsAfterTheCurrentBatch(string discoveryType)
         {
             var (uuid, name, id) = await Start("scan_new_asset", new { networkType = "ip_network", ipRangeType = "specific_range", ipRangeStart = "127.0.1.0", ipRangeEnd = "127.0.1.255" },
-                new object[] { new { id = 61, discoveryType = "vmware", userName = "admin", password = "encrypt:hvpass" } });
+                new object[] { new { id = 61, discoveryType, userName = "admin", password = "encrypt:hvpass" } });
             DiscoverySummary running = null;
             for (int i = 0; i < 600 && running?.Status != "In Progress"; i++, await Task.Delay(50)) running = Summary(name);
             using (var connection = new SqliteConnection(Shared.ConnectionString))
@@ -284,9 +286,10 @@ namespace DiscoveryService.Tests
 
             Assert.Equal("success", await Finish(id));
             var uploads = (await Uploads("/api/poller/compressed/discoveredData", uuid)).Where(u => u!["icmpUpdate"]!.GetValue<bool>() == false).ToList();
-            Assert.InRange(uploads.Count, 2, 31);
             Assert.True(uploads[^1]!["finalCall"]!.GetValue<bool>());
             Assert.Empty(uploads[^1]!["ciList"]!.AsArray());
+            int results = uploads.Sum(u => u!["ciList"]!.AsArray().Count) + (await Uploads("/api/poller/discovery/data", uuid)).Count;
+            Assert.InRange(results, 1, 255);
             Assert.Equal("Stop", Summary(name).Status);
         }
 

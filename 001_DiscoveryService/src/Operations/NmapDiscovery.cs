@@ -183,13 +183,10 @@ namespace DiscoveryService.Operations
                     if (isStopSignal)
                     {
                         Logger.Debug("Stop Request Received hence stopping Discovery process.");
-                        // The stop notice carries no CIs. It is marked final only if this was the
-                        // last batch.
+                        // The stop notice carries no CIs. It is forced final, as the other scans
+                        // do, so the server can close the command.
                         discoverDataObject.ciList = new List<object>();
-                        if (currentPos >= lstOfIpsinRange.Count)
-                        {
-                            discoverDataObject.finalCall = true;
-                        }
+                        discoverDataObject.finalCall = true;
 
                         var isDiscoverySuccess = restService.DiscoverDataCompressed(discoverDataObject);
                         if (isDiscoverySuccess)
@@ -204,6 +201,12 @@ namespace DiscoveryService.Operations
 
                         break;
                     }
+                }
+
+                // A stop ends the scan, not only this batch's results.
+                if (isStopSignal)
+                {
+                    break;
                 }
 
                 // The closing call carries no results, only networkScanData with finalCall true.
@@ -231,12 +234,6 @@ namespace DiscoveryService.Operations
 
                     Dictionary<string, object> finalDiscoveryProgress = restService.GetDiscoveryProgress(Shared.PollerId);
                     UpdateAssetDetailsForUI(finalDiscoveryProgress, discoverySummary, out bool _, discoverDataObject.finalCall);
-                }
-
-                // A stop ends the scan, not only this batch's results.
-                if (isStopSignal)
-                {
-                    break;
                 }
             }
 
