@@ -402,6 +402,7 @@ namespace DiscoveryService
                                         {
                                             var agentInstallationService = new AgentInstallationService(config, restService, commandTarget, Shared.pConfig);
                                             agentInstallationService.HandleAgentInstallationRequest();
+                                            DiscoveryCommonOperations.WriteCommandState(commandId, CommandState.Completed.ToString(), networkId, uuid);
                                             continue;
                                         }
 
@@ -411,6 +412,7 @@ namespace DiscoveryService
 
                                             wolService.SaveCommand();
                                             wolService.HandleWOLRequest();
+                                            DiscoveryCommonOperations.WriteCommandState(commandId, CommandState.Completed.ToString(), networkId, uuid);
                                             continue;
                                         }
 

@@ -1,4 +1,6 @@
 using DiscoveryService.Extensions;
+using Microsoft.AspNetCore.StaticFiles;
+using Microsoft.Extensions.FileProviders;
 
 namespace DiscoveryService
 {
@@ -6,7 +8,8 @@ namespace DiscoveryService
     {
         /// <summary>
         /// The web host: services and Kestrel from ServiceExtension, settings from appsettings.json
-        /// beside the executable; Build adds the controller pipeline and Swagger.
+        /// beside the executable; Build adds the controller pipeline, Swagger and the uploaded OS
+        /// images (.wim only) under /osimages, where validate_os_image's ImageURL points.
         /// </summary>
         public static AppHostBuilder CreateHostBuilder(string[] args)
         {
@@ -28,6 +31,12 @@ namespace DiscoveryService
                 var app = _builder.Build();
                 app.UseSwagger();
                 app.UseSwaggerUI();
+                app.UseStaticFiles(new StaticFileOptions
+                {
+                    FileProvider = new PhysicalFileProvider(Shared.OSIMAGEPATH),
+                    RequestPath = "/osimages",
+                    ContentTypeProvider = new FileExtensionContentTypeProvider(new Dictionary<string, string> { [".wim"] = "application/octet-stream" }),
+                });
                 app.MapControllers();
                 return app;
             }

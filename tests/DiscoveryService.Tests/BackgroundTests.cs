@@ -3,6 +3,7 @@ using DiscoveryService.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace DiscoveryService.Tests
 {
@@ -63,6 +64,32 @@ namespace DiscoveryService.Tests
             while ((await Central.Requests("/api/poller/refresh")).Count <= before && refreshes.Elapsed.TotalSeconds < 15)
                 await Task.Delay(200);
             Assert.True((await Central.Requests("/api/poller/refresh")).Count > before);
+        }
+
+        [Fact]
+        public async Task CredentialTestRepliesPingTrueForAWorkingCredentialAndFalseWithTheFailureOtherwise()
+        {
+            await Central.WaitFor("/websocket", r => r["method"]!.ToString() == "WS SUBSCRIBE");
+
+            async Task<JsonNode> Test(string ip)
+            {
+                string uuid = Guid.NewGuid().ToString();
+                string context = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
+                {
+                    ["discovery.contexts"] = new[] { new Dictionary<string, string> { ["object.ip"] = ip, ["discovery.type"] = "ssh" } },
+                    ["discovery.credential.profiles"] = new[] { new Dictionary<string, string> { ["discovery.type"] = "ssh", ["username"] = "root", ["password"] = "pw" } },
+                }));
+                await Central.Push(JsonSerializer.Serialize(new { type = "EXECUTE_POLLER_TASK", workType = "test_credential_connection", pollerId = Shared.PollerId, requestUuid = uuid, encodedDiscoveryContext = context }));
+                var reply = await Central.WaitFor("/websocket", r => r["method"]!.ToString() == "WS SEND" && r["body"]!.ToString().Contains(uuid), 30);
+                Assert.Equal("/app/execute-task/poller/event", reply["headers"]!["destination"]!.ToString());
+                return CentralServer.Body(reply);
+            }
+
+            var working = await Test("127.0.0.1");
+            Assert.Equal((true, ""), (working["ping"]!.GetValue<bool>(), working["msg"]!.ToString()));
+            var unreachable = await Test("10.9.9.9");
+            Assert.Equal((false, "ssh credential : Retry-0 : Failed to establish connection with 10.9.9.9"),
+                (unreachable["ping"]!.GetValue<bool>(), unreachable["msg"]!.ToString()));
         }
 
         [Fact]

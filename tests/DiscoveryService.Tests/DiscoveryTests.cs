@@ -18,9 +18,6 @@ namespace DiscoveryService.Tests
         public DiscoveryTests(ServiceFixture service)
         {
             _service = service;
-            string path = Environment.GetEnvironmentVariable("PATH");
-            if (!path.Contains(Path.GetDirectoryName(Engine)))
-                Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(Engine) + ":" + path);
             string served = Path.Combine(Central.DataDir, "files", "discovery", "download", "pattern-executor", "windows", "bit_64");
             Directory.CreateDirectory(Path.GetDirectoryName(served));
             if (!File.Exists(served)) File.Copy(Engine, served);
@@ -208,14 +205,17 @@ namespace DiscoveryService.Tests
         }
 
         [Fact]
-        public async Task D9ChromeOsScanSendsTheCiListTheEngineReturns()
+        public async Task D9ChromeOsScanSendsTheCiListsTheEngineReturnsForEveryCredential()
         {
-            var (uuid, state, name) = await Run("scan_new_asset", new { networkType = "chrome_os_network" },
-                new object[] { new { id = 91, discoveryType = "oauth", name = "example.com", accessToken = "ya29.token" } });
+            var (uuid, state, name) = await Run("scan_new_asset", new { networkType = "chrome_os_network" }, new object[]
+            {
+                new { id = 91, discoveryType = "oauth", name = "example.com", accessToken = "ya29.token" },
+                new { id = 92, discoveryType = "oauth", name = "example.org", accessToken = "ya29.other" },
+            });
 
             Assert.Equal("success", state);
             var upload = Assert.Single(await Uploads("/api/poller/compressed/discoveredData", uuid));
-            Assert.Equal("example.com", upload!["ciList"]![0]!["name"]!.ToString());
+            Assert.Equal(new[] { "example.com", "example.org" }, upload!["ciList"]!.AsArray().Select(c => c!["name"]!.ToString()));
             Assert.Equal("Completed", Summary(name).Status);
         }
 

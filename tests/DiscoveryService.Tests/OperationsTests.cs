@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace DiscoveryService.Tests
@@ -44,6 +45,34 @@ namespace DiscoveryService.Tests
             throw new TimeoutException($"No request to {path} after 40 refreshes.");
         }
 
+        // The local state that the pending-command check (B4) reads at the next start, once it names this command.
+        private static async Task<string> LocalCommandState(int id)
+        {
+            string state = "";
+            for (int i = 0; i < 50 && !state.StartsWith($"{id}|Completed|"); i++)
+            {
+                state = Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(Shared.CommandStateFilePath)));
+                await Task.Delay(100);
+            }
+            return state;
+        }
+
+        // A Windows Installer package with the given ProductName and ProductVersion, made by msitools' wixl;
+        // returns it with its ProductCode.
+        private static (byte[] Msi, string Code) Msi(string product, string version)
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName, code = Guid.NewGuid().ToString().ToUpperInvariant();
+            File.WriteAllText(Path.Combine(dir, "package.wxs"), $"""
+                <Wix xmlns="http://schemas.microsoft.com/wix/2006/wi">
+                  <Product Id="{code}" Name="{product}" Version="{version}" Manufacturer="test" Language="1033" UpgradeCode="{Guid.NewGuid()}">
+                    <Package Compressed="yes"/>
+                  </Product>
+                </Wix>
+                """);
+            Process.Start(new ProcessStartInfo("wixl", "-o package.msi package.wxs") { WorkingDirectory = dir })!.WaitForExit();
+            return (File.ReadAllBytes(Path.Combine(dir, "package.msi")), "{" + code + "}");
+        }
+
         private string Served(string path, string name, byte[] content)
         {
             string folder = Path.Combine(Central.DataDir, "files", path);
@@ -69,7 +98,8 @@ namespace DiscoveryService.Tests
         [Fact]
         public async Task UpgradeDownloadsBacksUpRunsTheUpdaterAndReportsTheVersionOnAnIdleRefresh()
         {
-            Served($"pollerbuild/download/windows/{SysUtility.GetArchitecurebitValue()}", "poller-9.1.0.msi", "build 9.1.0"u8.ToArray());
+            var (build, code) = Msi("Poller", "9.1.0");
+            Served($"pollerbuild/download/windows/{SysUtility.GetArchitecurebitValue()}", "poller-9.1.0.msi", build);
             string backup = Path.Combine(Shared.DATADIR, "backup");
 
             int id = await Queue("upgrade_poller");
@@ -77,11 +107,11 @@ namespace DiscoveryService.Tests
 
             for (int i = 0; i < 100 && !(File.Exists(Path.Combine(backup, "Updater.log")) && File.ReadAllText(Path.Combine(backup, "Updater.log")).Contains("msiexec")); i++)
                 await Task.Delay(100);
-            Assert.Contains("msiexec.exe -> 0 Installed Upgrade", File.ReadAllText(Path.Combine(backup, "Updater.log")));
+            Assert.Contains($"msiexec.exe -> 0 Installed Poller as {code}", File.ReadAllText(Path.Combine(backup, "Updater.log")));
             Assert.Contains($"/i \\\"{backup}/Upgrade.msi\\\" /qn  URL=127.0.0.1 PROTOCOLS=http PORT={CentralServer.Port}  AUTH={CentralServer.SecureAuth}",
                 File.ReadAllText(Path.Combine(backup, "upgrade.json")));
             Assert.True(File.Exists(Path.Combine(backup, "config.ini")));
-            Assert.Equal("build 9.1.0", File.ReadAllText(Path.Combine(backup, "Upgrade.msi")));
+            Assert.Equal(build, File.ReadAllBytes(Path.Combine(backup, "Upgrade.msi")));
 
             // The updater leaves this service at its own version, and that is what the idle refresh reports.
             var result = await RefreshUntil($"/api/pollercommand/{id}", r => CentralServer.Body(r)!["state"]!.ToString() == "failed");
@@ -179,29 +209,40 @@ namespace DiscoveryService.Tests
             Process.Start("ip", "route replace broadcast 255.255.255.255 dev lo")!.WaitForExit();
         }
 
-        private async Task<int> WakeUp(int historyId, string ip, int port) => await Queue("wake_on_lan", new
+        private async Task<int> WakeUp(int port, params (int HistoryId, string Ip, string Mac)[] details) => await Queue("wake_on_lan", new
         {
             type = "WakeUpNowCommandTarget", wolport = port,
-            wolDetails = new[] { new { id = historyId, ipAddress = ip, macAddress = "0A:1B:2C:3D:4E:5F" } }
+            wolDetails = details.Select(d => new { id = d.HistoryId, ipAddress = d.Ip, macAddress = d.Mac }).ToArray()
         });
 
         private static bool WolStatus(JsonObject r, int status) => CentralServer.Body(r)!["wolStatus"]!.GetValue<int>() == status;
 
         [Fact]
-        public async Task WakeOnLanSendsMagicPacketsThenReportsSuccessWhenTheHostAnswersPing()
+        public async Task WakeOnLanSendsMagicPacketsToEveryTargetThenReportsSuccessWhenTheyAnswerPing()
         {
             RouteBroadcastToLoopback();
             using var listener = new UdpClient(new IPEndPoint(IPAddress.Any, 40906));
 
-            int id = await WakeUp(6101, "127.0.0.1", 40906);
-            var packet = (await listener.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(60))).Buffer;
+            int id = await WakeUp(40906, (6101, "127.0.0.1", "0A:1B:2C:3D:4E:5F"), (6103, "127.0.0.2", "0A:1B:2C:3D:4E:60"));
+            var macs = new HashSet<byte>();
+            while (macs.Count < 2)
+            {
+                var packet = (await listener.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(60))).Buffer;
+                Assert.Equal(512, packet.Length);
+                var mac = packet.Skip(6).Take(6).ToArray();
+                Assert.Equal(Enumerable.Repeat((byte)0xFF, 6).Concat(Enumerable.Repeat(mac, 16).SelectMany(b => b)), packet.Take(102));
+                Assert.Equal(new byte[] { 0x0A, 0x1B, 0x2C, 0x3D, 0x4E }, mac.Take(5));
+                macs.Add(mac[5]);
+            }
 
-            Assert.Equal(512, packet.Length);
-            Assert.Equal(Enumerable.Repeat((byte)0xFF, 6).Concat(Enumerable.Repeat(new byte[] { 0x0A, 0x1B, 0x2C, 0x3D, 0x4E, 0x5F }, 16).SelectMany(b => b)), packet.Take(102));
             await Patched(id, "success");
-            await Central.WaitFor("/api/asset/wolhistory/6101", r => WolStatus(r, (int)Operations.WOLStatus.INITIATED));
-            await RefreshUntil("/api/asset/wolhistory/6101", r => WolStatus(r, (int)Operations.WOLStatus.SUCCESS));
-            await RefreshUntil("/api/poller/refresh", _ => !Shared.dbManager.GetWolDetail().Any(w => w.historyID == 6101));
+            Assert.StartsWith($"{id}|Completed|", await LocalCommandState(id));
+            foreach (int history in new[] { 6101, 6103 })
+            {
+                await Central.WaitFor($"/api/asset/wolhistory/{history}", r => WolStatus(r, (int)Operations.WOLStatus.INITIATED));
+                await RefreshUntil($"/api/asset/wolhistory/{history}", r => WolStatus(r, (int)Operations.WOLStatus.SUCCESS));
+            }
+            await RefreshUntil("/api/poller/refresh", _ => !Shared.dbManager.GetWolDetail().Any(w => w.historyID is 6101 or 6103));
         }
 
         [Fact]
@@ -209,7 +250,7 @@ namespace DiscoveryService.Tests
         {
             RouteBroadcastToLoopback();
 
-            await WakeUp(6102, "127.255.255.255", 40907);
+            await WakeUp(40907, (6102, "127.255.255.255", "0A:1B:2C:3D:4E:5F"));
 
             var failed = await RefreshUntil("/api/asset/wolhistory/6102", r => WolStatus(r, (int)Operations.WOLStatus.FAILED));
             Assert.Equal("Asset Failed to wake Up.", CentralServer.Body(failed)!["remark"]!.ToString());
@@ -265,6 +306,7 @@ namespace DiscoveryService.Tests
             });
             await Patched(id, "success");
             var final = await Central.WaitFor($"/api/agentprogress/{progressId}/bulkupdate", r => CentralServer.Body(r)!["finalCall"]!.GetValue<bool>());
+            Assert.StartsWith($"{id}|Completed|", await LocalCommandState(id));
             return CentralServer.Body(final)!.AsObject();
         }
 
@@ -272,13 +314,19 @@ namespace DiscoveryService.Tests
             progress["agentIpAddressStatusRestList"]!.AsArray().Single(h => h!["ipAddress"]!.ToString() == ip)!;
 
         [Fact]
-        public async Task AgentIsInstalledOverSshAndThroughRemComThenUninstalledOverSsh()
+        public async Task AgentIsInstalledOverSshAndThroughRemComThenUninstalledFromBoth()
         {
             File.Delete(Unit);
             string windowsHost = Path.Combine(Path.GetTempPath(), "remcom", "127.0.0.2");
             if (Directory.Exists(windowsHost)) Directory.Delete(windowsHost, true);
             Served("agentbuild/download/unix/bit_64/discovery", "zenrerix-agent.sh", LinuxAgent);
-            Served("agentbuild/download/windows/bit_64/discovery", "zenrerix-agent.msi", "msi"u8.ToArray());
+            // The product name that the poller looks the installed agent up by (agentTypeProductNameMapping).
+            var (agent, code) = Msi("Zenrerix ServiceOps WinAgent", "3.2.1");
+            Served("agentbuild/download/windows/bit_64/discovery", "zenrerix-agent.msi", agent);
+            Served("poller/agentinstallation/queries", "queries.json", System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new[]
+            {
+                new { name = "discovery", psexe = new[] { new { type = "agent_uninstallation", query = "msiexec.exe /x ${IdentifyingNumber} /qn" } } },
+            }));
 
             var installed = await InstallAgents("install", 6201, SshTarget.Password, "127.0.0.1", "127.0.0.2");
 
@@ -287,11 +335,17 @@ namespace DiscoveryService.Tests
             Assert.All(new[] { "127.0.0.1", "127.0.0.2" }, ip => Assert.True(Host(installed, ip)["status"]!.GetValue<bool>(), Host(installed, ip).ToJsonString()));
             Assert.Equal($"root {CentralServer.Url} agent-token-6\n", File.ReadAllText(Unit));
             string product = File.ReadAllText(Directory.GetFiles(Path.Combine(windowsHost, "ProgramData", "msiexec")).Single());
+            Assert.StartsWith($"IdentifyingNumber={code}\nName=Zenrerix ServiceOps WinAgent\nVersion=3.2.1\n", product);
             Assert.Contains($"URL=http://127.0.0.1\nAUTH=agent-token-6\nPROTOCOLS=http\nPORT={CentralServer.Port}", product);
 
-            var removed = await InstallAgents("uninstall", 6202, SshTarget.Password, "127.0.0.1");
-            Assert.True(Host(removed, "127.0.0.1")["status"]!.GetValue<bool>());
+            var removed = await InstallAgents("uninstall", 6202, SshTarget.Password, "127.0.0.1", "127.0.0.2");
+            Assert.All(new[] { "127.0.0.1", "127.0.0.2" }, ip => Assert.True(Host(removed, ip)["status"]!.GetValue<bool>(), Host(removed, ip).ToJsonString()));
             Assert.False(File.Exists(Unit));
+            Assert.Empty(Directory.GetFiles(Path.Combine(windowsHost, "ProgramData", "msiexec")));
+
+            var absent = Host(await InstallAgents("uninstall", 6204, SshTarget.Password, "127.0.0.2"), "127.0.0.2");
+            Assert.False(absent["status"]!.GetValue<bool>());
+            Assert.Equal(" Agent is not installed", absent["errorLog"]![0]!.ToString());
         }
 
         [Fact]

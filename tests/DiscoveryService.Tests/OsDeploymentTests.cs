@@ -105,6 +105,10 @@ namespace DiscoveryService.Tests
             Assert.True(present["status"]!.GetValue<bool>());
             Assert.Equal(new FileInfo(image).Length, present["metadata"]!["totalSize"]!.GetValue<long>());
             Assert.Equal($"{GlobalSet.PollerURL}/osimages/{Path.GetFileName(folder)}/b3.wim", present["metadata"]!["ImageURL"]!.ToString());
+            // Deployment clients fetch the image there; the poller's other files beside it are not served.
+            Assert.Equal(File.ReadAllBytes(image), await _service.Http.GetByteArrayAsync(present["metadata"]!["ImageURL"]!.ToString()));
+            Assert.True(File.Exists(Path.Combine(Shared.OSIMAGEPATH, "config.ini")));
+            Assert.Equal(404, (int)(await _service.Http.GetAsync("osimages/config.ini")).StatusCode);
             Directory.Delete(folder, true);
 
             // A private share: the share login (mpr.dll) is not to be had here, which reads as refused credentials.

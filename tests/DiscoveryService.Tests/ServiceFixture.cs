@@ -22,7 +22,7 @@ namespace DiscoveryService.Tests
 
         public async Task InitializeAsync()
         {
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + Path.Combine(Stubs, "Discovery") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Central = new CentralServer();
             string dir = AppContext.BaseDirectory;
             foreach (var file in new[] { "poller.db", "CommandState.txt" }) File.Delete(Path.Combine(dir, file));

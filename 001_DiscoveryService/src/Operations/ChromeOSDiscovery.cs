@@ -113,9 +113,9 @@ namespace DiscoveryService.Operations
             Shared.Logger.Debug($"Current Cursor Positon count : {currentPos}");
             var discoveredData = GetInitialObjectOfDiscoveredData(commandTarget, lstOfIpsinRange, currentPos);
 
-            // Each helper output line is encoded JSON, and only its ciList property is used. A
-            // later line that has ciList replaces the list taken from an earlier one, so the last
-            // such line wins.
+            // Each helper output line is encoded JSON, and only its ciList property is used. The
+            // helper answers once per credential, so the ciList entries of every line are added
+            // to the upload.
             foreach (var resultObject in result)
             {
                 string json = resultObject.GetJsonFromEncodedString();
@@ -127,7 +127,7 @@ namespace DiscoveryService.Operations
                     var t = jObject["ciList"];
                     // The serialize and deserialize round trip turns the JToken into a plain
                     // List<object> for the payload.
-                    discoveredData.ciList = JsonConvert.DeserializeObject<List<object>>(JsonConvert.SerializeObject(t));
+                    discoveredData.ciList.AddRange(JsonConvert.DeserializeObject<List<object>>(JsonConvert.SerializeObject(t)));
                 }
 
             }

@@ -72,14 +72,16 @@ namespace DiscoveryService.Operations
         }
 
         /// <summary>
-        /// Stores only the first detail, with its port replaced by the command-level port. Throws
-        /// if wolDetails is null or empty.
+        /// Stores every detail, each with its port replaced by the command-level port. Throws
+        /// if wolDetails is null.
         /// </summary>
         internal void SaveCommand()
         {
-            WOLDetail wolDetail = CommandTarget.wolDetails[0];
-            wolDetail.wolport = CommandTarget.wolport;
-            Shared.dbManager.InsertWolDetail(wolDetail);
+            foreach (WOLDetail wolDetail in CommandTarget.wolDetails)
+            {
+                wolDetail.wolport = CommandTarget.wolport;
+                Shared.dbManager.InsertWolDetail(wolDetail);
+            }
         }
 
 
