@@ -113,6 +113,8 @@ namespace DiscoveryService.Tests
             File.WriteAllText(patchdb, "patchdb " + uuid);
             Assert.Equal("patchdb " + uuid, await (await Send("GET", $"Agent/download/patchdb?fileName={uuid}.7z")).Content.ReadAsStringAsync());
             Assert.Equal(0, await Count($"patchdb?fileName={uuid}"));
+            foreach (string outside in new[] { "cab", $"cab?uuid=../windows/{uuid}", $"patchdb?fileName=../cabstore/{uuid}.cab" })
+                Assert.Equal(HttpStatusCode.BadRequest, (await Send("GET", "Agent/download/" + outside)).StatusCode);
             File.Delete(patchdb);
 
             byte[] dist = Enumerable.Range(0, 256).Select(b => (byte)b).ToArray();
@@ -163,6 +165,8 @@ namespace DiscoveryService.Tests
                 Assert.Equal(build, await (await Send("GET", $"Discovery/download/pattern-executor/linux/{arch}?agentId=4")).Content.ReadAsStringAsync());
                 Assert.Equal(downloads, await Count($"/download/pattern-executor/linux/{arch}"));
             }
+            foreach (string engine in new[] { "go-runtime", "pattern-executor" })
+                Assert.Equal(HttpStatusCode.NotImplemented, (await Send("GET", $"Discovery/download/{engine}/linux/{arch}n")).StatusCode);
         }
 
         [Fact]

@@ -45,12 +45,14 @@ namespace DiscoveryService.Tests
                 ("POST", "osd/image/search/byqual?offset=2&size=5", agent, agent),
                 ("POST", "installation/5", agent, agent),
                 ("PATCH", "installation/5", "Bearer", Shared.Token),
+                ("POST", "installation/5", null, Shared.Token),
+                ("PATCH", "installation/5", null, Shared.Token),
                 ("POST", "poller/installation/6", agent, Shared.Token),
                 ("PATCH", "poller/installation/6", agent, Shared.Token),
             })
             {
                 var request = new HttpRequestMessage(new HttpMethod(method), "api/OS_Deployment/" + path) { Content = JsonContent.Create(new { state = "s17" }) };
-                request.Headers.TryAddWithoutValidation("Authorization", auth);
+                if (auth != null) request.Headers.TryAddWithoutValidation("Authorization", auth);
                 var response = await _service.Http.SendAsync(request);
                 var echo = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
 
@@ -154,6 +156,7 @@ namespace DiscoveryService.Tests
             try
             {
                 File.Copy(InstallWim, Path.Combine(pxe, "Boot", "boot.wim"));
+                Assert.Matches("(?s)Mounting image.*OSDApp.exe not found.\n.*Unmounting image", await _service.Http.GetStringAsync("api/OS_Deployment/poller/buildpxe"));
                 File.WriteAllText(Path.Combine(pxe, "OSDApp.exe"), "osd");
                 Assert.Equal($"ZENRERIX_WINPXE_POLLER_HERE:{ServiceFixture.Port}", await Probe());
 

@@ -176,7 +176,11 @@ namespace DiscoveryService.Controllers
             string json = payload == null ? null : JsonUtil.GetJsonWithPollerId(payload.GetValueOrDefault());
             try
             {
-                string filePath = System.IO.Path.Combine(Constants.PATCH_REPO_PATH, "windows", fileName);
+                string filePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(Constants.PATCH_REPO_PATH, "windows", fileName));
+                if (!filePath.StartsWith(System.IO.Path.GetFullPath(System.IO.Path.Combine(Constants.PATCH_REPO_PATH, "windows")) + System.IO.Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                {
+                    return BadRequest("Invalid file name.");
+                }
                 if (System.IO.File.Exists(filePath))
                 {
                     Shared.Logger?.Info($"Patch db file exist at '{filePath}'");
@@ -312,6 +316,10 @@ namespace DiscoveryService.Controllers
                 if (!System.IO.Directory.Exists(cabStorePath))
                 {
                     System.IO.Directory.CreateDirectory(cabStorePath);
+                }
+                if (string.IsNullOrEmpty(uuid) || System.IO.Path.GetFileName(uuid) != uuid)
+                {
+                    return BadRequest("Invalid uuid.");
                 }
                 string[] fileArray = System.IO.Directory.GetFiles(cabStorePath, uuid + ".*");
 

@@ -58,7 +58,7 @@ namespace DiscoveryService.Controllers
                 {                   
                     var response = await _agentRestService.DownloadFileFromServer(data.AuthorizationToken, "/discovery/download/go-runtime/"+OS+"/"+arch);
 
-                    if (response.RawBytes.Length > 0)
+                    if (response.RawBytes.Length > 0 && response.Headers.Any(oe => oe.Name == "Content-Disposition"))
                     {
                         string headerValue = (System.Convert.ToString(response.Headers.Where(oe => oe.Name == "Content-Disposition").FirstOrDefault().Value));
                         ContentDispositionHeaderValue parsedValue = ContentDispositionHeaderValue.Parse(headerValue);
@@ -127,7 +127,7 @@ namespace DiscoveryService.Controllers
                         : await _agentRestService.DownloadFileFromServer(data.AuthorizationToken, $"/discovery/download/pattern-executor/{OS}/{arch}?agentId={agentId}");
 
 
-                    if (response.RawBytes.Length > 0)
+                    if (response.RawBytes.Length > 0 && response.Headers.Any(oe => oe.Name == "Content-Disposition"))
                     {
                         string headerValue = (System.Convert.ToString(response.Headers.Where(oe => oe.Name == "Content-Disposition").FirstOrDefault().Value));
                         ContentDispositionHeaderValue parsedValue = ContentDispositionHeaderValue.Parse(headerValue);

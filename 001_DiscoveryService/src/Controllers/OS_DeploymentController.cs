@@ -63,7 +63,7 @@ namespace DiscoveryService.Controllers
             try
             {
                 var jsonpayload = Utils.JsonUtil.GetJsonWithPollerId(payload);
-                var token = data.AuthorizationToken.Replace("Bearer", "").Trim();
+                var token = (data.AuthorizationToken ?? "").Replace("Bearer", "").Trim();
                 token = string.IsNullOrEmpty(token.Trim()) ? Shared.Token : data.AuthorizationToken;
                 var response = await _agentRestService.ExecutePostRequestR(token, $"/os_deployment/installation/{id}", jsonpayload);
                 return StatusCode((int)response.StatusCode, string.IsNullOrEmpty(response?.Content) ? null : JsonDocument.Parse(response?.Content).RootElement);
@@ -80,7 +80,7 @@ namespace DiscoveryService.Controllers
             try
             {
                 var jsonpayload = Utils.JsonUtil.GetJsonWithPollerId(payload);
-                var token = data.AuthorizationToken.Replace("Bearer", "").Trim();
+                var token = (data.AuthorizationToken ?? "").Replace("Bearer", "").Trim();
                 token = string.IsNullOrEmpty(token.Trim()) ? Shared.Token : data.AuthorizationToken;
                 var response = await _agentRestService.ExecutePatchRequestR(token, $"/os_deployment/installation/{id}", jsonpayload);
                 return StatusCode((int)response.StatusCode, string.IsNullOrEmpty(response?.Content) ? null : JsonDocument.Parse(response?.Content).RootElement);
@@ -159,6 +159,7 @@ namespace DiscoveryService.Controllers
         {
             Response.ContentType = "text/plain";
             string mountDir = string.Empty;
+            bool mounted = false;
             try
             {
                 string pxepath = string.Empty;
@@ -182,6 +183,7 @@ namespace DiscoveryService.Controllers
                 }
                 var mountCommand = $"dism /mount-wim /wimfile:\"{wimFile}\" /index:1 /mountdir:\"{mountDir}\"";
                 await RunProcessAndStreamOutput("cmd.exe", "/c " + mountCommand);
+                mounted = true;
 
                 var OSDAppexe = Path.Combine(pxepath, "OSDApp.exe");
                 if (!System.IO.File.Exists(OSDAppexe))
@@ -193,6 +195,7 @@ namespace DiscoveryService.Controllers
 
                 var unmountAndCommit = $"dism /unmount-wim /mountdir:\"{mountDir}\" /commit";
                 await RunProcessAndStreamOutput("cmd.exe", "/c " + unmountAndCommit);
+                mounted = false;
 
                 await Response.WriteAsync("Success\n");
             }
@@ -202,7 +205,11 @@ namespace DiscoveryService.Controllers
             }
             finally
             {
-                // Cleanup mount directory if exists
+                // Unmount an image left mounted, then cleanup mount directory if exists
+                if (mounted)
+                {
+                    await RunProcessAndStreamOutput("cmd.exe", $"/c dism /unmount-wim /mountdir:\"{mountDir}\" /discard");
+                }
                 if (Directory.Exists(mountDir))
                 {
                     try
@@ -226,18 +233,24 @@ namespace DiscoveryService.Controllers
             };
             using (var proc = new Process { StartInfo = procStartInfo, EnableRaisingEvents = true })
             {
-                proc.OutputDataReceived += async (sender, e) =>
+                proc.OutputDataReceived += (sender, e) =>
                 {
                     if (e.Data != null)
                     {
-                        await Response.WriteAsync(e.Data + "\n");
+                        lock (proc)
+                        {
+                            Response.WriteAsync(e.Data + "\n").GetAwaiter().GetResult();
+                        }
                     }
                 };
-                proc.ErrorDataReceived += async (sender, e) =>
+                proc.ErrorDataReceived += (sender, e) =>
                 {
                     if (e.Data != null)
                     {
-                        await Response.WriteAsync("ERROR: " + e.Data + "\n");
+                        lock (proc)
+                        {
+                            Response.WriteAsync("ERROR: " + e.Data + "\n").GetAwaiter().GetResult();
+                        }
                     }
                 };
                 proc.Start();

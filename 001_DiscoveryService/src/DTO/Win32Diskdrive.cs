@@ -54,7 +54,7 @@ namespace DiscoveryService.DTO
         public string installdate;
 
         
-        public string stringerfacetype;
+        public string interfacetype;
 
         
         public string lasterrorcode;

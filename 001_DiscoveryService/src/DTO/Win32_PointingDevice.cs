@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace DiscoveryService.DTO
 {
@@ -10,9 +11,10 @@ namespace DiscoveryService.DTO
     {
 
         /// <summary>
-        /// Null until assigned, while the strings default to "". Name-based binding uses this exact
-        /// property name, so renaming it changes which input key fills it.
+        /// Null until assigned, while the strings default to "". A member cannot take its class's
+        /// name, so the attribute binds it to the "Win32_PointingDevice" key.
         /// </summary>
+        [JsonProperty("Win32_PointingDevice")]
         public List<Win32_PointingDevice> Win32_PoiintingDevice { get; set; }
         public string availability { get; set; } = "";
         public string caption { get; set; } = "";
@@ -21,7 +23,7 @@ namespace DiscoveryService.DTO
         public string creationclassname { get; set; } = "";
         public string description { get; set; } = "";
         public string deviceid { get; set; } = "";
-        public string devicestringerface { get; set; } = "";
+        public string deviceinterface { get; set; } = "";
         public string doublespeedthreshold { get; set; } = "";
         public string errorcleared { get; set; } = "";
         public string errordescription { get; set; } = "";
