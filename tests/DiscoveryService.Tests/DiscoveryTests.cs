@@ -184,6 +184,12 @@ namespace DiscoveryService.Tests
             Assert.True(upload!["finalCall"]!.GetValue<bool>() && upload["sccmCall"]!.GetValue<bool>());
             Assert.Equal("example.local", upload["ciList"]![0]!["domainName"]!.ToString());
             Assert.Equal(("SCCM Network", "Completed", 1), (Summary(name).ScanType, Summary(name).Status, Summary(name).DiscoveredAssets));
+
+            // A password that is no ciphertext fails the scan; the final notice still names it.
+            var (failedUuid, failedState, _) = await Run("scan_new_asset", new { networkType = "sccm_network", hostName = "localhost", password = "sccm-pass" });
+            Assert.Equal("failed", failedState);
+            var notice = Assert.Single(await Uploads("/api/poller/discoveredData", failedUuid));
+            Assert.True(notice!["finalCall"]!.GetValue<bool>() && notice["sccmCall"]!.GetValue<bool>());
         }
 
         [Theory]

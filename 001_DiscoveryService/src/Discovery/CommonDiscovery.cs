@@ -73,11 +73,15 @@ namespace DiscoveryService.Discovery
                     // A fresh payload is built for each batch, but nodesToBeScanned still carries
                     // the full IP list, not just this batch.
                     DiscoveredDataToSend objToSend = GetInitialObjectOfDiscoveredData(discoveryRequest.CommandTarget, discoveryRequest.LstIPsToScan);
+                    // Marks the payload as the last one once index has passed the end of the
+                    // list, also when the collector returned no entries.
+                    if (index >= discoveryRequest.LstIPsToScan.Count)
+                        objToSend.finalCall = true;
                     foreach (string e in list_res)
                     {
                         // Each collector entry is Base64 of UTF-8 JSON. One malformed entry throws
                         // into the outer catch, which ends the run, including any batches not yet
-                        // processed.
+                        // processed, with a failed final upload and command status.
                         byte[] data = Convert.FromBase64String(e);
                         string decodedString = Encoding.UTF8.GetString(data);
                         Logger.Debug("JSON : " + decodedString);
@@ -99,11 +103,6 @@ namespace DiscoveryService.Discovery
                         // and their results are always kept.
                         if (discoveryRequest.CommandWorkType != "single_asset_scan" && discoveryRequest.CommandWorkType != "scan_existing_asset")
                             id = Common.CheckIfHostExistOrNot(data_for_host_exists, discoveryRequest.RestServices);
-
-                        // Marks the payload as the last one once index has passed the end of the
-                        // list.
-                        if (index >= discoveryRequest.LstIPsToScan.Count)
-                            objToSend.finalCall = true;
 
                         // An entry with a "type" is a discovered CI. Without a type, a non-empty
                         // "errors" value makes it a failure. An entry with neither is dropped.
@@ -167,6 +166,14 @@ namespace DiscoveryService.Discovery
             }
             catch (Exception ex)
             {
+                Logger.Error($"Error while performing Discovery. sending failed data to server.ERROR : ", ex);
+                var failedData = new DiscoveredDataToSend();
+                failedData.finalCall = true;
+                failedData.networkId = discoveryRequest.CommandTarget.networkId;
+                failedData.uuid = discoveryRequest.CommandTarget.uuid;
+                failedData.nodesToBeScanned = discoveryRequest.LstIPsToScan;
+                discoveryRequest.RestServices.DiscoverData(failedData);
+                discoveryRequest.RestServices.UpdateCommandStatus(discoveryRequest.Config, discoveryRequest.CommandId, "failed");
             }
 
 

@@ -81,14 +81,18 @@ namespace DiscoveryService.Discovery
                 discovery = new CommonDiscovery();
             }
 
-            // With nothing to scan, an empty final payload is sent and the command is marked
-            // "success". DiscoverAssets is still called afterwards.
-            if (discoveryRequest.LstIPsToScan == null || discoveryRequest.LstIPsToScan?.Count == 0)
+            // With nothing to scan, an empty final payload is sent, the command is marked
+            // "success" and the scan ends here. An SCCM scan takes its nodes from the server, not
+            // from this list.
+            if (!(discovery is SCCMDiscovery) && (discoveryRequest.LstIPsToScan == null || discoveryRequest.LstIPsToScan?.Count == 0))
             {
                 DiscoveredDataToSend objToSend = new DiscoveredDataToSend();
                 objToSend.finalCall = true;
+                objToSend.networkId = discoveryRequest.CommandTarget.networkId;
+                objToSend.uuid = discoveryRequest.CommandTarget.uuid;
                 discoveryRequest.RestServices.DiscoverData(objToSend);
                 discoveryRequest.RestServices.UpdateCommandStatus(discoveryRequest.Config, discoveryRequest.CommandId, "success");
+                return;
             }
 
             DiscoveredDataToSend res = discovery.DiscoverAssets(discoveryRequest);

@@ -53,14 +53,16 @@ namespace DiscoveryService.Discovery
                 discoveryIPData.scanPurpose = discoveryRequest.CommandTarget.scanPurpose;
                 discoveryIPData.addAssetInCmdb = discoveryRequest.CommandTarget.addAssetInCmdb;
                 discoveryIPData.pollerId = Shared.PollerId;
+                var sccmNodes = new List<SccmNode>();
                 for (int index = 0; index < total_sccmIP; index++)
                 {
                     ind++;
                     var base64EncodedBytes = Convert.FromBase64String(resultsFromGo[index]);
                     var base64DecodedString = Encoding.UTF8.GetString(base64EncodedBytes);
                     var linkNode = JsonConvert.DeserializeObject<IPDataSCCM>(base64DecodedString);
-                    discoveryIPData.sccmNodesToBeScanned = linkNode.sccmNodes;
-                    discoveryIPData.nodesToBeScanned = linkNode?.sccmNodes?.Select(x => x.ipAddress).ToList().ToArray().ToList();
+                    sccmNodes.AddRange(linkNode?.sccmNodes ?? new List<SccmNode>());
+                    discoveryIPData.sccmNodesToBeScanned = sccmNodes;
+                    discoveryIPData.nodesToBeScanned = sccmNodes.Select(x => x.ipAddress).ToList();
 
                 }
                 discoveryIPData.sccmCall = true;
@@ -88,6 +90,7 @@ namespace DiscoveryService.Discovery
                 discoveryData.ciList = new List<object>();
                 discoveryData.failedIpMap = new Dictionary<string, List<string>>();
                 discoveryData.failedResourceIdMap = new Dictionary<string, List<string>>();
+                discoveryData.sccmNodesToBeScanned = new List<SccmNode>();
                 string errorString = "";
 
                 foreach (var result in resultsFromGo)
@@ -101,7 +104,7 @@ namespace DiscoveryService.Discovery
                     var ip = Convert.ToString(jsonObjectRoot["ipAddress"]);
                     var sccmIPerrors = Convert.ToString(jsonObjectRoot["errors"]);
                     var type = jsonObjectRoot["type"];
-                    discoveryData.sccmNodesToBeScanned = linkNode.sccmNodesToBeScanned;
+                    discoveryData.sccmNodesToBeScanned.AddRange(linkNode.sccmNodesToBeScanned ?? new List<SccmNode>());
                     var nodeUUERDetailsFound = linkNode.ciList;
                     foreach (var node in nodeUUERDetailsFound)
                     {
@@ -123,23 +126,17 @@ namespace DiscoveryService.Discovery
                         if (errorString.IsNotEmpty())
                         {
                             // TryAdd keeps the first message per key, so later duplicates of the
-                            // same IP or resourceId add nothing. A null key throws and ends in the
-                            // catch block.
-                            discoveryData.failedIpMap.TryAdd(di.ipAddress, new List<string>() { string.Format("Host already exist with ID={0}", errorString) });
-                            discoveryData.failedResourceIdMap.TryAdd(node.resourceId, new List<string>() { string.Format("Host already exist with ID={0}", errorString) });
+                            // same IP or resourceId add nothing. A node without an IP or a
+                            // resourceId is recorded under the key it has.
+                            if (di.ipAddress != null)
+                                discoveryData.failedIpMap.TryAdd(di.ipAddress, new List<string>() { string.Format("Host already exist with ID={0}", errorString) });
+                            if (node.resourceId != null)
+                                discoveryData.failedResourceIdMap.TryAdd(node.resourceId, new List<string>() { string.Format("Host already exist with ID={0}", errorString) });
                         }
                         else
                         {
                             discoveryData.ciList.Add(node);
                         }
-                    }
-
-                    // ind counts results from the second run, so the flags are set only on the
-                    // last one. With zero results they stay false.
-                    if (total == ind)
-                    {
-                        discoveryData.finalCall = true;
-                        discoveryData.sccmCall = true;
                     }
 
                     // This is added after the CI loop, so an existing-host message already stored
@@ -148,6 +145,13 @@ namespace DiscoveryService.Discovery
                     {
                         discoveryData.failedIpMap.TryAdd(ip, new List<string>() { sccmIPerrors });
                     }
+                }
+                // ind counts results from the second run, so after the loop it equals total and
+                // the single upload carries both flags, also with zero results.
+                if (total == ind)
+                {
+                    discoveryData.finalCall = true;
+                    discoveryData.sccmCall = true;
                 }
                 // All results go in a single upload. On failure the serialized payload is stored
                 // locally with addAssetInCmdb as 1 or 0, where null becomes 0.
@@ -173,10 +177,12 @@ namespace DiscoveryService.Discovery
             catch (Exception ex)
             {
                 Logger.Error($"Error while perfroming sccm scan for commandId :{discoveryRequest.CommandId}.", ex);
-                // This carries only the final and sccm flags: no networkId, uuid or CI data.
+                // This carries the final and sccm flags, networkId and uuid, but no CI data.
                 var discoveryData = new DiscoveredDataToSend();
                 discoveryData.finalCall = true;
                 discoveryData.sccmCall = true;
+                discoveryData.networkId = discoveryRequest.CommandTarget.networkId;
+                discoveryData.uuid = discoveryRequest.CommandTarget.uuid;
                 bool success = discoveryRequest.RestServices.DiscoverData(discoveryData);
                 Logger.Info($"falied discovere data sent successfully : - status  {success}");
                 discoveryRequest.RestServices.UpdateCommandStatus(discoveryRequest.Config, discoveryRequest.CommandId, "failed");

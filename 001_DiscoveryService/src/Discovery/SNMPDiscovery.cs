@@ -67,9 +67,10 @@ namespace DiscoveryService.Discovery
 
                 int batchSize = 5;
                 // With 12 IPs the start indexes are 0, 5 and 10, giving batches of 5, 5 and 2.
-                for (int startIndex = 0; startIndex <= discoveryRequest.LstIPsToScan.Count; startIndex += batchSize)
+                for (int startIndex = 0; startIndex < discoveryRequest.LstIPsToScan.Count; startIndex += batchSize)
                 {
                     var batchIPToScan = discoveryRequest.LstIPsToScan.Skip(startIndex).Take(batchSize).ToList();
+                    configObject.DiscoveryContexts.Clear();
                     Logger.Debug($"Processing Discovery in Batch for {batchIPToScan} Machines.");
 
                     for (int index = 0; index < batchIPToScan.Count; index++)
@@ -105,6 +106,12 @@ namespace DiscoveryService.Discovery
                     discoveryData.pollerId = Shared.PollerId; 
                     discoveryData.ciList = new List<object>();
                     discoveryData.failedIpMap = new Dictionary<string, List<string>>();
+                    // With 12 IPs, only startIndex 10 satisfies 10 + 5 >= 12, so the last batch
+                    // is sent with finalCall even when it has no results.
+                    if (startIndex + batchSize >= discoveryRequest.LstIPsToScan.Count)
+                    {
+                        discoveryData.finalCall = true;
+                    }
                     foreach (var result in resultsFromGo)
                     {
                         index1++;
@@ -116,7 +123,7 @@ namespace DiscoveryService.Discovery
                         var errors = Convert.ToString(jsonObjectRoot["errors"]);
                         var ipAddress = Convert.ToString(jsonObjectRoot["ipAddress"]);
                         var type = jsonObjectRoot["type"];
-                        foreach (var snmpCiData in snmpData.ciList)
+                        foreach (var snmpCiData in snmpData.ciList ?? new List<CiListSNMP>())
                         {
                             string errorString = "";
                             var discoverDataInput = new DiscoverDataInput();
@@ -147,14 +154,6 @@ namespace DiscoveryService.Discovery
                                 discoveryData.ciList.Add(snmpCiData);
 
                             }
-                        }
-
-                        // With 12 IPs, only startIndex 10 satisfies 10 + 5 >= 12. This is set
-                        // inside the result loop, so a last batch with no results is sent without
-                        // finalCall.
-                        if (startIndex + batchSize >= discoveryRequest.LstIPsToScan.Count)
-                        {
-                            discoveryData.finalCall = true;
                         }
 
                         // Only IPs not already flagged are added. The helper's error text is
@@ -195,9 +194,11 @@ namespace DiscoveryService.Discovery
             {
                 Logger.Error($"Error while performing SNMP Discovery. sending failed data to server.ERROR : ", ex);
 
-                // This carries the IP list and finalCall, but no networkId, uuid or pollerId.
+                // This carries the IP list, finalCall, networkId and uuid, but no pollerId.
                 var failedData = new DiscoveredDataToSend();
                 failedData.finalCall = true;
+                failedData.networkId = discoveryRequest.CommandTarget.networkId;
+                failedData.uuid = discoveryRequest.CommandTarget.uuid;
                 failedData.nodesToBeScanned = discoveryRequest.LstIPsToScan;
                 bool success = discoveryRequest.RestServices.DiscoverData(failedData);
                 Logger.Info($"falied discovere data sent successfully : - status  {success}");

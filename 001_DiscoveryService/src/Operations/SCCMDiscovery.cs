@@ -43,6 +43,7 @@ namespace DiscoveryService.Operations
                 Shared.Logger.Info("Enqueing request data.");
                 string json = JsonConvert.SerializeObject(obj);
                 queueManager.Enqueue(json);
+                result = true;
                 Shared.Logger.Info("Request enqueued data.");
             }
             catch (Exception ex)
@@ -65,29 +66,41 @@ namespace DiscoveryService.Operations
                 Shared.Logger.Debug("Waiting for incoming request.");
                 string jsonReq = queueManager.Dequeue();
                 Shared.Logger.Debug("received request to perform sccm task.");
-                if (!string.IsNullOrEmpty(jsonReq))
+                try
                 {
-                    var jsonObj = JsonConvert.DeserializeObject<ResolveCommandTarget>(jsonReq);
-                    jsonObj.network.password = CryptoUtil.DecryptStringAES(jsonObj.network.password);
-
-                    if (jsonObj != null)
+                    if (!string.IsNullOrEmpty(jsonReq))
                     {
-                        var network = jsonObj.network;
-                        Shared.Logger.Info("Received Incoming request of SCCM NETWORK SCAN.");
-                        connectionString = GetConnectionString(network);
-                        sccmDbManager = new(connectionString);
-                        sccmDbManager.OpenConnection();
+                        var jsonObj = JsonConvert.DeserializeObject<ResolveCommandTarget>(jsonReq);
 
-                        // Opens the connection again under the network user's identity. This
-                        // matters for the Windows format, whose connection string holds no
-                        // credentials.
-                        Impersonator.ImpersonateValidUser(network.username, network.domainName, network.password, () =>
+                        if (jsonObj?.network != null)
                         {
-                            return sccmDbManager.OpenConnection();
-                        });
+                            jsonObj.network.password = CryptoUtil.DecryptStringAES(jsonObj.network.password);
+                            var network = jsonObj.network;
+                            Shared.Logger.Info("Received Incoming request of SCCM NETWORK SCAN.");
+                            connectionString = GetConnectionString(network);
+                            sccmDbManager = new(connectionString);
+                            sccmDbManager.OpenConnection();
 
-                        string resourceId = Convert.ToString(sccmDbManager.GetResourceId());
+                            // Opens the connection again under the network user's identity. This
+                            // matters for the Windows format, whose connection string holds no
+                            // credentials.
+                            Impersonator.ImpersonateValidUser(network.username, network.domainName, network.password, () =>
+                            {
+                                return sccmDbManager.OpenConnection();
+                            });
+
+                            string resourceId = Convert.ToString(sccmDbManager.GetResourceId());
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    // One bad request is logged and skipped; the loop goes on with the next one.
+                    Shared.Logger.Error("Error while performing sccm task.", ex);
+                }
+                finally
+                {
+                    sccmDbManager?.CloseConnection();
                 }
                 Thread.Sleep(TimeSpan.FromMinutes(1));
             }
@@ -165,6 +178,7 @@ namespace DiscoveryService.Operations
                 ipData.pollerId = Shared.PollerId;
 
                 int? totalRecords = 0;
+                var sccmNodes = new List<SccmNode>();
 
                 foreach (var item in goResultsList)
                 {
@@ -176,9 +190,11 @@ namespace DiscoveryService.Operations
                     string decodedString = Encoding.UTF8.GetString(decodedBytes);
                     var serverRoot = JsonConvert.DeserializeObject<IPDataSCCM>(decodedString);
                     // Adds each result's node count to the running total, e.g. results with 3 and
-                    // 2 nodes give 5; line 170 seeds the summary record with this total.
-                    ipData.sccmNodesToBeScanned = serverRoot.sccmNodes;
-                    ipData.nodesToBeScanned = serverRoot?.sccmNodes?.Select(x => x.ipAddress).ToArray().ToList();
+                    // 2 nodes give 5; line 170 seeds the summary record with this total. The
+                    // node lists likewise gather the nodes of every result.
+                    sccmNodes.AddRange(serverRoot?.sccmNodes ?? new List<SccmNode>());
+                    ipData.sccmNodesToBeScanned = sccmNodes;
+                    ipData.nodesToBeScanned = sccmNodes.Select(x => x.ipAddress).ToList();
                     totalRecords += serverRoot?.sccmNodes?.Count;
                     #endregion
                 }
@@ -217,6 +233,7 @@ namespace DiscoveryService.Operations
                 discoveredData.ciList = new List<object>();
                 discoveredData.failedIpMap = new Dictionary<string, List<string>>();
                 discoveredData.failedResourceIdMap = new Dictionary<string, List<string>>();
+                discoveredData.sccmNodesToBeScanned = new List<SccmNode>();
 
                 JObject? jsonCheck = null;
                 string hostId= "";
@@ -234,7 +251,7 @@ namespace DiscoveryService.Operations
                     string error = Convert.ToString(jsonResult["errors"]);
                     var type = jsonResult["type"];
 
-                    discoveredData.sccmNodesToBeScanned = serverRoot.sccmNodesToBeScanned;
+                    discoveredData.sccmNodesToBeScanned.AddRange(serverRoot.sccmNodesToBeScanned ?? new List<SccmNode>());
                     foreach (var ci in serverRoot.ciList)
                     {
                         // Reset for every CI so that, when the existence check is skipped, hostId
@@ -259,20 +276,14 @@ namespace DiscoveryService.Operations
                         {
                             // TryAdd keeps the first message for an address or resource id, so a
                             // duplicate is silently dropped. This branch is reached only after the
-                            // existence check ran, because hostId stays empty otherwise.
-                            discoveredData.failedIpMap.TryAdd(obj.ipAddress, new List<string> { "Host already exist with ID="+ hostId });
-                            discoveredData.failedResourceIdMap.TryAdd(ci.resourceId, new List<string> { "Host already exist with ID=" + hostId });
+                            // existence check ran, because hostId stays empty otherwise. A CI
+                            // without an address or resource id is recorded under the key it has.
+                            if (obj.ipAddress != null)
+                                discoveredData.failedIpMap.TryAdd(obj.ipAddress, new List<string> { "Host already exist with ID="+ hostId });
+                            if (ci.resourceId != null)
+                                discoveredData.failedResourceIdMap.TryAdd(ci.resourceId, new List<string> { "Host already exist with ID=" + hostId });
                         }
                     }
-                    // finalCall and sccmCall are set only while handling the last result. With no
-                    // results the loop never runs, finalCall is never set here, and line 270
-                    // reports the summary as "In Progress".
-                    if (totalCount == count)
-                    {
-                        discoveredData.finalCall = true;
-                        discoveredData.sccmCall = true;
-                    }
-
                     if (!string.IsNullOrEmpty(error))
                     {
                         // Keyed by the result's own address; an earlier host-exists entry for the
@@ -280,6 +291,13 @@ namespace DiscoveryService.Operations
                         discoveredData.failedIpMap.TryAdd(ipAddress, new List<string> { error });
                     }
                     jsonCheck = jsonResult;
+                }
+                // After the loop count equals totalCount, so the single upload carries finalCall
+                // and sccmCall, also when the scanner returned no results.
+                if (totalCount == count)
+                {
+                    discoveredData.finalCall = true;
+                    discoveredData.sccmCall = true;
                 }
 
                 // The upload happens once, after all results are merged. On failure the payload is
@@ -315,12 +333,15 @@ namespace DiscoveryService.Operations
             }
             catch (Exception ex)
             {
-                // Sends a payload carrying only the final and SCCM markers so that the scan is
-                // closed on the server; the summary is not updated on this path.
+                // Sends a payload carrying the final and SCCM markers with the scan's network id
+                // and uuid so that the scan is closed on the server; the summary is not updated
+                // on this path.
                 Shared.Logger.Error($"Error while perfroming sccm scan for commandId :{commandId}.", ex);
                 var failedData = new DiscoveredDataToSend();
                 failedData.finalCall = true;
                 failedData.sccmCall = true;
+                failedData.networkId = commandTarget.networkId;
+                failedData.uuid = commandTarget.uuid;
                 bool status = restService.DiscoverData(failedData);
                 Shared.Logger.Info($"falied discovere data sent successfully : - status  {status}");
                 restService.UpdateCommandStatus(config, commandId, "failed");
