@@ -71,13 +71,13 @@ namespace DiscoveryService.Tests
         {
             await Central.WaitFor("/websocket", r => r["method"]!.ToString() == "WS SUBSCRIBE");
 
-            async Task<JsonNode> Test(string ip)
+            async Task<JsonNode> Test(string ip, int profiles = 1)
             {
                 string uuid = Guid.NewGuid().ToString();
                 string context = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
                 {
                     ["discovery.contexts"] = new[] { new Dictionary<string, string> { ["object.ip"] = ip, ["discovery.type"] = "ssh" } },
-                    ["discovery.credential.profiles"] = new[] { new Dictionary<string, string> { ["discovery.type"] = "ssh", ["username"] = "root", ["password"] = "pw" } },
+                    ["discovery.credential.profiles"] = Enumerable.Repeat(new Dictionary<string, string> { ["discovery.type"] = "ssh", ["username"] = "root", ["password"] = "pw" }, profiles),
                 }));
                 await Central.Push(JsonSerializer.Serialize(new { type = "EXECUTE_POLLER_TASK", workType = "test_credential_connection", pollerId = Shared.PollerId, requestUuid = uuid, encodedDiscoveryContext = context }));
                 var reply = await Central.WaitFor("/websocket", r => r["method"]!.ToString() == "WS SEND" && r["body"]!.ToString().Contains(uuid), 30);
@@ -87,6 +87,8 @@ namespace DiscoveryService.Tests
 
             var working = await Test("127.0.0.1");
             Assert.Equal((true, ""), (working["ping"]!.GetValue<bool>(), working["msg"]!.ToString()));
+            // 150 profiles: a task message over the websocket's 8 KB receive buffer.
+            Assert.True((await Test("127.0.0.1", 150))["ping"]!.GetValue<bool>());
             var unreachable = await Test("10.9.9.9");
             Assert.Equal((false, "ssh credential : Retry-0 : Failed to establish connection with 10.9.9.9"),
                 (unreachable["ping"]!.GetValue<bool>(), unreachable["msg"]!.ToString()));

@@ -86,11 +86,12 @@ namespace DiscoveryService.Tests
             Directory.CreateDirectory(folder);
             string image = Path.Combine(folder, "b3.wim");
             File.Copy(InstallWim, image);
+            string password = $"pw-{Guid.NewGuid():N}";
 
             async Task<JsonNode> Validate(string imagePath, string user = null)
             {
                 string uuid = Guid.NewGuid().ToString();
-                await Central.Push(System.Text.Json.JsonSerializer.Serialize(new { type = "EXECUTE_POLLER_TASK", workType = "validate_os_image", pollerId = Shared.PollerId, requestUuid = uuid, imagePath, sharedDriveUsername = user, sharedDrivePassword = "pw" }));
+                await Central.Push(System.Text.Json.JsonSerializer.Serialize(new { type = "EXECUTE_POLLER_TASK", workType = "validate_os_image", pollerId = Shared.PollerId, requestUuid = uuid, imagePath, sharedDriveUsername = user, sharedDrivePassword = password }));
                 var reply = await Central.WaitFor("/websocket", r => r["method"]!.ToString() == "WS SEND" && r["body"]!.ToString().Contains(uuid), 15);
                 Assert.Equal("/app/execute-task/poller/event", reply["headers"]!["destination"]!.ToString());
                 return CentralServer.Body(reply);
@@ -115,6 +116,7 @@ namespace DiscoveryService.Tests
             var share = await Validate(@"\\127.0.0.1\images\b3.wim", @"LAB\deploy");
             Assert.Equal("AUTH_FAILED", share["errorType"]!.ToString());
             Assert.Contains(@"\\127.0.0.1\images", share["errorMessage"]!.ToString());
+            Assert.DoesNotContain(password, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", AppDomain.CurrentDomain.FriendlyName + ".log")));
         }
 
         [Fact]

@@ -71,4 +71,19 @@ namespace DiscoveryService.Tests
             File.Delete(path);
         }
     }
+
+    [Collection("service")]
+    public class PowerShellTests
+    {
+        [Fact]
+        public void TimedRunEndsWhenTheScriptFailsAndItsTimerLeavesTheNextRunAlone()
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal("", Utils.PowerShell.RunScript("throw 'failed'", 60));
+            Assert.True(watch.Elapsed.TotalSeconds < 30);
+
+            Assert.Equal("1", Utils.PowerShell.RunScript("1", 2).Trim());
+            Assert.Equal("2", Utils.PowerShell.RunScript("Start-Sleep 3; 2", 10).Trim());
+        }
+    }
 }

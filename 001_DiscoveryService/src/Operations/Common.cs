@@ -104,9 +104,10 @@ namespace DiscoveryService.Operations
                 if (!string.IsNullOrEmpty(Shared.NMAPPATH))
                 {
 
-                    // This runs after the block above, so when set it replaces any PATH assigned
-                    // there. It starts from the machine-level PATH, not this process's PATH.
-                    p.StartInfo.Environment["PATH"] = System.Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) + ";" + Shared.NMAPPATH;
+                    // This runs after the block above, so it extends the PATH assigned there
+                    // (this process's PATH, with the Go bin folder) by the machine-level PATH
+                    // that holds the nmap folder.
+                    p.StartInfo.Environment["PATH"] = p.StartInfo.Environment["PATH"] + ";" + Shared.NMAPPATH;
                 }
 
 
@@ -125,7 +126,9 @@ namespace DiscoveryService.Operations
 
                 Shared.Logger.Debug($"GO Application Started with Id : {Shared.GoProcessID}");
 
-                // Stdout is read to its end before any stderr is read.
+                // Stderr is collected meanwhile, so a child that fills it cannot block; it is
+                // logged once stdout has ended.
+                var stderr = p.StandardError.ReadToEndAsync();
                 while (!p.StandardOutput.EndOfStream)
                 {
                     var line = p.StandardOutput.ReadLine();
@@ -147,9 +150,10 @@ namespace DiscoveryService.Operations
 
 
 
-                while (!p.StandardError.EndOfStream)
+                var errorReader = new StringReader(stderr.Result);
+                while (errorReader.Peek() >= 0)
                 {
-                    var line = p.StandardError.ReadLine();
+                    var line = errorReader.ReadLine();
 
                     if (!string.IsNullOrEmpty(line))
                     {

@@ -127,9 +127,11 @@ namespace DiscoveryService.Services
             proc.StartInfo.FileName = exename;
             proc.StartInfo.Arguments = argument;
             proc.Start();
+            // Both pipes are read while the updater runs, so neither can fill and block it.
+            _ = proc.StandardError.ReadToEndAsync();
+            output = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
             exitCode = proc.ExitCode;
-            output = proc.StandardOutput.ReadToEnd();
             return exitCode;
         }
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Net.Security; 
 using System.Security.Cryptography.X509Certificates; 
 using DiscoveryService.DTO;
@@ -19,6 +20,9 @@ namespace DiscoveryService.Services
         private Random random = new Random();
         Stopwatch sp = new Stopwatch();
         ClientWebSocket clientWebSocket = new ClientWebSocket();
+        // The share password's value in a frame as received (its JSON body escaped once more),
+        // which is logged masked.
+        private static readonly Regex SharedDrivePassword = new Regex(@"(sharedDrivePassword\\""\s*:\s*\\"")(?:\\\\(?:\\\\|\\""|\\?[^\\""])|\\?[^\\""])*");
         public bool ReConnectRequired()
         {
             Console.WriteLine($"Time elapsed : {sp.Elapsed.TotalSeconds} s.");
@@ -56,13 +60,21 @@ namespace DiscoveryService.Services
             await SendSubscribe(clientWebSocket,"/users/execute-task/poller",Shared.PollerId);
 
             var receiveBuffer = new byte[8192];
+            // A message larger than the buffer arrives in parts; they are joined here.
+            var receivedMessage = new MemoryStream();
             while (clientWebSocket.State == WebSocketState.Open)
             {
                 // wait for messages
                 var receiveResult = await clientWebSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer), CancellationToken.None);
                 if (receiveResult.MessageType == WebSocketMessageType.Text)
                 {
-                    var stringResult = Encoding.UTF8.GetString(receiveBuffer, 0, receiveResult.Count);
+                    receivedMessage.Write(receiveBuffer, 0, receiveResult.Count);
+                    if (!receiveResult.EndOfMessage)
+                    {
+                        continue;
+                    }
+                    var stringResult = Encoding.UTF8.GetString(receivedMessage.ToArray());
+                    receivedMessage.SetLength(0);
                     switch (stringResult)
                     {
                         case "h":
@@ -76,7 +88,7 @@ namespace DiscoveryService.Services
                             Shared.Logger.Info("Closing message " + stringResult + " from server.");
                             break;
                         default:
-                            Shared.Logger.Info("Received message from server: " + stringResult);
+                            Shared.Logger.Info("Received message from server: " + SharedDrivePassword.Replace(stringResult, "$1****"));
                             MessageSerializer messageSerializer = new MessageSerializer();
                             Message message = messageSerializer.DeserializeJson(stringResult);
                             Shared.Logger.Info("Received command from server: " + message.Command);
@@ -85,7 +97,7 @@ namespace DiscoveryService.Services
                                 case "CONNECTED":
                                     break;
                                 case "MESSAGE":
-                                    Shared.Logger.Info("Received command " + message.Command + " with body " + message.Body + " from server.");
+                                    Shared.Logger.Info("Received command " + message.Command + " with body " + SharedDrivePassword.Replace(message.Body, "$1****") + " from server.");
                                     switch (message.Body)
                                     {
                                         case "EXECUTE_POLLER_TASK":

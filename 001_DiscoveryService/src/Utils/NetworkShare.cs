@@ -129,9 +129,10 @@ namespace DiscoveryService.Utils
                 lpRemoteName = shareRoot
             };
 
-            // A null password is sent as an empty string.
-            var user = string.IsNullOrWhiteSpace(username) ? "" : username;
-            var pass = password ?? "";
+            // With no username and no password both go as null, which makes the native call use the
+            // current user's credentials; otherwise a null password is sent as an empty string.
+            var user = string.IsNullOrWhiteSpace(username) ? null : username;
+            var pass = user == null && string.IsNullOrEmpty(password) ? null : password ?? "";
 
             // Run the WNet call on a worker thread so the request times out gracefully and never gets
             // stuck waiting indefinitely on a SMB session establishment.

@@ -102,8 +102,8 @@ namespace DiscoveryService.Utils
         }
 
         /// <summary>
-        /// The wait ends only when the runspace closes, either from the completion handler or from
-        /// the timer. A timeout of zero or less sets no timer.
+        /// The wait ends only when the runspace closes, either from the state handler when the
+        /// pipeline completes or fails, or from the timer. A timeout of zero or less sets no timer.
         /// </summary>
         public static string RunScript(string scriptText, int timeoutseconds)
         {
@@ -154,6 +154,8 @@ namespace DiscoveryService.Utils
             {
                 System.Threading.Thread.Sleep(5);
             }
+            // A timer left running would stop and close the next run's pipeline.
+            tmr?.Dispose();
 
             return result;
         }
@@ -176,7 +178,8 @@ namespace DiscoveryService.Utils
 
         private static void Pipeline_StateChanged(object sender, PipelineStateEventArgs e)
         {
-            if (e.PipelineStateInfo.State == System.Management.Automation.Runspaces.PipelineState.Completed)
+            if (e.PipelineStateInfo.State == System.Management.Automation.Runspaces.PipelineState.Completed ||
+                e.PipelineStateInfo.State == System.Management.Automation.Runspaces.PipelineState.Failed)
             {
                 Pipeline _pipeline = sender as Pipeline;
                 _pipeline.StopAsync();
