@@ -105,8 +105,7 @@ namespace DiscoveryService.Operations
                 {
 
                     // This runs after the block above, so it extends the PATH assigned there
-                    // (this process's PATH, with the Go bin folder) by the machine-level PATH
-                    // that holds the nmap folder.
+                    // (this process's PATH, with the Go bin folder) by the nmap folder.
                     p.StartInfo.Environment["PATH"] = p.StartInfo.Environment["PATH"] + ";" + Shared.NMAPPATH;
                 }
 
