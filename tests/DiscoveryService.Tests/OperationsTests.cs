@@ -114,7 +114,7 @@ namespace DiscoveryService.Tests
             Assert.Equal(build, File.ReadAllBytes(Path.Combine(backup, "Upgrade.msi")));
 
             // The updater leaves this service at its own version, and that is what the idle refresh reports.
-            var result = await RefreshUntil($"/api/pollercommand/{id}", r => CentralServer.Body(r)!["state"]!.ToString() == "failed");
+            var result = await RefreshUntil($"/api/pollercommand/{id}", r => r["path"]!.ToString() == $"/api/pollercommand/{id}" && CentralServer.Body(r)!["state"]!.ToString() == "failed");
             Assert.Equal($"Poller upgrade failed build version is 9.1.0 and current version is {Shared.Configuration.PollerVersion}.",
                 CentralServer.Body(result)!["result"]!.ToString());
             Assert.False(File.Exists(Path.Combine(Shared.DATADIR, $"CMD_{id}.json")));
@@ -289,10 +289,10 @@ namespace DiscoveryService.Tests
 
         private const string Unit = "/etc/systemd/system/zenrerix_serviceops.service";
 
-        // An agent installer as the target runs it (sudo, with the server URL and token): a unit file and
-        // the uninstall script that the poller runs later, which removes both.
+        // An agent installer as the target runs it (sudo, with the server URL and token): a unit file (with the
+        // installer's own mode in it) and the uninstall script that the poller runs later, which removes both.
         private static readonly byte[] LinuxAgent = System.Text.Encoding.UTF8.GetBytes(
-            $"#!/bin/sh\necho \"$(id -un) $*\" > {Unit}\n" +
+            $"#!/bin/sh\necho \"$(id -un) $(stat -c %a \"$0\") $*\" > {Unit}\n" +
             "u=/usr/local/bin/zenrerix_uninstall_discovery_agent.sh\n" +
             $"printf '#!/bin/sh\\nrm -f {Unit} %s\\n' $u > $u\nchmod 755 $u\n");
 
@@ -333,7 +333,7 @@ namespace DiscoveryService.Tests
             Assert.Equal("unix", Host(installed, "127.0.0.1")["platform"]!.ToString());
             Assert.Equal("windows", Host(installed, "127.0.0.2")["platform"]!.ToString());
             Assert.All(new[] { "127.0.0.1", "127.0.0.2" }, ip => Assert.True(Host(installed, ip)["status"]!.GetValue<bool>(), Host(installed, ip).ToJsonString()));
-            Assert.Equal($"root {CentralServer.Url} agent-token-6\n", File.ReadAllText(Unit));
+            Assert.Equal($"root 755 {CentralServer.Url} agent-token-6\n", File.ReadAllText(Unit));
             string product = File.ReadAllText(Directory.GetFiles(Path.Combine(windowsHost, "ProgramData", "msiexec")).Single());
             Assert.StartsWith($"IdentifyingNumber={code}\nName=Zenrerix ServiceOps WinAgent\nVersion=3.2.1\n", product);
             Assert.Contains($"URL=http://127.0.0.1\nAUTH=agent-token-6\nPROTOCOLS=http\nPORT={CentralServer.Port}", product);
@@ -346,6 +346,26 @@ namespace DiscoveryService.Tests
             var absent = Host(await InstallAgents("uninstall", 6204, SshTarget.Password, "127.0.0.2"), "127.0.0.2");
             Assert.False(absent["status"]!.GetValue<bool>());
             Assert.Equal(" Agent is not installed", absent["errorLog"]![0]!.ToString());
+
+            // An installer that exits with an error, and then a missing uninstall script, fail the host.
+            Served("agentbuild/download/unix/bit_64/discovery", "zenrerix-agent.sh", Encoding.UTF8.GetBytes($"#!/bin/sh\ntouch {Unit}\nexit 1\n"));
+            Assert.False(Host(await InstallAgents("install", 6205, SshTarget.Password, "127.0.0.1"), "127.0.0.1")["status"]!.GetValue<bool>());
+            Assert.False(Host(await InstallAgents("uninstall", 6206, SshTarget.Password, "127.0.0.1"), "127.0.0.1")["status"]!.GetValue<bool>());
+            File.Delete(Unit);
+        }
+
+        // RemCom runs (C5) and the updater's restart run (C2) end with the child's result when it fills a pipe.
+        [Fact]
+        public async Task ProcessRunsEndWhenTheChildFillsAPipe()
+        {
+            string output = "", fill = "head -c 100000 /dev/zero";
+            var remote = new DTO.AgentData { MachineName = "127.0.0.1" };
+            await Task.Run(() =>
+            {
+                Assert.Equal(0, ProcessUtil.StartProcessRemCom("sh", $"-c \"{fill} >&2; echo Response : 0\"", remote));
+                Assert.Equal(0, ProcessUtil.StartProcessRemCom("sh", $"-c \"{fill}\"", remote, 20000));
+                Assert.Equal(0, SysUtility.RunLongProcess("sh", $"-c \"{fill} >&2\"", ref output));
+            }).WaitAsync(TimeSpan.FromSeconds(90));
         }
 
         [Fact]

@@ -564,27 +564,27 @@ namespace DiscoveryService.Agent
                         agentData.UserName, agentData.Password, query);
                     if (agentType == "discovery")
                     {
-                        if (res?.IndexOf("com.zenrerixserviceops.agent.plist", StringComparison.OrdinalIgnoreCase) != -1)
+                        if (res?.IndexOf("com.zenrerixserviceops.agent.plist", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             result = true;
                         }
                     }
                     else if (agentType == "rdp")
                     {
-                        if (res?.IndexOf("com.zenrerixserviceops_rdpwrapper.agent.plist", StringComparison.OrdinalIgnoreCase) != -1)
+                        if (res?.IndexOf("com.zenrerixserviceops_rdpwrapper.agent.plist", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             result = true;
                         }
                     }
                     else if (agentType == "discovery_with_rdp")
                     {
-                        if (res?.IndexOf("com.zenrerixserviceops.agent.plist", StringComparison.OrdinalIgnoreCase) != -1)
+                        if (res?.IndexOf("com.zenrerixserviceops.agent.plist", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             result = true;
                         }
                         if(result)
                         {
-                            if(res?.IndexOf("com.zenrerixserviceops_rdpwrapper.agent.plist", StringComparison.OrdinalIgnoreCase) != -1)
+                            if(res?.IndexOf("com.zenrerixserviceops_rdpwrapper.agent.plist", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 result = true;
                             }
@@ -602,27 +602,27 @@ namespace DiscoveryService.Agent
                         agentData.UserName, agentData.Password, query);
                     if (agentType == "discovery")
                     {
-                        if (res?.IndexOf("zenrerix_serviceops.service", StringComparison.OrdinalIgnoreCase) != -1)
+                        if (res?.IndexOf("zenrerix_serviceops.service", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             result = true;
                         }
                     }
                     else if (agentType == "vnc" || agentType == "rdp")
                     {
-                        if (res?.IndexOf("zenrerix_rdpwrapper.service", StringComparison.OrdinalIgnoreCase) != -1)
+                        if (res?.IndexOf("zenrerix_rdpwrapper.service", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             result = true;
                         }
                     }
                     else if (agentType == "discovery_with_rdp")
                     {
-                        if (res?.IndexOf("zenrerix_serviceops.service", StringComparison.OrdinalIgnoreCase) != -1)
+                        if (res?.IndexOf("zenrerix_serviceops.service", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             result = true;
                         }
                         if (result)
                         {
-                            if (res?.IndexOf("zenrerix_rdpwrapper.service", StringComparison.OrdinalIgnoreCase) != -1)
+                            if (res?.IndexOf("zenrerix_rdpwrapper.service", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 result = true;
                             }

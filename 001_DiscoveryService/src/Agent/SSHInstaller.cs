@@ -26,7 +26,7 @@ namespace DiscoveryService.Agent
                 {
                     Console.WriteLine($"result : {x}");
                 });
-                SFTPClient.ChangePermissions(remoteFilePath, 777);
+                SFTPClient.ChangePermissions(remoteFilePath, 755);
                 fileStream.Close();
                 SFTPClient.Disconnect();
 
@@ -39,6 +39,7 @@ namespace DiscoveryService.Agent
                 {
                     sshClient.Connect();
                     var output = sshClient.RunCommand(shCommand);
+                    result = output.ExitStatus == 0;
 
                     Logger.Debug("Linux Agent Setup path : " + remoteFilePath);
                     string command = "echo -e '" + EscapeEchoArgument(agentData.Password) + "\n' | sudo -S rm -rf " + ShellQuote(remoteFilePath);
@@ -46,7 +47,6 @@ namespace DiscoveryService.Agent
                     Logger.Debug("File Remove Command Output : " + output?.Result);
 
                     sshClient.Disconnect();
-                    result = true;
                 }
             }
             else
@@ -102,7 +102,7 @@ namespace DiscoveryService.Agent
                 sshClient.Connect();
                 var output = sshClient.RunCommand(agentData.Query);
                 sshClient.Disconnect();
-                result = true;
+                result = output.ExitStatus == 0;
             }
             return result;
         }

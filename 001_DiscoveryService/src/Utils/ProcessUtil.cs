@@ -30,6 +30,7 @@ namespace DiscoveryService.Utils
                 proc.ErrorDataReceived += Process_ErrorDataReceived;
 
                 proc.Start();
+                proc.BeginErrorReadLine();
                 Shared.Logger.Debug($"Process Started in [{remote.MachineName}] with local Id: {proc.Id}");
                 proc.WaitForExit();
 
@@ -64,6 +65,7 @@ namespace DiscoveryService.Utils
                 proc.StartInfo.WorkingDirectory = Shared.CurrentWorkingDirectory;
 
                 proc.Start();
+                proc.BeginErrorReadLine();
                 Shared.Logger.Debug($"Process Started in with local Id: {proc.Id}");
 
 
@@ -111,10 +113,11 @@ namespace DiscoveryService.Utils
                 proc.StartInfo.WorkingDirectory = Shared.CurrentWorkingDirectory;
 
                 proc.Start();
+                proc.BeginErrorReadLine();
                 Shared.Logger.Debug($"Process Started in [{remote.MachineName}] with local Id: {proc.Id}");
 
-                // Standard output is scanned only for an unlimited wait. Reading to EndOfStream
-                // blocks until the child closes its output.
+                // Standard output is scanned only for an unlimited wait; otherwise it is drained
+                // unread. Reading to EndOfStream blocks until the child closes its output.
                 if (timeout == -1)
                 {
                     while (!proc.StandardOutput.EndOfStream)
@@ -131,6 +134,10 @@ namespace DiscoveryService.Utils
                             Shared.Logger.Debug($"[remote Output - {proc.Id}] - {line}");
                         }
                     }
+                }
+                else
+                {
+                    proc.BeginOutputReadLine();
                 }
 
                 Shared.Logger.Debug("Waiting for Process to be complete.");
@@ -188,6 +195,7 @@ namespace DiscoveryService.Utils
                 proc.OutputDataReceived += Process_OutputDataReceived;
 
                 proc.Start();
+                proc.BeginErrorReadLine();
                 proc.WaitForExit();
                 return proc.ExitCode;
             }

@@ -714,6 +714,7 @@ namespace DiscoveryService.Utils
             p.StartInfo.Arguments = argument;
 
             p.Start();
+            p.BeginErrorReadLine();
             p.WaitForExit();
             exitcode = p.ExitCode;
             output = p.StandardOutput.ReadToEnd();
@@ -744,6 +745,7 @@ namespace DiscoveryService.Utils
             p.EnableRaisingEvents = true;
             p.Start();
             p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
             p.WaitForExit();
             exitcode = p.ExitCode;
             return exitcode;
