@@ -194,7 +194,7 @@ namespace DiscoveryService.Agent
                 {
                     Console.WriteLine($"result : {x}");
                 });
-                SFTPClient.ChangePermissions(remoteFilePath, 777);
+                SFTPClient.ChangePermissions(remoteFilePath, 755);
                 fileStream.Close();
                 SFTPClient.Disconnect();
             }
