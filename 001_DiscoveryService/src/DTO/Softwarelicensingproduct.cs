@@ -68,10 +68,10 @@ namespace DiscoveryService.DTO
         public string licenseisaddon;
 
         
-        public string vlactivationstringerval;
+        public string vlactivationinterval;
 
         
-        public string vlrenewalstringerval;
+        public string vlrenewalinterval;
 
         
         public string keymanagementserviceproductkeyid;
@@ -137,7 +137,7 @@ namespace DiscoveryService.DTO
         public string tokenactivationgrantnumber;
 
         
-        public string tokenactivationcertificatethumbprstring;
+        public string tokenactivationcertificatethumbprint;
 
         
         public string tokenactivationadditionalinfo;

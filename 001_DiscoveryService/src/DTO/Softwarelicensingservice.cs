@@ -17,10 +17,10 @@ namespace DiscoveryService.DTO
         public string iskeymanagementservicemachine;
 
         
-        public string vlactivationstringerval;
+        public string vlactivationinterval;
 
         
-        public string vlrenewalstringerval;
+        public string vlrenewalinterval;
         /// <summary>
         /// A list of this same type, so one object can carry all service records. It is null when
         /// the key is missing.
@@ -102,7 +102,7 @@ namespace DiscoveryService.DTO
         public string tokenactivationgrantnumber;
 
         
-        public string tokenactivationcertificatethumbprstring;
+        public string tokenactivationcertificatethumbprint;
 
         
         public string tokenactivationadditionalinfo;

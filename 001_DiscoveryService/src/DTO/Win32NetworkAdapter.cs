@@ -47,7 +47,7 @@ namespace DiscoveryService.DTO
         public string installed;
 
         
-        public string stringerfaceindex;
+        public string interfaceindex;
 
         
         public string lasterrorcode;

@@ -82,7 +82,7 @@ namespace DiscoveryService.DTO
         public string index { get; set; } = "";
 
         
-        public string stringerfaceindex { get; set; } = "";
+        public string interfaceindex { get; set; } = "";
 
         
         /// <summary>
@@ -137,7 +137,7 @@ namespace DiscoveryService.DTO
         public string ipxvirtualnetnumber { get; set; } = "";
 
         
-        public string keepalivestringerval { get; set; } = "";
+        public string keepaliveinterval { get; set; } = "";
 
         
         public string keepalivetime { get; set; } = "";
@@ -181,7 +181,7 @@ namespace DiscoveryService.DTO
         public string tcpnumconnections { get; set; } = "";
 
         
-        public string tcpuserfc1122urgentpostringer { get; set; } = "";
+        public string tcpuserfc1122urgentpointer { get; set; } = "";
 
         
         public string tcpwindowsize { get; set; } = "";

@@ -29,8 +29,8 @@ namespace DiscoveryService.DTO
         public string formfactor { get; set; } = "";
         public string hotswappable { get; set; } = "";
         public string installdate { get; set; } = "";
-        public string stringerleavedatadepth { get; set; } = "";
-        public string stringerleaveposition { get; set; } = "";
+        public string interleavedatadepth { get; set; } = "";
+        public string interleaveposition { get; set; } = "";
         public string manufacturer { get; set; } = "";
         public string maxvoltage { get; set; } = "";
         public string memorytype { get; set; } = "";
