@@ -99,8 +99,8 @@ namespace DiscoveryService
                 using (var cmd = GetSqlCommand())
                 {
                     cmd.CommandText = $"SELECT id,jsondata ,issent ,discoverytype,commandid ,networkid ,uuid ,addassetincmdb ,scanpurpose  from discoveryinfo d where pollerid ={Shared.PollerId} and issent=0";
-                    cmd.Connection.Open();
-                    var data = cmd.ExecuteReader();
+                    OpenConnection();
+                    using var data = cmd.ExecuteReader();
                     if (data != null)
                     {
                         while (data.Read())
@@ -120,6 +120,7 @@ namespace DiscoveryService
                             );
                         }
                     }
+                    CloseConnection();
                 }
             }catch (Exception ex)
             {
@@ -230,8 +231,8 @@ namespace DiscoveryService
                     cmd.CommandText = $"select ScanId ,ScanName ,ScanType,StartDate ,EndDate ,SubmittedBy ,Status ,TotalAssets ,DiscoveredAssets ,NotDiscoveredAssets,\"Type\" ,Comment from discoverysummary d where ScanName=@ScanName";
                     cmd.Parameters.Add(DBExtension.GetParameter(cmd, "@ScanName", scanName));
                     Shared.Logger.Debug($"Query : {cmd.CommandText}");
-                    cmd.Connection.Open();
-                    var data = cmd.ExecuteReader();
+                    OpenConnection();
+                    using var data = cmd.ExecuteReader();
                     if (data != null)
                     {
                         while (data.Read())
@@ -252,6 +253,7 @@ namespace DiscoveryService
                             });
                         }
                     }
+                    CloseConnection();
                 }
             }
             catch (Exception ex)
@@ -496,8 +498,8 @@ namespace DiscoveryService
                 {
                     cmd.CommandText = $"select * from WOLCommand;";
                     Shared.Logger.Debug($"Query : {cmd.CommandText}");
-                    cmd.Connection.Open();
-                    var data = cmd.ExecuteReader();
+                    OpenConnection();
+                    using var data = cmd.ExecuteReader();
                     if (data != null)
                     {
                         while (data.Read())
@@ -515,6 +517,7 @@ namespace DiscoveryService
                             });
                         }
                     }
+                    CloseConnection();
                 }
             }
             catch (Exception ex)

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using RestSharp;
 using System;
 
@@ -24,10 +25,14 @@ namespace DiscoveryService
                 request.AddHeader("authorization", bearertoken);
                 request.AddHeader("cache-control", "no-cache");
 
-                // The body is attached only when data is null.
+                // The body is attached when data is null; otherwise data is sent as its JSON.
                 if (data == null)
                 {
                     request.AddParameter("application/json", body, ParameterType.RequestBody);
+                }
+                else
+                {
+                    request.AddParameter("application/json", JsonConvert.SerializeObject(data), ParameterType.RequestBody);
                 }
 
                 response = client.Execute(request);

@@ -155,6 +155,9 @@ namespace DiscoveryService.Tests
             for (int i = 0; i < 2; i++)
                 Assert.Equal("runtime", await (await Send("GET", $"Discovery/download/go-runtime/linux/{arch}")).Content.ReadAsStringAsync());
             Assert.Equal(1, await Count($"/download/go-runtime/linux/{arch}"));
+            // After a restart, a runtime stored before any lookup keeps those already in the manifest.
+            new LocalFileStoreService().UpdateRuntime("linux", arch + "b", "goruntime", Encoding.UTF8.GetBytes("runtime b"));
+            Assert.Single(new LocalFileStoreService().GoRuntimes("linux", arch));
 
             string executor = $"discovery/download/pattern-executor/linux/{arch}/pattern-executor";
             foreach (var (build, downloads) in new[] { ("v1", 1), ("v1", 1), ("v2", 2) })
@@ -163,6 +166,12 @@ namespace DiscoveryService.Tests
                 Assert.Equal(build, await (await Send("GET", $"Discovery/download/pattern-executor/linux/{arch}?agentId=4")).Content.ReadAsStringAsync());
                 Assert.Equal(downloads, await Count($"/download/pattern-executor/linux/{arch}"));
             }
+
+            // Windows keeps two builds (its two architectures): a third, newer one drops the stale build.
+            string stale = store.UpdateExecutor("windows", arch, "pattern-executor", Encoding.UTF8.GetBytes(arch + " v1"));
+            store.UpdateExecutor("windows", arch + "b", "pattern-executor", Encoding.UTF8.GetBytes(arch + "b v1"));
+            store.UpdateExecutor("windows", arch, "pattern-executor", Encoding.UTF8.GetBytes(arch + " v2"));
+            Assert.Null(store.FindExecutor("windows", arch, stale));
         }
 
         [Fact]

@@ -110,6 +110,11 @@ namespace DiscoveryService.Tests
             for (int i = 0; i < 50 && Shared.dbManager.GetPendingDiscoveryInfosToSend().Any(d => d.uuid == "b5-uuid"); i++)
                 await Task.Delay(100);
             Assert.DoesNotContain(Shared.dbManager.GetPendingDiscoveryInfosToSend(), d => d.uuid == "b5-uuid");
+
+            // Each read closes the connection it opened (a DbManager of its own, apart from the worker's).
+            var db = new DbManager(Shared.ConnectionString);
+            Assert.All(new Action[] { () => db.GetPendingDiscoveryInfosToSend(), () => db.GetDiscoverySummary("b5"), () => db.GetWolDetail() },
+                read => { read(); Assert.Equal(System.Data.ConnectionState.Closed, db.Connection.State); });
         }
 
         [Fact]
@@ -140,6 +145,21 @@ namespace DiscoveryService.Tests
             Assert.Contains("Connected=2", ConfigIni);
             Shared.Configuration.Connected = connected;
             Shared.pConfig.WritetoINI("Configuration", "Connected", connected.ToString());
+        }
+
+        [Fact]
+        public async Task RequestRefusedForAnExpiredTokenIsSentAgainWithANewToken()
+        {
+            await Central.WaitFor("/api/asset/poller/config");
+            int before = (await Central.Requests("/api/asset/poller/config")).Count;
+            await Central.Fail("/asset/poller/config", 401, 1);
+
+            var config = new RestService().GetUpdatedConfig(Shared.Configuration);
+
+            var requests = (await Central.Requests("/api/asset/poller/config")).Skip(before).ToList();
+            Assert.Equal(new[] { 401, 200 }, requests.Select(r => r["status"]!.GetValue<int>()));
+            Assert.NotEqual(requests[0]["headers"]!["Authorization"]!.ToString(), requests[1]["headers"]!["Authorization"]!.ToString());
+            Assert.True(config.refreshCycle > 0);
         }
 
         [Fact]

@@ -199,6 +199,14 @@ namespace DiscoveryService.Tests
             Assert.Contains(await Central.Requests("/api/poller/patchfile/unix_ubuntu"), r => r["status"]!.GetValue<int>() == 403);
             Assert.Equal(new[] { "old.xml" }, Directory.GetFiles(ubuntu).Select(Path.GetFileName));
             Assert.False(File.Exists(Path.Combine(PatchRepo("t6r"), "temp", "unix_ubuntu.7z")));
+
+            // Third-party data shares the windows folder: with windows refused it is merged in, and windows' data stays.
+            Served("poller/patchfile/third_party_application", "third_party_application.7z", SevenZip(("tp6.xml", "tp")));
+            await Central.Fail("/poller/patchfile/windows", 403);
+            await Queue("poller_patch_data_sync", new { type = "PatchSyncCommandTarget", tenantIdentifier = "t6r",
+                platforms = new Dictionary<string, string> { ["windows"] = "windows", ["third_party_application"] = "third_party_application" } });
+            await WaitForFile(Path.Combine(PatchRepo("t6r"), "windows", "tp6.xml"));
+            Assert.True(File.Exists(Path.Combine(PatchRepo("t6r"), "windows", "kb6.xml")));
         }
 
         // The code wakes by a broadcast to 255.255.255.255 as well; only in the loopback-only namespace

@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using PollerUI.Data;
 using PollerUI.DTO;
 using System;
+using System.Data;
 using System.IO;
 using Xunit;
 
@@ -18,6 +19,7 @@ namespace PollerUI.Tests
         private const string CreateWolCommand = "CREATE TABLE IF NOT EXISTS WOLCommand ([id] INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, [cmdid] INTEGER NOT NULL, [ipAddress] TEXT, [macAddress] TEXT, [broadcastAddress] TEXT, [subnetMask] TEXT, [wolport] INTEGER, [status] INTEGER DEFAULT 0, UNIQUE ([cmdid] ASC) ON CONFLICT IGNORE) ;";
         private const string InsertDiscoverySummary = "INSERT INTO discoverysummary (ScanName ,ScanType,StartDate ,EndDate ,SubmittedBy ,Status ,TotalAssets ,DiscoveredAssets ,NotDiscoveredAssets,\"Type\" ,Comment)                    VALUES (@ScanName,@ScanType,@StartDate ,@EndDate ,@SubmittedBy ,@Status ,@TotalAssets ,@DiscoveredAssets ,@NotDiscoveredAssets,@Type ,@Comment)";
         private const string InsertWolCommand = "INSERT INTO WOLCommand (cmdid ,ipAddress, macAddress, broadcastAddress, subnetMask, wolport, status) VALUES (@CmdId,@IpAddress,@MacAddress,@BroadcastAddress,@SubnetMask, @WolPort , @Status)";
+        private const string CreateDiscoveryInfo = "CREATE TABLE IF NOT EXISTS  [discoveryinfo]([id] INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL DEFAULT 0, [jsondata] TEXT, [pollerid] INTEGER, [inserttime] TEXT, [issent] INTEGER, [comment] TEXT, [discoverytype] INTEGER, [commandid] INTEGER, [networkid] INTEGER, [uuid] TEXT, [addassetincmdb] INTEGER, [scanpurpose] INTEGER);";
         private const string SelectScanByName = "select ScanId ,ScanName ,ScanType,StartDate ,EndDate ,SubmittedBy ,Status ,TotalAssets ,DiscoveredAssets ,NotDiscoveredAssets,\"Type\" ,Comment from discoverysummary d where ScanName=@ScanName";
 
         private readonly string dbPath = Path.Combine(Path.GetTempPath(), "pollerui-" + Guid.NewGuid() + ".db");
@@ -30,6 +32,7 @@ namespace PollerUI.Tests
             service.Open();
             Execute(CreateDiscoverySummary);
             Execute(CreateWolCommand);
+            Execute(CreateDiscoveryInfo);
             InsertScan("Scan A", "Completed");
             InsertScan("Scan B", "In Progress");
             dbManager = new DbManager("Data Source=" + dbPath);
@@ -49,9 +52,13 @@ namespace PollerUI.Tests
                 ("@BroadcastAddress", "127.255.255.255"), ("@SubnetMask", "255.0.0.0"), ("@WolPort", 9), ("@Status", 1));
             Execute("Update WOLCommand set status = 5 where  cmdid = 42;");
 
+            // Each read closes the shared connection again; the window needs no CloseConnection between them.
             var scans = dbManager.GetDiscoverySummary();
-            dbManager.CloseConnection();
+            Assert.Equal(ConnectionState.Closed, dbManager.Connection.State);
+            Assert.Empty(dbManager.GetPendingDiscoveryInfosToSend());
+            Assert.Equal(ConnectionState.Closed, dbManager.Connection.State);
             var wol = dbManager.GetWolDetail();
+            Assert.Equal(ConnectionState.Closed, dbManager.Connection.State);
 
             Assert.Equal(new[] { "Scan B", "Scan A" }, scans.ConvertAll(s => s.ScanName));
             Assert.Equal(new[] { "In Progress", "Completed" }, scans.ConvertAll(s => s.Status));

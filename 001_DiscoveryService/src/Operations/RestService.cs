@@ -89,6 +89,7 @@ namespace DiscoveryService.Operations
         {
             Shared.Logger.Debug("Request URL : " + serverurl + "/" + location);
             IRestResponse response = null;
+            int retryCount = 1;
             try
             {
                 while (true)
@@ -109,6 +110,7 @@ namespace DiscoveryService.Operations
                     if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
                         GetToken(serverurl);
+                        if (retryCount-- > 0) continue;
                         Thread.Sleep(20000);
                     }
                     else if (CheckForStatus_429(response))
@@ -129,6 +131,7 @@ namespace DiscoveryService.Operations
         {
             Shared.Logger.Debug("Request URL : " + serverurl + "/" + location);
             IRestResponse response = null;
+            int retryCount = 1;
             try
             {
                 while (true)
@@ -154,6 +157,7 @@ namespace DiscoveryService.Operations
                     if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
                         GetToken(serverurl);
+                        if (retryCount-- > 0) continue;
                         Thread.Sleep(20000);
                     }
                     else if (CheckForStatus_429(response))
@@ -173,6 +177,7 @@ namespace DiscoveryService.Operations
         private IRestResponse ExecuteRequestCBOR(string serverurl, string location, Method method, object data = null)
         {
             IRestResponse response = null;
+            int retryCount = 1;
             try
             {
                 while (true)
@@ -196,6 +201,7 @@ namespace DiscoveryService.Operations
                     if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
                         GetToken(serverurl);
+                        if (retryCount-- > 0) continue;
                         Thread.Sleep(20000);
                     }
                     else if (CheckForStatus_429(response))
@@ -1006,6 +1012,7 @@ namespace DiscoveryService.Operations
 
         {
             string responseString = "";
+            int retryCount = 1;
             while (true)
             {
                 if (Shared.Token.Trim() != "")
@@ -1037,6 +1044,7 @@ namespace DiscoveryService.Operations
                 else
                 {
                     Shared.Logger.Error("Could not get headers from server, will not perform config request");
+                    if (retryCount-- == 0) break;
                     GetToken(config.ServerURL);
                     Thread.Sleep(20000);
                 }

@@ -256,7 +256,7 @@ namespace DiscoveryService.Operations
             // Active is only true after Connect, so before that this does nothing.
             if (!Active)
                 return;
-            Client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Broadcast, 0);
+            Client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Broadcast, 1);
         }
 
     }

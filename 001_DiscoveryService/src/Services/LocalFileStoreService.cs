@@ -263,7 +263,7 @@ namespace DiscoveryService.Services
         {
             if (goRuntimes == null)
             {
-                goRuntimes = new List<GoRuntime>();
+                Init();
             }
 
             string path = Path.Combine(this.GORUNTIME_STORE, SafeSegment(os), SafeSegment(arch), SafeSegment(filename));
@@ -410,8 +410,7 @@ namespace DiscoveryService.Services
                 // rolled out - anything cached for that platform is stale, so drop it
                 // rather than letting it be served again.
                 var whatsCached = goExecutors.FindAll(oe => oe.OS != null && oe.Arch != null
-                                          && oe.OS.ToLower() == os.ToLower()
-                                          && oe.Arch.ToLower() == arch.ToLower());
+                                          && oe.OS.ToLower() == os.ToLower());
 
                 bool knownBuild = whatsCached.Exists(oe => string.Equals(oe.FileCheckSum, checksum, StringComparison.OrdinalIgnoreCase));
 

@@ -40,6 +40,7 @@ namespace DiscoveryService.Services
                 foreach (string platform in target.platforms.Keys)
                 {
                     string staging = Path.Combine(Constants.PATCH_REPO_PATH, ".staging", target.platforms[platform]);
+                    bool isGenericWindows = platform == "windows" || platform == "third_party_application";
                     try
                     {
                         string zip = _rest.PatchSyncRequest(Shared.Configuration.ServerURL, platform);
@@ -49,7 +50,6 @@ namespace DiscoveryService.Services
                             continue;
                         }
 
-                        bool isGenericWindows = platform == "windows" || platform == "third_party_application";
                         string outdir = isGenericWindows
                             ? Path.Combine(Constants.PATCH_REPO_PATH, "windows")
                             : Path.Combine(Constants.PATCH_REPO_PATH, target.platforms[platform]);
@@ -80,7 +80,6 @@ namespace DiscoveryService.Services
                         }
                         else
                         {
-                            genericWindowsSeen |= isGenericWindows;
                             ReplaceDirectory(staging, outdir);
                         }
 
@@ -95,6 +94,9 @@ namespace DiscoveryService.Services
                     }
                     finally
                     {
+                        // Set whether the platform succeeded or failed: a later generic windows platform
+                        // then merges into the shared folder instead of replacing the data kept there.
+                        genericWindowsSeen |= isGenericWindows;
                         try { if (Directory.Exists(staging)) Directory.Delete(staging, true); } catch { }
                     }
                 }

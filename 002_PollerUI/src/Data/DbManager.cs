@@ -138,9 +138,7 @@ namespace PollerUI.Data
                     // reordering the columns changes which value lands in which property.
                     dbCommand.CommandText = "select ScanId ,ScanName ,ScanType,StartDate ,EndDate ,SubmittedBy ,Status ,TotalAssets ,DiscoveredAssets ,NotDiscoveredAssets,\"Type\" ,Comment from discoverysummary d order by d.scanid desc";
                     Shared.Logger.Debug("Query : " + dbCommand.CommandText);
-                    // Opens the shared connection directly rather than through OpenConnection.
-                    // This call throws if the connection is already open.
-                    dbCommand.Connection.Open();
+                    OpenConnection();
                     DbDataReader dbDataReader = dbCommand.ExecuteReader();
                     if (dbDataReader != null)
                     {
@@ -163,6 +161,8 @@ namespace PollerUI.Data
                             });
                         }
                     }
+                    dbDataReader.Close();
+                    CloseConnection();
                 }
             }
             catch (Exception ex)
@@ -207,7 +207,7 @@ namespace PollerUI.Data
                     dbCommand.CommandText = "SELECT id,jsondata ,issent ,discoverytype,commandid ,networkid ,uuid ,addassetincmdb ,scanpurpose  from discoveryinfo d where pollerid =@PollerId and issent=0";
                     dbCommand.Parameters.Add(dbCommand.GetParameter("@PollerId", Shared.PollerId));
                     Shared.Logger.Debug("Query : " + dbCommand.CommandText);
-                    dbCommand.Connection.Open();
+                    OpenConnection();
                     DbDataReader dbDataReader = dbCommand.ExecuteReader();
                     if (dbDataReader != null)
                     {
@@ -229,6 +229,8 @@ namespace PollerUI.Data
                             });
                         }
                     }
+                    dbDataReader.Close();
+                    CloseConnection();
                 }
             }
             catch (Exception ex)
@@ -409,7 +411,7 @@ namespace PollerUI.Data
                 {
                     dbCommand.CommandText = "select * from WOLCommand;";
                     Shared.Logger.Debug("Query : " + dbCommand.CommandText);
-                    dbCommand.Connection.Open();
+                    OpenConnection();
                     DbDataReader dbDataReader = dbCommand.ExecuteReader();
                     if (dbDataReader != null)
                     {
@@ -431,6 +433,8 @@ namespace PollerUI.Data
                             });
                         }
                     }
+                    dbDataReader.Close();
+                    CloseConnection();
                 }
             }
             catch (Exception ex)
