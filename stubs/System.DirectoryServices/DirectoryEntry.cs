@@ -1,21 +1,24 @@
 // Stand-in for: System.DirectoryServices.DirectoryEntry (System.DirectoryServices package), with the
 // members LDAPService calls: the (path, username, password) constructor, AuthenticationType, Name,
-// Parent and Properties. The path is an ADSI LDAP path, "LDAP://server[:port][/distinguished name]";
-// with no distinguished name the entry is the server's default naming context, as in ADSI.
+// Parent, Properties and Dispose. The path is an ADSI LDAP path,
+// "LDAP://server[:port][/distinguished name]"; with no distinguished name the entry is the server's
+// default naming context, as in ADSI.
 using System.DirectoryServices.Internal;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private readonly string _path;
         private LdapSession _session;
         private string _dn;
         private PropertyCollection _properties;
+        private readonly bool _ownsSession;
 
         public DirectoryEntry(string path, string username, string password)
         {
             _path = path;
+            _ownsSession = true;
             Username = username;
             Password = password;
         }
@@ -48,5 +51,14 @@ namespace System.DirectoryServices
         internal LdapSession Session => _session ??= LdapSession.Open(_path, Username, Password, AuthenticationType);
 
         internal string DN => _dn ??= Session.BaseDn;
+
+        /// <summary>Closes the connection this entry opened; entries found through it share it and leave it open.</summary>
+        public void Dispose()
+        {
+            if (_ownsSession)
+            {
+                _session?.Dispose();
+            }
+        }
     }
 }

@@ -1,10 +1,10 @@
 // Stand-in for: System.DirectoryServices.DirectorySearcher, SearchResultCollection and SearchResult
 // (System.DirectoryServices package), with the members LDAPService calls: new
-// DirectorySearcher(entry), Filter, PropertyNamesOnly, PropertiesToLoad, PageSize, FindAll(), and
-// SearchResult.GetDirectoryEntry(). The search is a subtree search under the entry, sent to the
-// server through System.DirectoryServices.Protocols, paged when PageSize is above zero. Active
-// Directory names in the filter and in PropertiesToLoad are mapped onto slapd's schemas first
-// (Internal/AdSchemaMap.cs).
+// DirectorySearcher(entry), Filter, PropertyNamesOnly, PropertiesToLoad, PageSize, FindAll(),
+// SearchResult.GetDirectoryEntry() and Dispose (the connection is the entry's to close). The search
+// is a subtree search under the entry, sent to the server through System.DirectoryServices.Protocols,
+// paged when PageSize is above zero. Active Directory names in the filter and in PropertiesToLoad are
+// mapped onto slapd's schemas first (Internal/AdSchemaMap.cs).
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -12,7 +12,7 @@ using System.DirectoryServices.Internal;
 
 namespace System.DirectoryServices
 {
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry _searchRoot;
 
@@ -47,9 +47,13 @@ namespace System.DirectoryServices
 
             return new SearchResultCollection(results);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class SearchResultCollection : IEnumerable
+    public class SearchResultCollection : IEnumerable, IDisposable
     {
         private readonly List<SearchResult> _results;
 
@@ -61,6 +65,11 @@ namespace System.DirectoryServices
         public IEnumerator GetEnumerator()
         {
             return _results.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+            _results.Clear();
         }
     }
 

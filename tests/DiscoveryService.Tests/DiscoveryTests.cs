@@ -158,6 +158,8 @@ namespace DiscoveryService.Tests
             {
                 scan = await Run("scan_new_asset", new { networkType = "domain_network", domainControllerName = "127.0.0.1",
                     domainName = "example.local", username = "scanner", password = "encrypt:scannerpass", ou = "Computers" });
+                // The directory connection is closed once the hosts are read: none to slapd's port 389 stays established.
+                Assert.DoesNotContain(File.ReadAllLines("/proc/net/tcp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)), f => f[2].EndsWith(":0185") && f[3] == "01");
             }
             finally { slapd.Kill(); }
             var (uuid, state, name) = scan;

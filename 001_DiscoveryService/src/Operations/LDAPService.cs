@@ -79,12 +79,12 @@ namespace DiscoveryService.Operations
                 }
 
                 Logger.Debug($"Ldap Url detail : {ldapUrl}");
-                var domainEntry = new DirectoryEntry(ldapUrl, userName, password)
+                using var domainEntry = new DirectoryEntry(ldapUrl, userName, password)
                 {
                     AuthenticationType = AuthenticationTypes.Secure
                 };
 
-                var ldapSrch = new DirectorySearcher(domainEntry)
+                using var ldapSrch = new DirectorySearcher(domainEntry)
                 {
                     Filter = GetFilterString(),
                     PropertyNamesOnly = true
@@ -96,7 +96,7 @@ namespace DiscoveryService.Operations
                 // A non-zero page size makes the searcher page through the results instead of
                 // stopping at a single server-limited response.
                 ldapSrch.PageSize = 20000;
-                SearchResultCollection collection = ldapSrch.FindAll();
+                using SearchResultCollection collection = ldapSrch.FindAll();
 
                 foreach (SearchResult result in collection)
                 {

@@ -22,7 +22,7 @@ using System.Text;
 
 namespace System.DirectoryServices.Internal
 {
-    internal sealed class LdapSession
+    internal sealed class LdapSession : IDisposable
     {
         private const int LdapInvalidCredentials = 49;
         private const int LdapServerDown = 81;
@@ -49,6 +49,11 @@ namespace System.DirectoryServices.Internal
 
         /// <summary>The distinguished name in the path, or else the server's default naming context.</summary>
         public string BaseDn => _baseDn ??= NamingContexts().FirstOrDefault() ?? string.Empty;
+
+        public void Dispose()
+        {
+            _connection.Dispose();
+        }
 
         public string PathOf(string dn)
         {
