@@ -44,8 +44,7 @@ namespace PollerUI
 
         /// <summary>
         /// Without poller.db, Shared has logged the error and dbManager is null; the grids stay
-        /// empty. DbManager's readers leave the shared connection open, so it is closed after each
-        /// read. The selected scan stays selected.
+        /// empty. The selected scan stays selected.
         /// </summary>
         private void RefreshGrids()
         {
@@ -53,9 +52,7 @@ namespace PollerUI
                 return;
             int selectedScanId = (scanGrid.CurrentRow?.DataBoundItem as DiscoverySummary)?.ScanId ?? 0;
             scanGrid.DataSource = Shared.dbManager.GetDiscoverySummary();
-            Shared.dbManager.CloseConnection();
             wolGrid.DataSource = Shared.dbManager.GetWolDetail();
-            Shared.dbManager.CloseConnection();
             scanGrid.AutoResizeColumns();
             wolGrid.AutoResizeColumns();
             foreach (DataGridViewRow row in scanGrid.Rows)
