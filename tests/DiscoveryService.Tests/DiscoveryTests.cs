@@ -186,16 +186,21 @@ namespace DiscoveryService.Tests
             Assert.Equal(("SCCM Network", "Completed", 1), (Summary(name).ScanType, Summary(name).Status, Summary(name).DiscoveredAssets));
         }
 
+        // Nine existing addresses are more than one batch (BatchConfig.BATCH_SIZE 8).
+        private static readonly string[] Nine = Enumerable.Range(1, 9).Select(i => $"127.0.0.{i}").ToArray();
+
         [Theory]
         [InlineData("aws", "AWS_EC2,AWS_RDS,AWS_S3")]
         [InlineData("azure", "AZURE_VM,AZURE_SQL_DATABASE,AZURE_STORAGE,AZURE_MY_SQL_DATABASE,AZURE_POSTGRES_SQL_DATABASE")]
-        public async Task D7D8CloudScanSendsOneCiPerServiceAndRegion(string cloud, string services)
+        [InlineData("aws", "AWS_EC2,AWS_RDS,AWS_S3", "update_existing_asset")]
+        [InlineData("azure", "AZURE_VM,AZURE_SQL_DATABASE,AZURE_STORAGE,AZURE_MY_SQL_DATABASE,AZURE_POSTGRES_SQL_DATABASE", "update_existing_asset")]
+        public async Task D7D8CloudScanSendsOneCiPerServiceAndRegion(string cloud, string services, string purpose = "scan_new_asset")
         {
-            var (uuid, state, name) = await Run("scan_new_asset", new { networkType = "cloud_network", cloudType = cloud }, new object[]
+            var (uuid, state, name) = await Run(purpose, new { networkType = "cloud_network", cloudType = cloud }, new object[]
             {
                 new { id = 71, discoveryType = cloud, regions = new[] { "eu-west-1" }, accessKeyID = "encrypt:AKIAEXAMPLE", secretKeyID = "encrypt:secret",
                       clientId = "encrypt:client", clientSecret = "encrypt:secret", tenantId = "encrypt:tenant", subscriptionId = "encrypt:sub" },
-            });
+            }, extra: new() { ["existingIpSet"] = Nine });
 
             Assert.Equal("success", state);
             var upload = Assert.Single(await Uploads("/api/poller/compressed/discoveredData", uuid));
@@ -204,14 +209,30 @@ namespace DiscoveryService.Tests
             Assert.Equal(("Cloud Network", "Completed"), (Summary(name).ScanType, Summary(name).Status));
         }
 
-        [Fact]
-        public async Task D9ChromeOsScanSendsTheCiListsTheEngineReturnsForEveryCredential()
+        [Theory]
+        [InlineData("aws")]
+        [InlineData("azure")]
+        public async Task D7D8CloudCredentialWithoutRegionsFailsTheScan(string cloud)
         {
-            var (uuid, state, name) = await Run("scan_new_asset", new { networkType = "chrome_os_network" }, new object[]
+            var (_, state, name) = await Run("scan_new_asset", new { networkType = "cloud_network", cloudType = cloud }, new object[]
+            {
+                new { id = 72, discoveryType = cloud, accessKeyID = "encrypt:AKIAEXAMPLE", secretKeyID = "encrypt:secret",
+                      clientId = "encrypt:client", clientSecret = "encrypt:secret", tenantId = "encrypt:tenant", subscriptionId = "encrypt:sub" },
+            });
+
+            Assert.Equal(("failed", "Failed"), (state, Summary(name).Status));
+        }
+
+        [Theory]
+        [InlineData("scan_new_asset")]
+        [InlineData("update_existing_asset")]
+        public async Task D9ChromeOsScanSendsTheCiListsTheEngineReturnsForEveryCredential(string purpose)
+        {
+            var (uuid, state, name) = await Run(purpose, new { networkType = "chrome_os_network" }, new object[]
             {
                 new { id = 91, discoveryType = "oauth", name = "example.com", accessToken = "ya29.token" },
                 new { id = 92, discoveryType = "oauth", name = "example.org", accessToken = "ya29.other" },
-            });
+            }, extra: new() { ["existingIpSet"] = Nine });
 
             Assert.Equal("success", state);
             var upload = Assert.Single(await Uploads("/api/poller/compressed/discoveredData", uuid));
@@ -266,6 +287,16 @@ namespace DiscoveryService.Tests
             Assert.Equal(("LinuxCI", "root"), (result!["type"]!.ToString(), result["username"]!.ToString()));
         }
 
+        [Fact]
+        public async Task ScanWithNoCredentialsStillSendsTheEngineAnswerForEachAddress()
+        {
+            var (uuid, state, _) = await Run("scan_new_asset", Range12, Array.Empty<object>());
+
+            Assert.Equal("success", state);
+            var results = (await Uploads("/api/poller/discovery/data", uuid)).Where(r => r!["ipAddress"] != null);
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, results.Select(r => r!["ipAddress"]!.ToString()));
+        }
+
         [Theory]
         [InlineData("vmware")]
         [InlineData("wmi")]
@@ -290,6 +321,36 @@ namespace DiscoveryService.Tests
             Assert.Empty(uploads[^1]!["ciList"]!.AsArray());
             int results = uploads.Sum(u => u!["ciList"]!.AsArray().Count) + (await Uploads("/api/poller/discovery/data", uuid)).Count;
             Assert.InRange(results, 1, 255);
+            Assert.Equal("Stop", Summary(name).Status);
+        }
+
+        [Fact]
+        public async Task StopNoticeThatTheServerRejectsIsKeptForLater()
+        {
+            var (uuid, name, _) = await Start("scan_new_asset", new { networkType = "ip_network", ipRangeType = "specific_range", ipRangeStart = "127.0.1.0", ipRangeEnd = "127.0.1.255" },
+                new object[] { new { id = 63, discoveryType = "nutanix", userName = "admin", password = "encrypt:hvpass" } });
+            for (int i = 0; i < 600 && Summary(name)?.Status != "In Progress"; i++) await Task.Delay(50);
+            await Central.Fail("/poller/compressed/discoveredData", 500, count: 20);
+            string kept = null;
+            try
+            {
+                using var connection = new SqliteConnection(Shared.ConnectionString);
+                connection.Open();
+                using var update = new SqliteCommand("UPDATE discoverysummary SET Status='Stopping' WHERE ScanName=@name", connection);
+                update.Parameters.AddWithValue("@name", name);
+                update.ExecuteNonQuery();
+                using var select = new SqliteCommand("SELECT jsondata FROM discoveryinfo WHERE uuid=@uuid AND jsondata LIKE '%\"finalCall\":true%'", connection);
+                select.Parameters.AddWithValue("@uuid", uuid);
+                for (int i = 0; i < 600 && kept == null; i++, await Task.Delay(100)) kept = select.ExecuteScalar() as string;
+            }
+            finally
+            {
+                // The failures the scan did not use must not reach the next test.
+                using var http = new HttpClient();
+                while ((await http.PostAsync($"{CentralServer.Url}/api/poller/compressed/discoveredData", new StringContent("{}"))).StatusCode == System.Net.HttpStatusCode.InternalServerError) { }
+            }
+            Assert.NotNull(kept);
+            Assert.Empty(JsonNode.Parse(kept)!["ciList"]!.AsArray());
             Assert.Equal("Stop", Summary(name).Status);
         }
 

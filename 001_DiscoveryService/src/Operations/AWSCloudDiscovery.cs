@@ -34,10 +34,9 @@ namespace DiscoveryService.Operations
         }
 
         /// <summary>
-        /// finalCall is set only when the cursor has reached the end of the address list. With
-        /// BATCH_SIZE 50 and the cursor already advanced to 50, a 30-address list gives a final
-        /// call and a 120-address list does not. nodesToBeScanned gets the whole list, not the
-        /// current batch.
+        /// finalCall is set only when the cursor has reached the end of the address list.
+        /// StartDiscovery moves it there, because its one scanner pass covers the whole list.
+        /// nodesToBeScanned gets the whole list, not the current batch.
         /// </summary>
         private DiscoveredDataToSend GetInitialObjectOfDiscoveredData(ResolveCommandTarget commandTarget, List<string> lstOfIpsinRange, int currentPos)
         {
@@ -88,7 +87,9 @@ namespace DiscoveryService.Operations
             Shared.Logger.Debug($"Total Machines to Scan in Current Batch : {lstOfIpspertaining?.Count}");
             lstOfIpspertaining = lstOfIpspertaining.ToList();
 
-            currentPos = currentPos + BatchSize;
+            // The scanner does not read the address list, so this one pass covers all of it and
+            // its upload is the final one, however long the list is.
+            currentPos = lstOfIpsinRange.Count;
             result = PrepareContext(commandTarget);
             Shared.Logger.Debug($"Discovered Data count : {result?.Count}");
             Shared.Logger.Debug($"Current Cursor Positon count : {currentPos}");
@@ -280,14 +281,15 @@ namespace DiscoveryService.Operations
 
                 string file_name = Common.CreateConfigFileForGo(discoveryConfiguration);
                 Shared.Logger.Info($"Calling Go Console with argument : {file_name} to perform Discovery. ScanLinuxSoftwaredata : {commandTarget.scanLinuxSoftwareData}");
-                // Any exception leaves result empty. StartDiscovery then uploads a payload with no
-                // assets and no failures.
+                // An exception is logged and passed on, so the command is reported failed rather
+                // than uploaded as a scan that found nothing.
                 result = Common.InvokeGoProcessAndWaitForOutput(file_name, isWmiSSHCall);
                 Shared.Logger.Info($"Go Application Completed task. result count : {result?.Count}");
             }
             catch (Exception ex)
             {
                 Shared.Logger.Error("error while invoking and getting result from discovery console.", ex);
+                throw;
             }
             return result;
         }
@@ -306,8 +308,8 @@ namespace DiscoveryService.Operations
             // service.
             string[] cloudServiceTypes = { "AWS_EC2", "AWS_RDS", "AWS_S3" };
             foreach (var cloudServiceType in cloudServiceTypes) {
-                // A credential with null regions throws. PrepareContext catches this, so the whole
-                // scan yields no rows.
+                // A credential with null regions throws. PrepareContext passes this on, so the
+                // command is reported failed.
                 foreach (var region in cred.regions)
                 {
                     // The proxy fields are read from the commandTarget field, not from the proxy

@@ -34,9 +34,9 @@ namespace DiscoveryService.Operations
         }
 
         /// <summary>
-        /// finalCall becomes true only once the cursor is at or past the list length. With
-        /// BATCH_SIZE 50 and the cursor at 50, a 40-address list is final and a 75-address list is
-        /// not. nodesToBeScanned holds the full list, not the batch.
+        /// finalCall becomes true only once the cursor is at or past the list length.
+        /// StartDiscovery moves it there, because its one scanner pass covers the whole list.
+        /// nodesToBeScanned holds the full list, not the batch.
         /// </summary>
         private DiscoveredDataToSend GetInitialObjectOfDiscoveredData(ResolveCommandTarget commandTarget, List<string> lstOfIpsinRange, int currentPos)
         {
@@ -86,7 +86,9 @@ namespace DiscoveryService.Operations
             Shared.Logger.Debug($"Total Machines to Scan in Current Batch : {lstOfIpspertaining?.Count}");
             lstOfIpspertaining = lstOfIpspertaining.ToList();
 
-            currentPos = currentPos + BatchSize;
+            // The scanner does not read the address list, so this one pass covers all of it and
+            // its upload is the final one, however long the list is.
+            currentPos = lstOfIpsinRange.Count;
             result = PrepareContext(commandTarget);
             Shared.Logger.Debug($"Discovered Data count : {result?.Count}");
             Shared.Logger.Debug($"Current Cursor Positon count : {currentPos}");
@@ -275,14 +277,15 @@ namespace DiscoveryService.Operations
 
                 string file_name = Common.CreateConfigFileForGo(discoveryConfiguration);
                 Shared.Logger.Info($"Calling Go Console with argument : {file_name} to perform Discovery. ScanLinuxSoftwaredata : {commandTarget.scanLinuxSoftwareData}");
-                // On any exception, result stays empty and StartDiscovery uploads an empty
-                // payload.
+                // An exception is logged and passed on, so the command is reported failed rather
+                // than uploaded as a scan that found nothing.
                 result = Common.InvokeGoProcessAndWaitForOutput(file_name, isWmiSSHCall);
                 Shared.Logger.Info($"Go Application Completed task. result count : {result?.Count}");
             }
             catch (Exception ex)
             {
                 Shared.Logger.Error("error while invoking and getting result from discovery console.", ex);
+                throw;
             }
             return result;
         }
@@ -302,8 +305,8 @@ namespace DiscoveryService.Operations
             string[] cloudServiceTypes = { "AZURE_VM", "AZURE_SQL_DATABASE", "AZURE_STORAGE", "AZURE_MY_SQL_DATABASE", "AZURE_POSTGRES_SQL_DATABASE" };
             foreach (var cloudServiceType in cloudServiceTypes)
             {
-                // Null regions throw here. PrepareContext catches the exception and the scan
-                // returns no rows.
+                // Null regions throw here. PrepareContext passes the exception on, so the command
+                // is reported failed.
                 foreach (var region in cred.regions)
                 {
                     // Proxy values are read from the commandTarget field while only the proxy

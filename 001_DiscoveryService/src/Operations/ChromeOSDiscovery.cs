@@ -105,9 +105,9 @@ namespace DiscoveryService.Operations
             var currentBatchIps = lstOfIpsinRange.Skip(currentPos).Take(batchSize).ToList();
             Shared.Logger.Debug($"Total Machines to Scan in Current Batch : {currentBatchIps?.Count}");
             currentBatchIps = currentBatchIps.ToList();
-            // The cursor moves by the full batch size even when fewer addresses remain. With 30
-            // addresses and a batch of 100 it becomes 100, so this single upload is marked final.
-            currentPos += batchSize;
+            // The helper does not read the address list, so this one run covers all of it: the
+            // cursor moves to the end of the list and this single upload is marked final.
+            currentPos = lstOfIpsinRange.Count;
             result = PrepareContext(commandTarget);
             Shared.Logger.Debug($"Discovered Data count : {result?.Count}");
             Shared.Logger.Debug($"Current Cursor Positon count : {currentPos}");

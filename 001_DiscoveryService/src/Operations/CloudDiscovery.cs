@@ -182,6 +182,7 @@ namespace DiscoveryService.Operations
                 discoverySummary.Status = discoveredData.finalCall ? "Completed" : "In Progress";
                 DiscoveryCommonOperations.UpdateScanSummary(discoverySummary, out bool isScanStopRequest, discoveredData.finalCall);
                 // On a stop, a final empty payload is sent and the remaining batches are skipped.
+                // A rejected one is queued like a batch, so the later send closes the command.
                 if (isScanStopRequest)
                 {
                     Shared.Logger.Debug($"Stop Request Received hence stopping Discovery process.");
@@ -195,6 +196,12 @@ namespace DiscoveryService.Operations
                             DiscoveryCommonOperations.WriteCommandState(commandId, "Completed", exitCode, errorMessage);
                             Shared.Logger.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
                         }
+                    }
+                    else
+                    {
+                        Shared.dbManager.InsertIntoDiscoveryTable(new DiscoveryInfo { jsondata = JsonConvert.SerializeObject(discoveredData), commandid = commandId,
+                            networkid = commandTarget.networkId, uuid = commandTarget.uuid, scanpurpose = commandTarget.scanPurpose,
+                            addassetincmdb = commandTarget.addAssetInCmdb.GetValueOrDefault() ? 1 : 0 });
                     }
                     break;
                 }

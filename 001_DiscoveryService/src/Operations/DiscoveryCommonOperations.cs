@@ -214,9 +214,9 @@ namespace DiscoveryService.Operations
                     pluginConfig.DiscoveryContexts.AddRange(batchedList.Select(x => new DiscoveryContextRefactoredWithProxy
                     {
                         ObjectIp = x,
-                        timeout = _commandTarget.network.timeout > 0 ? Convert.ToString(_commandTarget.network.timeout) : string.Empty,
+                        timeout = _commandTarget.network?.timeout > 0 ? Convert.ToString(_commandTarget.network.timeout) : string.Empty,
                         scanLinuxSoftwareData = _commandTarget.scanLinuxSoftwareData,
-                        DiscoveryType = _commandTarget.credentialsList?.FirstOrDefault().discoveryType,
+                        DiscoveryType = _commandTarget.credentialsList?.FirstOrDefault()?.discoveryType,
                         enableVMDiscoveryOnHyperV = _commandTarget.enableVMDiscoveryOnHyperV,
                         proxyPort = _commandTarget.proxyConfig.port,
                         proxyUsername = _commandTarget.proxyConfig.username,
@@ -225,14 +225,14 @@ namespace DiscoveryService.Operations
                         proxyIsEnabled = _commandTarget.proxyConfig.isEnabled
                     }));
                 }
-                else if (_commandTarget.network.timeout > 0)
+                else if (_commandTarget.network?.timeout > 0)
                 {
                     pluginConfig.DiscoveryContexts.AddRange(batchedList.Select(x => new DiscoveryContextRefactored
                     {
                         ObjectIp = x,
                         timeout = Convert.ToString(_commandTarget.network.timeout),
                         scanLinuxSoftwareData = _commandTarget.scanLinuxSoftwareData,
-                        DiscoveryType = _commandTarget.credentialsList?.FirstOrDefault().discoveryType,
+                        DiscoveryType = _commandTarget.credentialsList?.FirstOrDefault()?.discoveryType,
                         enableVMDiscoveryOnHyperV = _commandTarget.enableVMDiscoveryOnHyperV
                     }));
                 }
@@ -242,7 +242,7 @@ namespace DiscoveryService.Operations
                     {
                         ObjectIp = x,
                         scanLinuxSoftwareData = _commandTarget.scanLinuxSoftwareData,
-                        DiscoveryType = _commandTarget.credentialsList?.FirstOrDefault().discoveryType,
+                        DiscoveryType = _commandTarget.credentialsList?.FirstOrDefault()?.discoveryType,
                         processNames = _commandTarget.processNametoFilterRunningProcess,
                         ciTypeList = _commandTarget.ciTypesForRunningProcesses,
                         enableVMDiscoveryOnHyperV = _commandTarget.enableVMDiscoveryOnHyperV

@@ -184,7 +184,8 @@ namespace DiscoveryService.Operations
                     {
                         Logger.Debug("Stop Request Received hence stopping Discovery process.");
                         // The stop notice carries no CIs. It is forced final, as the other scans
-                        // do, so the server can close the command.
+                        // do, so the server can close the command. A rejected notice is queued,
+                        // so the later send closes it.
                         discoverDataObject.ciList = new List<object>();
                         discoverDataObject.finalCall = true;
 
@@ -197,6 +198,12 @@ namespace DiscoveryService.Operations
                                 DiscoveryCommonOperations.WriteCommandState(commandId, "Completed", totalDiscoveryFailedAssets, lastScanFailureReason);
                                 Logger.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
                             }
+                        }
+                        else
+                        {
+                            Shared.dbManager.InsertIntoDiscoveryTable(new DiscoveryInfo { jsondata = JsonConvert.SerializeObject(discoverDataObject), commandid = commandId,
+                                networkid = commandTarget.networkId, uuid = commandTarget.uuid, scanpurpose = commandTarget.scanPurpose,
+                                addassetincmdb = commandTarget.addAssetInCmdb == true ? 1 : 0 });
                         }
 
                         break;
@@ -432,7 +439,7 @@ namespace DiscoveryService.Operations
             process_nmap.WaitForExit();
             var nmapversion = process_nmap.StandardOutput.ReadToEnd().Trim();
 
-            int ix = nmapversion.IndexOf("Displayversion");
+            int ix = nmapversion.IndexOf("Displayversion", StringComparison.OrdinalIgnoreCase);
             // ix > 0 holds when the name is found, because the output starts with the key path.
             if (ix > 0)
             {
@@ -472,7 +479,7 @@ namespace DiscoveryService.Operations
                 process_nmap.WaitForExit();
                 var nmapversion = process_nmap.StandardOutput.ReadToEnd().Trim();
 
-                int ix = nmapversion.IndexOf(keyname);
+                int ix = nmapversion.IndexOf(keyname, StringComparison.OrdinalIgnoreCase);
                 if (ix > 0)
                 {
                     nmapversion = nmapversion.Substring(ix);

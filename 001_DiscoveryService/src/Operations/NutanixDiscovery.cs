@@ -202,7 +202,8 @@ namespace DiscoveryService.Operations
                 {
                     Shared.Logger.Debug("Stop Request Received hence stopping Discovery process.");
                     // The stop upload clears ciList but keeps this batch's failedIpMap. If this
-                    // upload fails, nothing is queued, and the loop ends either way.
+                    // upload fails, it is queued like a batch, so the later send closes the
+                    // command; the loop ends either way.
                     dataToSendFinally.ciList = new List<object>();
                     dataToSendFinally.finalCall = true;
                     if (restService.DiscoverDataCompressed(dataToSendFinally))
@@ -213,6 +214,12 @@ namespace DiscoveryService.Operations
                             DiscoveryCommonOperations.WriteCommandState(commandId, "Completed", discoveredAssetCount, stateMessage);
                             Shared.Logger.Debug($"Data with CommandId : {commandId.ToString()} Successfully uploaded to Server.");
                         }
+                    }
+                    else
+                    {
+                        Shared.dbManager.InsertIntoDiscoveryTable(new DiscoveryInfo { jsondata = JsonConvert.SerializeObject(dataToSendFinally), commandid = commandId,
+                            networkid = commandTarget.networkId, uuid = commandTarget.uuid, scanpurpose = commandTarget.scanPurpose,
+                            addassetincmdb = commandTarget.addAssetInCmdb == true ? 1 : 0 });
                     }
                     break;
                 }

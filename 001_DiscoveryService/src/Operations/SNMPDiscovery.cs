@@ -596,6 +596,12 @@ internal class SNMPDiscovery
 				discoveredDataToSend.pollerId = Shared.PollerId;
 				discoveredDataToSend.ciList = new List<object>();
 				discoveredDataToSend.failedIpMap = new Dictionary<string, List<string>>();
+				// finalCall is set before the output loop, so a last batch that yields no output
+				// lines, or an empty address list, is still uploaded as final.
+				if (cursor >= list.Count)
+				{
+					discoveredDataToSend.finalCall = true;
+				}
 				dynamic dynamic = null;
 				foreach (string encodedOutputLine2 in list7)
 				{
@@ -647,13 +653,6 @@ internal class SNMPDiscovery
 							item.macAddress = NetworkUtils.GetMacAddressUsinARP(item.ipAddress);
 							discoveredDataToSend.ciList.Add(item);
 						}
-					}
-					// finalCall is set inside the output loop. A last batch that yields no output
-					// lines is therefore uploaded without finalCall, and neither the command
-					// status nor the stop path sees a final batch.
-					if (cursor >= list.Count)
-					{
-						discoveredDataToSend.finalCall = true;
 					}
 					if (!string.IsNullOrEmpty(text5) && !discoveredDataToSend.failedIpMap.ContainsKey(text6))
 					{
