@@ -801,7 +801,8 @@ namespace DiscoveryService
                                                 if (stop)
                                                 {
                                                     Shared.Logger.Debug($"Stop Request Received hence stopping Discovery process.");
-                                                    // Forced final, as the other scans do, so the server can close the command.
+                                                    // Forced final, as the other scans do, so the server can close the command;
+                                                    // a rejected one is stored for the later send.
                                                     discoverDataToSend.ciList = new List<object>();
                                                     discoverDataToSend.finalCall = true;
                                                     //if one batch have both discovered and non discovered both.. last batch command will decide state of command
@@ -812,6 +813,12 @@ namespace DiscoveryService
                                                         restService.UpdateCommandStatus(config, commandId, CommandState.success.ToString());
                                                         DiscoveryCommonOperations.WriteCommandState(commandId, CommandState.Completed.ToString(), networkId, uuid);
                                                         Shared.Logger.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
+                                                    }
+                                                    else
+                                                    {
+                                                        Shared.dbManager.InsertIntoDiscoveryTable(new DiscoveryInfo { jsondata = JsonConvert.SerializeObject(discoverDataToSend), commandid = commandId,
+                                                            networkid = commandTarget.networkId, uuid = commandTarget.uuid, scanpurpose = commandTarget.scanPurpose,
+                                                            addassetincmdb = commandTarget.addAssetInCmdb == true ? 1 : 0 });
                                                     }
                                                     break;
                                                 }

@@ -332,11 +332,14 @@ namespace DiscoveryService.Tests
             Assert.Equal("Stop", Summary(name).Status);
         }
 
-        [Fact]
-        public async Task StopNoticeThatTheServerRejectsIsKeptForLater()
+        [Theory]
+        [InlineData("nutanix")]
+        [InlineData("vmware")]
+        [InlineData("wmi")]
+        public async Task StopNoticeThatTheServerRejectsIsKeptForLater(string discoveryType)
         {
             var (uuid, name, _) = await Start("scan_new_asset", new { networkType = "ip_network", ipRangeType = "specific_range", ipRangeStart = "127.0.1.0", ipRangeEnd = "127.0.1.255" },
-                new object[] { new { id = 63, discoveryType = "nutanix", userName = "admin", password = "encrypt:hvpass" } });
+                new object[] { new { id = 63, discoveryType, userName = "admin", password = "encrypt:hvpass" } });
             for (int i = 0; i < 600 && Summary(name)?.Status != "In Progress"; i++) await Task.Delay(50);
             await Central.Fail("/poller/compressed/discoveredData", 500, count: 20);
             string kept = null;

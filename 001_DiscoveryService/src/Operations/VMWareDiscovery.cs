@@ -219,7 +219,8 @@ namespace DiscoveryService.Operations
                 {
                     Shared.Logger.Debug("Stop Request Received hence stopping Discovery process.");
                     // ciList is cleared so already-sent assets are not sent again, and the payload
-                    // is forced final so the server can close the command.
+                    // is forced final so the server can close the command; a rejected one is stored
+                    // for the later send.
                     discoveredDataToSend.ciList = new List<object>();
                     discoveredDataToSend.finalCall = true;
                     if (restService.DiscoverDataCompressed(discoveredDataToSend))
@@ -231,6 +232,12 @@ namespace DiscoveryService.Operations
                             ILog log6 = Shared.Logger;
                             log6.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
                         }
+                    }
+                    else
+                    {
+                        Shared.dbManager.InsertIntoDiscoveryTable(new DiscoveryInfo { jsondata = JsonConvert.SerializeObject(discoveredDataToSend), commandid = commandId,
+                            networkid = commandTarget.networkId, uuid = commandTarget.uuid, scanpurpose = commandTarget.scanPurpose,
+                            addassetincmdb = commandTarget.addAssetInCmdb == true ? 1 : 0 });
                     }
                     break;
                 }
