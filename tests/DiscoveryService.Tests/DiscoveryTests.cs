@@ -109,6 +109,9 @@ namespace DiscoveryService.Tests
             string map = Path.Combine(Central.DataDir, "files", "asset", "snmpdata", "compressed");
             Directory.CreateDirectory(Path.GetDirectoryName(map));
             File.WriteAllText(map, "{\"deviceTypeMap\":{\"1.3.6.1.4.1.8072.3.2.10\":\"Server\"},\"vendorMap\":{\"1.3.6.1.4.1.8072.3.2.10\":\"net-snmp\"}}");
+            // Eight responders fill one batch exactly; the scan below runs once this one has ended.
+            var (eight, _, _) = await Start("scan_new_asset", new { networkType = "ip_network", ipRangeType = "specific_range", ipRangeStart = "127.0.0.1", ipRangeEnd = "127.0.0.8" },
+                new object[] { new { id = 31, discoveryType = "snmp", communityString = "public" } });
             var (uuid, state, name) = await Run("scan_new_asset", Range12, new object[]
             {
                 new { id = 31, discoveryType = "snmp", communityString = "public" },
@@ -123,6 +126,8 @@ namespace DiscoveryService.Tests
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, cis.Select(c => c!["ipAddress"]!.ToString()));
             Assert.All(cis, c => Assert.Equal(("server", "net-snmp"), (c!["snmpDeviceType"]!.ToString(), c["vendorName"]!.ToString())));
             Assert.Equal(("Completed", 2), (Summary(name).Status, Summary(name).DiscoveredAssets));
+            // No empty batch follows the full one with a second final upload.
+            Assert.Single((await Uploads("/api/poller/compressed/discoveredData", eight)).Where(u => u!["finalCall"]!.GetValue<bool>()));
         }
 
         [Theory]

@@ -118,11 +118,11 @@ internal class SNMPDiscovery
 			// entries.
 			List<string> list3 = lstOfIps.Intersect(lstOfSNMPDevices).ToList();
 			Shared.Logger.Debug($"SNMP Devices To Discover. : {list3?.Count}");
-			// The same <= bound applies here. With no responders the loop still makes one pass,
-			// and cursor2 becomes 5, which is >= 0, so a final call still reaches the server and
-			// the command status gets settled. With 7 devices and batch 5, cursor2 is 10 after the
-			// second pass, so that batch carries finalCall.
-			while (cursor2 <= list3.Count)
+			// With no responders the loop still makes one pass, and cursor2 becomes 5, which is
+			// >= 0, so a final call still reaches the server and the command status gets settled.
+			// With 7 devices and batch 5, cursor2 is 10 after the second pass, so that batch
+			// carries finalCall; with 5 devices the first pass is the last.
+			while (cursor2 < list3.Count || cursor2 == 0)
 			{
 				List<string> lstOfIPs2 = list3.Skip(cursor2).Take(batchSize2).ToList();
 				cursor2 += batchSize2;
@@ -218,7 +218,7 @@ internal class SNMPDiscovery
 					string text4 = Convert.ToString(jObject2["errors"]);
 					string text5 = Convert.ToString(jObject2["ipAddress"]);
 					dynamic dynamic2 = jObject2["type"];
-					foreach (CiListSNMP item in sNMPRoot?.ciList)
+					foreach (CiListSNMP item in sNMPRoot?.ciList ?? new List<CiListSNMP>())
 					{
 						string text6 = "";
 						DiscoverDataInput discoverDataInput = new DiscoverDataInput();
@@ -326,10 +326,12 @@ internal class SNMPDiscovery
 		catch (Exception ex)
 		{
 			Shared.Logger.Error("Error while performing SNMP Discovery. sending failed data to server.ERROR : ", ex);
-			// On any exception, a bare final payload with only the address list is sent
-			// uncompressed, and the command is marked failed whatever that send returns.
+			// On any exception, a bare final payload with only the scan's ids and address list is
+			// sent uncompressed, and the command is marked failed whatever that send returns.
 			DiscoveredDataToSend discoveredDataToSend2 = new DiscoveredDataToSend();
 			discoveredDataToSend2.finalCall = true;
+			discoveredDataToSend2.networkId = commandTarget.networkId;
+			discoveredDataToSend2.uuid = commandTarget.uuid;
 			discoveredDataToSend2.nodesToBeScanned = lstOfIps;
 			bool flag = restService.DiscoverData(discoveredDataToSend2);
 			Shared.Logger.Info($"falied discovere data sent successfully : - status  {flag}");
@@ -527,7 +529,7 @@ internal class SNMPDiscovery
 			int cursor = 0;
 			// Phase two here covers all addresses, not only the ones that answered. Addresses
 			// without a system OID get empty scalar metrics and no tabular metrics.
-			while (cursor <= list.Count)
+			while (cursor < list.Count || cursor == 0)
 			{
 				List<string> lstOfIPs = list.Skip(cursor).Take(batchSize).ToList();
 				cursor += batchSize;
@@ -614,7 +616,7 @@ internal class SNMPDiscovery
 					string text5 = Convert.ToString(jObject2["errors"]);
 					string text6 = Convert.ToString(jObject2["ipAddress"]);
 					dynamic dynamic2 = jObject2["type"];
-					foreach (CiListSNMP item in sNMPRoot.ciList)
+					foreach (CiListSNMP item in sNMPRoot?.ciList ?? new List<CiListSNMP>())
 					{
 						string text7 = "";
 						DiscoverDataInput discoverDataInput = new DiscoverDataInput();
@@ -712,6 +714,8 @@ internal class SNMPDiscovery
 			Shared.Logger.Error("Error while performing SNMP Discovery. sending failed data to server.ERROR : ", ex);
 			DiscoveredDataToSend discoveredDataToSend2 = new DiscoveredDataToSend();
 			discoveredDataToSend2.finalCall = true;
+			discoveredDataToSend2.networkId = commandTarget.networkId;
+			discoveredDataToSend2.uuid = commandTarget.uuid;
 			discoveredDataToSend2.nodesToBeScanned = list;
 			bool flag = restService.DiscoverData(discoveredDataToSend2);
 			Shared.Logger.Info($"falied discovere data sent successfully : - status  {flag}");
@@ -823,7 +827,7 @@ internal class SNMPDiscovery
 			int cursor2 = 0;
 			List<string> snmpDevices = lstOfIps.Intersect(lstOfSNMPDevices).ToList();
 			Shared.Logger.Debug($"SNMP Devices To Discover. : {snmpDevices?.Count}");
-			while (cursor2 <= snmpDevices.Count)
+			while (cursor2 < snmpDevices.Count || cursor2 == 0)
 			{
 				List<string> lstOfIPs2 = snmpDevices.Skip(cursor2).Take(batchSize2).ToList();
 				cursor2 += batchSize2;
@@ -999,6 +1003,8 @@ internal class SNMPDiscovery
 			Shared.Logger.Error($"Error while performing SNMP Discovery. sending failed data to server.ERROR : ", ex);
 			DiscoveredDataToSend discoveredDataToSend2 = new DiscoveredDataToSend();
 			discoveredDataToSend2.finalCall = true;
+			discoveredDataToSend2.networkId = commandTarget.networkId;
+			discoveredDataToSend2.uuid = commandTarget.uuid;
 			discoveredDataToSend2.nodesToBeScanned = lstOfIps;
 			bool flag = restService.DiscoverData(discoveredDataToSend2);
 			Shared.Logger.Info($"falied discovere data sent successfully : - status  {flag}");
