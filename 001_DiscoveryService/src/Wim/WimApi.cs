@@ -21,6 +21,9 @@ namespace DiscoveryService.Wim
         [DllImport("wimgapi.dll", SetLastError = true)]
         public static extern uint WIMGetImageCount(IntPtr hWim);
 
+        [DllImport("wimgapi.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        public static extern bool WIMSetTemporaryPath(IntPtr hWim, string path);
+
         [DllImport("wimgapi.dll", SetLastError = true)]
         public static extern IntPtr WIMLoadImage(IntPtr hWim, uint index);
 

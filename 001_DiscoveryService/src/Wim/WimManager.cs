@@ -87,7 +87,7 @@ namespace DiscoveryService.Wim
                     wimlogger?.Info($"WIM read: {path} direct XML empty, falling back to per-image WIMLoadImage.");
                     // WIMLoadImage extracts an image's metadata under the temporary path, which
                     // must be set first.
-                    WIMSetTemporaryPath(hWim, Path.GetTempPath());
+                    WimApi.WIMSetTemporaryPath(hWim, Path.GetTempPath());
                     // Image indexes in the WIM API are 1-based, so the loop runs from 1 to
                     // imageCount inclusive.
                     for (uint i = 1; i <= imageCount; i++)
@@ -134,9 +134,6 @@ namespace DiscoveryService.Wim
 
             return images;
         }
-
-        [DllImport("wimgapi.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool WIMSetTemporaryPath(IntPtr hWim, string path);
 
        private static string MarshalXml(IntPtr ptr, uint size)
         {
