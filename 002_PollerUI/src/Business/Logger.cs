@@ -52,7 +52,7 @@ namespace PollerUI.Business
         /// Adds appenders to the logger named "Logger" each time it runs, so a second call would
         /// write every message twice. Shared.Logger calls this once and caches the result.
         /// </summary>
-        internal static ILog SetupAngGetLog()
+        internal static ILog SetupAndGetLog()
         {
             PatternLayout patternLayout = new PatternLayout();
             // %M records the calling method for each message, and working it out costs time on
@@ -74,21 +74,21 @@ namespace PollerUI.Business
             ConsoleAppender consoleAppender = new ConsoleAppender { Layout = patternLayout };
 
             ManagedColoredConsoleAppender coloredConsoleAppender = new ManagedColoredConsoleAppender { Layout = patternLayout };
-            ManagedColoredConsoleAppender.LevelColors blueLvlClr1 = new ManagedColoredConsoleAppender.LevelColors();
-            blueLvlClr1.Level = log4net.Core.Level.Debug;
-            blueLvlClr1.ForeColor = ConsoleColor.Green;
-            coloredConsoleAppender.AddMapping(blueLvlClr1);
+            ManagedColoredConsoleAppender.LevelColors debugColors = new ManagedColoredConsoleAppender.LevelColors();
+            debugColors.Level = log4net.Core.Level.Debug;
+            debugColors.ForeColor = ConsoleColor.Green;
+            coloredConsoleAppender.AddMapping(debugColors);
 
-            ManagedColoredConsoleAppender.LevelColors blueLvlClr2 = new ManagedColoredConsoleAppender.LevelColors();
-            blueLvlClr2.Level = log4net.Core.Level.Info;
-            blueLvlClr2.ForeColor = ConsoleColor.Blue;
-            coloredConsoleAppender.AddMapping(blueLvlClr2);
+            ManagedColoredConsoleAppender.LevelColors infoColors = new ManagedColoredConsoleAppender.LevelColors();
+            infoColors.Level = log4net.Core.Level.Info;
+            infoColors.ForeColor = ConsoleColor.Blue;
+            coloredConsoleAppender.AddMapping(infoColors);
 
             // Warn and Fatal have no mapping and print in the default console color.
-            ManagedColoredConsoleAppender.LevelColors lrdLvlClr = new ManagedColoredConsoleAppender.LevelColors();
-            lrdLvlClr.Level = log4net.Core.Level.Error;
-            lrdLvlClr.ForeColor = ConsoleColor.Red;
-            coloredConsoleAppender.AddMapping(lrdLvlClr);
+            ManagedColoredConsoleAppender.LevelColors errorColors = new ManagedColoredConsoleAppender.LevelColors();
+            errorColors.Level = log4net.Core.Level.Error;
+            errorColors.ForeColor = ConsoleColor.Red;
+            coloredConsoleAppender.AddMapping(errorColors);
 
             coloredConsoleAppender.ActivateOptions();
 

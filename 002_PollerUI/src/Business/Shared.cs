@@ -35,7 +35,7 @@ namespace PollerUI.Business
             {
                 if (_log != null)
                     return _log;
-                return _log = Business.Logger.SetupAngGetLog();
+                return _log = Business.Logger.SetupAndGetLog();
             }
         }
 

@@ -219,7 +219,7 @@ namespace PollerUI.Data
                             {
                                 id = dbDataReader.GetInt32(0),
                                 jsondata = dbDataReader.GetString(1),
-                                isssent = Convert.ToBoolean(dbDataReader.GetInt32(2)),
+                                issent = Convert.ToBoolean(dbDataReader.GetInt32(2)),
                                 discoverytype = dbDataReader.GetInt32(3),
                                 commandid = dbDataReader.GetInt32(4),
                                 networkid = dbDataReader.GetInt32(5),
@@ -287,14 +287,14 @@ namespace PollerUI.Data
             {
                 //Set command query
                 dbCommand.CommandText = "INSERT INTO TEST VALUES (@Id,@JsonData)";
-                DbParameter dbParameter = dbCommand.CreateParameter();
-                dbParameter.ParameterName = "@JsonData";
-                dbParameter.Value = json;
-                DbParameter dbParameter1 = dbCommand.CreateParameter();
-                dbParameter1.ParameterName = "@Id";
-                dbParameter1.Value = id;
-                dbCommand.Parameters.Add(dbParameter1);
-                dbCommand.Parameters.Add(dbParameter);
+                DbParameter jsonParameter = dbCommand.CreateParameter();
+                jsonParameter.ParameterName = "@JsonData";
+                jsonParameter.Value = json;
+                DbParameter idParameter = dbCommand.CreateParameter();
+                idParameter.ParameterName = "@Id";
+                idParameter.Value = id;
+                dbCommand.Parameters.Add(idParameter);
+                dbCommand.Parameters.Add(jsonParameter);
 
                 //execute query
                 return ExecuteNonQuery(dbCommand) == -1 ? false : true;
@@ -309,10 +309,10 @@ namespace PollerUI.Data
             {
                 //Set command query
                 dbCommand.CommandText = "Update TEST SET JsonData=@JsonData WHERE Id=@Id";
-                DbParameter dbParameter = dbCommand.CreateParameter();
-                dbParameter.ParameterName = "@JsonData";
-                dbParameter.Value = json;
-                dbCommand.Parameters.Add(dbParameter);
+                DbParameter jsonParameter = dbCommand.CreateParameter();
+                jsonParameter.ParameterName = "@JsonData";
+                jsonParameter.Value = json;
+                dbCommand.Parameters.Add(jsonParameter);
                 dbCommand.Parameters.Add(dbCommand.GetParameter("@Id", id));
 
                 //execute query
@@ -404,7 +404,7 @@ namespace PollerUI.Data
         /// </summary>
         public List<WOLDetail> GetWolDetail()
         {
-            List<WOLDetail> wOLDetails = new List<WOLDetail>();
+            List<WOLDetail> wolDetails = new List<WOLDetail>();
             try
             {
                 using (DbCommand dbCommand = GetSqlCommand())
@@ -420,7 +420,7 @@ namespace PollerUI.Data
                             // The status integer is cast without a range check. A stored value
                             // outside WOLCommandStatus still yields an enum value that has no
                             // name.
-                            wOLDetails.Add(new WOLDetail()
+                            wolDetails.Add(new WOLDetail()
                             {
                                 ID = dbDataReader.GetInt32(0),
                                 historyID = dbDataReader.GetInt32(1),
@@ -441,7 +441,7 @@ namespace PollerUI.Data
             {
                 Shared.Logger.Error("Error while getting WOL Command Summary. ", ex);
             }
-            return wOLDetails;
+            return wolDetails;
         }
 
     }
