@@ -46,7 +46,7 @@ namespace PollerUI.Tests
         }
 
         [Fact]
-        public void U1_ScansNewestFirstAndWolCommandsWithStatus()
+        public void ScansNewestFirstAndWolCommandsWithStatus()
         {
             Execute(InsertWolCommand, ("@CmdId", 42), ("@IpAddress", "127.0.0.2"), ("@MacAddress", "00:11:22:33:44:55"),
                 ("@BroadcastAddress", "127.255.255.255"), ("@SubnetMask", "255.0.0.0"), ("@WolPort", 9), ("@Status", 1));
@@ -70,7 +70,7 @@ namespace PollerUI.Tests
         }
 
         [Fact]
-        public void U2_StoppingIsSeenByTheServiceStopCheck()
+        public void StoppingIsSeenByTheServiceStopCheck()
         {
             var running = dbManager.GetDiscoverySummary().Find(s => s.ScanName == "Scan B");
             dbManager.CloseConnection();
