@@ -10,7 +10,7 @@ using System.Text.Json.Nodes;
 namespace DiscoveryService.Tests
 {
     /// <summary>
-    /// Jobs S2-S16: agents call the running service, which relays to the stand-in with the agent's
+    /// Agents call the running service, which relays to the stand-in with the agent's
     /// own Authorization header or serves from its local store.
     /// </summary>
     [Collection("service")]
@@ -45,16 +45,16 @@ namespace DiscoveryService.Tests
         private async Task<int> Count(string path) => (await Central.Requests(path)).Count(r => r["headers"]!["Authorization"]?.ToString() == _token);
 
         [Theory]
-        [InlineData("S4", "POST", "Agent/sysinfo", "/api/agent/sysinfo", "pollerId")]
-        [InlineData("S4", "PATCH", "Agent/5", "/api/agent/5", "pollerId")]
-        [InlineData("S5", "POST", "Agent/command/target/3?msuSupported=true", "/api/agent/command/target/3", "pollerId")]
-        [InlineData("S6", "GET", "Agent/defender/kblist/5", "/api/defender/kblist/5", "none")]
-        [InlineData("S9", "POST", "Asset/geohistory/agent/4", "/api/asset/geohistory/agent/4", "pollerId")]
-        [InlineData("S10", "POST", "Discovery/eligible/workflow", "/api/discovery/eligible/workflow", "pollerId")]
-        [InlineData("S13", "GET", "Agent/installation/msi/status/7", "/api/agent/installation/msi/status/7", "none")]
-        [InlineData("S15", "POST", "Rdp/refresh", "/api/rdp/refresh", "pollerId")]
-        [InlineData("S16", "POST", "Redhat/sync/completed", "/api/redhat/sync/completed", "body")]
-        public async Task RelayCarriesTheAgentsRequestAndReturnsTheServersAnswer(string job, string method, string url, string serverPath, string relayed)
+        [InlineData("POST", "Agent/sysinfo", "/api/agent/sysinfo", "pollerId")]
+        [InlineData("PATCH", "Agent/5", "/api/agent/5", "pollerId")]
+        [InlineData("POST", "Agent/command/target/3?msuSupported=true", "/api/agent/command/target/3", "pollerId")]
+        [InlineData("GET", "Agent/defender/kblist/5", "/api/defender/kblist/5", "none")]
+        [InlineData("POST", "Asset/geohistory/agent/4", "/api/asset/geohistory/agent/4", "pollerId")]
+        [InlineData("POST", "Discovery/eligible/workflow", "/api/discovery/eligible/workflow", "pollerId")]
+        [InlineData("GET", "Agent/installation/msi/status/7", "/api/agent/installation/msi/status/7", "none")]
+        [InlineData("POST", "Rdp/refresh", "/api/rdp/refresh", "pollerId")]
+        [InlineData("POST", "Redhat/sync/completed", "/api/redhat/sync/completed", "body")]
+        public async Task RelayCarriesTheAgentsRequestAndReturnsTheServersAnswer(string method, string url, string serverPath, string relayed)
         {
             string probe = Guid.NewGuid().ToString();
             var response = await Send(method, url, method == "GET" ? null : Json(new { agentId = 41, hostName = probe }));
@@ -74,7 +74,7 @@ namespace DiscoveryService.Tests
                 Assert.Equal(probe, answer["body"]!["hostName"]!.ToString());
                 Assert.Equal(relayed == "pollerId" ? Shared.PollerId : null, (int?)answer["body"]!["pollerId"]);
             }
-            Assert.Equal(job == "S15", answer["proxy"] != null);
+            Assert.Equal(url.StartsWith("Rdp/"), answer["proxy"] != null);
         }
 
         [Fact]

@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 namespace DiscoveryService.Tests
 {
     /// <summary>
-    /// Jobs B1-B6: the worker that the running service started, against the stand-in.
+    /// The worker that the running service started, against the stand-in.
     /// </summary>
     [Collection("service")]
     public class BackgroundTests

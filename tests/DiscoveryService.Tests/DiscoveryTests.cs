@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace DiscoveryService.Tests
 {
     /// <summary>
-    /// Jobs D1-D11: discovery commands queued at the central stand-in, run by the service's own
+    /// Discovery commands queued at the central stand-in, run by the service's own
     /// command loop through the engine stand-in (stubs/Discovery), which the stand-in server also
     /// serves as pattern-executor with its SHA-256.
     /// </summary>
@@ -72,7 +72,7 @@ namespace DiscoveryService.Tests
         private static DiscoverySummary Summary(string name) => Shared.dbManager.GetDiscoverySummary(name);
 
         [Fact]
-        public async Task D1PingSweepSendsIpDataAndPingableAssetsThenSucceeds()
+        public async Task PingSweepSendsIpDataAndPingableAssetsThenSucceeds()
         {
             var (uuid, state, name) = await Run("ping_available_asset",
                 new { networkType = "ip_network", ipRangeType = "specific_range", ipRangeStart = "127.0.0.1", ipRangeEnd = "127.0.0.3" },
@@ -89,7 +89,7 @@ namespace DiscoveryService.Tests
         }
 
         [Fact]
-        public async Task D2CredentialLessScanRunsNmapPerAddressAndSendsTheFinalCall()
+        public async Task CredentialLessScanRunsNmapPerAddressAndSendsTheFinalCall()
         {
             var (uuid, state, name) = await Run("scan_new_asset",
                 new { networkType = "ip_network", ipRangeType = "specific_range", ipRangeStart = "127.0.0.1", ipRangeEnd = "127.0.0.2", authPreference = "credential_less" },
@@ -104,7 +104,7 @@ namespace DiscoveryService.Tests
         }
 
         [Fact]
-        public async Task D3SnmpProbesThenDiscoversWithV2cAndV3CredentialsAndMapsTheDeviceType()
+        public async Task SnmpProbesThenDiscoversWithV2cAndV3CredentialsAndMapsTheDeviceType()
         {
             string map = Path.Combine(Central.DataDir, "files", "asset", "snmpdata", "compressed");
             Directory.CreateDirectory(Path.GetDirectoryName(map));
@@ -133,7 +133,7 @@ namespace DiscoveryService.Tests
         [Theory]
         [InlineData("scan_new_asset", "/api/poller/discovery/data")]
         [InlineData("service_discovery", "/api/poller/service-discovery/data")]
-        public async Task D4WmiAndSshBatchGoesThroughTheEngineAndEachResultIsUploaded(string purpose, string path)
+        public async Task WmiAndSshBatchGoesThroughTheEngineAndEachResultIsUploaded(string purpose, string path)
         {
             var (uuid, state, name) = await Run(purpose, Range12, new object[]
             {
@@ -150,7 +150,7 @@ namespace DiscoveryService.Tests
         }
 
         [Fact]
-        public async Task D5DomainHostsComeFromTheDirectoryAndAreScannedWithTheDomainAccount()
+        public async Task DomainHostsComeFromTheDirectoryAndAreScannedWithTheDomainAccount()
         {
             Exec("bash", Path.Combine(ServiceFixture.Stubs, "ldap", "setup-slapd.sh"));
             using var slapd = System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText("/var/run/slapd/slapd.pid")));
@@ -178,7 +178,7 @@ namespace DiscoveryService.Tests
         }
 
         [Fact]
-        public async Task D6SccmListsItsNodesThenSendsTheirCis()
+        public async Task SccmListsItsNodesThenSendsTheirCis()
         {
             var (uuid, state, name) = await Run("scan_new_asset", new { networkType = "sccm_network", hostName = "localhost", port = "1433",
                 dbName = "CM_P01", username = "sccmreader", password = "encrypt:sccmpass", domainName = "example.local", authenticationType = "sql_authentication" });
@@ -207,7 +207,7 @@ namespace DiscoveryService.Tests
         [InlineData("azure", "AZURE_VM,AZURE_SQL_DATABASE,AZURE_STORAGE,AZURE_MY_SQL_DATABASE,AZURE_POSTGRES_SQL_DATABASE")]
         [InlineData("aws", "AWS_EC2,AWS_RDS,AWS_S3", "update_existing_asset")]
         [InlineData("azure", "AZURE_VM,AZURE_SQL_DATABASE,AZURE_STORAGE,AZURE_MY_SQL_DATABASE,AZURE_POSTGRES_SQL_DATABASE", "update_existing_asset")]
-        public async Task D7D8CloudScanSendsOneCiPerServiceAndRegion(string cloud, string services, string purpose = "scan_new_asset")
+        public async Task CloudScanSendsOneCiPerServiceAndRegion(string cloud, string services, string purpose = "scan_new_asset")
         {
             var (uuid, state, name) = await Run(purpose, new { networkType = "cloud_network", cloudType = cloud }, new object[]
             {
@@ -225,7 +225,7 @@ namespace DiscoveryService.Tests
         [Theory]
         [InlineData("aws")]
         [InlineData("azure")]
-        public async Task D7D8CloudCredentialWithoutRegionsFailsTheScan(string cloud)
+        public async Task CloudCredentialWithoutRegionsFailsTheScan(string cloud)
         {
             var (_, state, name) = await Run("scan_new_asset", new { networkType = "cloud_network", cloudType = cloud }, new object[]
             {
@@ -239,7 +239,7 @@ namespace DiscoveryService.Tests
         [Theory]
         [InlineData("scan_new_asset")]
         [InlineData("update_existing_asset")]
-        public async Task D9ChromeOsScanSendsTheCiListsTheEngineReturnsForEveryCredential(string purpose)
+        public async Task ChromeOsScanSendsTheCiListsTheEngineReturnsForEveryCredential(string purpose)
         {
             var (uuid, state, name) = await Run(purpose, new { networkType = "chrome_os_network" }, new object[]
             {
@@ -256,7 +256,7 @@ namespace DiscoveryService.Tests
         [Theory]
         [InlineData("vmware", "VMwareCI")]
         [InlineData("nutanix", "NutanixCI")]
-        public async Task D10D11HypervisorScanSendsTheBatchCis(string type, string ciType)
+        public async Task HypervisorScanSendsTheBatchCis(string type, string ciType)
         {
             var (uuid, state, name) = await Run("scan_new_asset", Range12,
                 new object[] { new { id = 101, discoveryType = type, userName = "admin", password = "encrypt:hvpass" } });

@@ -11,7 +11,7 @@ using System.Text.Json.Nodes;
 namespace DiscoveryService.Tests
 {
     /// <summary>
-    /// Jobs C1-C5 and B7: operational commands queued at the stand-in and run by the service's worker.
+    /// Operational commands queued at the stand-in and run by the service's worker.
     /// DATADIR (upgrade status files and backup) is moved into the stand-in's temp folder.
     /// </summary>
     [Collection("service")]
@@ -45,7 +45,7 @@ namespace DiscoveryService.Tests
             throw new TimeoutException($"No request to {path} after 40 refreshes.");
         }
 
-        // The local state that the pending-command check (B4) reads at the next start, once it names this command.
+        // The local state that the pending-command check reads at the next start, once it names this command.
         private static async Task<string> LocalCommandState(int id)
         {
             string state = "";
@@ -362,7 +362,7 @@ namespace DiscoveryService.Tests
             File.Delete(Unit);
         }
 
-        // RemCom runs (C5) and the updater's restart run (C2) end with the child's result when it fills a pipe.
+        // RemCom runs and the updater's restart run end with the child's result when it fills a pipe.
         [Fact]
         public async Task ProcessRunsEndWhenTheChildFillsAPipe()
         {

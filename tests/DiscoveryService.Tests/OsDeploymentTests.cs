@@ -9,7 +9,7 @@ using System.Xml.Linq;
 namespace DiscoveryService.Tests
 {
     /// <summary>
-    /// OS deployment (S17-S19, B3 validate_os_image, the PXE probe) through the running service and the stand-in.
+    /// OS deployment (relays, image upload, PXE build, validate_os_image, the PXE probe) through the running service and the stand-in.
     /// Data/install.wim: a real WIM of two images made by wimlib-imagex (capture, append), with the WINDOWS
     /// properties an install image holds set by `wimlib-imagex info --image-property`.
     /// </summary>

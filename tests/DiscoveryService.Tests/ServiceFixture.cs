@@ -9,7 +9,7 @@ namespace DiscoveryService.Tests
     /// The service as Program.Main starts it (startUp, then the web host with its worker), once for
     /// every test of the collection, against the central-server stand-in: Shared's state is the
     /// process's own. Before it starts, config.ini points at the stand-in and CommandState.txt holds
-    /// command 77 in progress (B4); once it has registered, discoveryinfo holds an unsent row (B5).
+    /// command 77 in progress; once it has registered, discoveryinfo holds an unsent row.
     /// </summary>
     public sealed class ServiceFixture : IAsyncLifetime
     {
