@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Stand-in for: the Active Directory domain controller that Operations/LDAPService.cs queries
-# (domain host enumeration, job D5). Installs Debian's OpenLDAP server (slapd) and ldap-utils,
+# (domain host enumeration). Installs Debian's OpenLDAP server (slapd) and ldap-utils,
 # and builds a small directory, dc=example,dc=local, served on 127.0.0.1 only.
 #
 # Run as root on Debian: bash stubs/ldap/setup-slapd.sh
