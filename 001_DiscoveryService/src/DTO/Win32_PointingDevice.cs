@@ -15,7 +15,7 @@ namespace DiscoveryService.DTO
         /// name, so the attribute binds it to the "Win32_PointingDevice" key.
         /// </summary>
         [JsonProperty("Win32_PointingDevice")]
-        public List<Win32_PointingDevice> Win32_PoiintingDevice { get; set; }
+        public List<Win32_PointingDevice> Win32_PointingDevices { get; set; }
         public string availability { get; set; } = "";
         public string caption { get; set; } = "";
         public string configmanagererrorcode { get; set; } = "";
