@@ -10,11 +10,11 @@ namespace DiscoveryService.DTO
     /// </summary>
     public class IniFile
     {
-        public string TheFile { get; }
+        public string FilePath { get; }
 
         public IniFile(string path)
         {
-            TheFile = path;
+            FilePath = path;
         }
 
         public string GetValue(string section, string key, string defaultValue)
@@ -56,13 +56,13 @@ namespace DiscoveryService.DTO
                 }
                 lines.Insert(sectionIndex + 1, $"{key}={value}");
             }
-            File.WriteAllLines(TheFile, lines);
+            File.WriteAllLines(FilePath, lines);
             return 1;
         }
 
         private List<string> ReadLines()
         {
-            return File.Exists(TheFile) ? new List<string>(File.ReadAllLines(TheFile)) : new List<string>();
+            return File.Exists(FilePath) ? new List<string>(File.ReadAllLines(FilePath)) : new List<string>();
         }
 
         private static bool IsSection(string line, string section)

@@ -61,7 +61,7 @@ namespace DiscoveryService.DTO
                 {
                     // Reopens the same path, so edits made on disk since the last read are picked
                     // up.
-                    this.oINIFile = new IniFile(this.oINIFile.TheFile);
+                    this.oINIFile = new IniFile(this.oINIFile.FilePath);
                     this.ServerURL = this.oINIFile.GetValue("General", "serverurl", "");
                     this.PollerId = this.oINIFile.GetInteger("General", "pollerid", 0);
                     this.PollerVersion = this.oINIFile.GetValue("General", "pollerversion", "");
