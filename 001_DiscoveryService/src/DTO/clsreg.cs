@@ -2,9 +2,6 @@ using Newtonsoft.Json;
 
 namespace DiscoveryService.DTO
 {
-    /// <summary>
-    /// Uses the name clsreg as it stands.
-    /// </summary>
     public class clsreg
     {
         [JsonProperty(PropertyName = "class")]
