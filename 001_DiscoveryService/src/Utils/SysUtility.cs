@@ -762,7 +762,7 @@ namespace DiscoveryService.Utils
         }
         public static int RefreshSystemInfoData()
         {
-            CMDUtis.RefreshSystemInfo(null);
+            CMDUtils.RefreshSystemInfo(null);
             return 0;
         }
         public static Int64 VersionToInt64(Version version)
