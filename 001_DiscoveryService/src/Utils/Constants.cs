@@ -14,11 +14,11 @@ namespace DiscoveryService.Utils
 		public static String DOMAINNAME = "domainName";
 		public static String UUID = "uuid";
 		public static String SOFTWAREUSAGELIST = "softwareUsageList";
-		public static String CHASISTYPE = "chasisType";
+		public static String CHASSISTYPE = "chasisType";
 		public static String SERIALNUMBER = "serialNumber";
 		public static String RESTTYPE = "type";
 		public static String COMPONENTDATA = "componentsData";
-		public static String DISCONVERCI = "discoveredCi";
+		public static String DISCOVEREDCI = "discoveredCi";
 		public static String COMMANDIDS = "commandIds";
 		public static String PARTIAL_INSTALLED = "partiallyInstalled";
 		public static String SUCCESS = "success";

@@ -23,7 +23,7 @@ namespace DiscoveryService.Utils
                                                     WHERE
                                                     NW.resourceid = '{0}'
                                                     AND NW.IpAddress0 is not null;";
-        internal const String GET_HOST_UUID_CHASESTYPE = @"SELECT
+        internal const String GET_HOST_UUID_CHASSISTYPE = @"SELECT
                                                         SYS.Name0 as hostname,
                                                         CS.Domain0 as domainname,
                                                         SYSEN.ChassisTypes0 as chassistype,
@@ -52,7 +52,7 @@ namespace DiscoveryService.Utils
 
         internal const String GET_WIN32_BIOS_DATA = "SELECT * FROM v_GS_PC_BIOS WHERE ResourceID = '{0}'";
 
-        internal const String GET_WIN32_OPERATINSYSTEM_DATA = "SELECT * FROM v_GS_OPERATING_SYSTEM WHERE ResourceID = '{0}'";
+        internal const String GET_WIN32_OPERATINGSYSTEM_DATA = "SELECT * FROM v_GS_OPERATING_SYSTEM WHERE ResourceID = '{0}'";
 
         internal const String GET_WIN32_LOGICALDISK_DATA = "SELECT * FROM v_GS_LOGICAL_DISK WHERE ResourceID = '{0}'";
 

@@ -19,7 +19,7 @@ namespace DiscoveryService.Utils
         internal const String UNIX_DEBIAN = "unix_debian";
         internal const String UNIX_MINT = "unix_mint";
         internal const String UNIX_ZORIN = "unix_zorin";
-        internal const String UNIX_OPNESUS = "unix_open_suse";
+        internal const String UNIX_OPENSUSE = "unix_open_suse";
         internal const String UNIX_ORACLE = "unix_oracle_linux";
         internal const String UNIX = "unix";
     }
