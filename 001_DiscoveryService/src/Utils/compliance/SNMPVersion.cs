@@ -1,6 +1,6 @@
 using System;
 
-namespace DiscoveryService.Utils.complaince
+namespace DiscoveryService.Utils.compliance
 {
     class SNMPVersion
     {
