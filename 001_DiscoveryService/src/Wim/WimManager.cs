@@ -27,7 +27,7 @@ namespace DiscoveryService.Wim
             uint creationResult;
             // The handle is closed in the outer finally, so every path after this point must stay
             // inside that try.
-            IntPtr hWim = WimApi.WIMCreateFile(path, 0x80000000, 3, 0, 0, out creationResult);
+            IntPtr hWim = WimApi.WIMCreateFile(path, WimApi.WIM_GENERIC_READ, WimApi.WIM_OPEN_EXISTING, 0, 0, out creationResult);
             if (hWim == IntPtr.Zero)
                 throw new Exception($"Failed to open WIM file (Win32 {Marshal.GetLastWin32Error()}).");
 

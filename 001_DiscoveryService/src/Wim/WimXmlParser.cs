@@ -105,7 +105,7 @@ namespace DiscoveryService.Wim
 
         private static string GetString(XElement parent, string name)
         {
-            return parent?.Element(name)?.Value ?? null;
+            return parent?.Element(name)?.Value;
         }
 
         /// <summary>
