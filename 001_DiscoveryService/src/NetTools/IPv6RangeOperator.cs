@@ -25,16 +25,16 @@ namespace NetTools
 
         public bool Contains(IPAddress ipaddress)
         {
-            BigInteger bigInteger = ipaddress.ToBigInteger();
-            return Begin <= bigInteger && bigInteger <= End;
+            BigInteger address = ipaddress.ToBigInteger();
+            return Begin <= address && address <= End;
         }
 
         public bool Contains(IPAddressRange range)
         {
-            BigInteger bigInteger = range.Begin.ToBigInteger();
-            BigInteger bigInteger2 = range.End.ToBigInteger();
+            BigInteger rangeBegin = range.Begin.ToBigInteger();
+            BigInteger rangeEnd = range.End.ToBigInteger();
             // One range holds another only when both of its ends fall inside this range's bounds.
-            return Begin <= bigInteger && bigInteger2 <= End;
+            return Begin <= rangeBegin && rangeEnd <= End;
         }
 
         public IEnumerator<IPAddress> GetEnumerator()
@@ -103,11 +103,11 @@ namespace NetTools
                 throw new InvalidOperationException("Both Begin and End properties must be of the same address family");
             }
 
-            byte[] addressBytes = range.Begin.GetAddressBytes();
-            byte[] addressBytes2 = range.End.GetAddressBytes();
+            byte[] beginBytes = range.Begin.GetAddressBytes();
+            byte[] endBytes = range.End.GetAddressBytes();
             // Begin and End are compared as raw address bytes. A failed comparison rejects the
             // range.
-            if (!Bits.GtECore(addressBytes2, addressBytes))
+            if (!Bits.GtECore(endBytes, beginBytes))
             {
                 throw new InvalidOperationException("Begin must be smaller than the End");
             }
