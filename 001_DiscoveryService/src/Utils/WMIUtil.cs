@@ -64,7 +64,7 @@ namespace DiscoveryService.Utils
             foreach (ManagementObject m in queryCollection)
             {
 
-                Dictionary<string, object> dict1 = new Dictionary<string, object>();
+                Dictionary<string, object> objectProperties = new Dictionary<string, object>();
                 foreach (PropertyData p in m.Properties)
                 {
 
@@ -75,9 +75,9 @@ namespace DiscoveryService.Utils
                             // Null values become "". Strings are stored as they are, and
                             // everything else is stored as its JSON text.
                             if (p.Value == null)
-                            { dict1.Add(p.Name.ToLower(), ""); }
+                            { objectProperties.Add(p.Name.ToLower(), ""); }
                             else if (p.Value.GetType() == typeof(string))
-                            { dict1.Add(p.Name.ToLower(), p.Value); }
+                            { objectProperties.Add(p.Name.ToLower(), p.Value); }
                             else
                             {
                                 string data = JsonConvert.SerializeObject(p.Value);
@@ -89,7 +89,7 @@ namespace DiscoveryService.Utils
                                 }
                                 // A duplicate lowercase key makes Add throw. The catch below skips
                                 // that property and keeps the rest.
-                                dict1.Add(p.Name.ToLower(), data);
+                                objectProperties.Add(p.Name.ToLower(), data);
 
                             }
                         }
@@ -98,7 +98,7 @@ namespace DiscoveryService.Utils
                     {
                     }
                 }
-                dict.Add(dict1);
+                dict.Add(objectProperties);
             }
 
             return dict;
@@ -192,9 +192,9 @@ namespace DiscoveryService.Utils
                 // Win32_OperatingSystem.Name joins the caption, system directory and boot
                 // partition with '|', so only the caption is returned.
                 string[] commandOutput = commandResult.Split(new string[] { "_$_" }, StringSplitOptions.RemoveEmptyEntries);
-                string[] splitedArray = commandOutput[1].Split(new char[] { '|' });
+                string[] nameParts = commandOutput[1].Split(new char[] { '|' });
 
-                var osName = splitedArray[0];
+                var osName = nameParts[0];
 
                 return osName;
             }
@@ -251,17 +251,17 @@ namespace DiscoveryService.Utils
                 CimSession sessionObject = CimSession.Create(host, sessionOptions);
 
 
-                IEnumerable<CimInstance> look = sessionObject.QueryInstances(@"root\cimv2", "WQL", @"SELECT Name, OSArchitecture FROM Win32_OperatingSystem");
-                if (look == null)
+                IEnumerable<CimInstance> osInstances = sessionObject.QueryInstances(@"root\cimv2", "WQL", @"SELECT Name, OSArchitecture FROM Win32_OperatingSystem");
+                if (osInstances == null)
                 {
                     Shared.Logger.Debug($"Os Details is null here.");
                 }
                 else
                 {
-                    Shared.Logger.Debug($"Count of Os Details : {look.Count()}");
+                    Shared.Logger.Debug($"Count of Os Details : {osInstances.Count()}");
                 }
                 //Process Each Results
-                foreach (CimInstance instanceObj in look)
+                foreach (CimInstance instanceObj in osInstances)
                 {
                     // Get Machine Name
                     if (instanceObj.CimInstanceProperties["Name"].ToString()[0] > ' ')
@@ -310,7 +310,7 @@ namespace DiscoveryService.Utils
                 string arguments = $"\"\\\\{EscapeArg(host)}\" /user:\"{EscapeArg(user)}\" /pwd:\"{EscapeArg(password)}\" wmic product where \\\"Name like '{namePattern}'\\\" list /format:list";
                 var commandResult = ProcessUtil.StartProcessRemComAndReadOutput("RemCom.exe", arguments);
 
-                GetIdentifyingNumberAndVestionFromCommandResult(commandResult, ref identifyingNumber, ref version);
+                GetIdentifyingNumberAndVersionFromCommandResult(commandResult, ref identifyingNumber, ref version);
                 Shared.Logger.Debug($"Identifying Number : {identifyingNumber} \t Version : {version}");
             }
             catch
@@ -318,7 +318,7 @@ namespace DiscoveryService.Utils
             return (identifyingNumber, version);
         }
 
-        private static void GetIdentifyingNumberAndVestionFromCommandResult(string commandResult, ref string identifyingNumber, ref string version)
+        private static void GetIdentifyingNumberAndVersionFromCommandResult(string commandResult, ref string identifyingNumber, ref string version)
         {
             try
             {
@@ -416,10 +416,10 @@ namespace DiscoveryService.Utils
          
                 // A null product name concatenates as empty. If several products match, the last
                 // instance's values are kept.
-                IEnumerable<CimInstance> look = session.QueryInstances(@"root\cimv2", "WQL", "SELECT IdentifyingNumber,Version FROM Win32_Product WHERE Name like '" + EscapeWql(productName) + "'");
+                IEnumerable<CimInstance> products = session.QueryInstances(@"root\cimv2", "WQL", "SELECT IdentifyingNumber,Version FROM Win32_Product WHERE Name like '" + EscapeWql(productName) + "'");
 
                 //Process Each Results
-                foreach (CimInstance instanceObj in look)
+                foreach (CimInstance instanceObj in products)
                 {
                     foreach (CimProperty prop in instanceObj.CimInstanceProperties)
                     {
