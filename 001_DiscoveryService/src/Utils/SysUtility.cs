@@ -94,8 +94,7 @@ namespace DiscoveryService.Utils
                 using (Database database = new Database(msiFile, DatabaseOpenMode.ReadOnly))
                 {
 
-                    var version = database.ExecutePropertyQuery(propname);
-                    return version;
+                    return database.ExecutePropertyQuery(propname);
                 }
             }
             catch
@@ -107,10 +106,10 @@ namespace DiscoveryService.Utils
         /// <summary>
         /// Always reports the versions as not identical
         /// </summary>
-        /// <param name="versin"></param>
+        /// <param name="version"></param>
         /// <param name="msiVersion"></param>
         /// <returns></returns>
-        internal static bool IsVersionSame(string versin, string msiVersion)
+        internal static bool IsVersionSame(string version, string msiVersion)
         {
             bool identical = false;
             return identical;
@@ -309,8 +308,8 @@ namespace DiscoveryService.Utils
             {
                 try
                 {
-                    var Uri = new Uri(serverurl);
-                    socket.Connect(Uri.Host, Uri.Port);
+                    var uri = new Uri(serverurl);
+                    socket.Connect(uri.Host, uri.Port);
                     IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                     result = endPoint.Address.ToString();
                 }
