@@ -73,7 +73,7 @@ namespace DiscoveryService.Utils
                 {
 
                     string line = proc.StandardOutput.ReadLine();
-                    if (line?.IndexOf(("Response=>")) != -1)
+                    if (line?.IndexOf("Response=>") != -1)
                     {
                         Shared.Logger.Debug("Found Response : " + line);
                         // 10 is the length of "Response=>". Each matching line overwrites output,
@@ -286,7 +286,6 @@ namespace DiscoveryService.Utils
                 // and stall the child while it is being waited on.
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
-                var x = proc.StartInfo.Environment;
                 int procid = proc.Id;
 
                 Shared.Logger.Debug($"GO Application Started with Id : {procid}");
