@@ -3,6 +3,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using DiscoveryService.Utils.DTO;
 
 namespace DiscoveryService.Utils
 {
@@ -65,13 +66,13 @@ namespace DiscoveryService.Utils
             try
             {
                 // Any other range type adds nothing, so only the explicit list is scanned.
-                if (ipRangeType == "specific_range")
+                if (ipRangeType == IpRangeType.SPECIFIC_RANGE)
                 {
                     Shared.Logger.Debug(
                         "Discovery is for Range Network between : " + ipRangeStart + " - " + ipRangeEnd);
                     allIpsListToScan = GetAllIpAddress(ipRangeStart, ipRangeEnd);
                 }
-                else if (ipRangeType == "entire_network")
+                else if (ipRangeType == IpRangeType.ENTIRE_NETWORK)
                 {
                     Shared.Logger.Debug(
                         "Discovery is for Entire Network IP Range : " + ipRangeStart);
@@ -279,11 +280,11 @@ namespace DiscoveryService.Utils
             foreach (var networkInterface in networkInterfaces)
             {
                 var unicastIpInfoCol = networkInterface.GetIPProperties().UnicastAddresses;
-                foreach (var unicatIpInfo in unicastIpInfoCol)
+                foreach (var unicastIpInfo in unicastIpInfoCol)
                 {
-                    if (!unicatIpInfo.IsDnsEligible && unicatIpInfo.Address.AddressFamily == AddressFamily.InterNetwork)
+                    if (!unicastIpInfo.IsDnsEligible && unicastIpInfo.Address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        string ip = unicatIpInfo.Address.ToString();
+                        string ip = unicastIpInfo.Address.ToString();
                         ipAddressList.Add(ip);
                     }
                 }
