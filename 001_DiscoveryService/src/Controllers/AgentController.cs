@@ -337,7 +337,7 @@ namespace DiscoveryService.Controllers
 
                 if (result.RawBytes.Length > 0)
                 {
-                    String content_disposition = Convert.ToString(result.Headers.Where(oe => oe.Name == "Content-Disposition")?.FirstOrDefault()?.Value);
+                    String content_disposition = Convert.ToString(result.Headers.Where(header => header.Name == "Content-Disposition")?.FirstOrDefault()?.Value);
                     if (!String.IsNullOrEmpty(content_disposition))
                     {
                         ContentDispositionHeaderValue content_disposition_val = ContentDispositionHeaderValue.Parse(content_disposition);

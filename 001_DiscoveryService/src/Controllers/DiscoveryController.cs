@@ -58,9 +58,9 @@ namespace DiscoveryService.Controllers
                 {                   
                     var response = await _agentRestService.DownloadFileFromServer(data.AuthorizationToken, "/discovery/download/go-runtime/"+OS+"/"+arch);
 
-                    if (response.RawBytes.Length > 0 && response.Headers.Any(oe => oe.Name == "Content-Disposition"))
+                    if (response.RawBytes.Length > 0 && response.Headers.Any(header => header.Name == "Content-Disposition"))
                     {
-                        string headerValue = (System.Convert.ToString(response.Headers.Where(oe => oe.Name == "Content-Disposition").FirstOrDefault().Value));
+                        string headerValue = System.Convert.ToString(response.Headers.Where(header => header.Name == "Content-Disposition").FirstOrDefault().Value);
                         ContentDispositionHeaderValue parsedValue = ContentDispositionHeaderValue.Parse(headerValue);
                         byte[] bytes = response.RawBytes;
                         _localFileStore.UpdateRuntime(OS, arch, parsedValue.FileName.Replace("\"", ""), bytes);
@@ -111,12 +111,12 @@ namespace DiscoveryService.Controllers
                 }
 
 
-                var GoExecutors = _localFileStore.FindExecutor(OS, arch, expectedChecksum);
-                if (GoExecutors != null)
+                var goExecutor = _localFileStore.FindExecutor(OS, arch, expectedChecksum);
+                if (goExecutor != null)
                 {
 
                     Shared.Logger?.Info("Executor file exist and delivered from poller store. agentId=" + agentId + " checksum=" + expectedChecksum);
-                    return PhysicalFile(GoExecutors.FilePath, "application/octet-stream", "\"" + Path.GetFileName(GoExecutors.FilePath) + "\"");
+                    return PhysicalFile(goExecutor.FilePath, "application/octet-stream", "\"" + Path.GetFileName(goExecutor.FilePath) + "\"");
 
                 }
                 else
@@ -127,9 +127,9 @@ namespace DiscoveryService.Controllers
                         : await _agentRestService.DownloadFileFromServer(data.AuthorizationToken, $"/discovery/download/pattern-executor/{OS}/{arch}?agentId={agentId}");
 
 
-                    if (response.RawBytes.Length > 0 && response.Headers.Any(oe => oe.Name == "Content-Disposition"))
+                    if (response.RawBytes.Length > 0 && response.Headers.Any(header => header.Name == "Content-Disposition"))
                     {
-                        string headerValue = (System.Convert.ToString(response.Headers.Where(oe => oe.Name == "Content-Disposition").FirstOrDefault().Value));
+                        string headerValue = System.Convert.ToString(response.Headers.Where(header => header.Name == "Content-Disposition").FirstOrDefault().Value);
                         ContentDispositionHeaderValue parsedValue = ContentDispositionHeaderValue.Parse(headerValue);
                         byte[] bytes = response.RawBytes;
                         _localFileStore.UpdateExecutor(OS, arch, parsedValue.FileName.Replace("\"", ""), bytes);                       

@@ -163,8 +163,8 @@ namespace DiscoveryService.Controllers
             try
             {
                 string pxepath = string.Empty;
-                bool co = Shared.CheckPXE(ref pxepath);
-                if (!co)
+                bool pxeAvailable = Shared.CheckPXE(ref pxepath);
+                if (!pxeAvailable)
                 {
                     await Response.WriteAsync("PXE Not available.\n");
                     return;
