@@ -8,9 +8,9 @@ namespace DiscoveryService
         /// The parameter is created but not added; the caller must add it to the command's
         /// Parameters.
         /// </summary>
-        internal static DbParameter GetParameter(this DbCommand commmand, string name, object value)
+        internal static DbParameter GetParameter(this DbCommand command, string name, object value)
         {
-            var parameter = commmand.CreateParameter();
+            var parameter = command.CreateParameter();
             parameter.ParameterName = name;
             parameter.Value = value;
             return parameter;

@@ -45,11 +45,11 @@ namespace DiscoveryService.Extensions
             string keyFilePath = builder.Configuration["KeyFilePath"] ?? Path.Combine(AppContext.BaseDirectory, "Cert", "Star.key");
             // The same limit is applied to multipart form bodies below, so uploads are capped
             // equally either way.
-            long kestralRequestBodySize = Convert.ToInt64(builder.Configuration["MaxRequestBodySize"] ?? "616448000");
+            long kestrelRequestBodySize = Convert.ToInt64(builder.Configuration["MaxRequestBodySize"] ?? "616448000");
 
             builder.WebHost.UseKestrel(serverOptions =>
             {
-                serverOptions.Limits.MaxRequestBodySize = kestralRequestBodySize;
+                serverOptions.Limits.MaxRequestBodySize = kestrelRequestBodySize;
 
                 // IPAddress.Parse needs a literal address; a host name throws.
                 serverOptions.Listen(System.Net.IPAddress.Parse(serverIp), port);
@@ -85,7 +85,7 @@ namespace DiscoveryService.Extensions
 
             builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(options =>
             {
-                options.MultipartBodyLengthLimit = kestralRequestBodySize;
+                options.MultipartBodyLengthLimit = kestrelRequestBodySize;
             });
 
             return builder;

@@ -8,11 +8,11 @@ namespace DiscoveryService.Extensions
     {
         internal static bool IsNotEmpty(this string str)
         {
-            return !string.IsNullOrEmpty(str) ? true : false;
+            return !string.IsNullOrEmpty(str);
         }
         internal static bool IsNotNullOrWhiteSpace(this string str)
         {
-            return !string.IsNullOrWhiteSpace(str) ? true : false;
+            return !string.IsNullOrWhiteSpace(str);
         }
 
         internal static string GetJsonFromEncodedString(this string str)
