@@ -56,7 +56,7 @@ namespace DiscoveryService
         /// Appenders go onto the logger named "Logger", not the root, so each call adds another
         /// file and console appender to it.
         /// </summary>
-        internal static ILog SetupAngGetLog(int logLevel)
+        internal static ILog SetupAndGetLog(int logLevel)
         {
             var patternLayout = new log4net.Layout.PatternLayout();
             // %M needs caller location info for every event, so it costs more per log call than
@@ -86,28 +86,28 @@ namespace DiscoveryService
             managedColoredConsoleAppender.AddMapping(new log4net.Appender.ManagedColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Info, ForeColor = ConsoleColor.Blue });
             managedColoredConsoleAppender.AddMapping(new log4net.Appender.ManagedColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Error, ForeColor = ConsoleColor.Red });
             managedColoredConsoleAppender.ActivateOptions();
-            var Logger = LogManager.GetLogger("Logger");
-            ((log4net.Repository.Hierarchy.Logger)Logger.Logger).AddAppender(roller);
-            ((log4net.Repository.Hierarchy.Logger)Logger.Logger).AddAppender(managedColoredConsoleAppender);
+            var log = LogManager.GetLogger("Logger");
+            ((log4net.Repository.Hierarchy.Logger)log.Logger).AddAppender(roller);
+            ((log4net.Repository.Hierarchy.Logger)log.Logger).AddAppender(managedColoredConsoleAppender);
             // 1 selects Error, 2 Info, 3 Debug; any other value, including 0 or negatives, logs
             // everything.
             switch (logLevel)
             {
                 case 1:
-                    ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Level = ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Hierarchy.LevelMap["Error"];
+                    ((log4net.Repository.Hierarchy.Logger)log.Logger).Level = ((log4net.Repository.Hierarchy.Logger)log.Logger).Hierarchy.LevelMap["Error"];
                     break;
                 case 2:
-                    ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Level = ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Hierarchy.LevelMap["Info"];
+                    ((log4net.Repository.Hierarchy.Logger)log.Logger).Level = ((log4net.Repository.Hierarchy.Logger)log.Logger).Hierarchy.LevelMap["Info"];
                     break;
                 case 3:
-                    ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Level = ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Hierarchy.LevelMap["Debug"];
+                    ((log4net.Repository.Hierarchy.Logger)log.Logger).Level = ((log4net.Repository.Hierarchy.Logger)log.Logger).Hierarchy.LevelMap["Debug"];
                     break;
                 default:
-                    ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Level = ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Hierarchy.LevelMap["All"];
+                    ((log4net.Repository.Hierarchy.Logger)log.Logger).Level = ((log4net.Repository.Hierarchy.Logger)log.Logger).Hierarchy.LevelMap["All"];
                     break;
             }
-            ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Repository.Configured = true;
-            return Logger;
+            ((log4net.Repository.Hierarchy.Logger)log.Logger).Repository.Configured = true;
+            return log;
         }
 
         // The service's code logs through Logger.Info/Debug/Warn/Error; each goes to the log that

@@ -20,7 +20,7 @@ namespace DiscoveryService
             get { return _log; }
         }
         internal static DbManager dbManager { get; set; }
-        internal static int IdIncreamental;
+        internal static int IdIncremental;
         internal static bool IsServerReachable;
         internal static Dictionary<string, object> RDPProxy { get; set; } = new Dictionary<string, object>();
 
@@ -90,7 +90,7 @@ namespace DiscoveryService
             // true.
             if (_log == null)
             {
-                _log = global::DiscoveryService.Logger.SetupAngGetLog(logLevel);
+                _log = global::DiscoveryService.Logger.SetupAndGetLog(logLevel);
                 _log.Info("Logger Initialized.");
                 isLoggerInitialized = true;
             }
@@ -130,8 +130,8 @@ namespace DiscoveryService
                           // get no reply.
                           if (text == "ZENRERIX_WINDOWS_POLLER?")
                           {
-                              var vale = $"ZENRERIX_WINDOWS_POLLER_HERE:{GlobalSet.Port}";
-                              var buffer = System.Text.Encoding.UTF8.GetBytes(vale);
+                              var reply = $"ZENRERIX_WINDOWS_POLLER_HERE:{GlobalSet.Port}";
+                              var buffer = System.Text.Encoding.UTF8.GetBytes(reply);
                               await udp.SendAsync(buffer, buffer.Length, res.RemoteEndPoint);
                           }
                           else if (text == "ZENRERIX_WINPXE_POLLER?")
@@ -142,8 +142,8 @@ namespace DiscoveryService
                               var ispxe = Shared.CheckPXE(ref pxepath);
                               if (ispxe)
                               {
-                                  var vale = $"ZENRERIX_WINPXE_POLLER_HERE:{GlobalSet.Port}";
-                                  var buffer = System.Text.Encoding.UTF8.GetBytes(vale);
+                                  var reply = $"ZENRERIX_WINPXE_POLLER_HERE:{GlobalSet.Port}";
+                                  var buffer = System.Text.Encoding.UTF8.GetBytes(reply);
                                   await udp.SendAsync(buffer, buffer.Length, res.RemoteEndPoint);
                               }
                           }
