@@ -109,7 +109,7 @@ namespace DiscoveryService
                             {
                                 id = data.GetInt32(0),
                                 jsondata = data.GetString(1),
-                                isssent = Convert.ToBoolean(data.GetInt32(2)),
+                                issent = Convert.ToBoolean(data.GetInt32(2)),
                                 discoverytype = data.GetInt32(3),
                                 commandid = data.GetInt32(4),
                                 networkid = data.GetInt32(5),
@@ -309,14 +309,14 @@ namespace DiscoveryService
                 // order: Id, then jsondata. An Id that already exists fails the primary key and
                 // throws.
                 cmd.CommandText = "INSERT INTO TEST VALUES (@Id,@JsonData)";
-                var prm = cmd.CreateParameter();
-                prm.ParameterName = "@JsonData";
-                prm.Value = json;
-                var prm2 = cmd.CreateParameter();
-                prm2.ParameterName = "@Id";
-                prm2.Value = id;
-                cmd.Parameters.Add(prm2);
-                cmd.Parameters.Add(prm);
+                var jsonParameter = cmd.CreateParameter();
+                jsonParameter.ParameterName = "@JsonData";
+                jsonParameter.Value = json;
+                var idParameter = cmd.CreateParameter();
+                idParameter.ParameterName = "@Id";
+                idParameter.Value = id;
+                cmd.Parameters.Add(idParameter);
+                cmd.Parameters.Add(jsonParameter);
                 var retVal = ExecuteNonQuery(cmd);
                 return retVal != -1;
             }
@@ -329,10 +329,10 @@ namespace DiscoveryService
                 // SQLite matches column names without regard to case, so JsonData refers to the
                 // jsondata column.
                 cmd.CommandText = $"Update TEST SET JsonData=@JsonData WHERE Id={id}";
-                var prm = cmd.CreateParameter();
-                prm.ParameterName = "@JsonData";
-                prm.Value = json;
-                cmd.Parameters.Add(prm);
+                var jsonParameter = cmd.CreateParameter();
+                jsonParameter.ParameterName = "@JsonData";
+                jsonParameter.Value = json;
+                cmd.Parameters.Add(jsonParameter);
                 var retVal = ExecuteNonQuery(cmd);
                 return retVal != -1;
             }
@@ -352,7 +352,7 @@ namespace DiscoveryService
 
         DbCommand GetSqlCommand()
         {
-            return _connection.CreateCommand(); ;
+            return _connection.CreateCommand();
         }
 
         /// <summary>
@@ -455,7 +455,7 @@ namespace DiscoveryService
                     cmd.Parameters.Add(DBExtension.GetParameter(cmd, "@BroadcastAddress", woldetail.broadcastAddress ?? ""));
                     cmd.Parameters.Add(DBExtension.GetParameter(cmd, "@SubnetMask", woldetail.subnetMask ?? ""));
                     cmd.Parameters.Add(DBExtension.GetParameter(cmd, "@WolPort", woldetail.wolport));
-                    cmd.Parameters.Add(DBExtension.GetParameter(cmd, "@Status", 1));
+                    cmd.Parameters.Add(DBExtension.GetParameter(cmd, "@Status", (int)Operations.WOLCommandStatus.RECEIVED));
 
                     return ExecuteNonQuery(cmd);
                 }
