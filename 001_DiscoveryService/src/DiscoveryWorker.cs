@@ -17,12 +17,12 @@ namespace DiscoveryService
     public class DiscoveryWorker : Microsoft.Extensions.Hosting.BackgroundService
     {
         private readonly Microsoft.Extensions.Logging.ILogger<DiscoveryWorker> _logger;
-        private readonly IConfiguration _cm;
+        private readonly IConfiguration _configuration;
         private System.Timers.Timer _minuteTimer;
-        public DiscoveryWorker(Microsoft.Extensions.Logging.ILogger<DiscoveryWorker> logger, IConfiguration cm)
+        public DiscoveryWorker(Microsoft.Extensions.Logging.ILogger<DiscoveryWorker> logger, IConfiguration configuration)
         {
             _logger = logger;
-            _cm = cm;
+            _configuration = configuration;
         }
 
         protected override async System.Threading.Tasks.Task ExecuteAsync(System.Threading.CancellationToken stoppingToken)
@@ -37,22 +37,22 @@ namespace DiscoveryService
                 System.Net.ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, error) => error == System.Net.Security.SslPolicyErrors.None;
                 try
                 {
-                    DiscoveryService discoveryService = new DiscoveryService(_cm);
+                    DiscoveryService discoveryService = new DiscoveryService(_configuration);
 
-                    var refreshTask = new Thread(() =>
+                    var discoveryThread = new Thread(() =>
                     {
                         discoveryService.Discover();
                     });
                     // Background threads do not keep the process alive at shutdown. They do not
                     // observe stoppingToken.
-                    refreshTask.IsBackground = true;
-                    refreshTask.Start();
-                    var refreshTask1 = new Thread(() =>
+                    discoveryThread.IsBackground = true;
+                    discoveryThread.Start();
+                    var uploadThread = new Thread(() =>
                     {
                         discoveryService.SentPendingDataToServer();
                     });
-                    refreshTask1.IsBackground = true;
-                    refreshTask1.Start();
+                    uploadThread.IsBackground = true;
+                    uploadThread.Start();
                 }
                 catch (Exception ex)
                 {
@@ -133,12 +133,12 @@ namespace DiscoveryService
         {
             try
             {
-                string applicationDirectory = Path.Combine(Shared.CurrentWorkingDirectory, "PollerUI.exe");
+                string pollerUiPath = Path.Combine(Shared.CurrentWorkingDirectory, "PollerUI.exe");
 
                 var processes = Process.GetProcessesByName("PollerUI");
                 if (processes is null || processes.Length == 0)
                 {
-                    bool res = ProcessAsUser.Launch(applicationDirectory);
+                    ProcessAsUser.Launch(pollerUiPath);
                 }
 
             }
