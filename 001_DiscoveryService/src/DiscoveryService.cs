@@ -24,7 +24,7 @@ namespace DiscoveryService
 {
     internal class DiscoveryService
     {
-        private IConfiguration _cm = null!;
+        private IConfiguration _configuration = null!;
         /// <summary>
         /// Types handed to the Go discovery process, in this order.
         /// PrepareAndExecuteDiscoveryProcess emits contexts grouped by type in the same order.
@@ -61,24 +61,24 @@ namespace DiscoveryService
         /// </summary>
         private bool restart_required = false;
 
-        public DiscoveryService(IConfiguration cm)
+        public DiscoveryService(IConfiguration configuration)
         {
             try
             {
                 // Any exception here writes error.log in the working directory, replacing it, and
                 // skips the remaining steps, including the timer.
-                _cm = cm;
+                _configuration = configuration;
                 restService = new RestService();
                 pollerConfig = new PollerConfigData();
                 patchStoreService = new PatchStoreService(Shared.Logger, restService);
                 _twoway = new TwoWayCommunication();
                 InitializeConfigurations();
-                RESET_VERSION_DETAILS = Convert.ToInt32(_cm["ResetFactor"]);
+                RESET_VERSION_DETAILS = Convert.ToInt32(_configuration["ResetFactor"]);
                 // The RDPProxy section is optional. A binding failure keeps the current
                 // Shared.RDPProxy.
                 try
                 {
-                    Shared.RDPProxy = _cm.GetSection("RDPProxy").Get<Dictionary<string, object>>();
+                    Shared.RDPProxy = _configuration.GetSection("RDPProxy").Get<Dictionary<string, object>>();
                 }
                 catch (Exception)
                 {
@@ -86,10 +86,10 @@ namespace DiscoveryService
                 }
                 StartMinuteTimer();
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 File.WriteAllText(Path.Combine(Shared.CurrentWorkingDirectory, "error.log"),
-                  $"Error while initializing Application. : {ex1} ");
+                  $"Error while initializing Application. : {ex} ");
             }
         }
 
@@ -220,9 +220,9 @@ namespace DiscoveryService
                         SelfRestart();
                     }
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    Shared.Logger.Error($"SelfRestart Error : {ex3.Message}");
+                    Shared.Logger.Error($"SelfRestart Error : {ex.Message}");
                 }
                 // Returns false only for a negative refresh cycle, because 0 is replaced by 5. In
                 // that case no command is ever fetched.
@@ -593,22 +593,22 @@ namespace DiscoveryService
                                             // false. For ping-only commands, the same object, with
                                             // the same ciList, is sent again with finalCall true.
                                             Shared.Logger.Debug($"getting pingable data.");
-                                            var finalCall = new PingableAssetInput();
-                                            finalCall = GetPingableAssetDataToSend(commandTarget, lstOfIpsinRange!);
+                                            var pingableAssetInput = new PingableAssetInput();
+                                            pingableAssetInput = GetPingableAssetDataToSend(commandTarget, lstOfIpsinRange!);
                                             Shared.Logger.Debug($"Pingable Data fetched.");
-                                            restService.DiscoverDataCompressed(finalCall);
+                                            restService.DiscoverDataCompressed(pingableAssetInput);
                                             if (commandTarget.scanPurpose == "ping_available_asset" || item.workType == "ping_available_asset")
                                             {
-                                                finalCall.finalCall = true;
-                                                restService.DiscoverDataCompressed(finalCall);
+                                                pingableAssetInput.finalCall = true;
+                                                restService.DiscoverDataCompressed(pingableAssetInput);
                                                 Shared.Logger.Info($"as command type is Pingable Asset only so marking this command complete here. and continue execution for next command.");
                                                 restService.UpdateCommandStatus(config, commandId, CommandState.success.ToString());
                                                 DiscoveryCommonOperations.WriteCommandState(commandId, CommandState.Completed.ToString(), networkId, uuid);
                                                 // Example: 254 IPs of which 30 answer the ping give
                                                 // DiscoveredAssets 30 and NotDiscoveredAssets 224.
-                                                discoverySummary.DiscoveredAssets = finalCall.ciList!.Count();
-                                                discoverySummary.NotDiscoveredAssets = finalCall.nodesToBeScanned!.Count() - finalCall.ciList!.Count();
-                                                discoverySummary.Status = finalCall.finalCall ? DiscoveryCommonOperations.CommandState.Completed.ToString() : "In Progress";
+                                                discoverySummary.DiscoveredAssets = pingableAssetInput.ciList!.Count();
+                                                discoverySummary.NotDiscoveredAssets = pingableAssetInput.nodesToBeScanned!.Count() - pingableAssetInput.ciList!.Count();
+                                                discoverySummary.Status = pingableAssetInput.finalCall ? DiscoveryCommonOperations.CommandState.Completed.ToString() : "In Progress";
                                                 DiscoveryCommonOperations.UpdateScanSummary(discoverySummary, out bool local_stop, true);
                                                 Shared.Logger.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
                                                 continue;
@@ -621,7 +621,7 @@ namespace DiscoveryService
                                                 // without any nutanix credential.
                                                 if (!(commandTarget.credentialsList?.Any(x => x.discoveryType == DiscoveryCommonOperations.DiscoveryType.nutanix.ToString())) ?? false)
                                                 {
-                                                    restService.DiscoverDataCMDB(finalCall);
+                                                    restService.DiscoverDataCMDB(pingableAssetInput);
                                                 }
                                             }
                                         }
@@ -767,8 +767,8 @@ namespace DiscoveryService
                                                 }
                                                 else
                                                 {
-                                                    var ret = restService.DiscoverDataCMDB(resultData);
-                                                    if (ret)
+                                                    var uploaded = restService.DiscoverDataCMDB(resultData);
+                                                    if (uploaded)
                                                     {
                                                         discoveryCountSent++;
                                                         if (discoverDataToSend.finalCall)
@@ -862,9 +862,9 @@ namespace DiscoveryService
                                                     Shared.Logger.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
                                                 }
 
-                                                var btc = restService.GetDiscoveryProgress(Shared.PollerId);
+                                                var finalProgress = restService.GetDiscoveryProgress(Shared.PollerId);
                                                 //update ui data
-                                                UpdateAssetDetailsForUI(btc, discoverySummary, out bool stop1, discoverDataToSend.finalCall);
+                                                UpdateAssetDetailsForUI(finalProgress, discoverySummary, out bool finalStop, discoverDataToSend.finalCall);
                                             }
                                         }
 
@@ -933,8 +933,8 @@ namespace DiscoveryService
         /// </summary>
         private void ResetVersionDetails()
         {
-            string ip = _cm["ServerIp"]!;
-            string port = _cm["port"]!;
+            string ip = _configuration["ServerIp"]!;
+            string port = _configuration["port"]!;
 
             restService.ResetVersionDetails($"http://{ip}:{port}/api", "mac", "arm64");
             restService.ResetVersionDetails($"http://{ip}:{port}/api", "mac", "bit_64");
@@ -1279,16 +1279,16 @@ namespace DiscoveryService
         /// </summary>
         private PingableAssetInput GetPingableAssetDataToSend(ResolveCommandTarget commandTarget, List<string> lstOfIpsinRange)
         {
-            var finalCall = new PingableAssetInput();
-            finalCall.networkId = commandTarget.networkId;
-            finalCall.uuid = commandTarget.uuid;
-            finalCall.icmpUpdate = true;
-            finalCall.scanPurpose = commandTarget.scanPurpose;
-            finalCall.addAssetInCmdb = commandTarget.addAssetInCmdb;
-            finalCall.pollerId = Shared.PollerId;
-            finalCall.nodesToBeScanned = lstOfIpsinRange;
-            finalCall.ciList = NetworkUtils.GetPingableIpsFromList(lstOfIpsinRange, CIType.WINDOWS_CI.ToString());
-            return finalCall;
+            var pingableAssetInput = new PingableAssetInput();
+            pingableAssetInput.networkId = commandTarget.networkId;
+            pingableAssetInput.uuid = commandTarget.uuid;
+            pingableAssetInput.icmpUpdate = true;
+            pingableAssetInput.scanPurpose = commandTarget.scanPurpose;
+            pingableAssetInput.addAssetInCmdb = commandTarget.addAssetInCmdb;
+            pingableAssetInput.pollerId = Shared.PollerId;
+            pingableAssetInput.nodesToBeScanned = lstOfIpsinRange;
+            pingableAssetInput.ciList = NetworkUtils.GetPingableIpsFromList(lstOfIpsinRange, CIType.WINDOWS_CI.ToString());
+            return pingableAssetInput;
         }
 
         private IPDataInput GetIpDataToSend(ResolveCommandTarget commandTarget, List<string> lstOfIpsinRange)
@@ -1614,7 +1614,7 @@ namespace DiscoveryService
         /// Returns a copy of obj's public properties on a new T. String values lose double quotes
         /// and the "\n\r" sequence. Null values keep T's default. A null obj returns a fresh T.
         /// </summary>
-        internal T ReplaceQuate<T>(T obj) where T : new()
+        internal T ReplaceQuotes<T>(T obj) where T : new()
         {
             T cloned = new T();
             if (obj == null)
@@ -1749,7 +1749,7 @@ namespace DiscoveryService
                     foreach (var item in goResultData.Win32_OperatingSystem)
                     {
                         item.muilanguages = GetStringFromObject(item.muilanguages);
-                        discoverDataInput.componentsData.Win32_OperatingSystem.Add(ReplaceQuate(item));
+                        discoverDataInput.componentsData.Win32_OperatingSystem.Add(ReplaceQuotes(item));
                     }
                 }
                 discoverDataInput.componentsData.Win32_PointingDevice = goResultData.Win32_PointingDevice;
@@ -1958,16 +1958,16 @@ namespace DiscoveryService
         private List<string> GetREGClassesFromResponseData(List<QueryData> queryData)
         {
             List<List<Reg>?> data = queryData.Where(x => x.reg != null && x.reg.Count > 0).Select(y => y.reg).ToList();
-            List<string> wmiClasses = new List<string>();
+            List<string> regClasses = new List<string>();
             try
             {
-                foreach (var wmiList in data)
+                foreach (var regList in data)
                 {
-                    foreach (var wmi in wmiList!)
+                    foreach (var reg in regList!)
                     {
                         // Example: class A, path P and props X give "A=>P=>X".
-                        string @class = $"{wmi.@class!}=>{wmi.path}=>{wmi.props}";
-                        wmiClasses.Add(@class);
+                        string @class = $"{reg.@class!}=>{reg.path}=>{reg.props}";
+                        regClasses.Add(@class);
                     }
                 }
             }
@@ -1975,19 +1975,19 @@ namespace DiscoveryService
             {
                 Shared.Logger.Error("Error while Getting ", ex);
             }
-            return wmiClasses;
+            return regClasses;
         }
         private List<Reg> GetREGClassesFromResponseData(List<QueryData> queryData, bool isNew)
         {
             List<List<Reg>?> data = queryData.Where(x => x.reg != null && x.reg.Count > 0).Select(y => y.reg).ToList();
-            List<Reg> wmiClasses = new List<Reg>();
+            List<Reg> regClasses = new List<Reg>();
             try
             {
-                foreach (var wmiList in data)
+                foreach (var regList in data)
                 {
-                    foreach (var wmi in wmiList!)
+                    foreach (var reg in regList!)
                     {
-                        wmiClasses.Add(wmi);
+                        regClasses.Add(reg);
                     }
                 }
             }
@@ -1995,7 +1995,7 @@ namespace DiscoveryService
             {
                 Shared.Logger.Error("Error while Getting ", ex);
             }
-            return wmiClasses;
+            return regClasses;
         }
 
         /// <summary>
@@ -2084,8 +2084,8 @@ namespace DiscoveryService
         /// </summary>
         private void WOLCommandExecuter()
         {
-            List<WOLDetail> wOLDetails = Shared.dbManager.GetWolDetail();
-            foreach (var item in wOLDetails)
+            List<WOLDetail> wolDetails = Shared.dbManager.GetWolDetail();
+            foreach (var item in wolDetails)
             {
                 try
                 {
@@ -2249,24 +2249,24 @@ namespace DiscoveryService
                 return;
             }
 
-            FileInfo[] uploadPackages = dir.GetFiles("CMD_*.json");
+            FileInfo[] statusFiles = dir.GetFiles("CMD_*.json");
 
-            if (uploadPackages.Length == 0)
+            if (statusFiles.Length == 0)
             {
                 return;
             }
 
-            foreach (FileInfo fl in uploadPackages)
+            foreach (FileInfo statusFile in statusFiles)
             {
                 // Checked again because a file can disappear between listing and reading.
-                if (!File.Exists(fl.FullName))
+                if (!File.Exists(statusFile.FullName))
                 {
                     continue;
                 }
 
                 try
                 {
-                    var fileContent = File.ReadAllText(fl.FullName);
+                    var fileContent = File.ReadAllText(statusFile.FullName);
                     string note = "";
 
                     var status = JsonConvert.DeserializeObject<AutoUpgradeStatus>(fileContent)!;
@@ -2281,14 +2281,14 @@ namespace DiscoveryService
                             // The file is deleted after each report so that every upgrade is
                             // reported once. If UpdateCommandStatus throws, the delete is skipped
                             // and the file is reported again on the next call.
-                            File.Delete(fl.FullName);
+                            File.Delete(statusFile.FullName);
                             continue;
                         }
                         else
                         {
                             note = $"Poller upgrade failed build version is {status.buildVersion} and current version is {config.PollerVersion}.";
                             restService.UpdateCommandStatus(config, commandId, "failed", note);
-                            File.Delete(fl.FullName);
+                            File.Delete(statusFile.FullName);
                             continue;
                         }
                     }
@@ -2296,7 +2296,7 @@ namespace DiscoveryService
                     {
                         note = $"Poller upgrade failed build version is {status.buildVersion} and current version is {config.PollerVersion}.";
                         restService.UpdateCommandStatus(config, commandId, "failed", note);
-                        File.Delete(fl.FullName);
+                        File.Delete(statusFile.FullName);
                         continue;
                     }
                 }
