@@ -562,8 +562,7 @@ namespace DiscoveryService
                                             // exists and holds no nutanix credential.
                                             if (!(commandTarget.credentialsList?.Any(x => x.discoveryType == DiscoveryCommonOperations.DiscoveryType.nutanix.ToString())) ?? false)
                                             {
-                                                var ipData = new IPDataInput();
-                                                ipData = GetIpDataToSend(commandTarget, lstOfIpsinRange!);
+                                                var ipData = GetIpDataToSend(commandTarget, lstOfIpsinRange!);
                                                 restService.InsertIPData(ipData);
                                             }
 
@@ -573,14 +572,11 @@ namespace DiscoveryService
                                             // Nutanix or the batch loop.
                                             if (commandTarget.network.authPreference != null && commandTarget.network.authPreference.ToUpper() == "CREDENTIAL_LESS")
                                             {
-                                                var ipData = new IPDataInput();
-
-                                                ipData = GetIpDataToSend(commandTarget, lstOfIpsinRange!);
+                                                var ipData = GetIpDataToSend(commandTarget, lstOfIpsinRange!);
                                                 restService.InsertIPData(ipData);
                                                 //pinable asset discovery
                                                 Shared.Logger.Debug($"getting pingable data.");
-                                                var pingableAsset = new PingableAssetInput();
-                                                pingableAsset = GetPingableAssetDataToSend(commandTarget, lstOfIpsinRange!);
+                                                var pingableAsset = GetPingableAssetDataToSend(commandTarget, lstOfIpsinRange!);
                                                 Shared.Logger.Debug($"Pingable Data fetched.");
                                                 restService.DiscoverDataCompressed(pingableAsset);
 
@@ -593,8 +589,7 @@ namespace DiscoveryService
                                             // false. For ping-only commands, the same object, with
                                             // the same ciList, is sent again with finalCall true.
                                             Shared.Logger.Debug($"getting pingable data.");
-                                            var pingableAssetInput = new PingableAssetInput();
-                                            pingableAssetInput = GetPingableAssetDataToSend(commandTarget, lstOfIpsinRange!);
+                                            var pingableAssetInput = GetPingableAssetDataToSend(commandTarget, lstOfIpsinRange!);
                                             Shared.Logger.Debug($"Pingable Data fetched.");
                                             restService.DiscoverDataCompressed(pingableAssetInput);
                                             if (commandTarget.scanPurpose == "ping_available_asset" || item.workType == "ping_available_asset")
@@ -729,8 +724,7 @@ namespace DiscoveryService
                                             Shared.Logger.Debug($"Discovered Data count : {result?.Count}");
                                             Shared.Logger.Debug($"Current Cursor Positon count : {cursor}");
                                             //send progress response first step..
-                                            DiscoveredDataToSend discoverDataToSend = new DiscoveredDataToSend();
-                                            discoverDataToSend = GetInitialObjectOfDiscoveredData(commandTarget, lstOfIpsinRange!, cursor);
+                                            DiscoveredDataToSend discoverDataToSend = GetInitialObjectOfDiscoveredData(commandTarget, lstOfIpsinRange!, cursor);
 
                                             // Read after this batch was scanned but before its
                                             // results are uploaded. The stop flag taken here is
@@ -792,7 +786,7 @@ namespace DiscoveryService
                                                         discoveryInfo.uuid = commandTarget.uuid;
                                                         discoveryInfo.scanpurpose = commandTarget.scanPurpose;
                                                         discoveryInfo.addassetincmdb = commandTarget.addAssetInCmdb == true ? 1 : 0;
-                                                        int insertRetVal = Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
+                                                        Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
                                                         Shared.Logger.Info($"command output data added to db. Command data will send to server in some time.");
                                                     }
                                                 }
@@ -1145,7 +1139,7 @@ namespace DiscoveryService
                 discoverDataToSend.icmpUpdate = false;
                 discoverDataToSend.scanPurpose = commandTarget.scanPurpose;
                 discoverDataToSend.nodesToBeScanned = lstOfIpsinRange;
-                discoverDataToSend.addAssetInCmdb = commandTarget.addAssetInCmdb == true ? true : false;
+                discoverDataToSend.addAssetInCmdb = commandTarget.addAssetInCmdb == true;
                 discoverDataToSend.pollerId = Shared.PollerId;
                 discoverDataToSend.ciList = new List<object>();
                 discoverDataToSend.failedIpMap = new Dictionary<string, List<string>>();
@@ -1176,10 +1170,9 @@ namespace DiscoveryService
                 goConfigObj.DiscoveryContexts = new List<DiscoveryContext>();
                 foreach (var discoveryType in discoveryTypeList)
                 {
-                    List<CredentialsList> lstCredentials = new();
                     // A null credentials list throws here, and the method returns an empty result
                     // list.
-                    lstCredentials = commandTarget.credentialsList!.Where(x => x.discoveryType == discoveryType).ToList();
+                    List<CredentialsList> lstCredentials = commandTarget.credentialsList!.Where(x => x.discoveryType == discoveryType).ToList();
                     Shared.Logger.Debug($"Credential Count for Discovery Type : {discoveryType} :{lstCredentials?.Count}");
 
                     if (lstCredentials?.Count > 0)
