@@ -10,7 +10,7 @@ namespace DiscoveryService
         /// <summary>
         /// RestSharp's Timeout is in milliseconds, so this value allows 180 seconds.
         /// </summary>
-        private static int REQUESTS_TIMEOUT_SECONDS = 180000;
+        private static int REQUESTS_TIMEOUT_MILLISECONDS = 180000;
         static IRestResponse ExecuteRequest(string serverurl, string location, Method method, string body, Object data = null)
         {
             IRestResponse response = null;
@@ -19,7 +19,7 @@ namespace DiscoveryService
                 var client = new RestClient(serverurl);
                 var request = new RestRequest(location, method);
                 request.RequestFormat = DataFormat.Json;
-                request.Timeout = REQUESTS_TIMEOUT_SECONDS;
+                request.Timeout = REQUESTS_TIMEOUT_MILLISECONDS;
                 request.AddHeader("content-type", "application/json");
                 var bearertoken = "Bearer <ACCESS_TOKEN>";
                 request.AddHeader("authorization", bearertoken);

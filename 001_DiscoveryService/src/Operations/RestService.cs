@@ -22,7 +22,7 @@ namespace DiscoveryService.Operations
         public string IPADDRESS { get; set; }
         public string PORT { get; set; }
         private const int LOG_UPLOAD_TIMEOUT_MILLISECONDS = 1800000;
-        private int REQUESTS_TIMEOUT_SECONDS = 180000;
+        private int REQUESTS_TIMEOUT_MILLISECONDS = 180000;
 
         public string APIURL
         {
@@ -42,7 +42,7 @@ namespace DiscoveryService.Operations
                 var client = new RestClient(serverurl);
                 var request = new RestRequest(location, Method.POST);
                 request.RequestFormat = DataFormat.Json;
-                request.Timeout = REQUESTS_TIMEOUT_SECONDS;
+                request.Timeout = REQUESTS_TIMEOUT_MILLISECONDS;
                 request.AddHeader("content-type", "application/json");
                 request.AddParameter("grant_type", "client_credentials");
                 request.AddHeader("Authorization", "Basic " + Shared.Configuration.SecureAuth);
@@ -75,7 +75,6 @@ namespace DiscoveryService.Operations
                 }
                 if (IsValidResponse(response))
                 {
-                    string content = response.Content;
                     Shared.Logger.Info("Successfully got auth token from server");
                     IDictionary<string, object> responseData = JsonConvert.DeserializeObject<IDictionary<string, object>>(response.Content);
                     string tkn = Convert.ToString(responseData["access_token"]);
@@ -97,7 +96,7 @@ namespace DiscoveryService.Operations
                     var client = new RestClient(serverurl);
                     var request = new RestRequest(location, method);
                     request.RequestFormat = DataFormat.Json;
-                    request.Timeout = REQUESTS_TIMEOUT_SECONDS;
+                    request.Timeout = REQUESTS_TIMEOUT_MILLISECONDS;
                     request.AddHeader("content-type", "application/json");
                     request.AddHeader("authorization", Shared.Token);
                     request.AddHeader("cache-control", "no-cache");
@@ -185,7 +184,7 @@ namespace DiscoveryService.Operations
                     var client = new RestClient(serverurl);
                     var request = new RestRequest(location, method);
                     request.RequestFormat = DataFormat.Json;
-                    request.Timeout = REQUESTS_TIMEOUT_SECONDS;
+                    request.Timeout = REQUESTS_TIMEOUT_MILLISECONDS;
                     request.AddHeader("content-type", "application/json");
                     request.AddHeader("authorization", Shared.Token);
                     request.AddHeader("cache-control", "no-cache");
@@ -194,8 +193,8 @@ namespace DiscoveryService.Operations
                     if (data != null)
                     {
                         var serializedContent = JsonConvert.SerializeObject(data);
-                        var CBORcompressedContent = Utils.Compression.Compress(serializedContent);
-                        request.AddParameter("application/json", CBORcompressedContent, ParameterType.RequestBody);
+                        var compressedContent = Utils.Compression.Compress(serializedContent);
+                        request.AddParameter("application/json", compressedContent, ParameterType.RequestBody);
                     }
                     response = client.Execute(request);
                     if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
@@ -421,8 +420,7 @@ namespace DiscoveryService.Operations
         {
             if (rawBytes?.Length > 0)
             {
-                byte[] cborData = rawBytes;
-                PeterO.Cbor.CBORObject cborObject = PeterO.Cbor.CBORObject.DecodeFromBytes(cborData);
+                PeterO.Cbor.CBORObject cborObject = PeterO.Cbor.CBORObject.DecodeFromBytes(rawBytes);
                 return cborObject.ToJSONString();
             }
             else
@@ -539,8 +537,7 @@ namespace DiscoveryService.Operations
                 {
                     Shared.Logger.Debug($"Request URL : {Shared.Configuration.ServerURL}" + "/poller/queries/" + osType);
 
-                    byte[] bData = response.RawBytes;
-                    var decompressed = Compression.DeCompress(bData);
+                    var decompressed = Compression.DeCompress(response.RawBytes);
                     queries = JsonConvert.DeserializeObject<List<QueryData>>(decompressed);
                 }
             }
@@ -768,17 +765,17 @@ namespace DiscoveryService.Operations
             return status;
         }
 
-        internal bool UpdateCommandStatus(Configuration agent, int commandId, string data)
+        internal bool UpdateCommandStatus(Configuration config, int commandId, string state)
         {
             bool status = false;
             if (Shared.Token.Trim() != "")
             {
                 CommandStatusInput inputData = new CommandStatusInput();
-                inputData.state = data;
+                inputData.state = state;
                 Shared.Logger.Info($"Sending Command status to server. command Id : {commandId} \t Status : {inputData.state}");
                 try
                 {
-                    IRestResponse response = ExecuteRequest(agent.ServerURL, $"/pollercommand/{commandId}", Method.PATCH, inputData);
+                    IRestResponse response = ExecuteRequest(config.ServerURL, $"/pollercommand/{commandId}", Method.PATCH, inputData);
                     if (IsValidResponse(response))
                     {
                         status = true;
@@ -797,18 +794,18 @@ namespace DiscoveryService.Operations
             return status;
         }
 
-        internal bool UpdateCommandStatus(Configuration agent, int commandId, string data, string result)
+        internal bool UpdateCommandStatus(Configuration config, int commandId, string state, string result)
         {
             bool status = false;
             if (Shared.Token.Trim() != "")
             {
                 CommandStatusInputWithResult inputData = new CommandStatusInputWithResult();
-                inputData.state = data;
+                inputData.state = state;
                 inputData.result = result;
                 Shared.Logger.Info($"Sending Command status to server. command Id : {commandId} \t Status : {inputData.state} Result : {inputData.result}.");
                 try
                 {
-                    IRestResponse response = ExecuteRequest(agent.ServerURL, $"/pollercommand/{commandId}", Method.PATCH, inputData);
+                    IRestResponse response = ExecuteRequest(config.ServerURL, $"/pollercommand/{commandId}", Method.PATCH, inputData);
                     if (IsValidResponse(response))
                     {
                         status = true;
@@ -830,15 +827,15 @@ namespace DiscoveryService.Operations
 
         public IRestResponse SendCommandListAck(Configuration config, object payload)
         {
-            IRestResponse responseString = null;
+            IRestResponse response = null;
             string responseCommandObj = "";
             if (Shared.Token.Trim() != "")
             {
                 Shared.Logger.Info("Making a Command Ack request to server");
-                responseString = ExecuteRequest(config.ServerURL, "/poller/command/ack", Method.POST, payload);
-                if (IsValidResponse(responseString))
+                response = ExecuteRequest(config.ServerURL, "/poller/command/ack", Method.POST, payload);
+                if (IsValidResponse(response))
                 {
-                    responseCommandObj = responseString.Content;
+                    responseCommandObj = response.Content;
                     Shared.Logger.Info($"Command Ack sent to server. Response : '{responseCommandObj}'");
                 }
             }
@@ -846,7 +843,7 @@ namespace DiscoveryService.Operations
             {
                 Shared.Logger.Info("Failed to get headers Ack won't be send");
             }
-            return responseString;
+            return response;
         }
 
         public string ScannowRequest(Configuration config, object payload)
@@ -1008,7 +1005,7 @@ namespace DiscoveryService.Operations
             webClient.DownloadFile(URL, fileLocation);
         }
 
-        public string UpdateWolStatus(Configuration config, int wolhistoryid, WOLStatus status, ref bool vaildresponse)
+        public string UpdateWolStatus(Configuration config, int wolhistoryid, WOLStatus status, ref bool validResponse)
 
         {
             string responseString = "";
@@ -1030,7 +1027,7 @@ namespace DiscoveryService.Operations
                         IRestResponse response = ExecuteRequest(config.ServerURL, $"/asset/wolhistory/{wolhistoryid}", Method.PATCH, wolObject);
                         if (IsValidResponse(response))
                         {
-                            vaildresponse = true;
+                            validResponse = true;
                             responseString = response.Content;
                             Shared.Logger.Info($"Sending wol status to server data id: {wolhistoryid} data : {JsonConvert.SerializeObject(wolObject)}. Response '{responseString}'");
                         }
@@ -1062,15 +1059,15 @@ namespace DiscoveryService.Operations
             {
                 string patchLocation = "/poller/patchfile/" + osplatform;
                 string filename = osplatform + ".7z";
-                string filepath1 = Path.Combine(global::DiscoveryService.Utils.Constants.PATCH_REPO_PATH, "temp", filename);
-                Shared.Logger.Info("Filepath " + filepath1 + " from server for " + osplatform);
+                string downloadPath = Path.Combine(global::DiscoveryService.Utils.Constants.PATCH_REPO_PATH, "temp", filename);
+                Shared.Logger.Info("Filepath " + downloadPath + " from server for " + osplatform);
 
-                if (!Directory.Exists(Path.GetDirectoryName(filepath1)))
-                    Directory.CreateDirectory(Path.GetDirectoryName(filepath1));
+                if (!Directory.Exists(Path.GetDirectoryName(downloadPath)))
+                    Directory.CreateDirectory(Path.GetDirectoryName(downloadPath));
                 long bytesReceived = 0;
                 Action<Stream> writer = responseStream =>
                 {
-                    using (var fileStream = new FileStream(filepath1, FileMode.Create, FileAccess.Write, FileShare.None, 81920))
+                    using (var fileStream = new FileStream(downloadPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920))
                     {
                         responseStream.CopyTo(fileStream);
                         bytesReceived = fileStream.Length;
@@ -1082,7 +1079,7 @@ namespace DiscoveryService.Operations
                     if (bytesReceived > 0)
                     {
                         Shared.Logger.Info($"Received {bytesReceived} from server for {osplatform}");
-                        filepath = filepath1;
+                        filepath = downloadPath;
                     }
                     else
                     {
@@ -1094,8 +1091,8 @@ namespace DiscoveryService.Operations
                 {
                     try
                     {
-                        if (File.Exists(filepath1))
-                            File.Delete(filepath1);
+                        if (File.Exists(downloadPath))
+                            File.Delete(downloadPath);
                     }
                     catch { }
                     Shared.Logger.Info($"Patch sync request sent to server. Status code '{response.StatusCode}'");
@@ -1170,7 +1167,6 @@ namespace DiscoveryService.Operations
 
             if (IsValidResponse(response))
             {
-                string content = response.Content;
                 Shared.Logger.Info("Successfully got auth token from server");
                 IDictionary<string, object> responseData = JsonConvert.DeserializeObject<IDictionary<string, object>>(response.Content);
                 token = Convert.ToString(responseData["token"]);
@@ -1224,7 +1220,7 @@ namespace DiscoveryService.Operations
                 string fileName = "nmap.exe";
                 try
                 {
-                    string contentDisposition = Convert.ToString(response.Headers.Where(oe => oe.Name == "Content-Disposition").FirstOrDefault().Value);
+                    string contentDisposition = Convert.ToString(response.Headers.Where(header => header.Name == "Content-Disposition").FirstOrDefault().Value);
                     System.Net.Http.Headers.ContentDispositionHeaderValue contentDispositionObj = System.Net.Http.Headers.ContentDispositionHeaderValue.Parse(contentDisposition);
                     fileName = Path.GetFileName(contentDispositionObj.FileName);
                 }
