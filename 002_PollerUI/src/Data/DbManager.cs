@@ -79,7 +79,7 @@ namespace PollerUI.Data
                 dbCommand.CommandText = "CREATE TABLE IF NOT EXISTS TEST ([Id] INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, [jsondata] NVARCHAR(64) NOT NULL)";
                 int retval = ExecuteNonQuery(dbCommand);
                 Console.WriteLine($"return Value : {retval}");
-                return retval == -1 ? false : true;
+                return retval != -1;
             }
 
         }
@@ -297,7 +297,7 @@ namespace PollerUI.Data
                 dbCommand.Parameters.Add(jsonParameter);
 
                 //execute query
-                return ExecuteNonQuery(dbCommand) == -1 ? false : true;
+                return ExecuteNonQuery(dbCommand) != -1;
             }
 
 
@@ -316,7 +316,7 @@ namespace PollerUI.Data
                 dbCommand.Parameters.Add(dbCommand.GetParameter("@Id", id));
 
                 //execute query
-                return ExecuteNonQuery(dbCommand) == -1 ? false : true;
+                return ExecuteNonQuery(dbCommand) != -1;
             }
 
 
