@@ -34,8 +34,8 @@ namespace DiscoveryService.Discovery
                     discoveryRequest.RestServices.InsertIPData(pingInputObject);
 
                     // Get Pingable IPs from all discovered Ips
-                    PingableAssetInput DiscoveredDataToSend = GetPingableAssetDataToSend(discoveryRequest.CommandTarget, discoveryRequest.LstIPsToScan);
-                    discoveryRequest.RestServices.DiscoverDataCompressed(DiscoveredDataToSend);
+                    PingableAssetInput pingableAssetData = GetPingableAssetDataToSend(discoveryRequest.CommandTarget, discoveryRequest.LstIPsToScan);
+                    discoveryRequest.RestServices.DiscoverDataCompressed(pingableAssetData);
                 }
                 
 
@@ -68,7 +68,7 @@ namespace DiscoveryService.Discovery
                     // returned an OS name.
                     discoveryRequest.MapIpAndOS = GetSSHDetailUsingGO(batchedList, discoveryRequest.CommandTarget);
 
-                    List<string> list_res = PrepareAndExecuteDiscoveryProcess(discoveryRequest, batchedList,  wmiClasses, regclasses, discoveryRequest.MapIpAndOS);
+                    List<string> collectorOutputs = PrepareAndExecuteDiscoveryProcess(discoveryRequest, batchedList,  wmiClasses, regclasses, discoveryRequest.MapIpAndOS);
 
                     // A fresh payload is built for each batch, but nodesToBeScanned still carries
                     // the full IP list, not just this batch.
@@ -77,7 +77,7 @@ namespace DiscoveryService.Discovery
                     // list, also when the collector returned no entries.
                     if (index >= discoveryRequest.LstIPsToScan.Count)
                         objToSend.finalCall = true;
-                    foreach (string e in list_res)
+                    foreach (string e in collectorOutputs)
                     {
                         // Each collector entry is Base64 of UTF-8 JSON. One malformed entry throws
                         // into the outer catch, which ends the run, including any batches not yet
@@ -89,26 +89,26 @@ namespace DiscoveryService.Discovery
                         
                         string ip = Convert.ToString(jsonObj["ipAddress"]);
                         string err = Convert.ToString(jsonObj["errors"]);
-                        var cType = jsonObj["type"];
+                        var ciType = jsonObj["type"];
 
-                        DiscoverDataInput data_for_host_exists = new DiscoverDataInput();
-                        data_for_host_exists.ipAddress = Convert.ToString(jsonObj["ipAddress"]);
-                        data_for_host_exists.hostName = Convert.ToString(jsonObj["hostName"]);
-                        data_for_host_exists.macAddress = Convert.ToString(jsonObj["macAddress"]);
-                        data_for_host_exists.uuid = Convert.ToString(jsonObj["uuid"]);
-                        data_for_host_exists.serialNumber = Convert.ToString(jsonObj["serialNumber"]);
+                        DiscoverDataInput hostLookupData = new DiscoverDataInput();
+                        hostLookupData.ipAddress = Convert.ToString(jsonObj["ipAddress"]);
+                        hostLookupData.hostName = Convert.ToString(jsonObj["hostName"]);
+                        hostLookupData.macAddress = Convert.ToString(jsonObj["macAddress"]);
+                        hostLookupData.uuid = Convert.ToString(jsonObj["uuid"]);
+                        hostLookupData.serialNumber = Convert.ToString(jsonObj["serialNumber"]);
 
                         string id = string.Empty;
                         // Single-asset and existing-asset scans skip the lookup, so id stays empty
                         // and their results are always kept.
                         if (discoveryRequest.CommandWorkType != "single_asset_scan" && discoveryRequest.CommandWorkType != "scan_existing_asset")
-                            id = Common.CheckIfHostExistOrNot(data_for_host_exists, discoveryRequest.RestServices);
+                            id = Common.CheckIfHostExistOrNot(hostLookupData, discoveryRequest.RestServices);
 
                         // An entry with a "type" is a discovered CI. Without a type, a non-empty
                         // "errors" value makes it a failure. An entry with neither is dropped.
                         if (string.IsNullOrEmpty(id))
                         {
-                            if (cType != null)
+                            if (ciType != null)
                             {
                                 objToSend.ciList.Add(jsonObj);
                             }
@@ -127,7 +127,7 @@ namespace DiscoveryService.Discovery
                         {
                             // A host that already exists is reported as failed and carries its
                             // existing ID.
-                            objToSend.failedIpMap.TryAdd(data_for_host_exists.ipAddress, new List<string> { string.Format("Host already exist with ID={0}", id) });
+                            objToSend.failedIpMap.TryAdd(hostLookupData.ipAddress, new List<string> { string.Format("Host already exist with ID={0}", id) });
                         }
 
 
@@ -158,7 +158,7 @@ namespace DiscoveryService.Discovery
                             scanpurpose = discoveryRequest.CommandTarget.scanPurpose,
                             addassetincmdb = discoveryRequest.CommandTarget.addAssetInCmdb == true ? 1 : 0
                         };
-                        int result = dbManager.InsertIntoDiscoveryTable(discoveryInfo);
+                        dbManager.InsertIntoDiscoveryTable(discoveryInfo);
                         Logger.Info("command output data added to db. Command data will send to server in some time.");
                     }
 
@@ -371,7 +371,7 @@ namespace DiscoveryService.Discovery
         /// </summary>
         private Dictionary<string, string> GetSSHDetailUsingGO(List<string> batchedList, ResolveCommandTarget commandTarget)
         {
-            Dictionary<string, string> map_ipOS = new Dictionary<string, string>();
+            Dictionary<string, string> ipOsMap = new Dictionary<string, string>();
             try
             {
                 string discoveryType = "ssh";
@@ -413,17 +413,17 @@ namespace DiscoveryService.Discovery
                                 string decodedString = Encoding.UTF8.GetString(data);
                                 string key = "";
                                 string value = "";
-                                JObject jsonObj1 = JObject.Parse(decodedString);
-                                if (!(jsonObj1["osdata"] is null))
+                                JObject outputJson = JObject.Parse(decodedString);
+                                if (!(outputJson["osdata"] is null))
                                 {
-                                    value = Convert.ToString(jsonObj1["osdata"]["NAME"]);
+                                    value = Convert.ToString(outputJson["osdata"]["NAME"]);
                                 }
-                                if (!(jsonObj1["ipAddress"] is null))
+                                if (!(outputJson["ipAddress"] is null))
                                 {
-                                    key = Convert.ToString(jsonObj1["ipAddress"]);
+                                    key = Convert.ToString(outputJson["ipAddress"]);
                                 }
-                                if (!(map_ipOS.ContainsKey(key)) && (!(string.IsNullOrEmpty(value))))
-                                    map_ipOS.TryAdd(key, value);
+                                if (!(ipOsMap.ContainsKey(key)) && (!(string.IsNullOrEmpty(value))))
+                                    ipOsMap.TryAdd(key, value);
                             }
                         }
                         catch
@@ -440,7 +440,7 @@ namespace DiscoveryService.Discovery
                 Logger.Error($"error while getting configuration details from ssh.", ex);
             }
 
-            return map_ipOS;
+            return ipOsMap;
         }
 
 

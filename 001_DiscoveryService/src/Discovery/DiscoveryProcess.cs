@@ -95,7 +95,7 @@ namespace DiscoveryService.Discovery
                 return;
             }
 
-            DiscoveredDataToSend res = discovery.DiscoverAssets(discoveryRequest);
+            discovery.DiscoverAssets(discoveryRequest);
         }
         private List<string> GetIpListForDomainNetworkScan(DiscoveryRequest request)
         {

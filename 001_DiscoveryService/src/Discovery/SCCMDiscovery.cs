@@ -45,7 +45,7 @@ namespace DiscoveryService.Discovery
                 Logger.Info($"Go Application Completed task. result count : {resultsFromGo.Count}");
                 var ind = 0;
 
-                int total_sccmIP = resultsFromGo.Count;
+                int sccmIpResultCount = resultsFromGo.Count;
                 var discoveryIPData = new IPDataInput();
                 discoveryIPData.networkId = discoveryRequest.CommandTarget.networkId;
                 discoveryIPData.uuid = discoveryRequest.CommandTarget.uuid;
@@ -54,13 +54,13 @@ namespace DiscoveryService.Discovery
                 discoveryIPData.addAssetInCmdb = discoveryRequest.CommandTarget.addAssetInCmdb;
                 discoveryIPData.pollerId = Shared.PollerId;
                 var sccmNodes = new List<SccmNode>();
-                for (int index = 0; index < total_sccmIP; index++)
+                for (int index = 0; index < sccmIpResultCount; index++)
                 {
                     ind++;
                     var base64EncodedBytes = Convert.FromBase64String(resultsFromGo[index]);
                     var base64DecodedString = Encoding.UTF8.GetString(base64EncodedBytes);
-                    var linkNode = JsonConvert.DeserializeObject<IPDataSCCM>(base64DecodedString);
-                    sccmNodes.AddRange(linkNode?.sccmNodes ?? new List<SccmNode>());
+                    var sccmIpData = JsonConvert.DeserializeObject<IPDataSCCM>(base64DecodedString);
+                    sccmNodes.AddRange(sccmIpData?.sccmNodes ?? new List<SccmNode>());
                     discoveryIPData.sccmNodesToBeScanned = sccmNodes;
                     discoveryIPData.nodesToBeScanned = sccmNodes.Select(x => x.ipAddress).ToList();
 
@@ -100,27 +100,27 @@ namespace DiscoveryService.Discovery
                     var base64DecodedString = Encoding.UTF8.GetString(base64EncodedBytes);
                     Logger.Debug("JSON : " + base64DecodedString);
                     var jsonObjectRoot = JObject.Parse(base64DecodedString);
-                    var linkNode = JsonConvert.DeserializeObject<SCCMRoot>(base64DecodedString);
+                    var sccmData = JsonConvert.DeserializeObject<SCCMRoot>(base64DecodedString);
                     var ip = Convert.ToString(jsonObjectRoot["ipAddress"]);
                     var sccmIPerrors = Convert.ToString(jsonObjectRoot["errors"]);
                     var type = jsonObjectRoot["type"];
-                    discoveryData.sccmNodesToBeScanned.AddRange(linkNode.sccmNodesToBeScanned ?? new List<SccmNode>());
-                    var nodeUUERDetailsFound = linkNode.ciList;
-                    foreach (var node in nodeUUERDetailsFound)
+                    discoveryData.sccmNodesToBeScanned.AddRange(sccmData.sccmNodesToBeScanned ?? new List<SccmNode>());
+                    var ciNodes = sccmData.ciList;
+                    foreach (var node in ciNodes)
                     {
                         // Reset for each node, so an existing-host match for one node does not
                         // carry over to the next.
                         errorString = "";
-                        var di = new DiscoverDataInput();
+                        var hostLookupData = new DiscoverDataInput();
                         // The duplicate check runs only for scans that may add assets. When it is
                         // skipped, errorString stays "" and every node goes into ciList.
                         if (IsCheckHostExist(discoveryRequest))
                         {
-                            di.ipAddress = node.ipAddress;
-                            di.hostName = node.hostName;
-                            di.macAddress = node.macAddress;
-                            di.uuid = node.uuid;
-                            errorString = Common.CheckIfHostExistOrNot(di, discoveryRequest.RestServices);
+                            hostLookupData.ipAddress = node.ipAddress;
+                            hostLookupData.hostName = node.hostName;
+                            hostLookupData.macAddress = node.macAddress;
+                            hostLookupData.uuid = node.uuid;
+                            errorString = Common.CheckIfHostExistOrNot(hostLookupData, discoveryRequest.RestServices);
                         }
 
                         if (errorString.IsNotEmpty())
@@ -128,8 +128,8 @@ namespace DiscoveryService.Discovery
                             // TryAdd keeps the first message per key, so later duplicates of the
                             // same IP or resourceId add nothing. A node without an IP or a
                             // resourceId is recorded under the key it has.
-                            if (di.ipAddress != null)
-                                discoveryData.failedIpMap.TryAdd(di.ipAddress, new List<string>() { string.Format("Host already exist with ID={0}", errorString) });
+                            if (hostLookupData.ipAddress != null)
+                                discoveryData.failedIpMap.TryAdd(hostLookupData.ipAddress, new List<string>() { string.Format("Host already exist with ID={0}", errorString) });
                             if (node.resourceId != null)
                                 discoveryData.failedResourceIdMap.TryAdd(node.resourceId, new List<string>() { string.Format("Host already exist with ID={0}", errorString) });
                         }
@@ -169,7 +169,7 @@ namespace DiscoveryService.Discovery
                     discoveryInfo.uuid = discoveryRequest.CommandTarget.uuid;
                     discoveryInfo.scanpurpose = discoveryRequest.CommandTarget.scanPurpose;
                     discoveryInfo.addassetincmdb = (discoveryRequest.CommandTarget.addAssetInCmdb == true ? 1 : 0);
-                    var row = Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
+                    Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
                     discoveryRequest.RestServices.UpdateCommandStatus(discoveryRequest.Config, discoveryRequest.CommandId, "failed");
                 }
                 Logger.Info($"Process completed for Command : {discoveryRequest.CommandId}");

@@ -183,7 +183,7 @@ namespace DiscoveryService.Discovery
                         discoveryInfo.scanpurpose = discoveryRequest.CommandTarget.scanPurpose;
                         discoveryInfo.addassetincmdb = (discoveryRequest.CommandTarget.addAssetInCmdb == true ? 1 : 0);
 
-                        var row = Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
+                        Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
                         discoveryRequest.RestServices.UpdateCommandStatus(discoveryRequest.Config, discoveryRequest.CommandId, "failed");
                     }
                     Logger.Debug($"Discovery Processed in Batch for {batchIPToScan} Machines.");
