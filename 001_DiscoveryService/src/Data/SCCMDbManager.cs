@@ -86,7 +86,7 @@ internal class SCCMDbManager
     }
     public object GetResourceId()
     {
-        object ipAddress = null;
+        object resourceId = null;
         try
         {
             using (var command = _connection.CreateCommand())
@@ -101,7 +101,7 @@ internal class SCCMDbManager
                                                      SYS.ResourceId = NW.ResourceId
                                                      WHERE
                                                      NW.IPAddress0 is not null;";
-                ipAddress = command.ExecuteScalar();
+                resourceId = command.ExecuteScalar();
             }
         }
         catch (Exception ex)
@@ -109,7 +109,7 @@ internal class SCCMDbManager
             Logger.Error($"Error while getting Ip address detail from resource : ");
         }
 
-        return ipAddress;
+        return resourceId;
     }
     /// <summary>
     /// ExecuteScalar yields the first column of the first row. With several adapters, SQL
@@ -146,12 +146,12 @@ internal class SCCMDbManager
     /// stay "". A NULL column makes GetString throw, which returns false. domainname is selected
     /// but not read.
     /// </summary>
-    public bool GetHostNameChasisUUID(object resourceId, out string hostname, out string uuid, out string chasesType)
+    public bool GetHostNameChassisUUID(object resourceId, out string hostname, out string uuid, out string chassisType)
     {
         bool success = false;
         hostname = "";
         uuid = "";
-        chasesType = "";
+        chassisType = "";
         try
         {
             using (var command = _connection.CreateCommand())
@@ -178,7 +178,7 @@ internal class SCCMDbManager
                     if (reader.Read())
                     {
                         hostname = reader.GetString(0);
-                        chasesType = reader.GetString(2);
+                        chassisType = reader.GetString(2);
                         uuid = reader.GetString(3);
                     }
 
@@ -196,9 +196,9 @@ internal class SCCMDbManager
     /// <summary>
     /// Returns the first non-null MAC for the resource, or null when there is none or on error.
     /// </summary>
-    public object GetMacAddres(object resourceId)
+    public object GetMacAddress(object resourceId)
     {
-        object ipAddress = null;
+        object macAddress = null;
         try
         {
             using (var command = _connection.CreateCommand())
@@ -213,7 +213,7 @@ internal class SCCMDbManager
                 AddResourceIdParameter(command, resourceId);
                 Dictionary<string, object> columnValues = new Dictionary<string, object>();
 
-                ipAddress = command.ExecuteScalar();
+                macAddress = command.ExecuteScalar();
             }
         }
         catch (Exception ex)
@@ -221,7 +221,7 @@ internal class SCCMDbManager
             Logger.Error($"Error while getting Ip address detail from resource : ");
         }
 
-        return ipAddress;
+        return macAddress;
 
     }
     /// <summary>
@@ -231,7 +231,7 @@ internal class SCCMDbManager
     /// </summary>
     public object GetCIData(string query)
     {
-        object ipAddress = null;
+        object ciData = null;
         using (var command = _connection.CreateCommand())
         {
             List<object> datalist = new List<object>();
@@ -242,18 +242,18 @@ internal class SCCMDbManager
                 while (reader.Read())
                 {
                     Dictionary<string, object> data = new Dictionary<string, object>();
-                    for (int index = reader.VisibleFieldCount, i = 0; i < index; i++)
+                    for (int fieldCount = reader.VisibleFieldCount, i = 0; i < fieldCount; i++)
                     {
                         data.Add(reader.GetName(i), reader.GetString(i));
                     }
                     datalist.Add(data);
                 }
 
-                ipAddress = datalist;
+                ciData = datalist;
             }
 
         }
-        return ipAddress;
+        return ciData;
     }
 
     private static void AddResourceIdParameter(DbCommand command, object resourceId)
