@@ -82,7 +82,7 @@ namespace DiscoveryService.Agent
                 agentIpData.finalCall = false;
                 agentIpData.createCall = true;
                 agentIpData.agentIpAddressStatusRestList = new List<AgentIpAddressStatusRestList>();
-                var dict = RestService.GetAgentBuildHashCode();
+                var agentBuildHashCodes = RestService.GetAgentBuildHashCode();
 
                 foreach (string ip in ipList)
                 {
@@ -211,7 +211,7 @@ namespace DiscoveryService.Agent
                                         try
                                         {
                                             string msiFilePath = "";
-                                            RestService.DownloadSetupFile(agentType, mDetail, dict, out msiFilePath);
+                                            RestService.DownloadSetupFile(agentType, mDetail, agentBuildHashCodes, out msiFilePath);
                                             Logger.Debug("Agent path : " + msiFilePath);
                                             data.MsiFilePath = msiFilePath;
                                         }
@@ -246,9 +246,9 @@ namespace DiscoveryService.Agent
                                                 // check.
                                                 if (installData != null && mDetail.Platform == "windows")
                                                 {
-                                                    var iNumberWithInstalledVersion = WMIUtil.GetProductIdenifiedNumberUsingRemCom(ip, data.UserName, data.Password, agentTypeProductNameMapping.ContainsKey(agentType) ? agentTypeProductNameMapping[agentType]  : "Zenrerix ServiceOps WinAgent");
-                                                    var iNumber = iNumberWithInstalledVersion.Item1;
-                                                    var installedAgentBuildVersion = iNumberWithInstalledVersion.Item2;
+                                                    var installedProduct = WMIUtil.GetProductIdenifiedNumberUsingRemCom(ip, data.UserName, data.Password, agentTypeProductNameMapping.ContainsKey(agentType) ? agentTypeProductNameMapping[agentType]  : "Zenrerix ServiceOps WinAgent");
+                                                    var identifyingNumber = installedProduct.Item1;
+                                                    var installedAgentBuildVersion = installedProduct.Item2;
                                                     var currentAgentBuildVersion = SysUtility.GetMSIProperty(data.MsiFilePath, "ProductVersion");
                                                     // A matching version records an error and skips the
                                                     // install. An older installed build permits an
@@ -321,9 +321,9 @@ namespace DiscoveryService.Agent
                                                     {
                                                         productAgentType = "rdp";
                                                     }
-                                                    var iNumberWithInstalledVersion = WMIUtil.GetProductIdenifiedNumberUsingRemCom(ip, data.UserName, data.Password, agentTypeProductNameMapping.ContainsKey(productAgentType) ? agentTypeProductNameMapping[productAgentType] : "Zenrerix ServiceOps WinAgent");
-                                                    var iNumber = iNumberWithInstalledVersion.Item1;
-                                                    if (string.IsNullOrEmpty(iNumber) || string.IsNullOrWhiteSpace(iNumber))
+                                                    var installedProduct = WMIUtil.GetProductIdenifiedNumberUsingRemCom(ip, data.UserName, data.Password, agentTypeProductNameMapping.ContainsKey(productAgentType) ? agentTypeProductNameMapping[productAgentType] : "Zenrerix ServiceOps WinAgent");
+                                                    var identifyingNumber = installedProduct.Item1;
+                                                    if (string.IsNullOrEmpty(identifyingNumber) || string.IsNullOrWhiteSpace(identifyingNumber))
                                                     {
                                                         Logger.Debug("Identifying number is empty.");
                                                         // The empty argument leaves a leading space, so the
@@ -339,7 +339,7 @@ namespace DiscoveryService.Agent
                                                             // If no uninstall query exists,
                                                             // uninstallationAllowed stays false and no error is
                                                             // recorded for this agent.
-                                                            data.Query = psexe.query?.Replace("${IdentifyingNumber}", iNumber);
+                                                            data.Query = psexe.query?.Replace("${IdentifyingNumber}", identifyingNumber);
                                                             uninstallationAllowed = true;
                                                         }
                                                     }
@@ -508,10 +508,10 @@ namespace DiscoveryService.Agent
             try
             {
                 Logger.Debug("Fallback Method called.");
-                var tuple = WMIUtil.GetProductIdenifiedNumberUsingRemCom(host, agentData.UserName, agentData.Password, 
+                var installedProduct = WMIUtil.GetProductIdenifiedNumberUsingRemCom(host, agentData.UserName, agentData.Password, 
                     agentTypeProductNameMapping.ContainsKey("discovery") ? agentTypeProductNameMapping["discovery"] : "Zenrerix ServiceOps WinAgent");
-                var iNumber = tuple.Item1;
-                Logger.Debug($"IdentifyingNumber of Agent : {iNumber}");
+                var identifyingNumber = installedProduct.Item1;
+                Logger.Debug($"IdentifyingNumber of Agent : {identifyingNumber}");
 
                 var agentTypeData = lstAgentInstallationData.FirstOrDefault(x => x.name == "discovery");
                 if (agentTypeData != null)
@@ -519,7 +519,7 @@ namespace DiscoveryService.Agent
                     var psexe = agentTypeData.psexe.FirstOrDefault(x => x.type == "agent_uninstallation");
                     if (psexe != null)
                     {
-                        agentData.Query = psexe.query?.Replace("${IdentifyingNumber}", iNumber);
+                        agentData.Query = psexe.query?.Replace("${IdentifyingNumber}", identifyingNumber);
                         Logger.Debug("Starting UnInstallation in Fallback for second type of Agent.");
                         result = installer.UnInstallAgent(agentData,out agentUninstallmsg);
                         Logger.Debug($"Return Value of fallback : {result}");
@@ -717,8 +717,7 @@ namespace DiscoveryService.Agent
                 }
                 else if (CommandTarget.network.networkType == "domain_network")
                 {
-                    var result = DiscoveryCommonOperations.GetIpListForDomainNetworkScanForAgent(CommandTarget, CommandTarget.agentNetworkRest);
-                    ipList = result;
+                    ipList = DiscoveryCommonOperations.GetIpListForDomainNetworkScanForAgent(CommandTarget, CommandTarget.agentNetworkRest);
                 }
 
                 if (CommandTarget.agentNetworkRest?.excludeIpListInScan?.Count > 0)
