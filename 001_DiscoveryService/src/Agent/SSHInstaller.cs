@@ -13,27 +13,27 @@ namespace DiscoveryService.Agent
         {
             bool result = false;
 
-            var SFTPClient = new SftpClient(agentData.MachineName, agentData.UserName, agentData.Password);
+            var sftpClient = new SftpClient(agentData.MachineName, agentData.UserName, agentData.Password);
 
-            string targetInstallationUnixPath = PathGetInstallationPath(agentData);
+            string targetInstallationUnixPath = GetInstallationPath(agentData);
             string remoteFilePath = targetInstallationUnixPath + "/" + Path.GetFileName(agentData.MsiFilePath);
 
-            SFTPClient.Connect();
-            if (SFTPClient.IsConnected)
+            sftpClient.Connect();
+            if (sftpClient.IsConnected)
             {
                 var fileStream = File.OpenRead(agentData.MsiFilePath);
-                SFTPClient.UploadFile(fileStream, remoteFilePath, (x) =>
+                sftpClient.UploadFile(fileStream, remoteFilePath, (x) =>
                 {
                     Console.WriteLine($"result : {x}");
                 });
-                SFTPClient.ChangePermissions(remoteFilePath, 755);
+                sftpClient.ChangePermissions(remoteFilePath, 755);
                 fileStream.Close();
-                SFTPClient.Disconnect();
+                sftpClient.Disconnect();
 
                 //Execute Command
                 var optionalUrlParams = agentData.URL.Replace("/api", "");
-                var Authparams = agentData.secureAuthToken;
-                string shCommand = $"echo -e '{EscapeEchoArgument(agentData.Password)}\n' | sudo -S {ShellQuote(targetInstallationUnixPath + "/./" + Path.GetFileName(agentData.MsiFilePath))} {ShellQuote(optionalUrlParams)} {ShellQuote(Authparams)}";
+                var authToken = agentData.secureAuthToken;
+                string shCommand = $"echo -e '{EscapeEchoArgument(agentData.Password)}\n' | sudo -S {ShellQuote(targetInstallationUnixPath + "/./" + Path.GetFileName(agentData.MsiFilePath))} {ShellQuote(optionalUrlParams)} {ShellQuote(authToken)}";
 
                 using (var sshClient = new SshClient(agentData.MachineName, agentData.UserName, agentData.Password))
                 {
@@ -71,7 +71,7 @@ namespace DiscoveryService.Agent
             return (value ?? string.Empty).Replace("\\", "\\\\").Replace("'", "'\\''");
         }
 
-       private string PathGetInstallationPath(AgentData agentData)
+       private string GetInstallationPath(AgentData agentData)
         {
             string installationPath = $"/home/{agentData.UserName}";
             try

@@ -27,24 +27,24 @@ namespace DiscoveryService.Agent
                 }
             }
 
-            string portInfo = "http";
+            string protocol = "http";
             if (remote.URL.ToLower().StartsWith("https"))
             {
-                portInfo = "https";
+                protocol = "https";
             }
 
             //RemCom
-            string param1 = "";
-            string Authparams = " AUTH=\"" + remote.secureAuthToken + "\"";
+            string remComArguments = "";
+            string authParam = " AUTH=\"" + remote.secureAuthToken + "\"";
             if (string.IsNullOrEmpty(port))
             {
-                param1 = $"\\\\{remote.MachineName} /user:\"{remote.UserName}\" /pwd:\"{remote.Password}\" /c \"{remote.MsiFilePath}\" \"cmd.exe /c msiexec.exe /i \"C:\\users\\public\\{Path.GetFileName(remote.MsiFilePath)}\" URL={remote.URL} {Authparams} PROTOCOLS={portInfo}\"";
+                remComArguments = $"\\\\{remote.MachineName} /user:\"{remote.UserName}\" /pwd:\"{remote.Password}\" /c \"{remote.MsiFilePath}\" \"cmd.exe /c msiexec.exe /i \"C:\\users\\public\\{Path.GetFileName(remote.MsiFilePath)}\" URL={remote.URL} {authParam} PROTOCOLS={protocol}\"";
             }
             else
             {
-                param1 = $"\\\\{remote.MachineName} /user:\"{remote.UserName}\" /pwd:\"{remote.Password}\" /c \"{remote.MsiFilePath}\" \"cmd.exe /c msiexec.exe /i \"C:\\users\\public\\{Path.GetFileName(remote.MsiFilePath)}\" URL={remote.URL} {Authparams} PROTOCOLS={portInfo} PORT=\"{port}\"\"";
+                remComArguments = $"\\\\{remote.MachineName} /user:\"{remote.UserName}\" /pwd:\"{remote.Password}\" /c \"{remote.MsiFilePath}\" \"cmd.exe /c msiexec.exe /i \"C:\\users\\public\\{Path.GetFileName(remote.MsiFilePath)}\" URL={remote.URL} {authParam} PROTOCOLS={protocol} PORT=\"{port}\"\"";
             }
-            errorCode = ProcessUtil.StartProcessRemCom(@"RemCom.exe", param1, remote);
+            errorCode = ProcessUtil.StartProcessRemCom(@"RemCom.exe", remComArguments, remote);
             switch (errorCode)
             {
                 case 0:
@@ -64,15 +64,15 @@ namespace DiscoveryService.Agent
             msg = string.Empty;
             int errorCode = -1;
             bool result = false;
-            string param1 = "";
+            string remComArguments = "";
 
-            param1 = $"\\\\{remote.MachineName} /user:\"{remote.UserName}\" /pwd:\"{remote.Password}\" \"{remote.Query}\"";
+            remComArguments = $"\\\\{remote.MachineName} /user:\"{remote.UserName}\" /pwd:\"{remote.Password}\" \"{remote.Query}\"";
 
-            int timeOutFoeProcessToExit = 600000;
-            Logger.Debug($"Uninstallation Process will wait for : {timeOutFoeProcessToExit} Milli seconds.");
+            int timeoutForProcessToExit = 600000;
+            Logger.Debug($"Uninstallation Process will wait for : {timeoutForProcessToExit} Milli seconds.");
 
 
-            errorCode = ProcessUtil.StartProcessRemCom(@"RemCom.exe", param1, remote, timeout: timeOutFoeProcessToExit);
+            errorCode = ProcessUtil.StartProcessRemCom(@"RemCom.exe", remComArguments, remote, timeout: timeoutForProcessToExit);
             switch (errorCode)
             {
                 case 0:
@@ -106,23 +106,23 @@ namespace DiscoveryService.Agent
                 }
                 Debug.WriteLine("Port=" + port);
 
-                string portInfo = "http";
+                string protocol = "http";
                 if (remote.URL.ToLower().StartsWith("https"))
                 {
-                    portInfo = "https";
+                    protocol = "https";
                 }
-                Debug.WriteLine("portInfo=" + portInfo);
+                Debug.WriteLine("portInfo=" + protocol);
 
-                string Authparams = " AUTH=\"" + remote.secureAuthToken + "\"";
-                string param1 = $"\\\\{remote.MachineName} -u \"{remote.UserName}\" -p \"{remote.Password}\" -s -i msiexec.exe /i \"{remote.MsiFilePath}\"  URL={remote.URL}{Authparams} PROTOCOLS={portInfo} PORT=\"{port}\" /quiet /norestart";
-                Debug.WriteLine(param1.Replace(remote.Password, "******"));
-                errorCode = ProcessUtil.StartProcess(@"PsExec.exe", param1, remote);
+                string authParam = " AUTH=\"" + remote.secureAuthToken + "\"";
+                string psExecArguments = $"\\\\{remote.MachineName} -u \"{remote.UserName}\" -p \"{remote.Password}\" -s -i msiexec.exe /i \"{remote.MsiFilePath}\"  URL={remote.URL}{authParam} PROTOCOLS={protocol} PORT=\"{port}\" /quiet /norestart";
+                Debug.WriteLine(psExecArguments.Replace(remote.Password, "******"));
+                errorCode = ProcessUtil.StartProcess(@"PsExec.exe", psExecArguments, remote);
             }
             else
             {
                 Debug.WriteLine("Inside External Exe");
-                string param2 = $"\\\\{remote.MachineName} -u \"{remote.UserName}\" -p \"{remote.Password}\" -s -i -c -f \"{remote.ResExeName}\" {remote.URL} {remote.secureAuthToken}";
-                errorCode = ProcessUtil.StartProcess(@"PsExec.exe", param2, remote);
+                string psExecArguments = $"\\\\{remote.MachineName} -u \"{remote.UserName}\" -p \"{remote.Password}\" -s -i -c -f \"{remote.ResExeName}\" {remote.URL} {remote.secureAuthToken}";
+                errorCode = ProcessUtil.StartProcess(@"PsExec.exe", psExecArguments, remote);
             }
             Debug.WriteLine("Error Code = " + errorCode);
             switch (errorCode)
@@ -155,17 +155,17 @@ namespace DiscoveryService.Agent
             }
             Debug.WriteLine("Port=" + port);
 
-            string portInfo = "http";
+            string protocol = "http";
             if (remote.URL.ToLower().StartsWith("https"))
             {
-                portInfo = "https";
+                protocol = "https";
             }
-            Debug.WriteLine("portInfo=" + portInfo);
+            Debug.WriteLine("portInfo=" + protocol);
 
-            string Authparams = " AUTH=\"" + remote.secureAuthToken + "\"";
-            string param1 = $"\\\\{remote.MachineName} /user:\"{remote.UserName}\" /pwd:\"{remote.Password}\" /c \"{remote.MsiFilePath}\" msiexec.exe /i \"C:\\users\\public\\{Path.GetFileName(remote.MsiFilePath)}\" URL={remote.URL}{Authparams} PROTOCOLS={portInfo} PORT=\"{port}\" /quiet /norestart";
-            Debug.WriteLine(param1.Replace(remote.Password, "******"));
-            errorCode = ProcessUtil.StartProcessRemCom(@"RemCom.exe", param1, remote);
+            string authParam = " AUTH=\"" + remote.secureAuthToken + "\"";
+            string remComArguments = $"\\\\{remote.MachineName} /user:\"{remote.UserName}\" /pwd:\"{remote.Password}\" /c \"{remote.MsiFilePath}\" msiexec.exe /i \"C:\\users\\public\\{Path.GetFileName(remote.MsiFilePath)}\" URL={remote.URL}{authParam} PROTOCOLS={protocol} PORT=\"{port}\" /quiet /norestart";
+            Debug.WriteLine(remComArguments.Replace(remote.Password, "******"));
+            errorCode = ProcessUtil.StartProcessRemCom(@"RemCom.exe", remComArguments, remote);
             Debug.WriteLine("Error Code = " + errorCode);
             switch (errorCode)
             {
@@ -183,20 +183,20 @@ namespace DiscoveryService.Agent
 
         internal void InstallAgentUsingSSH(AgentData agentData)
         {
-            var SFTPClient = new SftpClient(agentData.MachineName, agentData.UserName, agentData.Password);
+            var sftpClient = new SftpClient(agentData.MachineName, agentData.UserName, agentData.Password);
 
             string remoteFilePath = "/home/" + agentData.UserName + "/" + Path.GetFileName(agentData.MsiFilePath);
-            SFTPClient.Connect();
-            if (SFTPClient.IsConnected)
+            sftpClient.Connect();
+            if (sftpClient.IsConnected)
             {
                 var fileStream = File.OpenRead(agentData.MsiFilePath);
-                SFTPClient.UploadFile(fileStream, remoteFilePath, (x) =>
+                sftpClient.UploadFile(fileStream, remoteFilePath, (x) =>
                 {
                     Console.WriteLine($"result : {x}");
                 });
-                SFTPClient.ChangePermissions(remoteFilePath, 755);
+                sftpClient.ChangePermissions(remoteFilePath, 755);
                 fileStream.Close();
-                SFTPClient.Disconnect();
+                sftpClient.Disconnect();
             }
         }
     }
