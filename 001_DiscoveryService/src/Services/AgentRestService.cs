@@ -17,7 +17,7 @@ namespace DiscoveryService.Services
         /// RestSharp reads RestRequest.Timeout in milliseconds, so 180000 is three minutes per
         /// request; every JSON request in this class shares this value.
         /// </summary>
-        private int REQUESTS_TIMEOUT_SECONDS = 180000;
+        private int REQUESTS_TIMEOUT_MILLISECONDS = 180000;
 
         /// <summary>
         /// Asks for a client_credentials token; the caller passes the whole Authorization header
@@ -30,7 +30,7 @@ namespace DiscoveryService.Services
 
             Logger.Info("Requesting auth token from server");
             var client = new RestClient(serverurl);
-            var request = new RestRequest(resource, Method.POST) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_SECONDS };
+            var request = new RestRequest(resource, Method.POST) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_MILLISECONDS };
 
             request.AddHeader("Authorization", authorization);
             request.AddHeader("content-type", "application/json");
@@ -51,7 +51,7 @@ namespace DiscoveryService.Services
 
             Logger.Info("Requesting auth token from server");
             var client = new RestClient(serverurl);
-            var request = new RestRequest(resource, Method.POST) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_SECONDS };
+            var request = new RestRequest(resource, Method.POST) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_MILLISECONDS };
 
             request.AddHeader("Authorization", hdata.AuthorizationToken);
             request.AddHeader("content-type", "application/json");
@@ -362,7 +362,7 @@ namespace DiscoveryService.Services
             try
                 {
                 var client = new RestClient(serverurl);
-                var request = new RestRequest(location, method) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_SECONDS };
+                var request = new RestRequest(location, method) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_MILLISECONDS };
 
                 request.AddHeader("content-type", "application/json");
                 request.AddHeader("authorization", agentToken);
@@ -414,7 +414,7 @@ namespace DiscoveryService.Services
             try
                 {
                 var client = new RestClient(serverurl);
-                var request = new RestRequest(location, method) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_SECONDS };
+                var request = new RestRequest(location, method) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_MILLISECONDS };
 
                 request.AddHeader("content-type", "application/json");
                 request.AddHeader("authorization", agentToken);
