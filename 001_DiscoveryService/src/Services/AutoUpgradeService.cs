@@ -8,11 +8,11 @@ namespace DiscoveryService.Services
 {
     public class AutoUpgradeService
     {
-        public void Execute(Configuration config, AutoUpgradeStatus aus)
+        public void Execute(Configuration config, AutoUpgradeStatus upgradeStatus)
         {
             try
             {
-                if (IsUpgradable(config, GetBuildVersion(config, aus)))
+                if (IsUpgradable(config, GetBuildVersion(config, upgradeStatus)))
                 {
                     string downloadedFile = DownloadBuild(config);
                     Shared.Logger.Info($"Downloaded build at {downloadedFile}.");
@@ -21,16 +21,16 @@ namespace DiscoveryService.Services
                     string releaseOutputDir = Path.Combine(Shared.DATADIR, "backup", Path.GetFileName(downloadedFile));
                     if (!string.IsNullOrEmpty(releaseOutputDir) && File.Exists(releaseOutputDir))
                     {
-                        if (UpdateCommandStatus(config, aus.commandID, "in_progress"))
+                        if (UpdateCommandStatus(config, upgradeStatus.commandID, "in_progress"))
                         {
-                            aus.status = "in_progress";
+                            upgradeStatus.status = "in_progress";
                         }
 
                         List<Executable> executables = new List<Executable>();
 
                         Executable exe = new Executable();
                         exe.app = "msiexec.exe";
-                        exe.args = $"/i \"{releaseOutputDir}\" /qn {getURLArgs(config.ServerURL)} {getAuth(config)}";
+                        exe.args = $"/i \"{releaseOutputDir}\" /qn {GetURLArgs(config.ServerURL)} {GetAuthArg(config)}";
                         executables.Add(exe);
 
                         string jsonString = JsonConvert.SerializeObject(executables);
@@ -56,7 +56,7 @@ namespace DiscoveryService.Services
             } 
         }
 
-        private string getURLArgs(string serverurl)
+        private string GetURLArgs(string serverurl)
         {
             string urlarg = "";
             Uri uri = new Uri(serverurl);
@@ -79,7 +79,7 @@ namespace DiscoveryService.Services
             return urlarg;
         }
 
-        private string getAuth(Configuration config)
+        private string GetAuthArg(Configuration config)
         {
             string auth = "";
             if (!string.IsNullOrEmpty(config.SecureAuth))
@@ -90,9 +90,9 @@ namespace DiscoveryService.Services
             return auth;
         }
 
-        private string GetBuildVersion(Configuration config, AutoUpgradeStatus aus)
+        private string GetBuildVersion(Configuration config, AutoUpgradeStatus upgradeStatus)
         {
-            string bversion = "0.0.0";
+            string buildVersion = "0.0.0";
             try
             {
                 RestService rs = new RestService();
@@ -102,8 +102,8 @@ namespace DiscoveryService.Services
                     string version = detail.version;
                     if (!string.IsNullOrEmpty(version.Trim()))
                     {
-                        bversion = version;
-                        aus.UpdateBuildVersion(version);
+                        buildVersion = version;
+                        upgradeStatus.UpdateBuildVersion(version);
                     }
                 }
             }
@@ -111,7 +111,7 @@ namespace DiscoveryService.Services
             {
 
             }
-            return bversion;
+            return buildVersion;
         }
 
         private Int32 RunProcess(String exename, String argument, ref String output)
@@ -159,13 +159,13 @@ namespace DiscoveryService.Services
             CopyFilesRecursively(diSource, diTarget, new string []{"Logs", "patchmirror", "GoRuntime", "runtime"});
         }
 
-        void CopyFilesRecursively(DirectoryInfo source, DirectoryInfo target, string[] sary)
+        void CopyFilesRecursively(DirectoryInfo source, DirectoryInfo target, string[] excludedDirectoryNames)
         {
             foreach (DirectoryInfo dir in source.GetDirectories())
             {
-                if (!sary.Contains(dir.Name))
+                if (!excludedDirectoryNames.Contains(dir.Name))
                 {
-                    CopyFilesRecursively(dir, target.CreateSubdirectory(dir.Name), sary);
+                    CopyFilesRecursively(dir, target.CreateSubdirectory(dir.Name), excludedDirectoryNames);
                 }
             }           
 

@@ -37,13 +37,13 @@ namespace DiscoveryService.Services
             try
             {
                 string jsonString = JsonConvert.SerializeObject(this);
-                string alfile = Path.Combine(Shared.DATADIR, $"CMD_{commandID}.json");
+                string commandStateFile = Path.Combine(Shared.DATADIR, $"CMD_{commandID}.json");
 
                 if(!Directory.Exists(Shared.DATADIR))
                 {
                     Directory.CreateDirectory(Shared.DATADIR);
                 }
-                File.WriteAllText(alfile, jsonString);
+                File.WriteAllText(commandStateFile, jsonString);
 
                 saved = true;
             }
