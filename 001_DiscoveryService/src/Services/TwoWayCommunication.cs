@@ -18,25 +18,25 @@ namespace DiscoveryService.Services
     {
         private string chars = "abcdefghijklmnopqrstuvwxyz0123456789";
         private Random random = new Random();
-        Stopwatch sp = new Stopwatch();
+        Stopwatch heartbeatStopwatch = new Stopwatch();
         ClientWebSocket clientWebSocket = new ClientWebSocket();
         // The share password's value in a frame as received (its JSON body escaped once more),
         // which is logged masked.
         private static readonly Regex SharedDrivePassword = new Regex(@"(sharedDrivePassword\\""\s*:\s*\\"")(?:\\\\(?:\\\\|\\""|\\?[^\\""])|\\?[^\\""])*");
         public bool ReConnectRequired()
         {
-            Console.WriteLine($"Time elapsed : {sp.Elapsed.TotalSeconds} s.");
-            return sp.Elapsed >= new TimeSpan(0,3,0) ||
+            Console.WriteLine($"Time elapsed : {heartbeatStopwatch.Elapsed.TotalSeconds} s.");
+            return heartbeatStopwatch.Elapsed >= new TimeSpan(0,3,0) ||
                 clientWebSocket.State
                     == WebSocketState.Closed || clientWebSocket.State == WebSocketState.CloseReceived;
         }
 
-     private async Task ConnectToServer(string serverUri, int allow_insecure)
+     private async Task ConnectToServer(string serverUri, int allowInsecure)
         {
             Shared.Logger.Info("Connecting to server.");
 
-            RestService obj = new RestService();
-            string token = obj.GetHandShakeToken(serverUri).Trim();
+            RestService restService = new RestService();
+            string token = restService.GetHandShakeToken(serverUri).Trim();
             var url = $"{serverUri.Replace("http://", "ws://").Replace("https://", "wss://")}/public/mtdtsocket/{GetRandomNumber(100,999)}/{RandomString(8)}/websocket";
             if (!string.IsNullOrEmpty(token))
             {
@@ -44,7 +44,7 @@ namespace DiscoveryService.Services
             }
             clientWebSocket.Options.SetRequestHeader("Authorization", Shared.Token);
 
-            if(allow_insecure>0){
+            if(allowInsecure>0){
             // Allow Self Signed Certificates for Discovery over Proxy/ IAP for on-prem server via websocket.
             clientWebSocket.Options.RemoteCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) =>
             {
@@ -54,7 +54,7 @@ namespace DiscoveryService.Services
             }
 
             await clientWebSocket.ConnectAsync(new Uri(url), CancellationToken.None);
-            sp.Start();
+            heartbeatStopwatch.Start();
             Shared.Logger.Info("Connected to server.");
             await SendConnect(clientWebSocket);
             await SendSubscribe(clientWebSocket,"/users/execute-task/poller",Shared.PollerId);
@@ -78,8 +78,8 @@ namespace DiscoveryService.Services
                     switch (stringResult)
                     {
                         case "h":
-                            Console.WriteLine($"{DateTime.Now.ToString("HH:mm:ss.fff")} Received heart bit, elapsed : {sp.Elapsed.TotalSeconds}");
-                            sp.Restart();
+                            Console.WriteLine($"{DateTime.Now.ToString("HH:mm:ss.fff")} Received heart bit, elapsed : {heartbeatStopwatch.Elapsed.TotalSeconds}");
+                            heartbeatStopwatch.Restart();
                             break;
                         case "o":
                             Shared.Logger.Info("Received message " + stringResult + " from server.");
@@ -385,9 +385,9 @@ namespace DiscoveryService.Services
                 message["destination"] = channel;
                 frame.Add(messageSerializer.Serialize(message));
                 string frameString = JsonConvert.SerializeObject(frame);
-                byte[] b_frames = Encoding.UTF8.GetBytes(frameString);
+                byte[] frameBytes = Encoding.UTF8.GetBytes(frameString);
                 Shared.Logger.Info($"Sending subscribe {frameString}.");
-                await clientWebSocket.SendAsync(new ArraySegment<byte>(b_frames), WebSocketMessageType.Text, true,
+                await clientWebSocket.SendAsync(new ArraySegment<byte>(frameBytes), WebSocketMessageType.Text, true,
                     CancellationToken.None);
                 result = 1;
             }
@@ -404,17 +404,17 @@ namespace DiscoveryService.Services
         {
             // Send message punctuated with null character to indicate end of message
             MessageSerializer messageSerializer = new MessageSerializer();
-             List <object> STOMP_STREAM=new List<object>();
+             List <object> frames=new List<object>();
             Message message = new Message("CONNECT");
             message["accept-version"] = "1.2";
             message["heart-beat"] = "10000,10000";
             message["model"] = "poller";
 
-            STOMP_STREAM.Add(messageSerializer.Serialize(message));
-            string frame1=JsonConvert.SerializeObject(STOMP_STREAM);
-            byte[] b_frame =Encoding.UTF8.GetBytes(frame1);
-            Shared.Logger.Info($"Sending connect {frame1}.");
-            await clientWebSocket.SendAsync(new ArraySegment<byte>(b_frame), WebSocketMessageType.Text, true,
+            frames.Add(messageSerializer.Serialize(message));
+            string frameString=JsonConvert.SerializeObject(frames);
+            byte[] frameBytes =Encoding.UTF8.GetBytes(frameString);
+            Shared.Logger.Info($"Sending connect {frameString}.");
+            await clientWebSocket.SendAsync(new ArraySegment<byte>(frameBytes), WebSocketMessageType.Text, true,
                 CancellationToken.None);
             return 0;
         }
@@ -427,10 +427,10 @@ namespace DiscoveryService.Services
             message["content-type"] = "application/json";
             message["model"] = "poller";
             message["refid"] = Convert.ToString(Shared.PollerId);
-            string s=SerializeWithBody(message);
-            Shared.Logger.Info($"Sending message {s}.");
-            byte[] b = Encoding.UTF8.GetBytes(s);
-            await clientWebSocket.SendAsync(new ArraySegment<byte>(b), WebSocketMessageType.Text, true,
+            string frameString=SerializeWithBody(message);
+            Shared.Logger.Info($"Sending message {frameString}.");
+            byte[] frameBytes = Encoding.UTF8.GetBytes(frameString);
+            await clientWebSocket.SendAsync(new ArraySegment<byte>(frameBytes), WebSocketMessageType.Text, true,
                 CancellationToken.None);
             return 0;
         }
