@@ -26,7 +26,6 @@ namespace DiscoveryService.Services
         internal IRestResponse GetAgentToken(string serverurl, string authorization)
             {
             string resource = "/oauth/token";
-            string authheader = "{'Authorization':" + authorization + "}";
 
             Logger.Info("Requesting auth token from server");
             var client = new RestClient(serverurl);
@@ -47,7 +46,6 @@ namespace DiscoveryService.Services
         internal IRestResponse GetToken(string serverurl, HeaderData hdata, TokenRequest data)
             {
             string resource = "/oauth/token";
-            string authheader = "{'Authorization':" + hdata.AuthorizationToken + "}";
 
             Logger.Info("Requesting auth token from server");
             var client = new RestClient(serverurl);
