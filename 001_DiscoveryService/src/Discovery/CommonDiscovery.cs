@@ -248,13 +248,13 @@ namespace DiscoveryService.Discovery
         /// </summary>
         private List<Reg> GetREGClassesFromResponseData(List<QueryData> queryData)
         {
-            List<List<Reg>> RegClasses = queryData.Where(x => x.reg != null && x.reg.Count > 0).Select(y => y.reg).ToList();
+            List<List<Reg>> regClasses = queryData.Where(x => x.reg != null && x.reg.Count > 0).Select(y => y.reg).ToList();
 
             List<Reg> res = new List<Reg>();
 
             try
             {
-                foreach (List<Reg> reg in RegClasses)
+                foreach (List<Reg> reg in regClasses)
                 {
                     foreach (Reg regObj in reg)
                     {
