@@ -17,7 +17,7 @@ namespace DiscoveryService.Services
         /// RestSharp reads RestRequest.Timeout in milliseconds, so 180000 is three minutes per
         /// request; every JSON request in this class shares this value.
         /// </summary>
-        private int REQUESTS_TIMEOUT_SECONDS = 180000;
+        private int REQUESTS_TIMEOUT_MILLISECONDS = 180000;
 
         /// <summary>
         /// Asks for a client_credentials token; the caller passes the whole Authorization header
@@ -26,11 +26,10 @@ namespace DiscoveryService.Services
         internal IRestResponse GetAgentToken(string serverurl, string authorization)
             {
             string resource = "/oauth/token";
-            string authheader = "{'Authorization':" + authorization + "}";
 
             Logger.Info("Requesting auth token from server");
             var client = new RestClient(serverurl);
-            var request = new RestRequest(resource, Method.POST) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_SECONDS };
+            var request = new RestRequest(resource, Method.POST) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_MILLISECONDS };
 
             request.AddHeader("Authorization", authorization);
             request.AddHeader("content-type", "application/json");
@@ -47,11 +46,10 @@ namespace DiscoveryService.Services
         internal IRestResponse GetToken(string serverurl, HeaderData hdata, TokenRequest data)
             {
             string resource = "/oauth/token";
-            string authheader = "{'Authorization':" + hdata.AuthorizationToken + "}";
 
             Logger.Info("Requesting auth token from server");
             var client = new RestClient(serverurl);
-            var request = new RestRequest(resource, Method.POST) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_SECONDS };
+            var request = new RestRequest(resource, Method.POST) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_MILLISECONDS };
 
             request.AddHeader("Authorization", hdata.AuthorizationToken);
             request.AddHeader("content-type", "application/json");
@@ -362,7 +360,7 @@ namespace DiscoveryService.Services
             try
                 {
                 var client = new RestClient(serverurl);
-                var request = new RestRequest(location, method) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_SECONDS };
+                var request = new RestRequest(location, method) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_MILLISECONDS };
 
                 request.AddHeader("content-type", "application/json");
                 request.AddHeader("authorization", agentToken);
@@ -414,7 +412,7 @@ namespace DiscoveryService.Services
             try
                 {
                 var client = new RestClient(serverurl);
-                var request = new RestRequest(location, method) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_SECONDS };
+                var request = new RestRequest(location, method) { RequestFormat = DataFormat.Json, Timeout = REQUESTS_TIMEOUT_MILLISECONDS };
 
                 request.AddHeader("content-type", "application/json");
                 request.AddHeader("authorization", agentToken);
