@@ -2031,7 +2031,7 @@ namespace DiscoveryService
             config.AgentHome = SysUtility.GetAgentHome();
             config.UUID = SysUtility.GetUUID();
             config.IPAddress = SysUtility.GetIPAddress();
-            config.Arch = SysUtility.GetArchitecure();
+            config.Arch = SysUtility.GetArchitecture();
 
             config.AgentVersion = Shared.pConfig.PollerVersion;
             Shared.PollerId = config.PollerID = Shared.pConfig.PollerId;

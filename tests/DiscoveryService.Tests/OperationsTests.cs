@@ -99,7 +99,7 @@ namespace DiscoveryService.Tests
         public async Task UpgradeDownloadsBacksUpRunsTheUpdaterAndReportsTheVersionOnAnIdleRefresh()
         {
             var (build, code) = Msi("Poller", "9.1.0");
-            Served($"pollerbuild/download/windows/{SysUtility.GetArchitecurebitValue()}", "poller-9.1.0.msi", build);
+            Served($"pollerbuild/download/windows/{SysUtility.GetArchitectureBitValue()}", "poller-9.1.0.msi", build);
             string backup = Path.Combine(Shared.DATADIR, "backup");
 
             int id = await Queue("upgrade_poller");
@@ -124,7 +124,7 @@ namespace DiscoveryService.Tests
         public async Task UpgradeToTheSameVersionDownloadsNothingAndIsReportedFailed()
         {
             string version = Shared.Configuration.PollerVersion;
-            Served($"pollerbuild/download/windows/{SysUtility.GetArchitecurebitValue()}", $"poller-{version}.msi", "same"u8.ToArray());
+            Served($"pollerbuild/download/windows/{SysUtility.GetArchitectureBitValue()}", $"poller-{version}.msi", "same"u8.ToArray());
             long since = (await Central.Requests()).Max(r => r["n"]!.GetValue<long>());
 
             int id = await Queue("upgrade_poller");

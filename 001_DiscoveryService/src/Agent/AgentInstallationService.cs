@@ -246,7 +246,7 @@ namespace DiscoveryService.Agent
                                                 // check.
                                                 if (installData != null && mDetail.Platform == "windows")
                                                 {
-                                                    var installedProduct = WMIUtil.GetProductIdenifiedNumberUsingRemCom(ip, data.UserName, data.Password, agentTypeProductNameMapping.ContainsKey(agentType) ? agentTypeProductNameMapping[agentType]  : "Zenrerix ServiceOps WinAgent");
+                                                    var installedProduct = WMIUtil.GetProductIdentifyingNumberUsingRemCom(ip, data.UserName, data.Password, agentTypeProductNameMapping.ContainsKey(agentType) ? agentTypeProductNameMapping[agentType]  : "Zenrerix ServiceOps WinAgent");
                                                     var identifyingNumber = installedProduct.Item1;
                                                     var installedAgentBuildVersion = installedProduct.Item2;
                                                     var currentAgentBuildVersion = SysUtility.GetMSIProperty(data.MsiFilePath, "ProductVersion");
@@ -321,7 +321,7 @@ namespace DiscoveryService.Agent
                                                     {
                                                         productAgentType = "rdp";
                                                     }
-                                                    var installedProduct = WMIUtil.GetProductIdenifiedNumberUsingRemCom(ip, data.UserName, data.Password, agentTypeProductNameMapping.ContainsKey(productAgentType) ? agentTypeProductNameMapping[productAgentType] : "Zenrerix ServiceOps WinAgent");
+                                                    var installedProduct = WMIUtil.GetProductIdentifyingNumberUsingRemCom(ip, data.UserName, data.Password, agentTypeProductNameMapping.ContainsKey(productAgentType) ? agentTypeProductNameMapping[productAgentType] : "Zenrerix ServiceOps WinAgent");
                                                     var identifyingNumber = installedProduct.Item1;
                                                     if (string.IsNullOrEmpty(identifyingNumber) || string.IsNullOrWhiteSpace(identifyingNumber))
                                                     {
@@ -508,7 +508,7 @@ namespace DiscoveryService.Agent
             try
             {
                 Logger.Debug("Fallback Method called.");
-                var installedProduct = WMIUtil.GetProductIdenifiedNumberUsingRemCom(host, agentData.UserName, agentData.Password, 
+                var installedProduct = WMIUtil.GetProductIdentifyingNumberUsingRemCom(host, agentData.UserName, agentData.Password, 
                     agentTypeProductNameMapping.ContainsKey("discovery") ? agentTypeProductNameMapping["discovery"] : "Zenrerix ServiceOps WinAgent");
                 var identifyingNumber = installedProduct.Item1;
                 Logger.Debug($"IdentifyingNumber of Agent : {identifyingNumber}");
@@ -787,7 +787,7 @@ namespace DiscoveryService.Agent
                 {
                     var userName = credential.userName;
                     var password = CryptoUtil.DecryptStringAES(credential.password);
-                    var tuple = WMIUtil.ExecuteWMIAndGetMachineDetailUsingRemoCom(host, userName, password);
+                    var tuple = WMIUtil.ExecuteWMIAndGetMachineDetailUsingRemCom(host, userName, password);
                     if (tuple.Item2?.Length > 0 || tuple.Item1?.Length > 0)
                     {
                         mDetail = new MachineDetail();

@@ -130,13 +130,13 @@ namespace DiscoveryService.Agent
                 case 0:
                 case 2:
                 case 32:
-                    remote.InstallStatus = (short)InstallationStatus.InProcess;
+                    remote.InstallStatus = (int)InstallationStatus.InProcess;
                     result = true;
                     Debug.WriteLine("Install Status In Process");
                     break;
 
                 default:
-                    remote.InstallStatus = (short)InstallationStatus.Failed;
+                    remote.InstallStatus = (int)InstallationStatus.Failed;
                     Debug.WriteLine("Install Status Failed");
                     break;
             }

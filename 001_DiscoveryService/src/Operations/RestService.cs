@@ -1134,7 +1134,7 @@ namespace DiscoveryService.Operations
 
         internal Services.PollerBuildVersionDetail GetPollerBuildVersion(Configuration config)
         {
-            IRestResponse response = ExecuteRequest(config.ServerURL, "/pollerbuild/version/windows/" + Utils.SysUtility.GetArchitecurebitValue(), Method.GET);
+            IRestResponse response = ExecuteRequest(config.ServerURL, "/pollerbuild/version/windows/" + Utils.SysUtility.GetArchitectureBitValue(), Method.GET);
             if (IsValidResponse(response))
             {
                 Shared.Logger.Info($"Poller build version request sent to server. Response Code '{response.StatusCode}' status : {response.Content}");
@@ -1146,7 +1146,7 @@ namespace DiscoveryService.Operations
         internal string GetPollerBuild(Configuration config)
         {
             string location = "";
-            IRestResponse response = ExecuteRequest(config.ServerURL, "/pollerbuild/download/windows/" + Utils.SysUtility.GetArchitecurebitValue(), Method.GET);
+            IRestResponse response = ExecuteRequest(config.ServerURL, "/pollerbuild/download/windows/" + Utils.SysUtility.GetArchitectureBitValue(), Method.GET);
             if (IsValidResponse(response) && response.RawBytes.Length > 0)
             {
                 string upgradeMsiPath = Path.Combine(Shared.CurrentWorkingDirectory, "Upgrade.msi");
@@ -1176,7 +1176,7 @@ namespace DiscoveryService.Operations
         }
         internal void DownloadGoRuntime()
         {
-            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/discovery/download/go-runtime/windows/" + Utils.SysUtility.GetArchitecurebitValue(), Method.GET);
+            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/discovery/download/go-runtime/windows/" + Utils.SysUtility.GetArchitectureBitValue(), Method.GET);
             if (IsValidResponse(response) && response.RawBytes.Length > 0)
             {
                 using (BinaryWriter binWriter = new BinaryWriter(System.IO.File.Open(Path.Combine(Shared.CurrentWorkingDirectory, "runtime.7z"), FileMode.Create)))
@@ -1189,7 +1189,7 @@ namespace DiscoveryService.Operations
 
         internal void DownloadPatternExecutor()
         {
-            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/discovery/download/pattern-executor/windows/" + Utils.SysUtility.GetArchitecurebitValue(), Method.GET);
+            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/discovery/download/pattern-executor/windows/" + Utils.SysUtility.GetArchitectureBitValue(), Method.GET);
             if (IsValidResponse(response) && response.RawBytes.Length > 0)
             {
                 using (BinaryWriter binWriter = new BinaryWriter(System.IO.File.Open(Path.Combine(Shared.CurrentWorkingDirectory, "pattern-executor.exe"), FileMode.Create)))
@@ -1202,7 +1202,7 @@ namespace DiscoveryService.Operations
 
         internal Dictionary<string, string> GetVersionDetails()
         {
-            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/discovery/go-executor/version-details/windows/" + Utils.SysUtility.GetArchitecurebitValue(), Method.GET);
+            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/discovery/go-executor/version-details/windows/" + Utils.SysUtility.GetArchitectureBitValue(), Method.GET);
             if (IsValidResponse(response))
             {
                 Shared.Logger.Info($"GetHashCodes request sent to server. Response Code '{response.StatusCode}'");
@@ -1214,7 +1214,7 @@ namespace DiscoveryService.Operations
         internal string DownloadNmap()
         {
             string filePath = string.Empty;
-            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/poller/download/nmap-executor/windows/" + Utils.SysUtility.GetArchitecurebitValue(), Method.GET);
+            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/poller/download/nmap-executor/windows/" + Utils.SysUtility.GetArchitectureBitValue(), Method.GET);
             if (IsValidResponse(response) && response.RawBytes.Length > 0)
             {
                 string fileName = "nmap.exe";
@@ -1241,7 +1241,7 @@ namespace DiscoveryService.Operations
 
         internal string GetNmapVersionDetails()
         {
-            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/poller/nmap/version-details//windows/" + Utils.SysUtility.GetArchitecurebitValue(), Method.GET);
+            IRestResponse response = ExecuteRequest(Shared.Configuration.ServerURL, "/poller/nmap/version-details//windows/" + Utils.SysUtility.GetArchitectureBitValue(), Method.GET);
             if (IsValidResponse(response))
             {
                 Shared.Logger.Info($"Version details for nmap request sent to server. Response Code '{response.StatusCode}'");

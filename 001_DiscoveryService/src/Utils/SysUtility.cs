@@ -35,7 +35,7 @@ namespace DiscoveryService.Utils
             input.startUp = poller.StartupCall;
             input.uuid = poller.UUID;
             input.deviceId = DeviceIdentity.GetOrCreate();
-            input.architecture = GetArchitecurebitValue();
+            input.architecture = GetArchitectureBitValue();
             input.loggedOnUser = GetCurrentUserCmd();
             input.macAddress = GetMacAddress();
             input.osName = GetOSName();
@@ -396,7 +396,7 @@ namespace DiscoveryService.Utils
             NetworkInterface result = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault((NetworkInterface a) => a.OperationalStatus == OperationalStatus.Up && (a.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 || a.NetworkInterfaceType == NetworkInterfaceType.Ethernet) && a.GetIPProperties().GatewayAddresses.Any((GatewayIPAddressInformation g) => g.Address.AddressFamily.ToString() == "InterNetwork"));
             return result;
         }
-        public static string GetArchitecure()
+        public static string GetArchitecture()
         {
             if (Environment.Is64BitOperatingSystem)
             {
@@ -407,7 +407,7 @@ namespace DiscoveryService.Utils
                 return "32-bit";
             }
         }
-        public static string GetArchitecurebitValue()
+        public static string GetArchitectureBitValue()
         {
             if (Environment.Is64BitOperatingSystem)
             {

@@ -153,7 +153,7 @@ namespace DiscoveryService.Utils
         /// Runs two separate remote wmic calls. Any failure is logged, and whatever was obtained so
         /// far is returned, with empty strings as the defaults.
         /// </summary>
-        internal static (string, string) ExecuteWMIAndGetMachineDetailUsingRemoCom(string host, string user, string password)
+        internal static (string, string) ExecuteWMIAndGetMachineDetailUsingRemCom(string host, string user, string password)
         {
             var machineName = "";
             var machineArch = "";
@@ -296,7 +296,7 @@ namespace DiscoveryService.Utils
         /// <summary>
         /// Returns ("", "") on any failure, with exceptions swallowed.
         /// </summary>
-        internal static (string identifyingNumber, string version) GetProductIdenifiedNumberUsingRemCom(string host, string user, string password, string productName)
+        internal static (string identifyingNumber, string version) GetProductIdentifyingNumberUsingRemCom(string host, string user, string password, string productName)
         {
             var identifyingNumber = "";
             var version = "";
@@ -394,7 +394,7 @@ namespace DiscoveryService.Utils
             return sb.ToString();
         }
 
-        internal static (string identifyingNumber, string version) GetProductIdenifiedNumberUsingWMI(string host, string user, string password, string productName)
+        internal static (string identifyingNumber, string version) GetProductIdentifyingNumberUsingWMI(string host, string user, string password, string productName)
         {
             var identifyingNumber = "";
             var version = "";
