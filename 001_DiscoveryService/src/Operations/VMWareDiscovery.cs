@@ -79,8 +79,7 @@ namespace DiscoveryService.Operations
             int? hostId = 0;
             string hostName = "";
 
-            ILog log = Shared.Logger;
-            log.Debug($"Total Machines To Scan : {lstOfIpsinRange?.Count}");
+            Shared.Logger.Debug($"Total Machines To Scan : {lstOfIpsinRange?.Count}");
             DiscoveryCommonOperations discoveryCommonOperations = new
                 DiscoveryCommonOperations(commandTarget, restService, null);
             // This runs once, before any batch is executed.
@@ -90,8 +89,7 @@ namespace DiscoveryService.Operations
             {
                 // The last slice holds whatever is left, so it may be shorter than batchSize.
                 List<string> currentNodesToBeScanned = lstOfIpsinRange.Skip(currentStartIndex).Take(batchSize).ToList();
-                ILog log1 = Shared.Logger;
-                log1.Debug($"Total Machines to Scan in Current Batch : {currentNodesToBeScanned?.Count}");
+                Shared.Logger.Debug($"Total Machines to Scan in Current Batch : {currentNodesToBeScanned?.Count}");
                 currentNodesToBeScanned = currentNodesToBeScanned.ToList<string>();
 
                 // The cursor moves past this slice before the payload is built, so finalCall
@@ -100,10 +98,8 @@ namespace DiscoveryService.Operations
 
                 lstDiscoveredInfos = discoveryCommonOperations.PrepareAndExecuteDiscoveryProcessRefactored(currentNodesToBeScanned, false);
 
-                ILog log2 = Shared.Logger;
-                log2.Debug($"Discovered Data count : {lstDiscoveredInfos?.Count}");
-                ILog log3 = Shared.Logger;
-                log3.Debug($"Current Cursor Positon count : {currentStartIndex}");
+                Shared.Logger.Debug($"Discovered Data count : {lstDiscoveredInfos?.Count}");
+                Shared.Logger.Debug($"Current Cursor Positon count : {currentStartIndex}");
                 DiscoveredDataToSend discoveredDataToSend = GetInitialObjectOfDiscoveredData(commandTarget, lstOfIpsinRange, currentStartIndex);
 
                 foreach (var discoveredData in lstDiscoveredInfos)
@@ -190,8 +186,7 @@ namespace DiscoveryService.Operations
                     {
                         restService.UpdateCommandStatus(config, commandId, "success");
                         DiscoveryCommonOperations.WriteCommandState(commandId, "Completed", hostId, hostName);
-                        ILog log6 = Shared.Logger;
-                        log6.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
+                        Shared.Logger.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
                     }
 
                 }
@@ -229,8 +224,7 @@ namespace DiscoveryService.Operations
                         {
                             restService.UpdateCommandStatus(config, commandId, "success");
                             DiscoveryCommonOperations.WriteCommandState(commandId, "Completed", hostId, hostName);
-                            ILog log6 = Shared.Logger;
-                            log6.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
+                            Shared.Logger.Debug($"Data with CommandId : {commandId} Successfully uploaded to Server.");
                         }
                     }
                     else
