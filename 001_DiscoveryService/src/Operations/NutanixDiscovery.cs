@@ -77,9 +77,9 @@ namespace DiscoveryService.Operations
             
             Shared.Logger.Debug($"Total Machines To Scan : {lstOfIpsinRange?.Count}");
 
-            var process = new DiscoveryCommonOperations(commandTarget, restService);
+            var discoveryCommonOperations = new DiscoveryCommonOperations(commandTarget, restService);
             // The command file is downloaded once, and every batch uses it.
-            process.DownloadCommandFile();
+            discoveryCommonOperations.DownloadCommandFile();
             while (pos < lstOfIpsinRange?.Count)
             {
                 var batchedList = lstOfIpsinRange.Skip(pos).Take(batchSize).ToList();
@@ -90,7 +90,7 @@ namespace DiscoveryService.Operations
                 // it with the list length to detect the last batch.
                 pos = pos + batchSize;
                 //processing
-                result = process.PrepareAndExecuteDiscoveryProcessRefactored(batchedList);
+                result = discoveryCommonOperations.PrepareAndExecuteDiscoveryProcessRefactored(batchedList);
 
                 Shared.Logger.Debug($"Discovered Data count : {result?.Count}");
                 Shared.Logger.Debug($"Current Cursor Positon count : {pos}");
@@ -105,33 +105,33 @@ namespace DiscoveryService.Operations
                     Shared.Logger.Debug("JSON : " + diData);
                     JObject dJson = JObject.Parse(diData);
                     var ipAddress = dJson.GetValueFromJsonProperty("ipAddress");
-                    var disError = dJson.GetValueFromJsonProperty("errors");
+                    var errors = dJson.GetValueFromJsonProperty("errors");
                     var type = dJson["type"];
-                    DiscoverDataInput disObj = new DiscoverDataInput();
-                    disObj.ipAddress = ipAddress;
-                    disObj.hostName = dJson.GetValueFromJsonProperty("hostName");
-                    disObj.macAddress = dJson.GetValueFromJsonProperty("macAddress");
-                    disObj.uuid = dJson.GetValueFromJsonProperty("uuid");
-                    disObj.serialNumber = dJson.GetValueFromJsonProperty("serialNumber");
-                    disObj.biosSerialNumber = dJson.GetValueFromJsonProperty("biosSerialNumber");
-                    var ciId = string.Empty;
+                    DiscoverDataInput discoverDataInput = new DiscoverDataInput();
+                    discoverDataInput.ipAddress = ipAddress;
+                    discoverDataInput.hostName = dJson.GetValueFromJsonProperty("hostName");
+                    discoverDataInput.macAddress = dJson.GetValueFromJsonProperty("macAddress");
+                    discoverDataInput.uuid = dJson.GetValueFromJsonProperty("uuid");
+                    discoverDataInput.serialNumber = dJson.GetValueFromJsonProperty("serialNumber");
+                    discoverDataInput.biosSerialNumber = dJson.GetValueFromJsonProperty("biosSerialNumber");
+                    var existingHostId = string.Empty;
 
-                    if (string.IsNullOrEmpty(ciId))
+                    if (string.IsNullOrEmpty(existingHostId))
                     {
                         if (type != null)
                         {
                             dataToSendFinally.ciList.Add(dJson);
                         }
-                        else if (disError.IsNotEmpty())
+                        else if (errors.IsNotEmpty())
                         {
                             // Credential failures and "Retry-0 : Failed to" messages are stored as
                             // their own text. Any other error is looked up as an array under a
                             // property named by the address itself.
-                            if (disError == "error in credentials" || disError?.IndexOf("Retry-0 : Failed to") != -1)
+                            if (errors == "error in credentials" || errors?.IndexOf("Retry-0 : Failed to") != -1)
                             {
                                 // TryAdd keeps the first error list seen for an address, and later
                                 // records for the same address are ignored.
-                                dataToSendFinally.failedIpMap.TryAdd(ipAddress, new List<string> { disError });
+                                dataToSendFinally.failedIpMap.TryAdd(ipAddress, new List<string> { errors });
                             }
                             else
                             {
@@ -161,7 +161,7 @@ namespace DiscoveryService.Operations
                     }
                     else
                     {
-                        dataToSendFinally.failedIpMap.TryAdd(disObj.ipAddress, new List<string> { string.Format("Host already exist with ID={0}", ciId) });
+                        dataToSendFinally.failedIpMap.TryAdd(discoverDataInput.ipAddress, new List<string> { string.Format("Host already exist with ID={0}", existingHostId) });
                     }
                 }
                 // The command is marked successful only when the final batch uploads. If the

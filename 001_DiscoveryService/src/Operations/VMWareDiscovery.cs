@@ -127,8 +127,8 @@ namespace DiscoveryService.Operations
                     };
 
 
-                    string errorMessage = string.Empty;
-                    if (string.IsNullOrEmpty(errorMessage))
+                    string existingHostId = string.Empty;
+                    if (string.IsNullOrEmpty(existingHostId))
                     {
                         if (type != null)
                         {
@@ -172,7 +172,7 @@ namespace DiscoveryService.Operations
                     }
                     else
                     {
-                        discoveredDataToSend.failedIpMap.TryAdd(discoverDataInput.ipAddress, new List<string>() { $"Host already exist with ID={errorMessage}" });
+                        discoveredDataToSend.failedIpMap.TryAdd(discoverDataInput.ipAddress, new List<string>() { $"Host already exist with ID={existingHostId}" });
                     }
 
                 }
