@@ -43,7 +43,7 @@ internal class SNMPDiscovery
 			Shared.Logger.Debug($"Any Non SMTP Credential Exist : {anyNonSnmpCredExist}");
 			Shared.Logger.Info("Starting SNMP Discovery.");
 			Network network = commandTarget.network;
-			List<DTO.CredentialsList> list = commandTarget.credentialsList.Where((DTO.CredentialsList x) => x.type == "snmp").ToList();
+			List<DTO.CredentialsList> snmpCredentials = commandTarget.credentialsList.Where((DTO.CredentialsList x) => x.type == "snmp").ToList();
 			GoConfigObj goConfigObj = new GoConfigObj();
 			goConfigObj.uuid = commandTarget.uuid;
 			goConfigObj.networkId = commandTarget.networkId;
@@ -71,7 +71,7 @@ internal class SNMPDiscovery
 					// The port comes from the first credential whose type is "snmp". When there is
 					// none, or it has no port, 161 (the standard SNMP port) is used for every
 					// address.
-					discoveryContext.port = ((list == null || list.Count == 0 || list[0].port == null) ? "161" : list[0].port);
+					discoveryContext.port = ((snmpCredentials == null || snmpCredentials.Count == 0 || snmpCredentials[0].port == null) ? "161" : snmpCredentials[0].port);
 					discoveryContext.DiscoveryType = "snmpip";
 					discoveryContext.ObjectIp = lstOfIPs[i];
 					// With no credential id, all snmp and snmp_v3 credentials are attached, so the
@@ -81,32 +81,32 @@ internal class SNMPDiscovery
 				}
 				string argument = Common.CreateConfigFileForGo(goConfigObj);
 				Shared.Logger.Info("Calling Go Console with argument : " + argument + " to perform System Oids Scan..");
-				List<string> list2 = Common.InvokeGoProcessAndWaitForOutput(argument);
-				Shared.Logger.Info($"Go Application Completed task. result count : {list2.Count}");
+				List<string> probeOutputs = Common.InvokeGoProcessAndWaitForOutput(argument);
+				Shared.Logger.Info($"Go Application Completed task. result count : {probeOutputs.Count}");
 				int num = 0;
-				foreach (string encodedOutputLine in list2)
+				foreach (string encodedOutputLine in probeOutputs)
 				{
 					num++;
 					byte[] bytes = Convert.FromBase64String(encodedOutputLine);
-					string @string = Encoding.UTF8.GetString(bytes);
-					JObject jObject = JObject.Parse(@string);
-					string text = Convert.ToString(jObject["ipAddress"]);
-					string text2 = Convert.ToString(jObject["status"]);
-					string text3 = Convert.ToString(jObject["systemOid"]);
-					if (text2 == "1")
+					string json = Encoding.UTF8.GetString(bytes);
+					JObject jObject = JObject.Parse(json);
+					string ipAddress = Convert.ToString(jObject["ipAddress"]);
+					string status = Convert.ToString(jObject["status"]);
+					string systemOid = Convert.ToString(jObject["systemOid"]);
+					if (status == "1")
 					{
-						lstOfSNMPDevices.Add(text);
+						lstOfSNMPDevices.Add(ipAddress);
 						// Dictionary.Add throws if the helper reports the same address twice. The
 						// outer catch then marks the whole command failed.
-						ipSysIDList.Add(text, text3);
-						int.TryParse(Convert.ToString(jObject["id"]), out var result);
-						Shared.Logger.Debug($"Credential Id for ip : {text} is {result}");
-						if (result > 0)
+						ipSysIDList.Add(ipAddress, systemOid);
+						int.TryParse(Convert.ToString(jObject["id"]), out var credId);
+						Shared.Logger.Debug($"Credential Id for ip : {ipAddress} is {credId}");
+						if (credId > 0)
 						{
 							// Only a positive id is recorded. An unparsable or missing id leaves
 							// TryParse at 0, and phase two then offers every SNMP credential for
 							// that address.
-							ipCredIDList.Add(text, result);
+							ipCredIDList.Add(ipAddress, credId);
 						}
 					}
 				}
@@ -116,15 +116,15 @@ internal class SNMPDiscovery
 			// Intersect keeps the order of lstOfIps and drops duplicates. This limits phase two to
 			// this call's addresses, because the caller's lstOfSNMPDevices may already hold
 			// entries.
-			List<string> list3 = lstOfIps.Intersect(lstOfSNMPDevices).ToList();
-			Shared.Logger.Debug($"SNMP Devices To Discover. : {list3?.Count}");
+			List<string> snmpDevices = lstOfIps.Intersect(lstOfSNMPDevices).ToList();
+			Shared.Logger.Debug($"SNMP Devices To Discover. : {snmpDevices?.Count}");
 			// With no responders the loop still makes one pass, and cursor2 becomes 5, which is
 			// >= 0, so a final call still reaches the server and the command status gets settled.
 			// With 7 devices and batch 5, cursor2 is 10 after the second pass, so that batch
 			// carries finalCall; with 5 devices the first pass is the last.
-			while (cursor2 < list3.Count || cursor2 == 0)
+			while (cursor2 < snmpDevices.Count || cursor2 == 0)
 			{
-				List<string> lstOfIPs2 = list3.Skip(cursor2).Take(batchSize2).ToList();
+				List<string> lstOfIPs2 = snmpDevices.Skip(cursor2).Take(batchSize2).ToList();
 				cursor2 += batchSize2;
 				goConfigObj.DiscoveryContexts = new List<DiscoveryContext>();
 				Shared.Logger.Debug($"SNMP Current cursor position : {cursor2}");
@@ -134,7 +134,7 @@ internal class SNMPDiscovery
 					discoveryContext2.uuid = commandTarget.uuid;
 					discoveryContext2.networkId = commandTarget.networkId;
 					discoveryContext2.pollerId = Shared.PollerId;
-					discoveryContext2.port = ((list == null || list.Count == 0 || list[0].port == null) ? "161" : list[0].port);
+					discoveryContext2.port = ((snmpCredentials == null || snmpCredentials.Count == 0 || snmpCredentials[0].port == null) ? "161" : snmpCredentials[0].port);
 					discoveryContext2.DiscoveryType = "snmp";
 					discoveryContext2.ObjectIp = lstOfIPs2[j];
 					int credentialId = 0;
@@ -144,38 +144,38 @@ internal class SNMPDiscovery
 					}
 					discoveryContext2.DiscoveryCredentialProfiles = GetDiscoveryCredentialProfileForSNMP(lstOfIPs2[j], credentialId);
 					discoveryContext2.ScalarMetrics = new Dictionary<string, string>();
-					Dictionary<string, Dictionary<string, string>> dictionary = new Dictionary<string, Dictionary<string, string>>();
+					Dictionary<string, Dictionary<string, string>> tabularMetrics = new Dictionary<string, Dictionary<string, string>>();
 					if (ipSysIDList.ContainsKey(lstOfIPs2[j]))
 					{
-						SnmpCustomProps customePropertiesOfScalarAndTabulars = restService.GetCustomePropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs2[j]]);
-						if (customePropertiesOfScalarAndTabulars?.snmpPropertyRests?.Count > 0)
+						SnmpCustomProps customProps = restService.GetCustomePropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs2[j]]);
+						if (customProps?.snmpPropertyRests?.Count > 0)
 						{
 							// ToDictionary throws on a repeated oid among scalar properties. That
 							// ends the whole discovery through the outer catch.
-							discoveryContext2.ScalarMetrics = customePropertiesOfScalarAndTabulars.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "scalar").Select((SnmpPropertyRest x) => new
+							discoveryContext2.ScalarMetrics = customProps.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "scalar").Select((SnmpPropertyRest x) => new
 							{
 								key = x.oid,
 								val = x.id
 							}).ToDictionary(k => k.key.ToString(), v => v.val.ToString());
-							List<SnmpPropertyRest> list4 = customePropertiesOfScalarAndTabulars.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "tabular").ToList();
-							if (list4?.Count > 0)
+							List<SnmpPropertyRest> tabularProps = customProps.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "tabular").ToList();
+							if (tabularProps?.Count > 0)
 							{
 								// Tabular properties are grouped by table name. Each table maps
 								// oid to property id, and Distinct keeps the dictionary.Add below
 								// from seeing a table twice.
-								List<string> list5 = list4.Select((SnmpPropertyRest x) => x.tableName).Distinct().ToList();
-								foreach (string tableName in list5)
+								List<string> tableNames = tabularProps.Select((SnmpPropertyRest x) => x.tableName).Distinct().ToList();
+								foreach (string tableName in tableNames)
 								{
-									Dictionary<string, string> value = (from x in list4
+									Dictionary<string, string> value = (from x in tabularProps
 										where x.tableName == tableName
 										select new
 										{
 											key = x.oid,
 											val = x.id
 										}).ToDictionary(k => k.key.ToString(), v => v.val.ToString());
-									dictionary.Add(tableName, value);
+									tabularMetrics.Add(tableName, value);
 								}
-								discoveryContext2.TabularMetrics = dictionary;
+								discoveryContext2.TabularMetrics = tabularMetrics;
 							}
 						}
 					}
@@ -183,10 +183,10 @@ internal class SNMPDiscovery
 				}
 				string argument2 = Common.CreateConfigFileForGo(goConfigObj);
 				Shared.Logger.Info("Calling Go Console with argument : " + argument2 + " to perform Discovery.");
-				List<string> list6 = Common.InvokeGoProcessAndWaitForOutput(argument2);
-				Shared.Logger.Info($"Go Application Completed task. result count : {list6.Count}");
+				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(argument2);
+				Shared.Logger.Info($"Go Application Completed task. result count : {discoveryOutputs.Count}");
 				int num2 = 0;
-				int count = list6.Count;
+				int count = discoveryOutputs.Count;
 				DiscoveredDataToSend discoveredDataToSend = new DiscoveredDataToSend();
 				discoveredDataToSend.networkId = commandTarget.networkId;
 				discoveredDataToSend.uuid = commandTarget.uuid;
@@ -202,25 +202,25 @@ internal class SNMPDiscovery
 				// The last batch is marked final only when no non-SNMP credentials exist.
 				// Otherwise other discovery passes follow, and this method never reports success
 				// or failure for the command.
-				if (cursor2 >= list3.Count && !anyNonSnmpCredExist)
+				if (cursor2 >= snmpDevices.Count && !anyNonSnmpCredExist)
 				{
 					discoveredDataToSend.finalCall = true;
 				}
-				dynamic dynamic = null;
-				foreach (string encodedOutputLine2 in list6)
+				dynamic lastOutput = null;
+				foreach (string encodedOutputLine2 in discoveryOutputs)
 				{
 					num2++;
 					byte[] bytes2 = Convert.FromBase64String(encodedOutputLine2);
-					string string2 = Encoding.UTF8.GetString(bytes2);
-					Shared.Logger.Debug("JSON OUTPUT : " + string2);
-					JObject jObject2 = JObject.Parse(string2);
-					SNMPRoot sNMPRoot = JsonConvert.DeserializeObject<SNMPRoot>(string2);
-					string text4 = Convert.ToString(jObject2["errors"]);
-					string text5 = Convert.ToString(jObject2["ipAddress"]);
-					dynamic dynamic2 = jObject2["type"];
-					foreach (CiListSNMP item in sNMPRoot?.ciList ?? new List<CiListSNMP>())
+					string json = Encoding.UTF8.GetString(bytes2);
+					Shared.Logger.Debug("JSON OUTPUT : " + json);
+					JObject jObject2 = JObject.Parse(json);
+					SNMPRoot snmpRoot = JsonConvert.DeserializeObject<SNMPRoot>(json);
+					string errors = Convert.ToString(jObject2["errors"]);
+					string ipAddress = Convert.ToString(jObject2["ipAddress"]);
+					dynamic type = jObject2["type"];
+					foreach (CiListSNMP item in snmpRoot?.ciList ?? new List<CiListSNMP>())
 					{
-						string text6 = "";
+						string existingHostId = "";
 						DiscoverDataInput discoverDataInput = new DiscoverDataInput();
 						// The existing-host check applies only to new-asset scans. Update,
 						// single-asset and existing-asset scans skip it so that known hosts are
@@ -230,11 +230,11 @@ internal class SNMPDiscovery
 							discoverDataInput.type = "snmp";
 							discoverDataInput.ipAddress = item.ipAddress;
 							discoverDataInput.hostName = item.hostName;
-							text6 = Common.CheckIfHostExistOrNot(discoverDataInput, restService);
+							existingHostId = Common.CheckIfHostExistOrNot(discoverDataInput, restService);
 						}
 						// A returned value longer than one character is taken as an existing
 						// host's ID. The device then goes into failedIpMap instead of ciList.
-						if (!string.IsNullOrEmpty(text6) && text6?.Length > 1)
+						if (!string.IsNullOrEmpty(existingHostId) && existingHostId?.Length > 1)
 						{
 							if (discoveredDataToSend.failedIpMap.ContainsKey(discoverDataInput.ipAddress))
 							{
@@ -243,7 +243,7 @@ internal class SNMPDiscovery
 								discoveredDataToSend.failedIpMap[discoverDataInput.ipAddress].Add("Custome error message");
 								continue;
 							}
-							discoveredDataToSend.failedIpMap.Add(discoverDataInput.ipAddress, new List<string> { "Host already exist with ID=" + text6 });
+							discoveredDataToSend.failedIpMap.Add(discoverDataInput.ipAddress, new List<string> { "Host already exist with ID=" + existingHostId });
 						}
 						else
 						{
@@ -277,12 +277,12 @@ internal class SNMPDiscovery
 					// Each address gets at most one connection-failure entry. An address already
 					// flagged, for example as an existing host, keeps its earlier message. The
 					// helper's own error text is replaced by a fixed message.
-					if (!string.IsNullOrEmpty(text4) && !discoveredDataToSend.failedIpMap.ContainsKey(text5))
+					if (!string.IsNullOrEmpty(errors) && !discoveredDataToSend.failedIpMap.ContainsKey(ipAddress))
 					{
-						text4 = $"snmp credential : Retry-0 : Failed to establish connection with {text5}";
-						discoveredDataToSend.failedIpMap.Add(text5, new List<string> { text4 });
+						errors = $"snmp credential : Retry-0 : Failed to establish connection with {ipAddress}";
+						discoveredDataToSend.failedIpMap.Add(ipAddress, new List<string> { errors });
 					}
-					dynamic = jObject2;
+					lastOutput = jObject2;
 				}
 				// On a failed upload, the batch is serialized and stored in the local discovery
 				// table. The command is marked failed only when this was the final batch.
@@ -346,20 +346,20 @@ internal class SNMPDiscovery
 	/// </summary>
 	private List<DiscoveryCredentialProfile> GetDiscoveryCredentialProfileForSNMP(string ip, int credId = 0)
 	{
-		List<DiscoveryCredentialProfile> list = new List<DiscoveryCredentialProfile>();
+		List<DiscoveryCredentialProfile> profiles = new List<DiscoveryCredentialProfile>();
 		try
 		{
-			List<CredentialsList> list2 = new List<CredentialsList>();
+			List<CredentialsList> credentials = new List<CredentialsList>();
 			if (credId > 0)
 			{
-				list2 = commandTarget.credentialsList.Where((CredentialsList x) => x.id == credId && (x.discoveryType == "snmp" || x.discoveryType == "snmp_v3")).ToList();
-				Shared.Logger.Debug($"Credential Count {list2?.Count} for : machine {ip}");
+				credentials = commandTarget.credentialsList.Where((CredentialsList x) => x.id == credId && (x.discoveryType == "snmp" || x.discoveryType == "snmp_v3")).ToList();
+				Shared.Logger.Debug($"Credential Count {credentials?.Count} for : machine {ip}");
 			}
 			else
 			{
-				list2 = commandTarget.credentialsList.Where((CredentialsList x) => x.discoveryType == "snmp" || x.discoveryType == "snmp_v3").ToList();
+				credentials = commandTarget.credentialsList.Where((CredentialsList x) => x.discoveryType == "snmp" || x.discoveryType == "snmp_v3").ToList();
 			}
-			foreach (CredentialsList item in list2)
+			foreach (CredentialsList item in credentials)
 			{
 				DiscoveryCredentialProfile discoveryCredentialProfile = new DiscoveryCredentialProfile();
 				discoveryCredentialProfile.id = item.id;
@@ -386,14 +386,14 @@ internal class SNMPDiscovery
 						discoveryCredentialProfile.privacyPassphrase = CryptoUtil.DecryptStringAES(item.privacyPassphrase ?? "");
 					}
 				}
-				list.Add(discoveryCredentialProfile);
+				profiles.Add(discoveryCredentialProfile);
 			}
 		}
 		catch (Exception ex)
 		{
 			Shared.Logger.Error("Error while getting credential List for snmp : ", ex);
 		}
-		return list;
+		return profiles;
 	}
 
 	/// <summary>
@@ -411,7 +411,7 @@ internal class SNMPDiscovery
 			Shared.Logger.Debug($"Any Non SMTP Credential Exist : {anyNonSnmpCredExist}");
 			Shared.Logger.Info("Starting SNMP Discovery.");
 			Network network = commandTarget.network;
-			List<DTO.CredentialsList> list2 = commandTarget.credentialsList.Where((DTO.CredentialsList x) => x.type == "snmp").ToList();
+			List<DTO.CredentialsList> snmpCredentials = commandTarget.credentialsList.Where((DTO.CredentialsList x) => x.type == "snmp").ToList();
 			if (commandTarget.scanPurpose == "scan_new_asset")
 			{
 				string ipRangeType = commandTarget.network.ipRangeType;
@@ -436,10 +436,10 @@ internal class SNMPDiscovery
 						try
 						{
 							string ipRangeStart = commandTarget.network.ipRangeStart;
-							string text = ipRangeStart.Substring(0, ipRangeStart.LastIndexOf('.'));
-							text += ".255";
-							Shared.Logger.Debug("Getting Ip List between : " + ipRangeStart + " - " + text);
-							list = NetworkUtils.GetAllIpAddress(ipRangeStart, text);
+							string ipRangeEnd = ipRangeStart.Substring(0, ipRangeStart.LastIndexOf('.'));
+							ipRangeEnd += ".255";
+							Shared.Logger.Debug("Getting Ip List between : " + ipRangeStart + " - " + ipRangeEnd);
+							list = NetworkUtils.GetAllIpAddress(ipRangeStart, ipRangeEnd);
 						}
 						catch (Exception ex)
 						{
@@ -500,29 +500,29 @@ internal class SNMPDiscovery
 				discoveryContext.uuid = commandTarget.uuid;
 				discoveryContext.networkId = commandTarget.networkId;
 				discoveryContext.pollerId = Shared.PollerId;
-				discoveryContext.port = ((list2 == null || list2.Count == 0 || list2[0].port == null) ? "161" : list2[0].port);
+				discoveryContext.port = ((snmpCredentials == null || snmpCredentials.Count == 0 || snmpCredentials[0].port == null) ? "161" : snmpCredentials[0].port);
 				discoveryContext.DiscoveryType = "snmpip";
 				discoveryContext.ObjectIp = list[i];
 				goConfigObj.DiscoveryContexts.Add(discoveryContext);
 			}
 			string argument = Common.CreateConfigFileForGo(goConfigObj);
 			Shared.Logger.Info("Calling Go Console with argument : " + argument + " to perform System Oids Scan..");
-			List<string> list3 = Common.InvokeGoProcessAndWaitForOutput(argument);
-			Shared.Logger.Info($"Go Application Completed task. result count : {list3.Count}");
+			List<string> probeOutputs = Common.InvokeGoProcessAndWaitForOutput(argument);
+			Shared.Logger.Info($"Go Application Completed task. result count : {probeOutputs.Count}");
 			int num = 0;
-			foreach (string encodedOutputLine in list3)
+			foreach (string encodedOutputLine in probeOutputs)
 			{
 				num++;
 				byte[] bytes = Convert.FromBase64String(encodedOutputLine);
-				string @string = Encoding.UTF8.GetString(bytes);
-				JObject jObject = JObject.Parse(@string);
-				string text2 = Convert.ToString(jObject["ipAddress"]);
-				string text3 = Convert.ToString(jObject["status"]);
-				string text4 = Convert.ToString(jObject["systemOid"]);
-				if (text3 == "1")
+				string json = Encoding.UTF8.GetString(bytes);
+				JObject jObject = JObject.Parse(json);
+				string ipAddress = Convert.ToString(jObject["ipAddress"]);
+				string status = Convert.ToString(jObject["status"]);
+				string systemOid = Convert.ToString(jObject["systemOid"]);
+				if (status == "1")
 				{
-					lstOfSNMPDevices.Add(text2);
-					ipSysIDList.Add(text2, text4);
+					lstOfSNMPDevices.Add(ipAddress);
+					ipSysIDList.Add(ipAddress, systemOid);
 				}
 			}
 			int batchSize = 5;
@@ -540,42 +540,40 @@ internal class SNMPDiscovery
 					discoveryContext2.uuid = commandTarget.uuid;
 					discoveryContext2.networkId = commandTarget.networkId;
 					discoveryContext2.pollerId = Shared.PollerId;
-					discoveryContext2.port = ((list2 == null || list2.Count == 0 || list2[0].port == null) ? "161" : list2[0].port);
+					discoveryContext2.port = ((snmpCredentials == null || snmpCredentials.Count == 0 || snmpCredentials[0].port == null) ? "161" : snmpCredentials[0].port);
 					discoveryContext2.DiscoveryType = "snmp";
 					discoveryContext2.ObjectIp = lstOfIPs[j];
 					discoveryContext2.ScalarMetrics = new Dictionary<string, string>();
-					Dictionary<string, Dictionary<string, string>> dictionary = new Dictionary<string, Dictionary<string, string>>();
+					Dictionary<string, Dictionary<string, string>> tabularMetrics = new Dictionary<string, Dictionary<string, string>>();
 					if (ipSysIDList.ContainsKey(lstOfIPs[j]))
 					{
-						SnmpCustomProps customePropertiesOfScalarAndTabulars = restService.GetCustomePropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs[j]]);
-						if (customePropertiesOfScalarAndTabulars != null)
+						SnmpCustomProps customProps = restService.GetCustomePropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs[j]]);
+						if (customProps != null)
 						{
-							int? num2 = customePropertiesOfScalarAndTabulars.snmpPropertyRests?.Count;
-							int num3 = 0;
 							// This is true only when the property list exists and is not empty.
-							if (num2.GetValueOrDefault() > num3 && num2.HasValue)
+							if (customProps.snmpPropertyRests?.Count > 0)
 							{
-								discoveryContext2.ScalarMetrics = customePropertiesOfScalarAndTabulars.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "scalar").Select((SnmpPropertyRest x) => new
+								discoveryContext2.ScalarMetrics = customProps.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "scalar").Select((SnmpPropertyRest x) => new
 								{
 									key = x.oid,
 									val = x.id
 								}).ToDictionary(k => k.key.ToString(), v => v.val.ToString());
-								List<SnmpPropertyRest> list5 = customePropertiesOfScalarAndTabulars.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "tabular").ToList();
-								if (list5?.Count > 0)
+								List<SnmpPropertyRest> tabularProps = customProps.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "tabular").ToList();
+								if (tabularProps?.Count > 0)
 								{
-									List<string> list6 = list5.Select((SnmpPropertyRest x) => x.tableName).Distinct().ToList();
-									foreach (string tableName in list6)
+									List<string> tableNames = tabularProps.Select((SnmpPropertyRest x) => x.tableName).Distinct().ToList();
+									foreach (string tableName in tableNames)
 									{
-										Dictionary<string, string> value = (from x in list5
+										Dictionary<string, string> value = (from x in tabularProps
 											where x.tableName == tableName
 											select new
 											{
 												key = x.oid,
 												val = x.id
 											}).ToDictionary(k => k.key.ToString(), v => v.val.ToString());
-										dictionary.Add(tableName, value);
+										tabularMetrics.Add(tableName, value);
 									}
-									discoveryContext2.TabularMetrics = dictionary;
+									discoveryContext2.TabularMetrics = tabularMetrics;
 								}
 							}
 						}
@@ -584,10 +582,10 @@ internal class SNMPDiscovery
 				}
 				string argument2 = Common.CreateConfigFileForGo(goConfigObj);
 				Shared.Logger.Info("Calling Go Console with argument : " + argument2 + " to perform Discovery.");
-				List<string> list7 = Common.InvokeGoProcessAndWaitForOutput(argument2);
-				Shared.Logger.Info($"Go Application Completed task. result count : {list7.Count}");
+				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(argument2);
+				Shared.Logger.Info($"Go Application Completed task. result count : {discoveryOutputs.Count}");
 				int num4 = 0;
-				int count = list7.Count;
+				int count = discoveryOutputs.Count;
 				DiscoveredDataToSend discoveredDataToSend = new DiscoveredDataToSend();
 				discoveredDataToSend.networkId = commandTarget.networkId;
 				discoveredDataToSend.uuid = commandTarget.uuid;
@@ -604,36 +602,36 @@ internal class SNMPDiscovery
 				{
 					discoveredDataToSend.finalCall = true;
 				}
-				dynamic dynamic = null;
-				foreach (string encodedOutputLine2 in list7)
+				dynamic lastOutput = null;
+				foreach (string encodedOutputLine2 in discoveryOutputs)
 				{
 					num4++;
 					byte[] bytes2 = Convert.FromBase64String(encodedOutputLine2);
-					string string2 = Encoding.UTF8.GetString(bytes2);
-					Shared.Logger.Debug("JSON OUTPUT : " + string2);
-					JObject jObject2 = JObject.Parse(string2);
-					SNMPRoot sNMPRoot = JsonConvert.DeserializeObject<SNMPRoot>(string2);
-					string text5 = Convert.ToString(jObject2["errors"]);
-					string text6 = Convert.ToString(jObject2["ipAddress"]);
-					dynamic dynamic2 = jObject2["type"];
-					foreach (CiListSNMP item in sNMPRoot?.ciList ?? new List<CiListSNMP>())
+					string json = Encoding.UTF8.GetString(bytes2);
+					Shared.Logger.Debug("JSON OUTPUT : " + json);
+					JObject jObject2 = JObject.Parse(json);
+					SNMPRoot snmpRoot = JsonConvert.DeserializeObject<SNMPRoot>(json);
+					string errors = Convert.ToString(jObject2["errors"]);
+					string ipAddress = Convert.ToString(jObject2["ipAddress"]);
+					dynamic type = jObject2["type"];
+					foreach (CiListSNMP item in snmpRoot?.ciList ?? new List<CiListSNMP>())
 					{
-						string text7 = "";
+						string existingHostId = "";
 						DiscoverDataInput discoverDataInput = new DiscoverDataInput();
 						if (commandTarget.scanPurpose != "update_existing_asset" && commandWorkType != "single_asset_scan" && commandWorkType != "scan_existing_asset")
 						{
 							discoverDataInput.ipAddress = item.ipAddress;
 							discoverDataInput.hostName = item.hostName;
-							text7 = Common.CheckIfHostExistOrNot(discoverDataInput, restService);
+							existingHostId = Common.CheckIfHostExistOrNot(discoverDataInput, restService);
 						}
-						if (!string.IsNullOrEmpty(text7) && text7?.Length > 1)
+						if (!string.IsNullOrEmpty(existingHostId) && existingHostId?.Length > 1)
 						{
 							if (discoveredDataToSend.failedIpMap.ContainsKey(discoverDataInput.ipAddress))
 							{
 								discoveredDataToSend.failedIpMap[discoverDataInput.ipAddress].Add("Custome error message");
 								continue;
 							}
-							discoveredDataToSend.failedIpMap.Add(discoverDataInput.ipAddress, new List<string> { "Host already exist with ID=" + text7 });
+							discoveredDataToSend.failedIpMap.Add(discoverDataInput.ipAddress, new List<string> { "Host already exist with ID=" + existingHostId });
 						}
 						else
 						{
@@ -656,12 +654,12 @@ internal class SNMPDiscovery
 							discoveredDataToSend.ciList.Add(item);
 						}
 					}
-					if (!string.IsNullOrEmpty(text5) && !discoveredDataToSend.failedIpMap.ContainsKey(text6))
+					if (!string.IsNullOrEmpty(errors) && !discoveredDataToSend.failedIpMap.ContainsKey(ipAddress))
 					{
-						text5 = $"snmp credential : Retry-0 : Failed to establish connection with {text6}";
-						discoveredDataToSend.failedIpMap.Add(text6, new List<string> { text5 });
+						errors = $"snmp credential : Retry-0 : Failed to establish connection with {ipAddress}";
+						discoveredDataToSend.failedIpMap.Add(ipAddress, new List<string> { errors });
 					}
-					dynamic = jObject2;
+					lastOutput = jObject2;
 				}
 				if (restService.DiscoverDataCompressed(discoveredDataToSend))
 				{
@@ -847,22 +845,20 @@ internal class SNMPDiscovery
 						SnmpCustomProps customProps = restService.GetCustomePropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs2[i]]);
 						if (customProps != null)
 						{
-							int? num2 = customProps.snmpPropertyRests?.Count;
-							int num3 = 0;
-							if ((num2.GetValueOrDefault() > num3) & num2.HasValue)
+							if (customProps.snmpPropertyRests?.Count > 0)
 							{
 								discoveryContext.ScalarMetrics = customProps.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "scalar").Select((SnmpPropertyRest x) => new
 								{
 									key = x.oid,
 									val = x.id
 								}).ToDictionary(k => k.key.ToString(), v => v.val.ToString());
-								List<SnmpPropertyRest> list5 = customProps.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "tabular").ToList();
-								if (list5?.Count > 0)
+								List<SnmpPropertyRest> tabularProps = customProps.snmpPropertyRests.Where((SnmpPropertyRest x) => x.fieldType == "tabular").ToList();
+								if (tabularProps?.Count > 0)
 								{
-									List<string> list6 = list5.Select((SnmpPropertyRest x) => x.tableName).Distinct().ToList();
-									foreach (string tableName in list6)
+									List<string> tableNames = tabularProps.Select((SnmpPropertyRest x) => x.tableName).Distinct().ToList();
+									foreach (string tableName in tableNames)
 									{
-										Dictionary<string, string> value = (from x in list5
+										Dictionary<string, string> value = (from x in tabularProps
 											where x.tableName == tableName
 											select new
 											{
@@ -880,10 +876,10 @@ internal class SNMPDiscovery
 				}
 				string argument2 = Common.CreateConfigFileForGo(pluginConfig);
 				Shared.Logger.Info("Calling Go Console with argument : " + argument2 + " to perform Discovery.");
-				List<string> list7 = Common.InvokeGoProcessAndWaitForOutput(argument2);
-				Shared.Logger.Info($"Go Application Completed task. result count : {list7.Count}");
+				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(argument2);
+				Shared.Logger.Info($"Go Application Completed task. result count : {discoveryOutputs.Count}");
 				int num4 = 0;
-				int count = list7.Count;
+				int count = discoveryOutputs.Count;
 				// nodesToBeScanned here is the responder list, not the full input list as in
 				// DiscoverUpdated.
 				DiscoveredDataToSend currentDiscoveredResult = GetInitialObjectOfDiscoveredData(commandTarget, snmpDevices, cursor2);
@@ -891,7 +887,7 @@ internal class SNMPDiscovery
 				{
 					currentDiscoveredResult.finalCall = true;
 				}
-				foreach (string encodedOutputLine in list7)
+				foreach (string encodedOutputLine in discoveryOutputs)
 				{
 					num4++;
 					string result = discoveryCommonOperations.GetJsonStringFromGoResult(encodedOutputLine);
@@ -902,7 +898,7 @@ internal class SNMPDiscovery
 					// Each output line is read as a single CI, where DiscoverUpdated reads an
 					// SNMPRoot holding a ciList.
 					CiListSNMP item = JsonConvert.DeserializeObject<CiListSNMP>(result);
-					string text7 = "";
+					string existingHostId = "";
 					DiscoverDataInput discoverDataInput = new DiscoverDataInput();
 					if (commandTarget.scanPurpose != "update_existing_asset" && commandWorkType != "single_asset_scan" && commandWorkType != "scan_existing_asset")
 					{
@@ -911,9 +907,9 @@ internal class SNMPDiscovery
 						// existing-host check.
 						discoverDataInput.ipAddress = item?.ipAddress ?? "";
 						discoverDataInput.hostName = item?.hostName ?? "" ;
-						text7 = Common.CheckIfHostExistOrNot(discoverDataInput, restService);
+						existingHostId = Common.CheckIfHostExistOrNot(discoverDataInput, restService);
 					}
-					if (!string.IsNullOrEmpty(text7) && text7?.Length > 1)
+					if (!string.IsNullOrEmpty(existingHostId) && existingHostId?.Length > 1)
 					{
 						if (currentDiscoveredResult.failedIpMap.ContainsKey(discoverDataInput.ipAddress))
 						{
@@ -921,7 +917,7 @@ internal class SNMPDiscovery
 							// appended. The CI still goes no further.
 							currentDiscoveredResult.failedIpMap[discoverDataInput.ipAddress].Add(string.Format("snmp credential : Retry-0 : Failed to establish connection with {0}", ipAddress));
 						} else 
-						currentDiscoveredResult.failedIpMap.Add(discoverDataInput.ipAddress, new List<string> { string.Format("Host already exist with ID={0}", text7) });
+						currentDiscoveredResult.failedIpMap.Add(discoverDataInput.ipAddress, new List<string> { string.Format("Host already exist with ID={0}", existingHostId) });
 					}
 					else
 					{
@@ -956,7 +952,7 @@ internal class SNMPDiscovery
 					}
 				}
 				// handle major failure cases like all ips fails and sends 0 output
-				if (!anyNonSnmpCredExist && list7?.Count == 0 && snmpDevices?.Count == 0)
+				if (!anyNonSnmpCredExist && discoveryOutputs?.Count == 0 && snmpDevices?.Count == 0)
 				{
 					foreach(string ip in lstOfIps)
 					{
@@ -1017,7 +1013,7 @@ internal class SNMPDiscovery
 	/// </summary>
 	private List<DiscoveryCredentialProfile> GetCredentialProfilesRefactored(ResolveCommandTarget commandTarget, string discoveryType = "snmp")
 	{
-		List<DiscoveryCredentialProfile> list = new List<DiscoveryCredentialProfile>();
+		List<DiscoveryCredentialProfile> profiles = new List<DiscoveryCredentialProfile>();
 		try
 		{
 			var credentialsList = commandTarget.credentialsList.Where((CredentialsList x) => x.discoveryType == "snmp" || x.discoveryType == "snmp_v3").ToList();
@@ -1045,13 +1041,13 @@ internal class SNMPDiscovery
 						discoveryCredentialProfile.privacyPassphrase = CryptoUtil.DecryptStringAES(item.privacyPassphrase ?? "");
 					}
 				}
-				list.Add(discoveryCredentialProfile);
+				profiles.Add(discoveryCredentialProfile);
 			}
 		}
 		catch (Exception ex)
 		{
 			Shared.Logger.Error("Error while getting credential List for snmp : ", ex);
 		}
-		return list;
+		return profiles;
 	}
 }
