@@ -47,12 +47,12 @@ namespace DiscoveryService.Operations
                         {
                             try
                             {
-                                Shared.dbManager.UpdateWolDetail(target.historyID, 2);
+                                Shared.dbManager.UpdateWolDetail(target.historyID, (int)WOLCommandStatus.INPROGRESS);
                                 if (WOLService.WakeUP(target.macAddress, target.ipAddress, target.wolport))
                                 {
-                                    Shared.dbManager.UpdateWolDetail(target.historyID, 3);
-                                    bool flag = false;
-                                    string str = new RestService().UpdateWolStatus(this.Config, target.historyID, WOLStatus.INITIATED, ref flag);
+                                    Shared.dbManager.UpdateWolDetail(target.historyID, CommandResult.WOL_EXECUTED);
+                                    bool isValidResponse = false;
+                                    string str = new RestService().UpdateWolStatus(this.Config, target.historyID, WOLStatus.INITIATED, ref isValidResponse);
                                 }
                             }
                             catch (Exception ex)
@@ -179,18 +179,18 @@ namespace DiscoveryService.Operations
         public static void WakeFunction(string MAC_ADDRESS)
         {
             WOLClass wolClass = new WOLClass();
-            wolClass.Connect(new System.Net.IPAddress(4294967295L), 12287);
+            wolClass.Connect(System.Net.IPAddress.Broadcast, 12287);
             wolClass.SetClientToBrodcastMode();
-            int num = 0;
+            int offset = 0;
             byte[] dgram = new byte[1024];
             for (int index = 0; index < 6; ++index)
-                dgram[num++] = byte.MaxValue;
+                dgram[offset++] = byte.MaxValue;
             for (int index1 = 0; index1 < 16; ++index1)
             {
                 int startIndex = 0;
                 for (int index2 = 0; index2 < 6; ++index2)
                 {
-                    dgram[num++] = byte.Parse(MAC_ADDRESS.Substring(startIndex, 2), System.Globalization.NumberStyles.HexNumber);
+                    dgram[offset++] = byte.Parse(MAC_ADDRESS.Substring(startIndex, 2), System.Globalization.NumberStyles.HexNumber);
                     startIndex += 2;
                 }
             }
@@ -220,7 +220,7 @@ namespace DiscoveryService.Operations
             try
             {
                 udpClient.Client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Broadcast, 1);
-                byte[] array1 = new byte[6]
+                byte[] header = new byte[6]
                 {
          byte.MaxValue,
          byte.MaxValue,
@@ -230,9 +230,9 @@ namespace DiscoveryService.Operations
          byte.MaxValue
                 };
                 byte[] buffer = new byte[512];
-                array1.CopyTo((Array)buffer, 0);
+                header.CopyTo(buffer, 0);
                 for (int index = 1; index <= 16; ++index)
-                    mac.CopyTo((Array)buffer, index * 6);
+                    mac.CopyTo(buffer, index * 6);
                 udpClient.EnableBroadcast = true;
                 udpClient.Send(buffer, 512, new System.Net.IPEndPoint(ip, port));
             }
