@@ -124,10 +124,10 @@ namespace DiscoveryService.Operations
                 JObject jObject = JObject.Parse(json);
                 if (jObject["ciList"] != null)
                 {
-                    var t = jObject["ciList"];
+                    var ciList = jObject["ciList"];
                     // The serialize and deserialize round trip turns the JToken into a plain
                     // List<object> for the payload.
-                    discoveredData.ciList.AddRange(JsonConvert.DeserializeObject<List<object>>(JsonConvert.SerializeObject(t)));
+                    discoveredData.ciList.AddRange(JsonConvert.DeserializeObject<List<object>>(JsonConvert.SerializeObject(ciList)));
                 }
 
             }
@@ -264,12 +264,12 @@ namespace DiscoveryService.Operations
             List<string> result = new();
             try
             {
-                PluginConfig NewpluginConfig = new PluginConfig();
-                NewpluginConfig.DiscoveryContexts = GetContexts(commandTarget);
-                NewpluginConfig.DiscoveryCredentialProfiles = GetCredentialProfiles(commandTarget);
+                PluginConfig pluginConfig = new PluginConfig();
+                pluginConfig.DiscoveryContexts = GetContexts(commandTarget);
+                pluginConfig.DiscoveryCredentialProfiles = GetCredentialProfiles(commandTarget);
 
 
-                string inputFilePath = Common.CreateConfigFileForGo(NewpluginConfig);
+                string inputFilePath = Common.CreateConfigFileForGo(pluginConfig);
 
                 Shared.Logger.Info($"Calling Go Console with argument : {inputFilePath} to perform Discovery. ScanLinuxSoftwaredata : {commandTarget.scanLinuxSoftwareData}");
 
@@ -292,10 +292,10 @@ namespace DiscoveryService.Operations
         {
 
             List<IDiscoveryContext> ctxList = new List<IDiscoveryContext>();
-            string[] cloudServces = ["AZURE_VM", "AZURE_SQL_DATABASE", "AZURE_STORAGE",
+            string[] cloudServices = ["AZURE_VM", "AZURE_SQL_DATABASE", "AZURE_STORAGE",
                 "AZURE_MY_SQL_DATABASE", "AZURE_POSTGRES_SQL_DATABASE"];
 
-            foreach (string cloudSrvvice in cloudServces)
+            foreach (string cloudService in cloudServices)
             {
                 foreach (string reg in cred.regions)
                 {
@@ -318,7 +318,7 @@ namespace DiscoveryService.Operations
                                 regionName = reg,
                                 credId = cred.id
                             },
-                            cloudServiceType = cloudSrvvice
+                            cloudServiceType = cloudService
                         });
                     }
                     else
@@ -334,7 +334,7 @@ namespace DiscoveryService.Operations
                                 regionName = reg,
                                 credId = cred.id
                             },
-                            cloudServiceType = cloudSrvvice
+                            cloudServiceType = cloudService
                         });
                     }
                 }
