@@ -75,16 +75,16 @@ namespace DiscoveryService.Operations
         /// </summary>
         internal void StartDiscovery(int commandId, string commandWorkType, List<string> lstOfIpsinRange, List<string> lstOfIps, DiscoverySummary discoverySummary)
         {
-            int BatchSize = BatchConfig.BATCH_SIZE;
+            int batchSize = BatchConfig.BATCH_SIZE;
             int currentPos = 0;
             List<string> result = new List<string>();
             int? returnValue = 0;
             string checkStoppedRequestStatus = "";
             Shared.Logger.Debug($"Total Machines To Scan : {lstOfIpsinRange?.Count}");
             // Skip and Take need a non-null list, even though the log line above tolerates null.
-            List<string> lstOfIpspertaining = lstOfIpsinRange.Skip(currentPos).Take(BatchSize).ToList();
-            Shared.Logger.Debug($"Total Machines to Scan in Current Batch : {lstOfIpspertaining?.Count}");
-            lstOfIpspertaining = lstOfIpspertaining.ToList();
+            List<string> currentBatchIps = lstOfIpsinRange.Skip(currentPos).Take(batchSize).ToList();
+            Shared.Logger.Debug($"Total Machines to Scan in Current Batch : {currentBatchIps?.Count}");
+            currentBatchIps = currentBatchIps.ToList();
 
             // The scanner does not read the address list, so this one pass covers all of it and
             // its upload is the final one, however long the list is.
