@@ -143,8 +143,8 @@ namespace DiscoveryService.Operations
                 discoveryContext.uuid = commandTarget.uuid;
                 discoveryContext.networkId = commandTarget.networkId;
                 discoveryContext.pollerId = Shared.PollerId;
-                // Both fields carry the same decrypted password, just as both username fields at
-                // lines 122-123 carry the same name.
+                // Both fields carry the same decrypted password, just as both username fields
+                // below carry the same name.
                 discoveryContext.credential = CryptoUtil.DecryptStringAES(network.password);
                 discoveryContext.password = CryptoUtil.DecryptStringAES(network.password);
 
@@ -190,7 +190,7 @@ namespace DiscoveryService.Operations
                     string decodedString = Encoding.UTF8.GetString(decodedBytes);
                     var serverRoot = JsonConvert.DeserializeObject<IPDataSCCM>(decodedString);
                     // Adds each result's node count to the running total, e.g. results with 3 and
-                    // 2 nodes give 5; line 170 seeds the summary record with this total. The
+                    // 2 nodes give 5; the summary record below is seeded with this total. The
                     // node lists likewise gather the nodes of every result.
                     sccmNodes.AddRange(serverRoot?.sccmNodes ?? new List<SccmNode>());
                     ipData.sccmNodesToBeScanned = sccmNodes;
@@ -204,7 +204,7 @@ namespace DiscoveryService.Operations
                 // Insert DiscoverySummary Record
                 DiscoverySummary discoverySummary;
                 // The summary is created between the passes so that phase 2 can add its kept CIs
-                // to it at line 269.
+                // to it after the upload.
                 DiscoveryCommonOperations.PrepareAndInsertSummary(commandTarget, out discoverySummary, totalRecords.GetValueOrDefault());
 
                 #region Phase 2
@@ -326,8 +326,8 @@ namespace DiscoveryService.Operations
                 // maps add nothing.
                 discoverySummary.DiscoveredAssets += discoveredData.ciList?.Count > 0 ? discoveredData.ciList.Count : 0;
                 discoverySummary.Status = discoveredData.finalCall ? "Completed" : "In Progress";
-                bool isFailed;
-                DiscoveryCommonOperations.UpdateScanSummary(discoverySummary , out isFailed, discoveredData.finalCall);
+                bool isStopRequested;
+                DiscoveryCommonOperations.UpdateScanSummary(discoverySummary , out isStopRequested, discoveredData.finalCall);
                 Shared.Logger.Info($"Process completed for Command : {commandId}");
                 #endregion
             }
