@@ -269,9 +269,9 @@ namespace DiscoveryService.Operations
                     authPreference = commandTarget.network.authPreference.ToUpper()
                 }));
 
-                string config = Common.CreateConfigFileForGo(pluginConfig);
-                Logger.Info($"Calling Go Console with argument : {config} to perform Discovery. ScanLinuxSoftwaredata : {commandTarget.scanLinuxSoftwareData}");
-                output = Common.InvokeGoProcessAndWaitForOutput(config, isWmiSSHCall);
+                string configFileName = Common.CreateConfigFileForGo(pluginConfig);
+                Logger.Info($"Calling Go Console with argument : {configFileName} to perform Discovery. ScanLinuxSoftwaredata : {commandTarget.scanLinuxSoftwareData}");
+                output = Common.InvokeGoProcessAndWaitForOutput(configFileName, isWmiSSHCall);
                 Logger.Info($"Go Application Completed task. result count : {output?.Count}");
             }
             catch (Exception e)
@@ -378,19 +378,19 @@ namespace DiscoveryService.Operations
 
             try
             {
-                JArray arry = (JArray)discoveryProgress["objectList"];
+                JArray objectList = (JArray)discoveryProgress["objectList"];
                 // The latest entry is at totalCount - 1, e.g. totalCount 3 reads objectList[2].
                 // With a single entry, index 0 is used whatever totalCount says.
                 int lastIndex = (int)(dynamic)discoveryProgress["totalCount"];
-                if (arry.Count == 1)
+                if (objectList.Count == 1)
                 {
                     lastIndex = 1;
                 }
-                JObject assetDetails = (JObject)arry[lastIndex - 1];
-                int DiscoveredAssets = (int)assetDetails["discoveredAssets"];
-                int NotDiscoveredAssets = (int)assetDetails["notDiscoveredAssets"];
-                discoverySummary.DiscoveredAssets = DiscoveredAssets;
-                discoverySummary.NotDiscoveredAssets = NotDiscoveredAssets;
+                JObject assetDetails = (JObject)objectList[lastIndex - 1];
+                int discoveredAssets = (int)assetDetails["discoveredAssets"];
+                int notDiscoveredAssets = (int)assetDetails["notDiscoveredAssets"];
+                discoverySummary.DiscoveredAssets = discoveredAssets;
+                discoverySummary.NotDiscoveredAssets = notDiscoveredAssets;
                 discoverySummary.Status = finalCall ? "Completed" : "In Progress";
 
                 DiscoveryCommonOperations.UpdateScanSummary(discoverySummary, out isStopLocal, finalCall);
