@@ -170,9 +170,9 @@ namespace DiscoveryService.Operations
                     if (!string.IsNullOrEmpty(status))
                     {
                         byte[] encodedBytes = Convert.FromBase64String(status);
-                        string firstPart = Encoding.UTF8.GetString(encodedBytes);
-                        string[] splitParts = firstPart.Split('|', StringSplitOptions.RemoveEmptyEntries);
-                        if (firstPart.IndexOf("In Progress", StringComparison.OrdinalIgnoreCase) != -1)
+                        string decodedContent = Encoding.UTF8.GetString(encodedBytes);
+                        string[] splitParts = decodedContent.Split('|', StringSplitOptions.RemoveEmptyEntries);
+                        if (decodedContent.IndexOf("In Progress", StringComparison.OrdinalIgnoreCase) != -1)
                         {
                             status = splitParts[0];
                             int.TryParse(splitParts[2], out networkId);
@@ -347,8 +347,8 @@ namespace DiscoveryService.Operations
 
         internal void CreateAppConfigFile()
         {
-            int retryRuntimeInstall = 2;
-            while(retryRuntimeInstall > 0)
+            int retryCount = 2;
+            while(retryCount > 0)
             {
                 try
                 {
@@ -357,9 +357,9 @@ namespace DiscoveryService.Operations
                 }
                 catch (Exception ex)
                 {
-                    retryRuntimeInstall--;
+                    retryCount--;
                     Thread.Sleep(TimeSpan.FromMilliseconds(10));
-                    Shared.Logger.Error($"Error while writing app config file for GoEngine. Retry count : {retryRuntimeInstall} ", ex);
+                    Shared.Logger.Error($"Error while writing app config file for GoEngine. Retry count : {retryCount} ", ex);
                     continue;
                 }
                 break;
@@ -394,8 +394,8 @@ namespace DiscoveryService.Operations
                 }
                 else
                 {
-                    string localPatternExecutorMd5 = CryptoUtil.GetSHAChecksum(patternExecutor);
-                    if (!string.Equals(versionDetails["go-executor-checksum"], localPatternExecutorMd5, StringComparison.OrdinalIgnoreCase))
+                    string localPatternExecutorChecksum = CryptoUtil.GetSHAChecksum(patternExecutor);
+                    if (!string.Equals(versionDetails["go-executor-checksum"], localPatternExecutorChecksum, StringComparison.OrdinalIgnoreCase))
                     {
                         _restService.DownloadPatternExecutor();
                     }
