@@ -40,9 +40,9 @@ namespace DiscoveryService.Operations
                 // then goes to the non-ssh types.
                 if (credList?.Count > 0)
                 {
-                    string argmejson = processConfig.PrepareConfigurationToExecuteOSNameCommand(batchedList, credList);
+                    string configFileName = processConfig.PrepareConfigurationToExecuteOSNameCommand(batchedList, credList);
                     //discover data
-                    var outList = Common.InvokeGoProcessAndWaitForOutput(argmejson);
+                    var outList = Common.InvokeGoProcessAndWaitForOutput(configFileName);
                     foreach (string json in outList)
                     {
                         try
@@ -95,9 +95,9 @@ namespace DiscoveryService.Operations
         {
             List<string> result = new List<string>();
             //preprocess
-            string title = processConfig.PrepareConfigurationForDiscovery(dicMapIpOs, restService, commandTarget, batchedList, discoveryTypeList, wmiClasses, regclasses);
-            Shared.Logger.Info("Calling Go Console with argument : "+ title +" to perform Discovery.");
-            result = Common.InvokeGoProcessAndWaitForOutput(title);
+            string configFileName = processConfig.PrepareConfigurationForDiscovery(dicMapIpOs, restService, commandTarget, batchedList, discoveryTypeList, wmiClasses, regclasses);
+            Shared.Logger.Info("Calling Go Console with argument : "+ configFileName +" to perform Discovery.");
+            result = Common.InvokeGoProcessAndWaitForOutput(configFileName);
             Shared.Logger.Info($"Go Application Completed task. result count : {result.Count}");
             return result;
         }

@@ -105,8 +105,8 @@ namespace DiscoveryService.Operations
                                     // The Linux command set is fetched from the server once per
                                     // address, keyed by the "unix_" name.
                                     var osName = GetOsName(dicMapIpOs[iprange]);
-                                    List<LinuxCommand> test = restService.FetchQueryForLinux(osName);
-                                    discoveryConfig.commands = test;
+                                    List<LinuxCommand> linuxCommands = restService.FetchQueryForLinux(osName);
+                                    discoveryConfig.commands = linuxCommands;
                                     discoveryConfig.osName = osName;
                                     discoveryConfig.scanLinuxSoftwareData = commandTarget.scanLinuxSoftwareData;
                                 }
@@ -133,10 +133,10 @@ namespace DiscoveryService.Operations
         {
             string jsonString = JsonConvert.SerializeObject(obj);
             // The JSON is UTF-8 encoded before Base64, so the file content is plain ASCII.
-            var Base64Val = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonString));
+            var base64Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonString));
             string fileName = DateTime.Now.ToString(FILE_NAME_FORMAT) + FILE_TYPE;
             var discoveryFile = Path.Combine(Shared.DiscoveryContextPath, fileName);
-            File.WriteAllText(discoveryFile, Base64Val);
+            File.WriteAllText(discoveryFile, base64Value);
             return fileName;
         }
 
