@@ -115,10 +115,6 @@ namespace DiscoveryService.Operations
                 p.Start();
 
 
-                var envVars = p.StartInfo.Environment;
-
-
-
                 // Cleared back to 0 only after a normal exit; if anything throws first, the id
                 // stays set.
                 Shared.GoProcessID = p.Id;
@@ -134,9 +130,8 @@ namespace DiscoveryService.Operations
 
                     if (line != null && line.StartsWith("Response=>"))
                     {
-                        string response = line;
                         //capturing response from Go app
-                        output.Add(response.Replace("Response=>", ""));
+                        output.Add(line.Replace("Response=>", ""));
                     }
                     else
                     {
