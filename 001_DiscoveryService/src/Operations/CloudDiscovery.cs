@@ -103,8 +103,8 @@ namespace DiscoveryService.Operations
                     discover_data.uuid = jObject.GetValueFromJsonProperty("uuid");
                     discover_data.serialNumber = jObject.GetValueFromJsonProperty("serialNumber");
                     discover_data.biosSerialNumber = jObject.GetValueFromJsonProperty("biosSerialNumber");
-                    string res = string.Empty;
-                    if (string.IsNullOrEmpty(res))
+                    string existingHostId = string.Empty;
+                    if (string.IsNullOrEmpty(existingHostId))
                     {
                         // An item with a type property is kept whole as a configuration item.
                         // Without one, a non-empty errors value marks the address as failed.
@@ -129,12 +129,12 @@ namespace DiscoveryService.Operations
                                     // property named by the address. If it is missing or empty, a
                                     // fixed reachability message is used. Any other shape throws
                                     // and falls to the catch.
-                                    JArray errJArra = (JArray)jObject[ipAddress];
-                                    if (errJArra?.Count > 0)
+                                    JArray errorArray = (JArray)jObject[ipAddress];
+                                    if (errorArray?.Count > 0)
                                     {
                                         // TryAdd keeps the first entry for an address, and later
                                         // entries for the same address are dropped.
-                                        discoveredData.failedIpMap.TryAdd(ipAddress, (List<string>)errJArra.ToObject(typeof(List<string>)));
+                                        discoveredData.failedIpMap.TryAdd(ipAddress, (List<string>)errorArray.ToObject(typeof(List<string>)));
                                     }
                                     else
                                     {
@@ -150,7 +150,7 @@ namespace DiscoveryService.Operations
                     }
                     else
                     {
-                        discoveredData.failedIpMap.TryAdd(discover_data.ipAddress, new List<string>() { string.Format(@"Host already exist with ID={0}", res) });
+                        discoveredData.failedIpMap.TryAdd(discover_data.ipAddress, new List<string>() { string.Format(@"Host already exist with ID={0}", existingHostId) });
                     }
                 }
 

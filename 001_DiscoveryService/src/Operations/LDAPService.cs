@@ -53,11 +53,11 @@ namespace DiscoveryService.Operations
                 {
                     try
                     {
-                        string[] dCArray = ldapDomain.Split(['.'], StringSplitOptions.RemoveEmptyEntries);
-                        var arrayLength = dCArray.Length;
+                        string[] domainParts = ldapDomain.Split(['.'], StringSplitOptions.RemoveEmptyEntries);
+                        var arrayLength = domainParts.Length;
                         for (int i = 0; i < arrayLength; i++)
                         {
-                            localDomain = localDomain + "DC=" + dCArray[i];
+                            localDomain = localDomain + "DC=" + domainParts[i];
                             if (i != (arrayLength - 1))
                             {
                                 localDomain = localDomain + ",";
@@ -131,8 +131,7 @@ namespace DiscoveryService.Operations
 
                         // The entry name, e.g. "CN=HOST01", becomes "HOST01". It is kept for the
                         // catch below.
-                        var items = result.GetDirectoryEntry().Name.Substring(3);
-                        hostName = items;
+                        hostName = result.GetDirectoryEntry().Name.Substring(3);
                         var computerProperties = result.GetDirectoryEntry().Properties;
                         // Prefers the first dNSHostName value. If reading it throws, the catch
                         // adds the short name taken above.
