@@ -257,15 +257,15 @@ namespace DiscoveryService.Operations
                         // Reset for every CI so that, when the existence check is skipped, hostId
                         // is empty and the CI is kept.
                         hostId = "" ;
-                        var obj = new DiscoverDataInput();
+                        var discoverDataInput = new DiscoverDataInput();
                         if (IsCheckHostExist(commandTarget, commandWorkType))
                         {
-                            obj.ipAddress = ci.ipAddress;
-                            obj.hostName = ci.hostName;
-                            obj.macAddress = ci.macAddress;
-                            obj.uuid = ci.uuid;
-                            obj.serialNumber = "";
-                            hostId = Common.CheckIfHostExistOrNot(obj, restService);
+                            discoverDataInput.ipAddress = ci.ipAddress;
+                            discoverDataInput.hostName = ci.hostName;
+                            discoverDataInput.macAddress = ci.macAddress;
+                            discoverDataInput.uuid = ci.uuid;
+                            discoverDataInput.serialNumber = "";
+                            hostId = Common.CheckIfHostExistOrNot(discoverDataInput, restService);
                         }
                         
                         if (string.IsNullOrEmpty(hostId))
@@ -278,8 +278,8 @@ namespace DiscoveryService.Operations
                             // duplicate is silently dropped. This branch is reached only after the
                             // existence check ran, because hostId stays empty otherwise. A CI
                             // without an address or resource id is recorded under the key it has.
-                            if (obj.ipAddress != null)
-                                discoveredData.failedIpMap.TryAdd(obj.ipAddress, new List<string> { "Host already exist with ID="+ hostId });
+                            if (discoverDataInput.ipAddress != null)
+                                discoveredData.failedIpMap.TryAdd(discoverDataInput.ipAddress, new List<string> { "Host already exist with ID="+ hostId });
                             if (ci.resourceId != null)
                                 discoveredData.failedResourceIdMap.TryAdd(ci.resourceId, new List<string> { "Host already exist with ID=" + hostId });
                         }
