@@ -35,7 +35,7 @@ namespace DiscoveryService.Operations
         /// Requests are queued as JSON strings; serialization or queue errors are logged and not
         /// rethrown.
         /// </summary>
-        internal bool EnqueReq(object obj)
+        internal bool EnqueueRequest(object obj)
         {
             bool result = false;
             try

@@ -180,7 +180,7 @@ namespace DiscoveryService.Operations
         {
             WOLClass wolClass = new WOLClass();
             wolClass.Connect(System.Net.IPAddress.Broadcast, 12287);
-            wolClass.SetClientToBrodcastMode();
+            wolClass.SetClientToBroadcastMode();
             int offset = 0;
             byte[] dgram = new byte[1024];
             for (int index = 0; index < 6; ++index)
@@ -251,7 +251,7 @@ namespace DiscoveryService.Operations
     internal class WOLClass : System.Net.Sockets.UdpClient
     {
 
-        public void SetClientToBrodcastMode()
+        public void SetClientToBroadcastMode()
         {
             // Active is only true after Connect, so before that this does nothing.
             if (!Active)
