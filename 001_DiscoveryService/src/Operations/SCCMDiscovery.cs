@@ -35,7 +35,7 @@ namespace DiscoveryService.Operations
         /// Requests are queued as JSON strings; serialization or queue errors are logged and not
         /// rethrown.
         /// </summary>
-        internal bool EnqueReq(object obj)
+        internal bool EnqueueRequest(object obj)
         {
             bool result = false;
             try
@@ -143,8 +143,8 @@ namespace DiscoveryService.Operations
                 discoveryContext.uuid = commandTarget.uuid;
                 discoveryContext.networkId = commandTarget.networkId;
                 discoveryContext.pollerId = Shared.PollerId;
-                // Both fields carry the same decrypted password, just as both username fields at
-                // lines 122-123 carry the same name.
+                // Both fields carry the same decrypted password, just as both username fields
+                // below carry the same name.
                 discoveryContext.credential = CryptoUtil.DecryptStringAES(network.password);
                 discoveryContext.password = CryptoUtil.DecryptStringAES(network.password);
 
@@ -190,7 +190,7 @@ namespace DiscoveryService.Operations
                     string decodedString = Encoding.UTF8.GetString(decodedBytes);
                     var serverRoot = JsonConvert.DeserializeObject<IPDataSCCM>(decodedString);
                     // Adds each result's node count to the running total, e.g. results with 3 and
-                    // 2 nodes give 5; line 170 seeds the summary record with this total. The
+                    // 2 nodes give 5; the summary record below is seeded with this total. The
                     // node lists likewise gather the nodes of every result.
                     sccmNodes.AddRange(serverRoot?.sccmNodes ?? new List<SccmNode>());
                     ipData.sccmNodesToBeScanned = sccmNodes;
@@ -204,7 +204,7 @@ namespace DiscoveryService.Operations
                 // Insert DiscoverySummary Record
                 DiscoverySummary discoverySummary;
                 // The summary is created between the passes so that phase 2 can add its kept CIs
-                // to it at line 269.
+                // to it after the upload.
                 DiscoveryCommonOperations.PrepareAndInsertSummary(commandTarget, out discoverySummary, totalRecords.GetValueOrDefault());
 
                 #region Phase 2
@@ -257,15 +257,15 @@ namespace DiscoveryService.Operations
                         // Reset for every CI so that, when the existence check is skipped, hostId
                         // is empty and the CI is kept.
                         hostId = "" ;
-                        var obj = new DiscoverDataInput();
+                        var discoverDataInput = new DiscoverDataInput();
                         if (IsCheckHostExist(commandTarget, commandWorkType))
                         {
-                            obj.ipAddress = ci.ipAddress;
-                            obj.hostName = ci.hostName;
-                            obj.macAddress = ci.macAddress;
-                            obj.uuid = ci.uuid;
-                            obj.serialNumber = "";
-                            hostId = Common.CheckIfHostExistOrNot(obj, restService);
+                            discoverDataInput.ipAddress = ci.ipAddress;
+                            discoverDataInput.hostName = ci.hostName;
+                            discoverDataInput.macAddress = ci.macAddress;
+                            discoverDataInput.uuid = ci.uuid;
+                            discoverDataInput.serialNumber = "";
+                            hostId = Common.CheckIfHostExistOrNot(discoverDataInput, restService);
                         }
                         
                         if (string.IsNullOrEmpty(hostId))
@@ -278,8 +278,8 @@ namespace DiscoveryService.Operations
                             // duplicate is silently dropped. This branch is reached only after the
                             // existence check ran, because hostId stays empty otherwise. A CI
                             // without an address or resource id is recorded under the key it has.
-                            if (obj.ipAddress != null)
-                                discoveredData.failedIpMap.TryAdd(obj.ipAddress, new List<string> { "Host already exist with ID="+ hostId });
+                            if (discoverDataInput.ipAddress != null)
+                                discoveredData.failedIpMap.TryAdd(discoverDataInput.ipAddress, new List<string> { "Host already exist with ID="+ hostId });
                             if (ci.resourceId != null)
                                 discoveredData.failedResourceIdMap.TryAdd(ci.resourceId, new List<string> { "Host already exist with ID=" + hostId });
                         }
@@ -326,8 +326,8 @@ namespace DiscoveryService.Operations
                 // maps add nothing.
                 discoverySummary.DiscoveredAssets += discoveredData.ciList?.Count > 0 ? discoveredData.ciList.Count : 0;
                 discoverySummary.Status = discoveredData.finalCall ? "Completed" : "In Progress";
-                bool isFailed;
-                DiscoveryCommonOperations.UpdateScanSummary(discoverySummary , out isFailed, discoveredData.finalCall);
+                bool isStopRequested;
+                DiscoveryCommonOperations.UpdateScanSummary(discoverySummary , out isStopRequested, discoveredData.finalCall);
                 Shared.Logger.Info($"Process completed for Command : {commandId}");
                 #endregion
             }
