@@ -500,7 +500,7 @@ namespace DiscoveryService
                                             && commandTarget.network!.cloudType! == DiscoveryCommonOperations.CloudType.azure.ToString())
                                         {
 
-                                            AZureCloudDiscovery azureCloudDiscovery = new AZureCloudDiscovery(restService, commandTarget, config);
+                                            AzureCloudDiscovery azureCloudDiscovery = new AzureCloudDiscovery(restService, commandTarget, config);
                                             Shared.Logger.Debug($"AZURE Cloud Discovery Called.");
                                             azureCloudDiscovery.StartDiscovery(commandId, item.workType, lstOfIpsinRange, lstOfIpsinRange, discoverySummary);
                                             Shared.Logger.Debug($"AZURE Cloud Discovery Execution completed..");
@@ -2090,9 +2090,9 @@ namespace DiscoveryService
                         case WOLCommandStatus.RECEIVED:
                         case WOLCommandStatus.INPROGRESS:
                             // A packet is sent for received and in-progress rows. The row is
-                            // marked executed locally only if WakeUP returns true, otherwise it is
+                            // marked executed locally only if WakeUp returns true, otherwise it is
                             // retried on the next call.
-                            if (Operations.WOLService.WakeUP(item.macAddress, item.ipAddress, item.wolport))
+                            if (Operations.WOLService.WakeUp(item.macAddress, item.ipAddress, item.wolport))
                             {
                                 Shared.dbManager.UpdateWolDetail(item.historyID, CommandResult.WOL_EXECUTED);
                                 err = new RestService().UpdateWolStatus(this.config, item.historyID, WOLStatus.INITIATED, ref status);

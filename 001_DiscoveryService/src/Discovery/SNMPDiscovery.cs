@@ -150,7 +150,7 @@ namespace DiscoveryService.Discovery
                                 snmpCiData.hostName = SysUtility.GetHostNameOfRemoteMachine(snmpCiData.ipAddress, "172.16.8.211", "172.16.10.1");
                                 // The MAC address is resolved through ARP on this machine, so it
                                 // depends on the local ARP cache reaching the device.
-                                snmpCiData.macAddress = NetworkUtils.GetMacAddressUsinARP(snmpCiData.ipAddress);  
+                                snmpCiData.macAddress = NetworkUtils.GetMacAddressUsingARP(snmpCiData.ipAddress);  
                                 discoveryData.ciList.Add(snmpCiData);
 
                             }

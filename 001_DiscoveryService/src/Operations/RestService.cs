@@ -218,7 +218,7 @@ namespace DiscoveryService.Operations
             return response;
         }
 
-        internal DTO.SnmpCustomProps GetCustomePropertiesOfScalarAndTabulars(string systemOid)
+        internal DTO.SnmpCustomProps GetCustomPropertiesOfScalarAndTabulars(string systemOid)
         {
             Shared.Logger.Info("Making a Fetch Query request for SNMP Data to server");
             DTO.SnmpCustomProps snmpdata = null;

@@ -147,7 +147,7 @@ internal class SNMPDiscovery
 					Dictionary<string, Dictionary<string, string>> tabularMetrics = new Dictionary<string, Dictionary<string, string>>();
 					if (ipSysIDList.ContainsKey(lstOfIPs2[j]))
 					{
-						SnmpCustomProps customProps = restService.GetCustomePropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs2[j]]);
+						SnmpCustomProps customProps = restService.GetCustomPropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs2[j]]);
 						if (customProps?.snmpPropertyRests?.Count > 0)
 						{
 							// ToDictionary throws on a repeated oid among scalar properties. That
@@ -267,7 +267,7 @@ internal class SNMPDiscovery
 							catch
 							{
 							}
-							item.macAddress = NetworkUtils.GetMacAddressUsinARP(item.ipAddress);
+							item.macAddress = NetworkUtils.GetMacAddressUsingARP(item.ipAddress);
 							// The resolved name falls back to the current host name when
 							// resolution gives nothing better.
 							item.hostName = NetworkUtils.GetHostNameFromIP(item.ipAddress, item.hostName);
@@ -547,7 +547,7 @@ internal class SNMPDiscovery
 					Dictionary<string, Dictionary<string, string>> tabularMetrics = new Dictionary<string, Dictionary<string, string>>();
 					if (ipSysIDList.ContainsKey(lstOfIPs[j]))
 					{
-						SnmpCustomProps customProps = restService.GetCustomePropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs[j]]);
+						SnmpCustomProps customProps = restService.GetCustomPropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs[j]]);
 						if (customProps != null)
 						{
 							// This is true only when the property list exists and is not empty.
@@ -650,7 +650,7 @@ internal class SNMPDiscovery
 							catch
 							{
 							}
-							item.macAddress = NetworkUtils.GetMacAddressUsinARP(item.ipAddress);
+							item.macAddress = NetworkUtils.GetMacAddressUsingARP(item.ipAddress);
 							discoveredDataToSend.ciList.Add(item);
 						}
 					}
@@ -842,7 +842,7 @@ internal class SNMPDiscovery
 					Dictionary<string, Dictionary<string, string>> tabularMetrics = new Dictionary<string, Dictionary<string, string>>();
 					if (ipSysIDList.ContainsKey(lstOfIPs2[i]))
 					{
-						SnmpCustomProps customProps = restService.GetCustomePropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs2[i]]);
+						SnmpCustomProps customProps = restService.GetCustomPropertiesOfScalarAndTabulars(ipSysIDList[lstOfIPs2[i]]);
 						if (customProps != null)
 						{
 							if (customProps.snmpPropertyRests?.Count > 0)
@@ -941,7 +941,7 @@ internal class SNMPDiscovery
 						}
 						// ARP is queried only when the helper returned no MAC address.
 						if (string.IsNullOrEmpty(item.macAddress)) 
-							item.macAddress = NetworkUtils.GetMacAddressUsinARP(item.ipAddress);
+							item.macAddress = NetworkUtils.GetMacAddressUsingARP(item.ipAddress);
 						item.hostName = NetworkUtils.GetHostNameFromIP(item.ipAddress, item.hostName);
 						currentDiscoveredResult.ciList.Add(item);
 					}

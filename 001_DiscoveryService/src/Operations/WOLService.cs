@@ -48,7 +48,7 @@ namespace DiscoveryService.Operations
                             try
                             {
                                 Shared.dbManager.UpdateWolDetail(target.historyID, (int)WOLCommandStatus.INPROGRESS);
-                                if (WOLService.WakeUP(target.macAddress, target.ipAddress, target.wolport))
+                                if (WOLService.WakeUp(target.macAddress, target.ipAddress, target.wolport))
                                 {
                                     Shared.dbManager.UpdateWolDetail(target.historyID, CommandResult.WOL_EXECUTED);
                                     bool isValidResponse = false;
@@ -91,7 +91,7 @@ namespace DiscoveryService.Operations
         /// separators; WakeFunction needs the twelve bare hex digits. The first failure skips the
         /// remaining sends and returns false.
         /// </summary>
-        internal static bool WakeUP(string macAddress, string ipAddress, int wolport)
+        internal static bool WakeUp(string macAddress, string ipAddress, int wolport)
         {
             try
             {

@@ -422,7 +422,7 @@ namespace DiscoveryService.Utils
         /// Runs ARP through a batch file that every call rewrites in the application folder.
         /// Returns an empty string when nothing matches or an error occurs.
         /// </summary>
-        internal static string GetMacAddressUsinARP(string ipAddress)
+        internal static string GetMacAddressUsingARP(string ipAddress)
         {
             string macAddress = "";
             try

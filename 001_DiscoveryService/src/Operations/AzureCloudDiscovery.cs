@@ -19,12 +19,12 @@ namespace DiscoveryService.Operations
     /// Runs one scanner pass over every "azure" credential and uploads the result as one payload.
     /// Failed uploads are kept in the local database to be sent again later.
     /// </summary>
-    internal class AZureCloudDiscovery
+    internal class AzureCloudDiscovery
     {
         private RestService restService;
         private ResolveCommandTarget commandTarget;
         private Configuration config;
-        public AZureCloudDiscovery(RestService restService, ResolveCommandTarget commandTarget, Configuration configuration)
+        public AzureCloudDiscovery(RestService restService, ResolveCommandTarget commandTarget, Configuration configuration)
         {
 
             this.restService = restService;
