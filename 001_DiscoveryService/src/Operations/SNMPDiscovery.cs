@@ -79,14 +79,12 @@ internal class SNMPDiscovery
 					discoveryContext.DiscoveryCredentialProfiles = GetDiscoveryCredentialProfileForSNMP(lstOfIPs[i]);
 					goConfigObj.DiscoveryContexts.Add(discoveryContext);
 				}
-				string argument = Common.CreateConfigFileForGo(goConfigObj);
-				Shared.Logger.Info("Calling Go Console with argument : " + argument + " to perform System Oids Scan..");
-				List<string> probeOutputs = Common.InvokeGoProcessAndWaitForOutput(argument);
+				string goConfigPath = Common.CreateConfigFileForGo(goConfigObj);
+				Shared.Logger.Info("Calling Go Console with argument : " + goConfigPath + " to perform System Oids Scan..");
+				List<string> probeOutputs = Common.InvokeGoProcessAndWaitForOutput(goConfigPath);
 				Shared.Logger.Info($"Go Application Completed task. result count : {probeOutputs.Count}");
-				int num = 0;
 				foreach (string encodedOutputLine in probeOutputs)
 				{
-					num++;
 					byte[] bytes = Convert.FromBase64String(encodedOutputLine);
 					string json = Encoding.UTF8.GetString(bytes);
 					JObject jObject = JObject.Parse(json);
@@ -181,11 +179,10 @@ internal class SNMPDiscovery
 					}
 					goConfigObj.DiscoveryContexts.Add(discoveryContext2);
 				}
-				string argument2 = Common.CreateConfigFileForGo(goConfigObj);
-				Shared.Logger.Info("Calling Go Console with argument : " + argument2 + " to perform Discovery.");
-				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(argument2);
+				string discoveryConfigPath = Common.CreateConfigFileForGo(goConfigObj);
+				Shared.Logger.Info("Calling Go Console with argument : " + discoveryConfigPath + " to perform Discovery.");
+				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(discoveryConfigPath);
 				Shared.Logger.Info($"Go Application Completed task. result count : {discoveryOutputs.Count}");
-				int num2 = 0;
 				int count = discoveryOutputs.Count;
 				DiscoveredDataToSend discoveredDataToSend = new DiscoveredDataToSend();
 				discoveredDataToSend.networkId = commandTarget.networkId;
@@ -209,7 +206,6 @@ internal class SNMPDiscovery
 				dynamic lastOutput = null;
 				foreach (string encodedOutputLine2 in discoveryOutputs)
 				{
-					num2++;
 					byte[] bytes2 = Convert.FromBase64String(encodedOutputLine2);
 					string json = Encoding.UTF8.GetString(bytes2);
 					Shared.Logger.Debug("JSON OUTPUT : " + json);
@@ -303,7 +299,7 @@ internal class SNMPDiscovery
 					discoveryInfo.uuid = commandTarget.uuid;
 					discoveryInfo.scanpurpose = commandTarget.scanPurpose;
 					discoveryInfo.addassetincmdb = ((commandTarget.addAssetInCmdb == true) ? 1 : 0);
-					int num3 = Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
+					Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
 					if (!anyNonSnmpCredExist && discoveredDataToSend.finalCall)
 					{
 						restService.UpdateCommandStatus(config, commandId, "failed");
@@ -328,13 +324,13 @@ internal class SNMPDiscovery
 			Shared.Logger.Error("Error while performing SNMP Discovery. sending failed data to server.ERROR : ", ex);
 			// On any exception, a bare final payload with only the scan's ids and address list is
 			// sent uncompressed, and the command is marked failed whatever that send returns.
-			DiscoveredDataToSend discoveredDataToSend2 = new DiscoveredDataToSend();
-			discoveredDataToSend2.finalCall = true;
-			discoveredDataToSend2.networkId = commandTarget.networkId;
-			discoveredDataToSend2.uuid = commandTarget.uuid;
-			discoveredDataToSend2.nodesToBeScanned = lstOfIps;
-			bool flag = restService.DiscoverData(discoveredDataToSend2);
-			Shared.Logger.Info($"falied discovere data sent successfully : - status  {flag}");
+			DiscoveredDataToSend failedData = new DiscoveredDataToSend();
+			failedData.finalCall = true;
+			failedData.networkId = commandTarget.networkId;
+			failedData.uuid = commandTarget.uuid;
+			failedData.nodesToBeScanned = lstOfIps;
+			bool isSent = restService.DiscoverData(failedData);
+			Shared.Logger.Info($"falied discovere data sent successfully : - status  {isSent}");
 			restService.UpdateCommandStatus(config, commandId, "failed");
 		}
 	}
@@ -505,14 +501,12 @@ internal class SNMPDiscovery
 				discoveryContext.ObjectIp = list[i];
 				goConfigObj.DiscoveryContexts.Add(discoveryContext);
 			}
-			string argument = Common.CreateConfigFileForGo(goConfigObj);
-			Shared.Logger.Info("Calling Go Console with argument : " + argument + " to perform System Oids Scan..");
-			List<string> probeOutputs = Common.InvokeGoProcessAndWaitForOutput(argument);
+			string goConfigPath = Common.CreateConfigFileForGo(goConfigObj);
+			Shared.Logger.Info("Calling Go Console with argument : " + goConfigPath + " to perform System Oids Scan..");
+			List<string> probeOutputs = Common.InvokeGoProcessAndWaitForOutput(goConfigPath);
 			Shared.Logger.Info($"Go Application Completed task. result count : {probeOutputs.Count}");
-			int num = 0;
 			foreach (string encodedOutputLine in probeOutputs)
 			{
-				num++;
 				byte[] bytes = Convert.FromBase64String(encodedOutputLine);
 				string json = Encoding.UTF8.GetString(bytes);
 				JObject jObject = JObject.Parse(json);
@@ -580,11 +574,10 @@ internal class SNMPDiscovery
 					}
 					goConfigObj.DiscoveryContexts.Add(discoveryContext2);
 				}
-				string argument2 = Common.CreateConfigFileForGo(goConfigObj);
-				Shared.Logger.Info("Calling Go Console with argument : " + argument2 + " to perform Discovery.");
-				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(argument2);
+				string discoveryConfigPath = Common.CreateConfigFileForGo(goConfigObj);
+				Shared.Logger.Info("Calling Go Console with argument : " + discoveryConfigPath + " to perform Discovery.");
+				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(discoveryConfigPath);
 				Shared.Logger.Info($"Go Application Completed task. result count : {discoveryOutputs.Count}");
-				int num4 = 0;
 				int count = discoveryOutputs.Count;
 				DiscoveredDataToSend discoveredDataToSend = new DiscoveredDataToSend();
 				discoveredDataToSend.networkId = commandTarget.networkId;
@@ -605,7 +598,6 @@ internal class SNMPDiscovery
 				dynamic lastOutput = null;
 				foreach (string encodedOutputLine2 in discoveryOutputs)
 				{
-					num4++;
 					byte[] bytes2 = Convert.FromBase64String(encodedOutputLine2);
 					string json = Encoding.UTF8.GetString(bytes2);
 					Shared.Logger.Debug("JSON OUTPUT : " + json);
@@ -680,7 +672,7 @@ internal class SNMPDiscovery
 					discoveryInfo.uuid = commandTarget.uuid;
 					discoveryInfo.scanpurpose = commandTarget.scanPurpose;
 					discoveryInfo.addassetincmdb = ((commandTarget.addAssetInCmdb == true) ? 1 : 0);
-					int num5 = Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
+					Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
 					if (discoveredDataToSend.finalCall)
 					{
 						restService.UpdateCommandStatus(config, commandId, "failed");
@@ -710,13 +702,13 @@ internal class SNMPDiscovery
 		catch (Exception ex)
 		{
 			Shared.Logger.Error("Error while performing SNMP Discovery. sending failed data to server.ERROR : ", ex);
-			DiscoveredDataToSend discoveredDataToSend2 = new DiscoveredDataToSend();
-			discoveredDataToSend2.finalCall = true;
-			discoveredDataToSend2.networkId = commandTarget.networkId;
-			discoveredDataToSend2.uuid = commandTarget.uuid;
-			discoveredDataToSend2.nodesToBeScanned = list;
-			bool flag = restService.DiscoverData(discoveredDataToSend2);
-			Shared.Logger.Info($"falied discovere data sent successfully : - status  {flag}");
+			DiscoveredDataToSend failedData = new DiscoveredDataToSend();
+			failedData.finalCall = true;
+			failedData.networkId = commandTarget.networkId;
+			failedData.uuid = commandTarget.uuid;
+			failedData.nodesToBeScanned = list;
+			bool isSent = restService.DiscoverData(failedData);
+			Shared.Logger.Info($"falied discovere data sent successfully : - status  {isSent}");
 			restService.UpdateCommandStatus(config, commandId, "failed");
 		}
 	}
@@ -797,10 +789,8 @@ internal class SNMPDiscovery
 				Shared.Logger.Info("Calling Go Console with argument : " + goConfigPath + " to perform System Oids Scan..");
 				List<string> encodedOutputs = Common.InvokeGoProcessAndWaitForOutput(goConfigPath);
 				Shared.Logger.Info($"Go Application Completed task. result count : {encodedOutputs.Count}");
-				int num = 0;
 				for(int indxEncodedOutputLine = 0; indxEncodedOutputLine < encodedOutputs.Count; indxEncodedOutputLine++)
 				{
-					num++;
 					string result = discoveryCommonOperations.GetJsonStringFromGoResult(encodedOutputs[indxEncodedOutputLine]);
 					JObject jObject = JObject.Parse(result);
 					string ipAddress = jObject.GetValueFromJsonProperty("ipAddress");
@@ -874,11 +864,10 @@ internal class SNMPDiscovery
 					}
 					pluginConfig.DiscoveryContexts.Add(discoveryContext);
 				}
-				string argument2 = Common.CreateConfigFileForGo(pluginConfig);
-				Shared.Logger.Info("Calling Go Console with argument : " + argument2 + " to perform Discovery.");
-				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(argument2);
+				string discoveryConfigPath = Common.CreateConfigFileForGo(pluginConfig);
+				Shared.Logger.Info("Calling Go Console with argument : " + discoveryConfigPath + " to perform Discovery.");
+				List<string> discoveryOutputs = Common.InvokeGoProcessAndWaitForOutput(discoveryConfigPath);
 				Shared.Logger.Info($"Go Application Completed task. result count : {discoveryOutputs.Count}");
-				int num4 = 0;
 				int count = discoveryOutputs.Count;
 				// nodesToBeScanned here is the responder list, not the full input list as in
 				// DiscoverUpdated.
@@ -889,7 +878,6 @@ internal class SNMPDiscovery
 				}
 				foreach (string encodedOutputLine in discoveryOutputs)
 				{
-					num4++;
 					string result = discoveryCommonOperations.GetJsonStringFromGoResult(encodedOutputLine);
 					Shared.Logger.Debug("JSON OUTPUT : " + result);
 					JObject jObject2 = JObject.Parse(result);
@@ -976,7 +964,7 @@ internal class SNMPDiscovery
 					discoveryInfo.uuid = commandTarget.uuid;
 					discoveryInfo.scanpurpose = commandTarget.scanPurpose;
 					discoveryInfo.addassetincmdb = ((commandTarget.addAssetInCmdb == true) ? 1 : 0);
-					int num5 = Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
+					Shared.dbManager.InsertIntoDiscoveryTable(discoveryInfo);
 					if (!anyNonSnmpCredExist && currentDiscoveredResult.finalCall)
 					{
 						restService.UpdateCommandStatus(config, commandId, "failed");
@@ -997,13 +985,13 @@ internal class SNMPDiscovery
 		catch (Exception ex)
 		{
 			Shared.Logger.Error($"Error while performing SNMP Discovery. sending failed data to server.ERROR : ", ex);
-			DiscoveredDataToSend discoveredDataToSend2 = new DiscoveredDataToSend();
-			discoveredDataToSend2.finalCall = true;
-			discoveredDataToSend2.networkId = commandTarget.networkId;
-			discoveredDataToSend2.uuid = commandTarget.uuid;
-			discoveredDataToSend2.nodesToBeScanned = lstOfIps;
-			bool flag = restService.DiscoverData(discoveredDataToSend2);
-			Shared.Logger.Info($"falied discovere data sent successfully : - status  {flag}");
+			DiscoveredDataToSend failedData = new DiscoveredDataToSend();
+			failedData.finalCall = true;
+			failedData.networkId = commandTarget.networkId;
+			failedData.uuid = commandTarget.uuid;
+			failedData.nodesToBeScanned = lstOfIps;
+			bool isSent = restService.DiscoverData(failedData);
+			Shared.Logger.Info($"falied discovere data sent successfully : - status  {isSent}");
 			restService.UpdateCommandStatus(config, commandId, "failed");
 		}
 	}
